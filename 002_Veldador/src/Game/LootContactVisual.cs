@@ -1,0 +1,56 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Veldador.Game
+{
+    /// <summary>Temporarily hides an actor for the collection contact, without deactivating its colliders.</summary>
+    public sealed class LootContactVisual : IDisposable
+    {
+        private readonly GameObject actor;
+        private readonly Renderer[] renderers;
+        private readonly bool[] previous;
+        private bool disposed;
+
+        public static bool IsHidden(GameObject actor)
+        {
+            return actor != null && hidden.Contains(actor);
+        }
+
+        /// <summary>
+        /// Rendering is turned off rather than deactivating the object, so colliders and scripts
+        /// keep running.
+        /// </summary>
+        public LootContactVisual(GameObject actor, Vector3 point)
+        {
+            this.actor = actor;
+            renderers = actor.GetComponentsInChildren<Renderer>(true);
+            previous = new bool[renderers.Length];
+            for (int i = 0; i < renderers.Length; i++)
+            {
+                // Saves each renderer's earlier flag so that one already hidden stays hidden after
+                // disposal.
+                previous[i] = renderers[i].forceRenderingOff;
+                renderers[i].forceRenderingOff = true;
+            }
+            hidden.Add(actor);
+            GatherPickupEffect.PlayContact(point);
+        }
+
+        public void Dispose()
+        {
+            // Repeated Dispose calls are ignored, so state is restored only once.
+            if (disposed) return;
+            disposed = true;
+            for (int i = 0; i < renderers.Length; i++)
+            {
+                if (renderers[i] != null) renderers[i].forceRenderingOff = previous[i];
+            }
+            // Two overlapping instances on one actor share one set entry; the first disposal
+            // clears IsHidden for both.
+            hidden.Remove(actor);
+        }
+
+        private static readonly HashSet<GameObject> hidden = new HashSet<GameObject>();
+    }
+}

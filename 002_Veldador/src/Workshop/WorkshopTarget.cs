@@ -1,0 +1,2 @@
+using UnityEngine;
+namespace Veldador.Workshop{public sealed class WorkshopTarget:MonoBehaviour{public string station;public string displayName;public Transform approach;public WorkshopRoom doorway;void Awake(){if(WorkbenchNames.IsWorkbench(station))displayName=WorkbenchNames.Title(station);}public Vector3 Destination=>doorway==null?approach.position:(doorway.IsInside?doorway.outside.position:doorway.entry.position);}}
