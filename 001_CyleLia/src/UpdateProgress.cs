@@ -22,7 +22,7 @@ namespace CyleLia
             base.OnPaint(e);
             // All layout numbers are written for 96 DPI and scaled from there. Example: at 144 DPI
             // the scale is 1.5, so the 26-pixel text band becomes 39 pixels.
-            float scale = DeviceDpi / 96F;
+            float scale = e.Graphics.DpiX / 96F;
             Color gold = Color.FromArgb(214, 183, 119);
             string text = value == null ? "Preparing…" : value.Value + "%";
             TextRenderer.DrawText(e.Graphics, text, Font, new Rectangle(0, 0, Width, (int)(26 * scale)), gold, TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
