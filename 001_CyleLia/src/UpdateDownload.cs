@@ -12,7 +12,9 @@ namespace CyleLia
 {
     internal sealed class UpdateDownload : IDisposable
     {
-        private static readonly Uri Origin = new Uri("https://updates.example/downloads/");
+        // VELDADOR_UPDATE_HOST points the launcher at another host, such as the stand-in on this
+        // machine; without it the public host is used.
+        private static readonly Uri Origin = new Uri(Environment.GetEnvironmentVariable("VELDADOR_UPDATE_HOST") ?? "https://updates.example/downloads/");
         private readonly HttpClient client;
         /// <summary>
         /// Redirects are turned off, so every request stays on Origin.
