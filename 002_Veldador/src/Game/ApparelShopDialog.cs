@@ -187,6 +187,103 @@ namespace Veldador.Game
             if (confirm) Buy();
             else { confirm = true; status = null; }
         }
+        private void OnGUI()
+        {
+            using var lens = GraphicsPathDiagnostics.Gui(nameof(ApparelShopDialog), Event.current);
+            if (!display || !flow) return;
+            using var theme = Use();
+            // Scales down, never up, to fit a 1100×700 reference, as the NPC shop dialogs do.
+            float scale = Mathf.Min(1f, Screen.width / 1100f, Screen.height / 700f);
+            GUI.matrix = Matrix4x4.Scale(Vector3.one * scale);
+            sliderTitle ??= new GUIStyle(Body);
+            sliderValue ??= new GUIStyle(Body) { alignment = TextAnchor.MiddleRight, normal = { textColor = Gold } };
+            string title = offer == null ? "Apparel" : ItemName;
+            bool close = GameplayDialog.Begin(layout.Fit(GameplayDialog.Left(Screen.width / scale, Screen.height / scale, 560), title), title, !pending);
+            if (color != null)
+            {
+                layout.BeginFixed();
+                DrawItemCard();
+                layout.EndFixed(0);
+            }
+            layout.Begin(ref scroll);
+            if (color != null && !bought)
+            {
+                // The design can be changed only while browsing; the review keeps what was chosen.
+                bool enabled = GUI.enabled; GUI.enabled = enabled && !pending && !confirm;
+                // Strength is always last, so it drops out of the rows while the fabric is Plain,
+                // as it does for gamepad navigation.
+                int count = options.Count - (fabricAvailable && !baroque ? 1 : 0);
+                for (int row = 0; row < count; row++)
+                    DrawOption(options[row], ControllerInput.UsingController && row == Mathf.Min(selectedOption, count - 1));
+                GUI.enabled = enabled;
+            }
+            layout.End();
+            layout.BeginFixed();
+            if (color != null) DrawPurchase();
+            if (!string.IsNullOrEmpty(status)) GUILayout.Label(status, Small);
+            layout.EndFixed(1);
+            EndDialog();
+            if (close) Destroy(this);
+        }
+        private void DrawOption(Option option, bool focused)
+        {
+            // The gamepad's current row is drawn as a selected tile.
+            GUILayout.BeginVertical(focused ? SelectedTile : Tile);
+            switch (option)
+            {
+                case Option.Fits: petKind = Choose("Fits", PetKinds, petKind, kind => kind == "dog" ? "Dog" : "Cat"); break;
+                case Option.Cut: selectedCut = Choose("Cut", cuts, selectedCut, xy); break;
+                case Option.Color: color = Choose("Colour", colors, color); break;
+                case Option.Trim: trim = Choose("Trim", trims, trim); break;
+                case Option.Fabric: baroque = Choose("Fabric", Finishes, Finishes[baroque ? 1 : 0]) == Finishes[1]; break;
+                case Option.Strength:
+                    GUILayout.BeginHorizontal();
+                    GUILayout.Label("Baroque strength", sliderTitle);
+                    GUILayout.Label(Opacities[opacity / 10 - 1], sliderValue);
+                    GUILayout.EndHorizontal();
+                    // The slider steps through 10 to 100 percent in tens.
+                    opacity = Mathf.RoundToInt(GUILayout.HorizontalSlider(opacity / 10, 1, 10)) * 10;
+                    break;
+            }
+            GUILayout.EndVertical();
+        }
+        /// <summary>Draws one button per value, four to a row, and returns the value chosen.</summary>
+        private static string Choose(string title, string[] values, string current, Func<string, string> label = null)
+        {
+            GUILayout.Label(title, Eyebrow);
+            for (int start = 0; start < values.Length; start += 4)
+            {
+                GUILayout.BeginHorizontal();
+                for (int i = start; i < Mathf.Min(values.Length, start + 4); i++)
+                    if (GUILayout.Button(label == null ? values[i] : label(values[i]), values[i] == current ? Primary : Tab, GUILayout.Height(32)))
+                        current = values[i];
+                GUILayout.EndHorizontal();
+            }
+            return current;
+        }
+        private void DrawPurchase()
+        {
+            if (bought)
+            {
+                DrawPrice("Paid", paid);
+                if (GUILayout.Button("Close", Tab)) Destroy(this);
+                return;
+            }
+            // The review shows the wallet beside the total.
+            DrawPrice(confirm ? "Total" : "Price", Total, confirm ? (int?)flow.session.State?["coins"] ?? 0 : null);
+            string reason = Unavailable;
+            if (reason != null) GUILayout.Label(reason, Small);
+            bool enabled = GUI.enabled;
+            GUILayout.BeginHorizontal();
+            GUI.enabled = enabled && !pending;
+            if (confirm && GUILayout.Button("Back", Tab)) confirm = false;
+            GUI.enabled = enabled && !pending && reason == null;
+            if (GUILayout.Button(confirm ? $"Buy for {Total} coins" : "Review purchase", Primary)) ReviewOrBuy();
+            GUI.enabled = enabled;
+            GUILayout.EndHorizontal();
+            if (ControllerInput.UsingController)
+                GUILayout.Label(confirm ? "A: buy · B: back" : "D-pad: choose · A: review · B: close", Small);
+        }
         private void DrawItemCard()
         {
             GUILayout.BeginHorizontal(Card);

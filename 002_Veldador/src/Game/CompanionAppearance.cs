@@ -25,7 +25,7 @@ namespace Veldador.Game
             return sockets == null || sockets.Count != 2 ? 0 : PetHarnessGem.Code(sockets[0]) | PetHarnessGem.Code(sockets[1]) << 5;
         }
 
-        static public void Apply(GameObject model, string kind, JObject state)
+        static public void Apply(GameObject model, string kind, JObject state = null)
         {
             // Bats get no coat or harness changes.
             if (kind == "bat") return;

@@ -16,7 +16,7 @@ public sealed class CompanionTravelMotion : MonoBehaviour {
     private Vector3 previous;
     private AnimationClip[] loops;
 
-    public void Bind(string kind, Transform movement, DesktopPlayer player) {
+    public void Bind(string kind, Transform movement, DesktopPlayer player = null) {
         keeper = player;
         anchor = movement; previous = anchor.position;
         // Dogs load their clips from the "slinky" folder; run falls back to walk when no Run clip

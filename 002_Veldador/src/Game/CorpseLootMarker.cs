@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Veldador.Prototype;
-using Veldador.Space;
 using Veldador.UI;
 using Newtonsoft.Json.Linq;
 using UnityEngine;

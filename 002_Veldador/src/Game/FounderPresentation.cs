@@ -21,7 +21,7 @@ namespace Veldador.Game
                 if (!definition || !definition.model || !definition.idle || definition.standingHeight <= 0f)
                     throw new System.InvalidOperationException(
                         "Founder model definition is missing or invalid.");
-                var body = NativeGothicVampire.Create(root.transform, 2, fitRotation: true);
+                var body = NativeGothicVampire.Create(root.transform, 2, shadows: true);
                 body.name = "Founder - Gothic Vampire";
                 // Scaled to 2.59 world units tall: a 1.85 standing height gives a factor of 1.4.
                 body.transform.localScale *= 2.59f / definition.standingHeight;

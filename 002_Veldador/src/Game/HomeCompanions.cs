@@ -48,7 +48,7 @@ public sealed class HomeCompanions : MonoBehaviour
 
     private void LateUpdate()
     {
-        using var timing = GraphicsPathDiagnostics.Measure("LateUpdate/HomeCompanions");
+        using var timing = new GraphicsPathDiagnostics.Scope("LateUpdate/HomeCompanions");
         if (!flow || !flow.Entered || flow.Practice || !flow.session.Ready || flow.session.Blocked)
         {
             Clear();

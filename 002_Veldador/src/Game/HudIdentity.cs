@@ -50,8 +50,8 @@ namespace Veldador.Game
             double armor = (model.Summary?["armor"] as JArray ?? new JArray()).Sum(item => (double?)item["armor"] ?? 0);
             HudStatIcons.Armor(new Rect(132, 138, 30, 32), armor.ToString("0"), panels);
             HudStatIcons.Recovery(new Rect(132, 173, 30, 28), $"+{model.Bonus("renewal"):0}%", panels);
-            if (HudArt.Button(new Rect(48, 210, 44, 44), "journal", "Journal", highlight: true)) panels.Show("Story journal");
-            if (HudArt.Button(new Rect(48, 263, 44, 44), "settings", "Settings", highlight: true)) DesktopSettings.OpenFromHud();
+            if (HudArt.Button(new Rect(48, 210, 44, 44), "journal", "Journal")) panels.Show("Story journal");
+            if (HudArt.Button(new Rect(48, 263, 44, 44), "settings", "Settings")) DesktopSettings.OpenFromHud();
         }
         static void Bar(Rect rect, double value, double maximum, Color color, string label, double bonus = 0)
         {

@@ -1,7 +1,6 @@
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using Veldador.Client;
 using Veldador.Prototype;
 
 namespace Veldador.Game {

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Veldador.Client;
 using Veldador.Prototype;
 
 namespace Veldador.Game {

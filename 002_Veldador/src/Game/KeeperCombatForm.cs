@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using Veldador.Client;
 using Veldador.Prototype;
 
 namespace Veldador.Game {

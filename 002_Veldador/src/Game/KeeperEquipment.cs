@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Veldador.Persistence;
 using Veldador.UI;
 using Veldador.Workshop;
 using Newtonsoft.Json.Linq;
@@ -322,6 +321,7 @@ namespace Veldador.Game
                 knifeGem.Apply(state);
             GentlemanColours colours = GetComponent<GentlemanColours>() ?? gameObject.AddComponent<GentlemanColours>();
             colours.Apply(state);
+            (GetComponent<GentlemanHatGem>() ?? gameObject.AddComponent<GentlemanHatGem>()).Apply(gentleman, state);
             GetComponent<GentlemanCarryAttachments>()?.Apply(state);
         }
 

@@ -469,15 +469,15 @@ public sealed class KeeperHud : MonoBehaviour
         travelForm.Draw(w, h);
         ParishCrystalHud.Draw(parishCrystal, w, h);
         Rect chatRect = ActionBarLayout.Slot(w, h, 0), inventoryRect = ActionBarLayout.Slot(w, h, 1);
-        HudArt.Button(chatRect, "chat", "Chat", "Town chat", !flow.Practice, false, allowAssetIcon: true);
+        HudArt.Button(chatRect, "chat", "Chat", "Town chat", !flow.Practice, false);
         if (femaleKeeper)
         {
             Rect p = ActionBarLayout.Slot(w, h, 11);
-            HudArt.Button(p, "parasol", "Parasol", null, true, false, allowAssetIcon: true);
+            HudArt.Button(p, "parasol", "Parasol", null, true, false);
             ActionBarTooltip.Utility(p, w, "parasol", "Parasol", "Open or close while standing still. Moving puts it away.");
         }
         string inventoryIcon = flow.session.SelectedCharacter == "female" ? "backpack" : "messenger";
-        HudArt.Button(inventoryRect, inventoryIcon, "Inventory", null, true, false, allowAssetIcon: true);
+        HudArt.Button(inventoryRect, inventoryIcon, "Inventory", null, true, false);
         var foods = flow.session.Provisioning?["food"]?["recipes"] ?? model.Catalog["foods"];
         ActionBarTooltip.Utility(chatRect, w, "chat", "Town chat", "Talk with other Keepers in your town.");
         ActionBarTooltip.Utility(inventoryRect, w, inventoryIcon, "Inventory",
@@ -486,7 +486,7 @@ public sealed class KeeperHud : MonoBehaviour
         Rect mapButton = ActionBarLayout.MapSlot(w, h);
         // The build stamp sits just above the map button.
         HudArt.Text(new Rect(ActionBarLayout.Slot(w, h, 0).x, mapButton.y - 31f, 88f, 18f), versionLabel, 11);
-        HudArt.Button(mapButton, "map", "Map", null, true, false, allowAssetIcon: true);
+        HudArt.Button(mapButton, "map", "Map", null, true, false);
         ActionBarTooltip.Utility(mapButton, w, "map", "Town map", "See your location and nearby landmarks.");
         actionInput.DrawController(w, h);
     }

@@ -2,6 +2,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using System.Threading.Tasks;
 using System.Linq;
+using Veldador.UI;
 
 namespace Veldador.Game {
 /// <summary>Focused weapon selection. Owns local highlight/submit state.</summary>

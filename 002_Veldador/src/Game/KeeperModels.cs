@@ -114,6 +114,7 @@ namespace Veldador.Game
                 // PlayerScale no matter how the parent is scaled.
                 lady.transform.localScale = Vector3.Scale(
                     lady.transform.localScale, ParentScale(parent)) * PlayerScale(true);
+                lady.AddComponent<KeeperMaterials>();
                 return lady;
             }
 
@@ -122,6 +123,7 @@ namespace Veldador.Game
                 GameObject gentleman = NativeGentleman.Create(parent, layer, shadows, true);
                 gentleman.transform.localScale = Vector3.Scale(
                     gentleman.transform.localScale, ParentScale(parent)) * PlayerScale(false);
+                gentleman.AddComponent<KeeperMaterials>();
                 return gentleman;
             }
 

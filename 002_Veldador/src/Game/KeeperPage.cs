@@ -11,6 +11,7 @@ namespace Veldador.Game {
         int tab, petTab; Vector2 scroll; JObject editedState; string name, petName, coat; bool coatMenu;
         readonly KeeperEquipmentPage equipmentPage = new KeeperEquipmentPage();
         readonly KeeperHatPicker hatPicker = new KeeperHatPicker();
+        readonly KeeperSkirtPicker skirtPicker = new KeeperSkirtPicker();
         KeeperPagePreview preview;
         public void Hide() { if (preview != null) preview.gameObject.SetActive(false); }
         public void Dispose() { if (preview != null) UnityEngine.Object.Destroy(preview.gameObject); }
@@ -24,7 +25,7 @@ namespace Veldador.Game {
             if (preview == null) preview = new GameObject("Keeper page preview").AddComponent<KeeperPagePreview>();
             preview.gameObject.SetActive(true);
             preview.Show(flow, model, true);
-            Rect bounds = GameplayDialog.Left(width, height);
+            Rect bounds = GameplayDialog.Left(width, height, float.MaxValue);
             float w = Mathf.Min(1180f, bounds.width);
             // OnGUI can be run with either a physical-pixel or a 1100x700
             // reference scale. Convert the safe-bar height through the actual
@@ -39,7 +40,7 @@ namespace Veldador.Game {
             // the bounds, Clamp ends up at its upper bound.
             float centeredX = Mathf.Clamp((width - w) / 2, bounds.x, bounds.xMax - w);
             Rect rect = new Rect(centeredX, (availableHeight - h) / 2, w, h);
-            bool clicked = DialogTheme.BeginDialog(rect, "Your Keeper", "", closeButton: true);
+            bool clicked = DialogTheme.BeginDialog(rect, "Your Keeper", "", canClose: true);
             bool compact = w < 980f;
             // Narrow dialogs show the tabs inline. Wide ones draw them after EndDialog, in an area
             // over the header, so the layout order differs.
@@ -81,6 +82,7 @@ namespace Veldador.Game {
             if (GUILayout.Button("Save name")) flow.session.SaveKeeperPreference("characterName", new JValue(name.Trim()));
             GUILayout.Label("1–24 letters or numbers, with spaces, apostrophes or hyphens. This does not change your account sign-in.", DialogTheme.Body);
             hatPicker.Draw(flow, model.State);
+            if (EquipmentLabels.Female(model.State)) skirtPicker.Draw(flow, model.State);
             GUILayout.Space(16); GUILayout.Label("Character stats", DialogTheme.Heading);
             Row("Character level", model.Level.ToString());
             Row("Total experience", $"{(long?)model.State?["xp"] ?? 0:N0}");

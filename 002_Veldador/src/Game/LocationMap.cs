@@ -139,7 +139,7 @@ namespace Veldador.Game
             var areas = new List<DefaultArea>();
             foreach (UnityWildlifeRegion region in nodes.Select(n => n.GetComponent<UnityWildlifeRegion>()).Where(r => r != null))
             {
-                string name = region.levelBand == UnityWildlifeRegion.LevelBand.Levels0To12 ? WorldPlaceNames.Town :
+                string name = region.levelBand == UnityWildlifeRegion.LevelBand.Levels1To15 ? WorldPlaceNames.Town :
                     region.levelBand == UnityWildlifeRegion.LevelBand.Levels16To30 ? "Direbrook" : null;
                 if (name != null) areas.Add(new DefaultArea { Name = name, Anchor = region.transform, Region = region });
             }

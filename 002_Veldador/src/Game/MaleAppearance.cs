@@ -3,6 +3,7 @@ using System.Linq;
 using Veldador.UI;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace Veldador.Game; // Unified male face/head/wardrobe choice; outfits remain in MaleWardrobe/KeeperOutfits.
 

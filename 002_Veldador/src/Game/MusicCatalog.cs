@@ -272,8 +272,12 @@ public sealed class MusicRuntime : MonoBehaviour
         using (GraphicsPathDiagnostics.Scope cost = new GraphicsPathDiagnostics.Scope("LateUpdate/MusicRuntime"))
         {
             var flow = GameFlow.Current;
-            if (flow != null && flow.Entered) playback.SelectPlaylist(catalog.background);
-            else playback.Select(catalog.ForArea("login"));
+            bool entered = flow != null && flow.Entered;
+            // The place's own track plays where the catalog has one; elsewhere in the world the
+            // background playlist does.
+            var area = catalog.Select(entered, KeeperHud.CurrentPlace, KeeperHud.CurrentRegion);
+            if (entered && area == null) playback.SelectPlaylist(catalog.background);
+            else playback.Select(area);
             MusicPreferences.Flush();
             if (Time.unscaledTime >= nextListenerCheck)
             {

@@ -35,7 +35,7 @@ namespace Veldador.Game
 			set.Apply(set.hat.activeSelf, set.backpack.activeSelf, artefact);
 			string action = lady.Fighting && !attacking ? "Guard" : attacking ? "Attack" : lady.Current;
 			set.Present(action, weapon, lady.Airborne, parasolOpen);
-			var desired = set.openParasol.activeSelf ? LadyParasolTransition.Mode.Open : set.parasol.activeSelf ? LadyParasolTransition.Mode.Closed : LadyParasolTransition.Mode.Stowed;
+			var desired = set.openParasol.activeSelf ? LadyParasolTransition.Mode.OpenHand : set.parasol.activeSelf ? LadyParasolTransition.Mode.ClosedHand : LadyParasolTransition.Mode.Dock;
 			// On the frame the 3-second idle threshold is crossed, only the time past 3 seconds is
 			// fed to the transition. For example, with dt 0.1 and idle reaching 3.04, only 0.04 is
 			// used.

@@ -503,7 +503,7 @@ namespace Veldador.Game
                 25f, liftCap);
             Matrix4x4 saved = GUI.matrix;
             bool combatBarVisible = NpcHealthBar.Read(
-                CombatState, out _, out _);
+                CombatState, out var _, out var _);
             // The plate sits higher when a health bar is drawn, by 33 units instead of 16, scaled
             // with the plate.
             float baseLift = combatBarVisible ? 33f : 16f;
@@ -521,7 +521,7 @@ namespace Veldador.Game
             if (nameplateStyle == null)
             {
                 nameplateStyle = new GUIStyle(HudArt.Label(
-                    15, bold: true, faint: true,
+                    15, bold: true,
                     anchor: TextAnchor.MiddleCenter));
             }
             // The cached style is shared between frames, so its color is set again each pass in

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.Rendering;
 namespace Veldador.Game {
 /// <summary>Stable authored appearance IDs.</summary>
 public static class NpcAppearance {

@@ -288,7 +288,7 @@ public sealed class NpcDialogue : MonoBehaviour {
         // Each refresh takes a new version so only the latest response applies; Close also bumps
         // the version to discard any pending one.
         int version=++refreshVersion;var speaker=actor;var owner=identity;loading=true;synchronized=false;
-        bool ok=await world.Flow.session.RefreshNpcs(speaker.Id,"hold",load:true,purpose:"conversation");
+        bool ok=await world.Flow.session.RefreshNpcs(speaker.Id,"hold",conversation:true,reason:"conversation");
         // Discard the result if a newer refresh started, the speaker changed or the player
         // switched identity or town during the await.
         if(this==null||version!=refreshVersion||actor!=speaker||identity!=owner||CurrentIdentity!=owner)return;

@@ -25,14 +25,15 @@ namespace Veldador.Game
             // The "arms" gear follows the hat setting, and both harness and brooch follow whether
             // any jacket is chosen.
             rig.SetDefaultGearVisible("arms", hat);
-            rig.SetDefaultGearVisible("harness", settings.jacket != NpcOutfitChoice.None);
+            rig.SetDefaultGearVisible("harness", settings.jacket != NpcApparelSettings.Jacket.None);
             rig.SetDefaultGearVisible("gloves", settings.gloves);
             rig.SetDefaultGearVisible("boots", settings.boots);
             rig.SetDefaultGearVisible("belt", settings.belt);
-            rig.SetDefaultGearVisible("brooch", settings.jacket != NpcOutfitChoice.None);
+            rig.SetDefaultGearVisible("brooch", settings.jacket != NpcApparelSettings.Jacket.None);
             // Reuses an existing colour component so repeated applies do not stack components.
             GentlemanColours colours = rig.GetComponent<GentlemanColours>() ?? rig.gameObject.AddComponent<GentlemanColours>();
             colours.Apply(new JObject { ["outfitColors"] = settings.outfitColors?.Export(false) ?? new JObject() });
+            GentlemanClergyFit.Attach(rig, settings, rig.gameObject.layer, rig.Skin.shadowCastingMode != UnityEngine.Rendering.ShadowCastingMode.Off);
         }
     }
 }

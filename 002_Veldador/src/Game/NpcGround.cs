@@ -246,7 +246,7 @@ public static class NpcLocomotion
 
     // Average horizontal movement between two poses; discontinuous moves report zero.
     public static float GroundSpeed(
-        Vector3 from, Vector3 to, double elapsed, bool continuous)
+        Vector3 from, Vector3 to, double elapsed, bool continuous = true)
     {
         // Gaps over one second or non-positive time count as a teleport, not movement.
         if (!continuous || elapsed <= 0d || elapsed > 1d) return 0f;

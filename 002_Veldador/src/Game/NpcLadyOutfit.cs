@@ -27,7 +27,7 @@ public sealed class NpcLadyOutfit
   bool idle=lady.Current=="Natural idle",opened=settings.parasol==NpcApparelSettings.Parasol.Open||(settings.parasol==NpcApparelSettings.Parasol.Auto&&idle&&!TownClock.IsNight(TownClock.Now)&&!shelter.IsCovered(lady.transform,Time.realtimeSinceStartup));
   // Held value 0 means none, 2 a closed parasol and 3 an open one, and it is only non-zero while
   // idle or walking. The back items are hidden after Present, since that sets them shown again.
-  attachments.Apply(hat,false,settings.parasol!=NpcApparelSettings.Parasol.Holstered&&(lady.Current=="Natural idle"||lady.Current=="Walk")?(opened?3:2):0);attachments.Present(lady.Current,idle,false,opened);Hide(attachments.backParasol);Hide(attachments.backDagger);Hide(attachments.emptySheath);lady.CarryPose.Sample();}
+  attachments.Apply(hat,false,settings.parasol!=NpcApparelSettings.Parasol.None&&(lady.Current=="Natural idle"||lady.Current=="Walk")?(opened?3:2):0);attachments.Present(lady.Current,idle,false,opened);Hide(attachments.backParasol);Hide(attachments.backDagger);Hide(attachments.emptySheath);lady.CarryPose.Sample();}
  static void Hide(GameObject item){if(item&&item.activeSelf)item.SetActive(false);}
 }
 }

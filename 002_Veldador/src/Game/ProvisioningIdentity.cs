@@ -1,7 +1,6 @@
 #region Using Directives
 using System.Net.Http;
 
-using Veldador.Teaching;
 using Veldador.Workshop;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

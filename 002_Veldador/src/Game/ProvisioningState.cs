@@ -2,7 +2,6 @@
 using System.Net.Http;
 
 using Veldador.Prototype;
-using Veldador.Teaching;
 using Veldador.UI;
 using Veldador.Workshop;
 using Newtonsoft.Json;

@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using System.Net.Http;
 
-using Veldador.Teaching;
 using Veldador.UI;
 using Veldador.Workshop;
 using Newtonsoft.Json;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 
-using Veldador.Teaching;
 using Veldador.UI;
 using Veldador.Workshop;
 using Newtonsoft.Json;

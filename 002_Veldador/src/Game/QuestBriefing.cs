@@ -3,7 +3,7 @@ using System;
 using System.Net.Http;
 
 using Veldador.Prototype;
-using Veldador.Teaching;
+using Veldador.UI;
 using Veldador.Workshop;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 
-using Veldador.Teaching;
+using Veldador.Prototype;
 using Veldador.UI;
 using Veldador.Workshop;
 using Newtonsoft.Json;

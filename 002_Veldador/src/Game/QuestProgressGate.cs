@@ -1,5 +1,4 @@
 using System.Linq;
-using Veldador.Net;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 

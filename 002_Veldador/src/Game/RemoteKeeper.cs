@@ -106,11 +106,11 @@ namespace Veldador.Game
                 }
                 var models = KeeperModels.Load();
                 bool female = (string)peer["character"] == "female";
-                body = models.CreatePlayerBody(transform, female:female,
-                    look:(string)peer["characterLook"]);
+                body = models.CreatePlayerBody(transform, woman:female,
+                    look:(string)peer["characterLook"], layer:gameObject.layer, shadows:true);
                 skirtMotion = body.GetComponent<FemaleSkirtMotion>();
                 body.AddComponent<KeeperEquipment>().Initialize(
-                    PublicOutfit(peer), female ? "female" : "male");
+                    PublicOutfit(peer), female ? "female" : "male", gameObject.layer, true);
                 motion = body.AddComponent<RemoteKeeperMotion>();
                 motion.Initialize(models, female);
                 body.AddComponent<KeeperLantern>().BindRemote(motion);

@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using Veldador.IslesWild;
 using Object = UnityEngine.Object;
 
 namespace Veldador.Game

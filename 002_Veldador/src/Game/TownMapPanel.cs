@@ -135,7 +135,7 @@ namespace Veldador.Game {
                     else if (DrawTownMarkers(area, flow, model)) closed = true;
                 }
                 GUI.DrawTexture(area, Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, UI.DialogTheme.Border, 1f, 2f);
-                GUI.Label(new Rect(area.x + 12, area.y + 8, 24, 26), "N", HudArt.Label(20, bold: true, shadow: true));
+                GUI.Label(new Rect(area.x + 12, area.y + 8, 24, 26), "N", HudArt.Label(20, bold: true));
                 Pan(area);
             }
             finally { TownMapViewport.Confine(worldBounds, renderedAspect, ref center, ref range); PrepareCapture(renderedAspect, ready, image); }
@@ -224,13 +224,13 @@ namespace Veldador.Game {
                 if (pin.Contains(Event.current.mousePosition)) {
                     var label = new Rect(Mathf.Clamp(point.x - 100f, area.x, Mathf.Max(area.x, area.xMax - 200f)), point.y > area.y + 42 ? pin.y - 24f : pin.yMax, 200f, 22f);
                     GUI.DrawTexture(label, Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, UI.DialogTheme.Base, 0, 3f);
-                    GUI.Label(label, stop.stopName, HudArt.Label(12, shadow: true));
+                    GUI.Label(label, stop.stopName, HudArt.Label(12));
                 }
             }
         }
         private bool DrawTownMarkers(Rect area, GameFlow flow, HudSnapshot model) {
             bool travelled = false;
-            var labelStyle = HudArt.Label(11, shadow: true);
+            var labelStyle = HudArt.Label(11);
             foreach (var place in places) {
                 if (!place.Building || !place.Building.gameObject.activeInHierarchy) continue;
                 var point = Project(place.Position, area);
@@ -241,7 +241,7 @@ namespace Veldador.Game {
                 // never clipped at the edges.
                 if (!area.Contains(r.min) || !area.Contains(r.max)) continue;
 
-                UI.DialogTheme.Panel(r, UI.DialogTheme.Raised, accented: r.Contains(Event.current.mousePosition));
+                UI.DialogTheme.DrawPanel(r, UI.DialogTheme.Raised, accented: r.Contains(Event.current.mousePosition));
                 if (GUI.Button(r, place.Name, labelStyle)) {
                     var travel = flow.player.GetComponent<TownMapTravel>() ?? flow.player.gameObject.AddComponent<TownMapTravel>();
                     travel.Go(flow, place.Destination, place.Name, false);

@@ -1,5 +1,6 @@
 using UnityEngine;
 using UnityEngine.AI;
+using Veldador.Prototype;
 
 namespace Veldador.Game {
     // Walk-to-target automation. A local navmesh baked around the route lets

@@ -212,7 +212,7 @@ namespace Veldador.Game
 			GUILayout.BeginHorizontal();
 			// Recipe cards are disabled while a job runs. The previous GUI.enabled is restored so
 			// an already disabled window stays disabled.
-			foreach (var recipe in options) { var enabled = GUI.enabled; GUI.enabled &= job == null; if (CookingIngredientCards.Recipe(recipe, FoodPresentation.Healing(recipe, keeper.MaximumHealth), (string)recipe["id"] == selected)) selected = (string)recipe["id"]; GUI.enabled = enabled; }
+			foreach (var option in options) { var enabled = GUI.enabled; GUI.enabled &= job == null; if (CookingIngredientCards.Recipe(option, FoodPresentation.Healing(option, keeper.MaximumHealth), (string)option["id"] == selected)) selected = (string)option["id"]; GUI.enabled = enabled; }
 			GUILayout.EndHorizontal();
 			var codeRecipe = options.First(r => (string)r["id"] == selected);
 			// With a job running, the recipe shown is the job's concrete recipe. Otherwise the

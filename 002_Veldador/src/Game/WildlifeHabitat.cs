@@ -112,7 +112,7 @@ namespace Veldador.Game
             }
             // The square root spreads points evenly over the disc rather than bunching them at the
             // center.
-            var angle = Random.value * Mathf.PI * 2, radius = Mathf.Sqrt(Random.value) *
+            float angle = Random.value * Mathf.PI * 2, radius = Mathf.Sqrt(Random.value) *
                 (float)Data[spawn ? "radius" : "roamRadius"];
             return Center + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * radius;
         }

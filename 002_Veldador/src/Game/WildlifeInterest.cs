@@ -47,7 +47,7 @@ namespace Veldador.Game
             foreach (var habitat in habitats)
             {
                 // Habitats without an enabled flag count as enabled.
-                if (!(bool?)habitat.Data["enabled"] ?? true) continue;
+                if (!((bool?)habitat.Data["enabled"] ?? true)) continue;
                 var distance = habitat.Distance(position);
                 for (var slot = 0; slot < (int)habitat.Data["count"]; slot++)
                 {

@@ -243,7 +243,7 @@ namespace Veldador.Game
             // in-flight refresh, submit or accept-all started before it no longer matches.
             int request = ++version;
             busy = true;
-            bool ok = await Flow.session.RefreshNpcs(archive: true);
+            bool ok = await Flow.session.RefreshNpcs(conversation: true);
             // The awaited refresh can outlive the dialog or be superseded: a destroyed component,
             // a newer Refresh or Close (both bump version) or a changed account, town or slot
             // means the result belongs to a stale session, so it is dropped and busy is left to

@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using Veldador.Diagnostics;
 using System.Linq;
 using Veldador.Prototype;
 using Veldador.UI;

@@ -1,4 +1,3 @@
-using Veldador.Diagnostics;
 using UnityEngine;
 
 namespace Veldador.Game {

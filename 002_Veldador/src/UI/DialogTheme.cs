@@ -65,6 +65,8 @@ namespace Veldador.UI
    // Disabling only the close button leaves the caller's GUI.enabled restored afterwards.
    bool enabled=GUI.enabled;GUI.enabled&=canClose;bool closePressed=GUI.Button(closeButton,CloseLabel,Close);GUI.enabled=enabled;return closePressed;
   }
+  /// <summary>A rounded panel in the given fill, its rim gold when accented (such as while hovered).</summary>
+  public static void DrawPanel(Rect rect,Color fill,bool accented){GUI.DrawTexture(rect,Texture2D.whiteTexture,ScaleMode.StretchToFill,true,0,fill,0,6);GUI.DrawTexture(rect,Texture2D.whiteTexture,ScaleMode.StretchToFill,true,0,accented?Gold:Border,1,6);}
   public static bool BeginDialog(Rect rect,string title,string eyebrow,bool canClose=true)
   {
    float ornamentWidth=Mathf.Min(350,rect.width-110);

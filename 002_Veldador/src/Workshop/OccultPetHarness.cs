@@ -4,7 +4,6 @@ using Veldador.UI;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using static Veldador.Workshop.WorkshopControllerGui;
-using static Veldador.Game.QuestControllerActions;
 
 namespace Veldador.Workshop {
 	/// <summary>Private occult dialog for already-owned cosmetic harnesses.</summary>

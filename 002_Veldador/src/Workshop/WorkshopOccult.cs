@@ -28,7 +28,7 @@ namespace Veldador.Workshop
         public void Open() { message=null; renderError=null; cradle.Reset(); armor.Reset(); bag.Reset(); harness.Reset(); fusion.Reset(); }
         public bool DrawWindow(Rect window, ref int tab, ref Vector2 scroll, WorkshopBench bench)
         {
-            PopupHeader.Frame(window, world:true);
+            PopupHeader.Frame(window);
             bool enabled=GUI.enabled;
             // After one failure the body is no longer drawn until Open clears renderError, so a
             // broken state cannot throw and log on every GUI event.
@@ -50,7 +50,7 @@ namespace Veldador.Workshop
             if (identity!=Identity) { identity=Identity; Open(); }
             var session=panel.session;
             JObject state=viewState.Read(session.State);
-            PopupHeader.Frame(new Rect(window.x, window.y, window.width, window.height), world:true);
+            PopupHeader.Frame(new Rect(window.x, window.y, window.width, window.height));
             using (new GUI.GroupScope(window))
             {
                 float popupWidth=window.width;

@@ -160,7 +160,7 @@ namespace Veldador.Workshop
                 if (close) Close();
                 return;
             }
-            PopupHeader.Frame(window, world:true);
+            PopupHeader.Frame(window);
             bool enabled = GUI.enabled;
             try
             {

@@ -170,7 +170,7 @@ namespace Veldador.Workshop
         }
 
         public async System.Threading.Tasks.Task RunDeveloperTest(
-            string questId, int level, bool restore, bool defeat = false)
+            string questId, int level, bool restore = false, bool defeat = false)
         {
             await Run(async () =>
             {

@@ -1,0 +1,4 @@
+namespace Veldador.Game
+{
+    public enum LanternCarry { Hand, Hip }
+}
