@@ -9,7 +9,10 @@ using UnityEngine.Networking;
 namespace Veldador.Game {
     /// <summary>Checks for a newer Windows build and opens its website download.</summary>
     public sealed class WindowsUpdates : MonoBehaviour {
-        public const string ManifestUrl="https://releases.example/downloads/windows-latest.json";
+        // VELDADOR_UPDATE_HOST points the check at another host, such as the stand-in on this
+        // machine; without it the public host is used.
+        static readonly string Downloads=Environment.GetEnvironmentVariable("VELDADOR_UPDATE_HOST")??"https://releases.example/downloads/";
+        public static readonly string ManifestUrl=Downloads+"windows-latest.json";
         public static WindowsUpdates Current { get; private set; }
         public string Status { get; private set; }="Check for a new Windows version.";
         public bool Busy { get; private set; }
@@ -75,7 +78,7 @@ namespace Veldador.Game {
                 !Version.TryParse((string)release["version"],out var offer)||offer<=installed)
                 return false;
             // The download URL is built from the validated file name, not taken from the manifest.
-            url="https://releases.example/downloads/"+(string)release["file"];
+            url=Downloads+(string)release["file"];
             return true;
         }
         public static void DrawControls() {

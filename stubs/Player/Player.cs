@@ -1,0 +1,136 @@
+// Stands in for the Unity player (Veldador-Unity.exe): loads the game library, runs its start-up hooks in
+// Unity's order, loads the first scene through the game's start, and runs frames until Application.Quit.
+// An input script (--input FILE) drives it and prints screens as text.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
+using UnityEngine.SceneManagement;
+using Veldador.Game;
+
+namespace Player
+{
+    internal static class Program
+    {
+        const float FrameSeconds = 1f / 30f;
+
+        private static int Main(string[] args)
+        {
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            Resources.Root = Path.Combine(folder, "Veldador-Unity_Data", "Resources");
+            int input = Array.IndexOf(args, "--input");
+            var script = new Script(input >= 0 && input + 1 < args.Length ? File.ReadAllLines(args[input + 1]) : new string[0]);
+            SynchronizationContext.SetSynchronizationContext(PlayerLoop.Context);
+
+            Assembly game = typeof(VeldadorScenes).Assembly;
+            Application.Scenes = VeldadorScenes.Names;
+            SceneManager.Builder = VeldadorScenes.Build;
+            Hooks(game, RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
+                RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad);
+            SceneManager.Load(VeldadorScenes.Names[0], LoadSceneMode.Single);
+            Hooks(game, RuntimeInitializeLoadType.AfterSceneLoad);
+
+            var clock = Stopwatch.StartNew();
+            double last = 0;
+            while (!Application.QuitRequested)
+            {
+                double now = clock.Elapsed.TotalSeconds;
+                script.Step((float)now);
+                PlayerLoop.Frame((float)(now - last));
+                last = now;
+                double wait = FrameSeconds - (clock.Elapsed.TotalSeconds - now);
+                if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
+            }
+            return Application.ExitCode;
+        }
+
+        // Static methods marked [RuntimeInitializeOnLoadMethod], in the order Unity runs each load type.
+        static void Hooks(Assembly game, params RuntimeInitializeLoadType[] types)
+        {
+            MethodInfo[] marked = game.GetTypes()
+                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                .Where(m => m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute))).ToArray();
+            foreach (RuntimeInitializeLoadType type in types)
+                foreach (MethodInfo method in marked.Where(m => m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>().loadType == type))
+                {
+                    try { method.Invoke(null, null); }
+                    catch (TargetInvocationException e) { UnityEngine.Debug.LogException(e.InnerException); }
+                }
+        }
+    }
+
+    // One step a line: wait N | click TEXT | type N TEXT | press KEY [N] | pad BUTTON [N] | clickobject NAME | print.
+    // A click waits up to 20 seconds for its control to appear; press and pad hold for N seconds (one frame by default).
+    internal sealed class Script
+    {
+        const float Patience = 20f;
+        readonly Queue<string> steps;
+        float busyUntil, startedAt = -1;
+        Action release;
+
+        internal Script(IEnumerable<string> lines) { steps = new Queue<string>(lines.Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#"))); }
+
+        internal void Step(float now)
+        {
+            if (now < busyUntil) return;
+            if (release != null) { release(); release = null; }
+            if (steps.Count == 0) return;
+            string line = steps.Peek();
+            if (startedAt < 0) startedAt = now;
+            string[] words = line.Split(new[] { ' ' }, 2);
+            string verb = words[0], rest = words.Length > 1 ? words[1] : "";
+            bool done = true;
+            switch (verb)
+            {
+                case "wait": busyUntil = now + float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture); break;
+                case "print": Console.WriteLine("--- screen ---\n" + GuiHost.Print() + "--- end ---"); break;
+                case "click": done = GuiHost.Click(rest); break;
+                case "type":
+                    string[] field = rest.Split(new[] { ' ' }, 2);
+                    done = GuiHost.Type(int.Parse(field[0]), field.Length > 1 ? field[1] : "");
+                    break;
+                case "press":
+                    Hold(rest, now, name => InputHost.SetKey((Key)Enum.Parse(typeof(Key), name, true), true), name => InputHost.SetKey((Key)Enum.Parse(typeof(Key), name, true), false));
+                    break;
+                case "pad":
+                    Hold(rest, now, name => InputHost.SetButton((GamepadButton)Enum.Parse(typeof(GamepadButton), name, true), true), name => InputHost.SetButton((GamepadButton)Enum.Parse(typeof(GamepadButton), name, true), false));
+                    break;
+                case "clickobject": done = ClickObject(rest, now); break;
+                default: Console.Error.WriteLine("Unknown input step: " + line); break;
+            }
+            if (!done && now - startedAt < Patience) return;
+            if (!done) Console.Error.WriteLine("Input step not possible: " + line);
+            steps.Dequeue();
+            startedAt = -1;
+        }
+
+        void Hold(string rest, float now, Action<string> down, Action<string> up)
+        {
+            string[] parts = rest.Split(' ');
+            down(parts[0]);
+            busyUntil = now + (parts.Length > 1 ? float.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture) : 0f);
+            release = () => up(parts[0]);
+        }
+
+        // A mouse click on the object through the main camera, as the player's own click.
+        bool ClickObject(string name, float now)
+        {
+            Camera camera = Camera.main;
+            GameObject target = UnityEngine.Object.FindObjectsByType<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.name == name);
+            if (camera == null || target == null) return false;
+            Collider collider = target.GetComponentInChildren<Collider>();
+            Vector3 point = camera.WorldToScreenPoint(collider != null ? collider.bounds.center : target.transform.position);
+            if (point.z <= 0) return false;
+            InputHost.SetMouse(new Vector2(point.x, point.y), true, false);
+            busyUntil = now + 0.1f;
+            release = () => InputHost.SetMouse(new Vector2(point.x, point.y), false, false);
+            return true;
+        }
+    }
+}
