@@ -23,7 +23,7 @@ namespace Player
         private static int Main(string[] args)
         {
             string folder = AppDomain.CurrentDomain.BaseDirectory;
-            Resources.Root = Path.Combine(folder, "Veldador-Unity_Data", "Resources");
+            if (Environment.GetEnvironmentVariable("VELDADOR_RESOURCES") == null) Resources.Root = Path.Combine(folder, "Veldador-Unity_Data", "Resources");
             int input = Array.IndexOf(args, "--input");
             var script = new Script(input >= 0 && input + 1 < args.Length ? File.ReadAllLines(args[input + 1]) : new string[0]);
             SynchronizationContext.SetSynchronizationContext(PlayerLoop.Context);
@@ -31,8 +31,7 @@ namespace Player
             Assembly game = typeof(VeldadorScenes).Assembly;
             Application.Scenes = VeldadorScenes.Names;
             SceneManager.Builder = VeldadorScenes.Build;
-            Hooks(game, RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
-                RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad);
+            Hooks(game, RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.BeforeSceneLoad);
             SceneManager.Load(VeldadorScenes.Names[0], LoadSceneMode.Single);
             Hooks(game, RuntimeInitializeLoadType.AfterSceneLoad);
 

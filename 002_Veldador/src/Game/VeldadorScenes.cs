@@ -99,6 +99,78 @@ namespace Veldador.Game
             Bench("mechanical", new Vector3(6, 0, 3));
             Bench("electrical", new Vector3(6, 0, 6));
             Solid(OccultBenchBinding.ObjectId, new Vector3(6, 0, 9), new Vector3(1.6f, .9f, .8f));
+            Solid("commission-book", new Vector3(-6, 0, 0), new Vector3(.6f, 1f, .4f)).AddComponent<WorkshopRequestAnchor>();
+            Solid("Hat shelf", new Vector3(-6, 0, 3), new Vector3(1f, 1.6f, .5f)).AddComponent<ApparelDisplay>().sku = "tall-top-hat";
+            var bell = Solid("Town bell", new Vector3(0, 0, -12), new Vector3(1f, 2.5f, 1f)).AddComponent<BellRoadStop>();
+            bell.stopId = "bell-town-square"; bell.stopName = "Town Square";
+            bell.arrival = Place("Bell arrival", new Vector3(0, 0, 2), bell.transform).transform;
+            Solid("Grill", new Vector3(12, 0, -6), new Vector3(1f, 1f, .7f)).AddComponent<CookingGrill>().SetIdentity("grill-00000000000000000000000000000001", "");
+            Solid("Planter", new Vector3(10, 0, -6), new Vector3(1.2f, .5f, .8f)).AddComponent<GardeningBox>().SetIdentity("planter-00000000000000000000000000000001", "");
+            var stone = Solid("Resurrection stone", new Vector3(3, 0, -3), new Vector3(.8f, 1.4f, .4f)).AddComponent<ResurrectionStone>();
+            stone.lettering = Place("Lettering", new Vector3(0, 1.6f, 0), stone.transform).AddComponent<TextMesh>();
+            var gate = Place("Sealed gate", new Vector3(-14, 0, 14)).AddComponent<QuestProgressGate>();
+            gate.sealedLeaves = Solid("Sealed leaves", Vector3.zero, new Vector3(2.2f, 2.5f, .3f), gate.transform);
+            gate.leftHinge = Place("Left hinge", new Vector3(-1.1f, 0, 0), gate.sealedLeaves.transform).transform;
+            gate.rightHinge = Place("Right hinge", new Vector3(1.1f, 0, 0), gate.sealedLeaves.transform).transform;
+            var portal = Solid("Cave entrance", new Vector3(-20, 0, 20), new Vector3(2f, 2.5f, 1f)).AddComponent<TestDungeonPortal>();
+            portal.GetComponent<BoxCollider>().isTrigger = true;
+            portal.returnPoint = Place("Cave return", new Vector3(0, 0, -3), portal.transform).transform;
+            var zone = Place("Keeper's home grounds", new Vector3(20, 0, -20)).AddComponent<LocationZone>();
+            zone.placeName = "The Keeper's Home"; zone.size = new Vector2(12, 12); zone.playerRegion = region;
+            Sign("Welcome sign", new Vector3(2, 0, 2), "WELCOME BACK");
+            Sign("Home sign", new Vector3(18, 0, -13), "THE KEEPER'S HOME");
+            Home(new Vector3(20, 0, -20));
+            Place("Slinkys House", new Vector3(14, 0, -24));
+            Place("Moths House", new Vector3(26, 0, -24));
+            Place("Pips Roost", new Vector3(26, 0, -14));
+            var fountain = Place("town-fountain", new Vector3(0, 0, 12));
+            Prop("fountain-water", fountain.transform, PrimitiveType.Cylinder);
+            Prop("Fountain stone", fountain.transform, PrimitiveType.Cylinder).transform.localScale = new Vector3(1, 2, 1);
+            var water = Prop("flowing-town-water", null, PrimitiveType.Plane);
+            water.transform.position = new Vector3(-30, -.2f, 0);
+            water.GetComponent<Renderer>().sharedMaterial = new Material(Resources.Load<Shader>("World/FlowingWater"));
+            var clock = Place("town-hall-clock", new Vector3(-8, 6, 12));
+            Place("Hour hand", Vector3.zero, Place("Hour pivot", new Vector3(0, 0, .065f), clock.transform).transform);
+            Place("Minute hand", Vector3.zero, Place("Minute pivot", new Vector3(0, 0, .075f), clock.transform).transform);
+            Place("Rotating_mill_sails", new Vector3(-30, 8, -30));
+            Place("Deer meadow", new Vector3(30, 0, 30)).AddComponent<UnityWildlifeRegion>().size = new Vector2(24, 24);
+        }
+
+        static void Sign(string name, Vector3 position, string text)
+        {
+            var sign = Solid(name, position, new Vector3(1.2f, 1.8f, .1f)).AddComponent<Veldador.FullTown.EditableRoadSign>();
+            var face = Place("Face", new Vector3(0, 1.5f, -.06f), sign.transform).AddComponent<TextMesh>();
+            face.font = Font.CreateDynamicFontFromOSFont(new[] { "Georgia" }, 32);
+            face.GetComponent<Renderer>().sharedMaterial = face.font.material;
+            sign.signText = text;
+            sign.Configure(new[] { face }, new[] { new Vector2(1.1f, .5f) });
+        }
+
+        // The Keeper's home: a wooden interior floor, the storage cabinet, the story site and the reward display.
+        static void Home(Vector3 position)
+        {
+            var home = Place("player-home", position);
+            var floor = Prop("Interior_floor", home.transform, PrimitiveType.Plane);
+            floor.transform.localScale = new Vector3(.8f, 1, .8f);
+            floor.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Wood" };
+            Solid("Storage cabinet", new Vector3(0, 0, -2), new Vector3(1f, 1.8f, .5f), home.transform).AddComponent<HomeStorageCabinet>();
+            var story = Place("Home story", Vector3.zero, home.transform).AddComponent<HomeStorySite>();
+            story.entrance = Place("Entrance", new Vector3(0, 0, 5), home.transform).transform;
+            story.room = Place("Room", new Vector3(0, 0, 0), home.transform).transform;
+            story.window = Place("Window", new Vector3(3, 1.2f, 0), home.transform).transform;
+            story.music = Place("Music", new Vector3(-3, 0, 2), home.transform).transform;
+            story.notes = Place("Notes", new Vector3(-3, 0, -2), home.transform).transform;
+            story.reveal = Place("Reveal", new Vector3(0, 0, 2), home.transform).transform;
+            story.departure = Place("Departure", new Vector3(0, 0, 8), home.transform).transform;
+            Place("Home rewards", Vector3.zero, home.transform).AddComponent<HomeRewardDisplay>();
+        }
+
+        static GameObject Prop(string name, Transform parent, PrimitiveType shape)
+        {
+            var item = GameObject.CreatePrimitive(shape);
+            item.name = name;
+            if (parent != null) item.transform.SetParent(parent, false);
+            return item;
         }
 
         static void Bench(string station, Vector3 position)
@@ -109,8 +181,21 @@ namespace Veldador.Game
             target.approach = Place("Approach", new Vector3(0, 0, 1.9f), bench.transform).transform;
         }
 
+        // The cave: its layout with the arrival and the way out, and the progress of its sections.
         static void BuildCave()
         {
+            Ground("Cave floor", 40);
+            var layout = Place("Cinder Hollows", Vector3.zero).AddComponent<TestDungeonLayout>();
+            layout.arrival = Place("Arrival", Vector3.zero, layout.transform).transform;
+            var exit = Solid("Cave exit", new Vector3(0, 0, -6), new Vector3(2f, 2.5f, 1f), layout.transform);
+            exit.GetComponent<BoxCollider>().isTrigger = true;
+            exit.AddComponent<TestDungeonPortal>().exit = true;
+            layout.exit = exit.transform;
+            var progress = Place("Cinder Hollows progress", Vector3.zero, layout.transform).AddComponent<CinderHollowsProgress>();
+            var section = Place("Section 1", new Vector3(0, 0, 20), progress.transform).AddComponent<CinderHollowsSection>();
+            section.number = 1; section.sectionName = "The Ash Gallery"; section.bossName = "Cinder Warden";
+            section.bossAnchor = Place("Boss", new Vector3(0, 0, 4), section.transform).transform;
+            section.gateAnchor = Place("Gate", new Vector3(0, 0, 10), section.transform).transform;
         }
     }
 }

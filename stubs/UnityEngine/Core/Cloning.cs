@@ -11,7 +11,7 @@ namespace UnityEngine
     {
         const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
-        internal static Object Clone(Object original, Transform parent, bool worldPositionStays, (Vector3 position, Quaternion rotation)? pose)
+        internal static Object Clone(Object original, Transform parent, bool worldPositionStays)
         {
             if (!Object.Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
@@ -30,10 +30,9 @@ namespace UnityEngine
                 clone.name = source.name + "(Clone)";
                 foreach (KeyValuePair<object, object> pair in map.ToArray())
                     if (pair.Key is Component from && !(from is Transform)) Fill(from, (Component)pair.Value, map);
-                if (parent != null) clone.transform.SetParent(parent, worldPositionStays);
-                if (pose.HasValue) clone.transform.SetPositionAndRotation(pose.Value.position, pose.Value.rotation);
-                else if (parent != null && !worldPositionStays) { }
-                else { clone.transform.position = source.transform.position; clone.transform.rotation = source.transform.rotation; }
+                // A root clone keeps the original's world pose; a parented one its local pose, or its world pose when asked.
+                if (parent != null) clone.transform.SetParent(parent, false);
+                if (parent == null || worldPositionStays) clone.transform.SetPositionAndRotation(source.transform.position, source.transform.rotation);
             }
             finally { Lifecycle.EndDeferring(); }
             return original is Component c ? (Object)map[c] : clone;

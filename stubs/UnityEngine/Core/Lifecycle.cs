@@ -8,9 +8,9 @@ namespace UnityEngine
 {
     [Flags] public enum HideFlags { None = 0, DontSaveInEditor = 4, DontSaveInBuild = 16, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
     public enum Space { World, Self }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Cylinder = 2, Cube, Plane, Quad }
 
     internal static class Lifecycle
     {

@@ -20,7 +20,6 @@ namespace UnityEngine
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => instanceId;
         public int GetEntityId() => instanceId;
         public override string ToString() => name + " (" + GetType().FullName + ")";
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !Alive(this);
@@ -32,18 +31,9 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => Alive(o);
 
-        public static void Destroy(Object target) => Destroy(target, 0f);
-        public static void Destroy(Object target, float t)
-        {
-            if (!Alive(target)) return;
-            if (t <= 0f) PlayerLoop.QueueDestroy(target);
-            else PlayerLoop.Delay(t, () => PlayerLoop.QueueDestroy(target));
-        }
-        public static void DestroyImmediate(Object target) => DestroyImmediate(target, false);
-        public static void DestroyImmediate(Object target, bool allowDestroyingAssets)
-        {
-            if (Alive(target)) target.DestroyNow();
-        }
+        // Destroy takes effect at the end of the frame; DestroyImmediate at once.
+        public static void Destroy(Object target) { if (Alive(target)) PlayerLoop.QueueDestroy(target); }
+        public static void DestroyImmediate(Object target) { if (Alive(target)) target.DestroyNow(); }
         internal virtual void DestroyNow() => destroyed = true;
 
         public static void DontDestroyOnLoad(Object target)
@@ -54,11 +44,9 @@ namespace UnityEngine
             SceneManager.Move(go, SceneManager.Persistent);
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Cloning.Clone(original, null, false, null);
+        public static T Instantiate<T>(T original) where T : Object => (T)Cloning.Clone(original, null, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloning.Clone(original, parent, worldPositionStays, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloning.Clone(original, null, false, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloning.Clone(original, parent, false, (position, rotation));
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloning.Clone(original, parent, worldPositionStays);
 
         public static T[] FindObjectsByType<T>() where T : Object => Find<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Find<T>(false).ToArray();
@@ -89,19 +77,15 @@ namespace UnityEngine
         internal bool asset;
         bool active = true;
 
-        public GameObject() : this("New Game Object") { }
-        public GameObject(string name) : this(name, new Type[0]) { }
-        public GameObject(string name, params Type[] components)
+        public GameObject(string name)
         {
             this.name = name;
             asset = Resources.Creating;
             Add(new Transform());
             if (!asset) SceneManager.AddRoot(this, SceneManager.Active);
-            foreach (Type type in components) AddComponent(type);
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => active;
@@ -134,17 +118,15 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && Alive(c));
+        internal Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && Alive(c));
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public T[] GetComponents<T>() => components.Where(c => c is T && Alive(c)).Cast<T>().ToArray();
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+        internal T[] GetComponents<T>() => components.Where(c => c is T && Alive(c)).Cast<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) =>
             transform.SelfAndDescendants(includeInactive).SelectMany(t => t.gameObject.GetComponents<T>()).ToArray();
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); result.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive)
+        internal T[] GetComponentsInParent<T>(bool includeInactive)
         {
             var found = new List<T>();
             for (Transform t = transform; t != null; t = t.parent)
@@ -152,7 +134,7 @@ namespace UnityEngine
             return found.ToArray();
         }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive)
+        internal T GetComponentInParent<T>(bool includeInactive)
         {
             for (Transform t = transform; t != null; t = t.parent)
             {
@@ -197,7 +179,6 @@ namespace UnityEngine
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => owner.GetComponentsInChildren(includeInactive, result);
         public T[] GetComponentsInParent<T>() => owner.GetComponentsInParent<T>(false);
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => owner.GetComponentInParent<T>(includeInactive);
 
         internal override void DestroyNow()
         {
@@ -239,21 +220,16 @@ namespace UnityEngine
             return coroutine;
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
-        public void StopCoroutine(IEnumerator routine) { foreach (Coroutine c in coroutines.ToArray()) if (c.routine == routine) c.Stop(); }
         public void StopAllCoroutines() { foreach (Coroutine c in coroutines.ToArray()) c.Stop(); }
     }
 
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
-    }
+    public class ScriptableObject : Object { }
 
     public class TextAsset : Object
     {
         readonly string contents;
-        public TextAsset() : this("") { }
-        public TextAsset(string text) { contents = text; }
+        internal TextAsset() : this("") { }
+        internal TextAsset(string text) { contents = text; }
         public string text => contents;
     }
 }

@@ -19,30 +19,21 @@ namespace UnityEngine
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
 
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
+    // A coroutine runs it as a nested routine that yields until the real time has passed.
+    public sealed class WaitForSecondsRealtime : IEnumerator
     {
         readonly float until;
         public WaitForSecondsRealtime(float time) { until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < until;
+        object IEnumerator.Current => null;
+        bool IEnumerator.MoveNext() => Time.realtimeSinceStartup < until;
+        void IEnumerator.Reset() { }
     }
 
     public class AsyncOperation : YieldInstruction
     {
-        internal Action<AsyncOperation> done;
-        bool finished;
-        public bool isDone => finished;
-        public float progress => finished ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed { add { if (finished) value(this); else done += value; } remove { done -= value; } }
-        internal void Finish() { finished = true; done?.Invoke(this); }
+        internal bool isDone;
+        public float progress => isDone ? 1f : 0f;
+        internal void Finish() => isDone = true;
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -94,8 +85,8 @@ namespace UnityEngine
                 catch (Exception e) { Debug.LogException(e); Stop(); return; }
                 if (!more) { stack.Pop(); continue; }
                 object current = top.Current;
-                if (current is IEnumerator nested && !(current is CustomYieldInstruction)) { stack.Push(nested); continue; }
-                if (current is CustomYieldInstruction custom) { stack.Push(custom); waiting = null; return; }
+                if (current is WaitForSecondsRealtime realtime) { stack.Push(realtime); return; }
+                if (current is IEnumerator nested) { stack.Push(nested); continue; }
                 if (current is WaitForSeconds wait) resumeAt = Time.time + wait.seconds;
                 waiting = current;
                 return;
@@ -139,7 +130,6 @@ namespace UnityEngine
     {
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static readonly List<Object> destroyQueue = new List<Object>();
-        static readonly List<(float time, Action action)> delayed = new List<(float, Action)>();
         static List<Action> nextFrame = new List<Action>();
         internal static readonly MainThreadContext Context = new MainThreadContext();
 
@@ -152,7 +142,6 @@ namespace UnityEngine
         static int Order(MonoBehaviour b) => b.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
 
         internal static void QueueDestroy(Object target) { if (!destroyQueue.Contains(target)) destroyQueue.Add(target); }
-        internal static void Delay(float seconds, Action action) => delayed.Add((Time.time + seconds, action));
         internal static void NextFrame(Action action) => nextFrame.Add(action);
 
         static IEnumerable<MonoBehaviour> Active() => behaviours.ToArray().Where(b => Object.Alive(b) && b.isActiveAndEnabled);
@@ -167,7 +156,6 @@ namespace UnityEngine
             nextFrame = new List<Action>();
             foreach (Action action in due) Run(action);
             Context.Run();
-            foreach (var item in delayed.Where(d => d.time <= Time.time).ToArray()) { delayed.Remove(item); Run(item.action); }
             StartPending();
             PhysicsHost.Step();
             foreach (MonoBehaviour b in Active()) if (b.started) Lifecycle.Call(b, "Update");

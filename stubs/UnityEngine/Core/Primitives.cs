@@ -12,7 +12,7 @@ namespace UnityEngine
             {
                 case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule: case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
                 default: go.AddComponent<MeshCollider>(); break;
             }
             return go;
@@ -32,7 +32,7 @@ namespace UnityEngine
             }
             else
             {
-                Vector3 e = type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder ? new Vector3(.5f, 1f, .5f) : new Vector3(.5f, .5f, .5f);
+                Vector3 e = type == PrimitiveType.Cylinder ? new Vector3(.5f, 1f, .5f) : new Vector3(.5f, .5f, .5f);
                 var corners = new Vector3[8];
                 for (int i = 0; i < 8; i++) corners[i] = new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z);
                 mesh.vertices = corners;

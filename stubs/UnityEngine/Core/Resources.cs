@@ -26,9 +26,8 @@ namespace UnityEngine
         // GameObjects made while an asset loads are assets: they belong to no scene and never wake.
         internal static bool Creating;
 
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
-        public static Object Load(string path, Type type)
+        internal static Object Load(string path, Type type)
         {
             string file = Find(path, type);
             if (file == null) return null;
@@ -125,17 +124,27 @@ namespace UnityEngine
             return asset;
         }
 
+        // Objects and components first; then their fields, which may name parts of this prefab ("./Armature/Hips", "." for the root).
         static GameObject Build(JObject data, Transform parent)
+        {
+            var fields = new List<(Component, JObject)>();
+            GameObject root = Build(data, parent, fields);
+            foreach ((Component component, JObject values) in fields) Assign(component, values, root.transform);
+            return root;
+        }
+
+        static GameObject Build(JObject data, Transform parent, List<(Component, JObject)> fields)
         {
             var go = new GameObject((string)data["name"] ?? "");
             if (parent != null) go.transform.SetParent(parent, false);
+            if (data["position"] != null) go.transform.localPosition = data["position"].ToObject<Vector3>();
             foreach (JToken component in (JArray)data["components"] ?? new JArray())
             {
                 Type type = TypeNamed(component.Type == JTokenType.String ? (string)component : (string)component["type"]);
                 Component added = type == typeof(Transform) ? go.transform : go.AddComponent(type);
-                if (component is JObject described) Assign(added, described["fields"] as JObject);
+                if (component is JObject described && described["fields"] is JObject values) fields.Add((added, values));
             }
-            foreach (JObject child in (JArray)data["children"] ?? new JArray()) Build(child, go.transform);
+            foreach (JObject child in (JArray)data["children"] ?? new JArray()) Build(child, go.transform, fields);
             return go;
         }
 
@@ -143,7 +152,7 @@ namespace UnityEngine
             AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })
                 .FirstOrDefault(t => t.Name == name || t.FullName == name);
 
-        static void Assign(object target, JObject fields)
+        static void Assign(object target, JObject fields, Transform prefab = null)
         {
             if (fields == null) return;
             foreach (JProperty field in fields.Properties())
@@ -151,34 +160,40 @@ namespace UnityEngine
                 Type type = target.GetType();
                 FieldInfo info = null;
                 for (Type t = type; t != null && info == null; t = t.BaseType) info = t.GetField(field.Name, Members | BindingFlags.DeclaredOnly);
-                if (info != null) { info.SetValue(target, Convert(field.Value, info.FieldType)); continue; }
+                if (info != null) { info.SetValue(target, Convert(field.Value, info.FieldType, prefab)); continue; }
                 PropertyInfo property = type.GetProperty(field.Name, Members);
                 if (property == null) throw new MissingFieldException(type.Name, field.Name);
-                property.SetValue(target, Convert(field.Value, property.PropertyType));
+                property.SetValue(target, Convert(field.Value, property.PropertyType, prefab));
             }
         }
 
         // A string stands for another resource's path where the field holds an Object.
-        static object Convert(JToken value, Type type)
+        static object Convert(JToken value, Type type, Transform prefab)
         {
             if (value.Type == JTokenType.Null) return null;
+            if (typeof(Object).IsAssignableFrom(type) && prefab != null && ((string)value).StartsWith("."))
+            {
+                string path = ((string)value).TrimStart('.').TrimStart('/');
+                Transform part = path.Length == 0 ? prefab : prefab.Find(path);
+                return type == typeof(GameObject) ? (object)part?.gameObject : type == typeof(Transform) ? part : part?.GetComponent(type);
+            }
             if (typeof(Object).IsAssignableFrom(type)) return Load((string)value, type);
             if (type.IsArray && value is JArray items)
             {
                 Array array = Array.CreateInstance(type.GetElementType(), items.Count);
-                for (int i = 0; i < items.Count; i++) array.SetValue(Convert(items[i], type.GetElementType()), i);
+                for (int i = 0; i < items.Count; i++) array.SetValue(Convert(items[i], type.GetElementType(), prefab), i);
                 return array;
             }
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) && value is JArray list)
             {
                 var result = (IList)Activator.CreateInstance(type);
-                foreach (JToken item in list) result.Add(Convert(item, type.GetGenericArguments()[0]));
+                foreach (JToken item in list) result.Add(Convert(item, type.GetGenericArguments()[0], prefab));
                 return result;
             }
             if (value is JObject nested && !type.IsPrimitive && type != typeof(string) && !(type.Namespace ?? "").StartsWith("Newtonsoft"))
             {
                 object made = Activator.CreateInstance(type, true);
-                Assign(made, nested);
+                Assign(made, nested, prefab);
                 return made;
             }
             return value.ToObject(type);

@@ -12,7 +12,7 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     public enum RuntimePlatform { WindowsPlayer = 2 }
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning = 2, Log, Exception }
 
     public static class Application
     {
@@ -135,8 +135,7 @@ namespace UnityEngine
             }
         }
         static readonly JsonSerializerSettings settings = new JsonSerializerSettings { ContractResolver = new Fields() };
-        public static string ToJson(object obj) => ToJson(obj, false);
-        public static string ToJson(object obj, bool prettyPrint) => JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, settings);
+        public static string ToJson(object obj) => JsonConvert.SerializeObject(obj, settings);
         public static T FromJson<T>(string json) => JsonConvert.DeserializeObject<T>(json, settings);
     }
 

@@ -24,7 +24,7 @@ namespace UnityEngine.SceneManagement
         public ulong GetRawData() => raw;
     }
 
-    public struct Scene : IEquatable<Scene>
+    public struct Scene
     {
         internal readonly SceneData data;
         internal Scene(SceneData data) { this.data = data; }
@@ -40,8 +40,7 @@ namespace UnityEngine.SceneManagement
             rootGameObjects.Clear();
             if (data != null) rootGameObjects.AddRange(data.roots);
         }
-        public bool Equals(Scene other) => data == other.data;
-        public override bool Equals(object obj) => obj is Scene s && Equals(s);
+        public override bool Equals(object obj) => obj is Scene s && data == s.data;
         public override int GetHashCode() => data?.handle ?? 0;
         public static bool operator ==(Scene a, Scene b) => a.data == b.data;
         public static bool operator !=(Scene a, Scene b) => a.data != b.data;

@@ -20,7 +20,6 @@ namespace UnityEngine
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Transform root => parentTransform == null ? this : parentTransform.root;
         public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         public bool IsChildOf(Transform other) { for (Transform t = this; t != null; t = t.parentTransform) if (t == other) return true; return false; }
 
@@ -111,7 +110,6 @@ namespace UnityEngine
         public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { localPos = localPosition; localRot = localRotation; }
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp) { if (worldPosition != position) rotation = Quaternion.LookRotation(worldPosition - position, worldUp); }
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
         public void RotateAround(Vector3 point, Vector3 axis, float angle)
         {
             Quaternion turn = Quaternion.AngleAxis(angle, axis);
@@ -120,7 +118,7 @@ namespace UnityEngine
         }
         public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle));
         public void Rotate(Vector3 axis, float angle, Space relativeTo) => Rotate(Quaternion.AngleAxis(angle, axis).eulerAngles, relativeTo);
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
+        void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
         {
             Quaternion turn = Quaternion.Euler(eulers);
             if (relativeTo == Space.Self) localRot = localRot * turn;

@@ -25,7 +25,6 @@ namespace UnityEngine
         public static void Label(string text, params GUILayoutOption[] options) => Label(GUIContent.Temp(text), GUI.skin.label, options);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Label(GUIContent.Temp(text), style, options);
         public static void Label(Texture image, params GUILayoutOption[] options) => Label(new GUIContent(image, ""), GUI.skin.label, options);
-        public static void Label(GUIContent content, params GUILayoutOption[] options) => Label(content, GUI.skin.label, options);
         public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) =>
             GUI.Label(GUILayoutUtility.GetRect(content, style, options), content, style);
 
@@ -37,7 +36,6 @@ namespace UnityEngine
 
         public static bool Button(string text, params GUILayoutOption[] options) => Button(GUIContent.Temp(text), GUI.skin.button, options);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => Button(GUIContent.Temp(text), style, options);
-        public static bool Button(GUIContent content, params GUILayoutOption[] options) => Button(content, GUI.skin.button, options);
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) =>
             GUI.Button(GUILayoutUtility.GetRect(content, style, options), content, style);
 

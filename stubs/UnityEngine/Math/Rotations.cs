@@ -31,10 +31,10 @@ namespace UnityEngine
             return qy * qx * qz;
         }
 
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
+        internal static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
         // Inverse of Euler, each angle in [0, 360).
-        public Vector3 eulerAngles
+        internal Vector3 eulerAngles
         {
             get
             {

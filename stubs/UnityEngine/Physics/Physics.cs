@@ -69,7 +69,7 @@ namespace UnityEngine
         }
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => collider1 != null && collider2 != null && ignored.Contains(Pair(collider1, collider2));
         internal static bool Ignored(Collider a, Collider b) => ignored.Count > 0 && ignored.Contains(Pair(a, b));
-        static (int, int) Pair(Collider a, Collider b) => a.GetInstanceID() < b.GetInstanceID() ? (a.GetInstanceID(), b.GetInstanceID()) : (b.GetInstanceID(), a.GetInstanceID());
+        static (int, int) Pair(Collider a, Collider b) => a.instanceId < b.instanceId ? (a.instanceId, b.instanceId) : (b.instanceId, a.instanceId);
 
         // Colliders always follow their transforms here, so there is nothing to sync.
         public static void SyncTransforms() { }
@@ -158,7 +158,7 @@ namespace UnityEngine
                 foreach (Collider trigger in active)
                     if (trigger.isTrigger && trigger != mover && !Physics.Ignored(trigger, mover)
                         && Shapes.Overlap(trigger.WorldBounds(), area) && trigger.Distance(a, b) <= r)
-                        now[(trigger.GetInstanceID(), mover.GetInstanceID())] = (trigger, mover);
+                        now[(trigger.instanceId, mover.instanceId)] = (trigger, mover);
             }
             var before = touching;
             touching = now;
