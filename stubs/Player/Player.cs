@@ -123,7 +123,7 @@ namespace Player
             Camera camera = Camera.main;
             GameObject target = UnityEngine.Object.FindObjectsByType<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.name == name);
             if (camera == null || target == null) return false;
-            Collider collider = target.GetComponentInChildren<Collider>();
+            Collider collider = target.GetComponentInChildren<Collider>(false);
             Vector3 point = camera.WorldToScreenPoint(collider != null ? collider.bounds.center : target.transform.position);
             if (point.z <= 0) return false;
             InputHost.SetMouse(new Vector2(point.x, point.y), true, false);
