@@ -1,0 +1,76 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using Xunit;
+
+namespace Veldador.Tests
+{
+    // The game as a player runs it: Veldador-Unity.exe with an input script, against the game server
+    // stand-in, each run with its own data folder.
+    internal sealed class GameRun
+    {
+        internal string Output, Errors, Data;
+        internal int ExitCode;
+
+        static readonly string Root = FindRoot();
+        static readonly string Configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
+
+        static string FindRoot()
+        {
+            var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(folder.FullName, "Veldador.sln"))) folder = folder.Parent;
+            return folder.FullName;
+        }
+
+        internal static string Built(string project, string file) => Path.Combine(Root, "stubs", project, "bin", Configuration, "net48", file);
+
+        internal static GameRun Play(string script, int seconds = 90, params string[] arguments)
+        {
+            var run = new GameRun { Data = Path.Combine(Path.GetTempPath(), "veldador-test-" + Guid.NewGuid().ToString("N")) };
+            string input = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllText(input, script);
+            var info = new ProcessStartInfo("mono", "\"" + Built("Player", "Veldador-Unity.exe") + "\" -veldador-private-npc-test --input \"" + input + "\" " + string.Join(" ", arguments))
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+            };
+            info.EnvironmentVariables["VELDADOR_DATA"] = run.Data;
+            using (Process game = Process.Start(info))
+            {
+                var output = game.StandardOutput.ReadToEndAsync();
+                var errors = game.StandardError.ReadToEndAsync();
+                if (!game.WaitForExit(seconds * 1000)) { game.Kill(); game.WaitForExit(); }
+                run.Output = output.Result;
+                run.Errors = errors.Result;
+                run.ExitCode = game.HasExited ? game.ExitCode : -1;
+            }
+            File.Delete(input);
+            return run;
+        }
+
+        // Signs in as a new account and picks its own town.
+        internal static string SignIn(string user) =>
+            "wait 1\ntype 1 " + user + "\ntype 2 secret\nclick Sign in\nclick " + user + "'s town\nclick Choose town\n";
+    }
+
+    // One game server stand-in for every game test; one already listening on its port is used as it is.
+    public sealed class GameServer : IDisposable
+    {
+        readonly Process server;
+
+        public GameServer()
+        {
+            try { using (new TcpClient("127.0.0.1", 33923)) return; } catch (SocketException) { }
+            server = Process.Start(new ProcessStartInfo("mono", "\"" + GameRun.Built("GameServer", "GameServer.exe") + "\" 1") { UseShellExecute = false });
+            for (int i = 0; i < 50; i++)
+            {
+                try { using (new TcpClient("127.0.0.1", 33923)) return; } catch (SocketException) { System.Threading.Thread.Sleep(100); }
+            }
+        }
+
+        public void Dispose() { if (server != null && !server.HasExited) server.Kill(); }
+    }
+
+    [CollectionDefinition("Game")]
+    public sealed class GameCollection : ICollectionFixture<GameServer> { }
+}

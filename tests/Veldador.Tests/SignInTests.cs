@@ -1,0 +1,19 @@
+using Xunit;
+
+namespace Veldador.Tests
+{
+    [Collection("Game")]
+    public class SignInTests
+    {
+        [Fact]
+        public void SignsInPicksTheOwnTownAndQuits()
+        {
+            GameRun run = GameRun.Play("wait 1\nprint\n" + GameRun.SignIn("signin") + "wait 2\nprint\nclick Quit Game\n");
+            Assert.Equal(0, run.ExitCode);
+            Assert.Contains("[button disabled] Sign in", run.Output);
+            Assert.Contains("[toggle off] Remember email or username", run.Output);
+            Assert.Contains("[label] Choose your Keeper", run.Output);
+            Assert.Contains("[button] Create new character", run.Output);
+        }
+    }
+}
