@@ -29,13 +29,11 @@ namespace UnityEngine
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
         internal static Object Load(string path, Type type)
         {
+            // Resources do not change while the player runs, so a missing one is remembered too.
+            string key = path + "|" + type.FullName;
+            if (cache.TryGetValue(key, out Object cached) && (cached is null || Object.Alive(cached))) return cached;
             string file = Find(path, type);
-            if (file == null) return null;
-            string key = file + "|" + type.FullName;
-            if (cache.TryGetValue(key, out Object cached) && Object.Alive(cached)) return cached;
-            Object asset = Read(file, type);
-            if (asset != null) cache[key] = asset;
-            return asset;
+            return cache[key] = file == null ? null : Read(file, type);
         }
 
         public static T[] LoadAll<T>(string path) where T : Object
