@@ -541,8 +541,12 @@ namespace UnityEngine
             return group.entries[group.cursor++];
         }
 
+        // Once a control has used the event, the rest of that pass gets placeholder rects and groups, as in Unity.
+        static bool Used => GuiState.Current.type == EventType.Used;
+
         internal Rect Add(Func<LayoutEntry> make)
         {
+            if (Used) return Dummy;
             if (!layout) return Next().Rect;
             Current.entries.Add(make());
             return Dummy;
@@ -550,7 +554,7 @@ namespace UnityEngine
 
         internal Rect LastRect()
         {
-            if (layout) return Dummy;
+            if (layout || Used) return Dummy;
             var group = Current;
             return group.cursor == 0 ? Dummy : group.entries[group.cursor - 1].Rect;
         }
@@ -575,10 +579,10 @@ namespace UnityEngine
         T Open<T>(Func<T> make) where T : LayoutGroup
         {
             T group;
-            if (layout)
+            if (layout || Used)
             {
                 group = make();
-                Current.entries.Add(group);
+                if (layout) Current.entries.Add(group);
             }
             else
             {
@@ -605,13 +609,13 @@ namespace UnityEngine
         internal LayoutGroup BeginArea(Rect rect, GUIStyle style)
         {
             LayoutGroup area;
-            if (layout)
+            if (layout || Used)
             {
                 area = new LayoutGroup(style, new[] { GUILayout.Width(rect.width), GUILayout.Height(rect.height) })
                 {
                     resetCoords = true, x = rect.x, y = rect.y, width = rect.width, height = rect.height
                 };
-                areas.Add(area);
+                if (layout) areas.Add(area);
             }
             else
             {
