@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using Xunit;
 
@@ -12,6 +13,9 @@ namespace Veldador.Tests
     {
         internal string Output, Errors, Data;
         internal int ExitCode;
+
+        // The printed screens, in order.
+        internal string[] Screens => Output.Split(new[] { "--- screen ---" }, StringSplitOptions.None).Skip(1).Select(s => s.Split(new[] { "--- end ---" }, StringSplitOptions.None)[0]).ToArray();
 
         static readonly string Root = FindRoot();
         static readonly string Configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
