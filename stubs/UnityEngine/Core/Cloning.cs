@@ -17,7 +17,8 @@ namespace UnityEngine
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
             if (source == null)
             {
-                Object copy = (Object)Copy(original, new Dictionary<object, object>(), true);
+                var copy = (Object)Activator.CreateInstance(original.GetType(), true);
+                CopyFields(original, copy, new Dictionary<object, object> { [original] = copy });
                 copy.name = original.name + "(Clone)";
                 return copy;
             }
@@ -68,39 +69,44 @@ namespace UnityEngine
             if (from is Behaviour b) ((Behaviour)to).enabled = b.enabled;
             for (Type t = from.GetType(); t != typeof(Component) && t != typeof(Behaviour) && t != typeof(MonoBehaviour); t = t.BaseType)
                 foreach (FieldInfo field in t.GetFields(Fields))
-                    if (!field.IsInitOnly && (engine || Serialized(field))) field.SetValue(to, Copy(field.GetValue(from), map, engine));
+                    if (!field.IsInitOnly && (engine || Serialized(field))) field.SetValue(to, Copy(field.GetValue(from), map));
         }
 
         static bool Serialized(FieldInfo field) =>
             !field.IsNotSerialized && !field.IsStatic && (field.IsPublic || field.IsDefined(typeof(SerializeField))) && !typeof(Delegate).IsAssignableFrom(field.FieldType);
 
         // Objects inside the copied hierarchy are remapped, other Objects stay shared; arrays, lists and serializable data are copied.
-        static object Copy(object value, Dictionary<object, object> map, bool all)
+        static object Copy(object value, Dictionary<object, object> map)
         {
             if (value == null || value is string || value.GetType().IsPrimitive || value.GetType().IsEnum) return value;
             if (map.TryGetValue(value, out object mapped)) return mapped;
-            if (value is Object o && !(map.Count == 0 && all)) return o;
+            if (value is Object) return value;
             Type type = value.GetType();
             if (value is Array array)
             {
                 var copy = (Array)array.Clone();
-                for (int i = 0; i < copy.Length; i++) copy.SetValue(Copy(array.GetValue(i), map, false), i);
+                for (int i = 0; i < copy.Length; i++) copy.SetValue(Copy(array.GetValue(i), map), i);
                 return copy;
             }
             if (value is IList list && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
             {
                 var copy = (IList)Activator.CreateInstance(type);
-                foreach (object item in list) copy.Add(Copy(item, map, false));
+                foreach (object item in list) copy.Add(Copy(item, map));
                 return copy;
             }
-            if (type.IsValueType) return value;
-            if (!(value is Object) && !type.IsSerializable) return value;
-            object clone = value is Object ? Activator.CreateInstance(type, true) : System.Runtime.Serialization.FormatterServices.GetUninitializedObject(type);
+            if (type.IsValueType || !type.IsSerializable) return value;
+            object clone = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(type);
             map[value] = clone;
-            for (Type t = type; t != null && t != typeof(Object); t = t.BaseType)
-                foreach (FieldInfo field in t.GetFields(Fields))
-                    if (!field.IsInitOnly) field.SetValue(clone, Copy(field.GetValue(value), map, false));
+            CopyFields(value, clone, map);
             return clone;
+        }
+
+        // Every field below Object's own, deep-copied as above.
+        static void CopyFields(object from, object to, Dictionary<object, object> map)
+        {
+            for (Type t = from.GetType(); t != null && t != typeof(Object); t = t.BaseType)
+                foreach (FieldInfo field in t.GetFields(Fields))
+                    if (!field.IsInitOnly) field.SetValue(to, Copy(field.GetValue(from), map));
         }
     }
 }
