@@ -87,7 +87,7 @@ namespace GameServer
                     pile["x"] = point[0]; pile["y"] = point[1];
                     items.Add(pile.DeepClone());
                 }
-            return new JObject { ["items"] = items };
+            return new JObject { ["items"] = items, ["serverNow"] = NowMs };
         }
 
         private JObject Gather(Call call)
@@ -116,22 +116,44 @@ namespace GameServer
             bool claimed = true;
             if (call.Text("command") == "drop-item")
             {
+                // The bag's keys: "material:<name>" (or a plain inventory name) and "armor:<id>" for one piece of gear.
                 string key = call.Text("itemKey");
                 int quantity = call.Int("quantity");
                 if (key == null || key == "coins" || key == "xp" || quantity < 1) throw new ApiError(400, "Name an item and a quantity.");
-                Take(keeper.State, new JObject { [key] = quantity });
                 var point = call.Body["point"];
-                place.Drops.Add(new JObject
+                var bag = new JObject
                 {
-                    ["id"] = "drop:" + Next("bag"), ["type"] = key, ["name"] = key, ["quantity"] = quantity, ["playerDrop"] = true,
+                    ["id"] = "drop:" + Next("bag"), ["itemKey"] = key, ["quantity"] = quantity, ["playerDrop"] = true,
                     ["x"] = point?["x"] ?? 0, ["y"] = point?["y"] ?? 0, ["unityHeight"] = point?["unityHeight"] ?? 0, ["availableAt"] = 0
-                });
+                };
+                if (key.StartsWith("armor:"))
+                {
+                    string id = key.Substring("armor:".Length);
+                    var gear = Section(keeper.State, "armorItems");
+                    var piece = gear[id] as JObject ?? throw new ApiError(422, "That item is not in your bag.");
+                    if ((keeper.State["equippedArmor"] as JObject)?.Properties().Any(p => (string)p.Value == id) == true) throw new ApiError(422, "Take it off before dropping it.");
+                    if (quantity != 1) throw new ApiError(400, "Gear is dropped one piece at a time.");
+                    gear.Remove(id);
+                    bag["type"] = "armor"; bag["name"] = piece["name"]; bag["armor"] = piece;
+                }
+                else
+                {
+                    string material = key.StartsWith("material:") ? key.Substring("material:".Length) : key;
+                    Take(keeper.State, new JObject { [material] = quantity });
+                    bag["type"] = material; bag["name"] = material;
+                }
+                place.Drops.Add(bag);
             }
             else
             {
                 var bag = place.Drops.OfType<JObject>().FirstOrDefault(d => (string)d["id"] == call.Text("dropId"));
                 claimed = bag != null;
-                if (claimed) { Give(keeper.State, (string)bag["type"], (int)bag["quantity"]); bag.Remove(); }
+                if (claimed)
+                {
+                    if (bag["armor"] is JObject piece) Section(keeper.State, "armorItems")[((string)bag["itemKey"]).Substring("armor:".Length)] = piece.DeepClone();
+                    else Give(keeper.State, (string)bag["type"], (int)bag["quantity"]);
+                    bag.Remove();
+                }
             }
             return Saved(keeper, claimed, new JObject { ["groundDrops"] = new JObject { ["enabled"] = true, ["items"] = place.Drops.DeepClone() }, ["claimed"] = claimed });
         }

@@ -530,8 +530,8 @@ namespace GameServer
             }
             int used = stored.Properties().Sum(p => (int)p.Value);
             var bag = new JArray((state["inventory"] as JObject ?? new JObject()).Properties().Where(p => (int)p.Value > 0)
-                .Select(p => new JObject { ["key"] = p.Name, ["quantity"] = p.Value, ["maximum"] = System.Math.Min((int)p.Value, capacity - used) }));
-            var inCabinet = new JArray(stored.Properties().Select(p => new JObject { ["key"] = p.Name, ["quantity"] = p.Value, ["maximum"] = p.Value }));
+                .Select(p => new JObject { ["key"] = p.Name, ["name"] = p.Name, ["quantity"] = p.Value, ["maximum"] = System.Math.Min((int)p.Value, capacity - used) }));
+            var inCabinet = new JArray(stored.Properties().Select(p => new JObject { ["key"] = p.Name, ["name"] = p.Name, ["quantity"] = p.Value, ["maximum"] = p.Value }));
             var view = new JObject { ["used"] = used, ["capacity"] = capacity, ["bag"] = bag, ["stored"] = inCabinet };
             return Saved(keeper, changed, new JObject { ["homeStorageView"] = view });
         }

@@ -121,7 +121,8 @@ namespace Player
         bool ClickObject(string name, float now)
         {
             Camera camera = Camera.main;
-            GameObject target = UnityEngine.Object.FindObjectsByType<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.name == name);
+            var objects = UnityEngine.Object.FindObjectsByType<Transform>().Select(t => t.gameObject).ToList();
+            GameObject target = objects.FirstOrDefault(g => g.name == name) ?? objects.FirstOrDefault(g => g.name.StartsWith(name, StringComparison.Ordinal));
             if (camera == null || target == null) return false;
             Collider collider = target.GetComponentInChildren<Collider>(false);
             Vector3 point = camera.WorldToScreenPoint(collider != null ? collider.bounds.center : target.transform.position);

@@ -104,8 +104,12 @@ namespace Veldador.Game
             var bell = Solid("Town bell", new Vector3(0, 0, -12), new Vector3(1f, 2.5f, 1f)).AddComponent<BellRoadStop>();
             bell.stopId = "bell-town-square"; bell.stopName = "Town Square";
             bell.arrival = Place("Bell arrival", new Vector3(0, 0, 2), bell.transform).transform;
-            Solid("Grill", new Vector3(12, 0, -6), new Vector3(1f, 1f, .7f)).AddComponent<CookingGrill>().SetIdentity("grill-00000000000000000000000000000001", "");
-            Solid("Planter", new Vector3(10, 0, -6), new Vector3(1.2f, .5f, .8f)).AddComponent<GardeningBox>().SetIdentity("planter-00000000000000000000000000000001", "");
+            var grill = Solid("Grill", new Vector3(12, 0, -6), new Vector3(1f, 1f, .7f)).AddComponent<CookingGrill>();
+            grill.SetIdentity("grill-00000000000000000000000000000001", "");
+            grill.SetEffectModel(Block("Grill body", grill.transform, new Vector3(1f, 1f, .7f)).transform);
+            var planter = Solid("Planter", new Vector3(10, 0, -6), new Vector3(1.2f, .5f, .8f)).AddComponent<GardeningBox>();
+            planter.SetIdentity("planter-00000000000000000000000000000001", "");
+            Block("Planter box", planter.transform, new Vector3(1.2f, .5f, .8f));
             var stone = Solid("Resurrection stone", new Vector3(3, 0, -3), new Vector3(.8f, 1.4f, .4f)).AddComponent<ResurrectionStone>();
             stone.lettering = Place("Lettering", new Vector3(0, 1.6f, 0), stone.transform).AddComponent<TextMesh>();
             var gate = Place("Sealed gate", new Vector3(-14, 0, 14)).AddComponent<QuestProgressGate>();
@@ -162,7 +166,15 @@ namespace Veldador.Game
             story.notes = Place("Notes", new Vector3(-3, 0, -2), home.transform).transform;
             story.reveal = Place("Reveal", new Vector3(0, 0, 2), home.transform).transform;
             story.departure = Place("Departure", new Vector3(0, 0, 8), home.transform).transform;
-            Place("Home rewards", Vector3.zero, home.transform).AddComponent<HomeRewardDisplay>();
+        }
+
+        // A plain visible box standing on its parent's ground, for objects the code measures by their rendered bounds.
+        static GameObject Block(string name, Transform parent, Vector3 size)
+        {
+            var block = Prop(name, parent, PrimitiveType.Cube);
+            block.transform.localPosition = Vector3.up * size.y / 2;
+            block.transform.localScale = size;
+            return block;
         }
 
         static GameObject Prop(string name, Transform parent, PrimitiveType shape)

@@ -68,6 +68,14 @@ namespace UnityEngine
                         && Math.Abs(r.height - s.height) <= 3f) { items.RemoveAt(i); break; }
                 }
             }
+            // A picture button without text or tooltip is known by the first label drawn on it, as a player reads it.
+            for (int i = items.Count - 1; i >= 0; i--)
+            {
+                var b = items[i];
+                if ((b.Kind != "button" && b.Kind != "toggle") || b.Text.Length > 0) continue;
+                var label = items.Skip(i + 1).FirstOrDefault(l => l.Kind == "label" && b.Rect.Contains(l.Rect.center));
+                if (label == null) items.RemoveAt(i); else b.Text = label.Text;
+            }
             int field = 0;
             foreach (var item in items) if (item.Kind == "field") item.FieldNumber = ++field;
             last = items;
@@ -315,7 +323,7 @@ namespace UnityEngine
             bool control = kind == "button" || kind == "toggle";
             // A picture button is known by its tooltip; text drawn fully transparent is not on the screen.
             if (text.Length == 0 && control) text = content?.tooltip ?? "";
-            if (text.Length == 0 && kind != "field" && kind != "slider") return;
+            if (text.Length == 0 && kind != "field" && kind != "slider" && !control) return;
             if (!control && kind != "field" && GUI.color.a * GUI.contentColor.a <= 0.004f) return;
             Rect screen = ToScreen(local), visible = Intersect(screen, ClipRect);
             bool hidden = visible.width <= 0f || visible.height <= 0f;
