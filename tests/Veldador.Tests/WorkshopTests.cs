@@ -37,9 +37,18 @@ namespace Veldador.Tests
         // Facing -z: strafe out to x 3.5, back 3 m along the row, strafe into the next gap.
         static string NextBench() => "press E 0.47\nwait 0.2\npress S 0.57\nwait 0.2\npress Q 0.47\nwait 0.5\n";
 
-        static GameRun Run()
+        // The request book (-6,0,0): back 2 m, strafe west until the book stands in front, take its request.
+        static readonly Lazy<GameRun> Book = new Lazy<GameRun>(() => GameRun.Play(
+            GameRun.SignIn("book" + Guid.NewGuid().ToString("N").Substring(0, 8)) +
+            "wait 3\nclick Create new character\nwait 2\nclick Male\nwait 2\ntype 1 Josiah\nwait 1\n" +
+            "click Create character\nwait 3\nclick Josiah\nwait 2\nclick Step Inside\nwait 8\n" +
+            "press S 0.4\npress Q 1.5\nwait 1\nclickobject commission-book\nwait 3\nprint\n" +
+            "click The Mill's Hook\nwait 2\nclick Accept request\nwait 3\nprint\n" +
+            "press Escape\nwait 1\nclick Settings\nclick Quit\nwait 4\nclick Quit Game\n", 120));
+
+        static GameRun Run(Lazy<GameRun> which = null)
         {
-            GameRun run = Benches.Value;
+            GameRun run = (which ?? Benches).Value;
             Assert.DoesNotContain("Exception", run.Errors);
             Assert.Equal(0, run.ExitCode);
             return run;
@@ -75,6 +84,17 @@ namespace Veldador.Tests
             Assert.Contains("[label] ✓ Tools inspected     02 · Practice     03 · Learned", screen);
             Assert.Contains("[label] Progress saved.", screen);
             Assert.Contains("[label] Spout", screen);
+        }
+
+        [Fact]
+        public void TheRequestBookOffersItsRequestAndTakesIt()
+        {
+            GameRun run = Run(Book);
+            Assert.Contains("[label] Workshop Requests\n[label] Choose a workshop request from the book.\n[button] Accept All (1)\n" +
+                "[button] The Mill's Hook / Available", run.Screens[0]);
+            Assert.Contains("[label] Tracked quests (1/5)", run.Screens[1]);
+            Assert.Contains("[label] Mend the mill's hook\n", run.Screens[1]);
+            Assert.Contains("[label] No requests available right now.", run.Screens[1]);
         }
     }
 }

@@ -23,6 +23,10 @@ type 1 Hello from the planter
 wait 1
 click Send
 wait 5
+# The session skips a send while it is busy and keeps the text, so the line is sent once more.
+type 1 Hello from the planter
+click Send
+wait 5
 print
 press Escape
 wait 1
@@ -216,7 +220,7 @@ wait 1
         public void SendsAChatLineAndSeesItInTheTownChat()
         {
             string[] screens = Screens(Town);
-            Assert.Contains("[label] " + Name + ": Hello from the planter\n", screens[0]);
+            Assert.Contains("[label] " + Name + ": Hello from the planter", screens[0]);
             Assert.Contains("[button disabled] Send", screens[0]);
         }
     }

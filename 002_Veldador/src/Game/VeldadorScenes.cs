@@ -99,7 +99,9 @@ namespace Veldador.Game
             Bench("mechanical", new Vector3(6, 0, 3));
             Bench("electrical", new Vector3(6, 0, 6));
             Solid(OccultBenchBinding.ObjectId, new Vector3(6, 0, 9), new Vector3(1.6f, .9f, .8f));
-            Solid("commission-book", new Vector3(-6, 0, 0), new Vector3(.6f, 1f, .4f)).AddComponent<WorkshopRequestAnchor>();
+            var book = Solid("commission-book", new Vector3(-6, 0, 0), new Vector3(.6f, 1f, .4f));
+            book.AddComponent<WorkshopRequestAnchor>();
+            Block("Book stand", book.transform, new Vector3(.6f, 1f, .4f));
             Solid("Hat shelf", new Vector3(-6, 0, 3), new Vector3(1f, 1.6f, .5f)).AddComponent<ApparelDisplay>().sku = "tall-top-hat";
             var bell = Solid("Town bell", new Vector3(0, 0, -12), new Vector3(1f, 2.5f, 1f)).AddComponent<BellRoadStop>();
             bell.stopId = "bell-town-square"; bell.stopName = "Town Square";
