@@ -71,7 +71,7 @@ press E 1.894
 press W 10.038
 wait 1
 print
-wait 30
+wait 45
 print
 press S 0.5
 wait 1

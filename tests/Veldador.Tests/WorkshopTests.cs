@@ -37,12 +37,12 @@ namespace Veldador.Tests
         // Facing -z: strafe out to x 3.5, back 3 m along the row, strafe into the next gap.
         static string NextBench() => "press E 0.47\nwait 0.2\npress S 0.57\nwait 0.2\npress Q 0.47\nwait 0.5\n";
 
-        // The request book (-6,0,0): back 2 m, strafe west until the book stands in front, take its request.
+        // The request book (-6,0,0): strafe west against the book, step back until it stands in front, take its request.
         static readonly Lazy<GameRun> Book = new Lazy<GameRun>(() => GameRun.Play(
             GameRun.SignIn("book" + Guid.NewGuid().ToString("N").Substring(0, 8)) +
             "wait 3\nclick Create new character\nwait 2\nclick Male\nwait 2\ntype 1 Josiah\nwait 1\n" +
             "click Create character\nwait 3\nclick Josiah\nwait 2\nclick Step Inside\nwait 8\n" +
-            "press S 0.4\npress Q 1.5\nwait 1\nclickobject commission-book\nwait 3\nprint\n" +
+            "press Q 1.5\npress S 0.3\nwait 1\nclickobject commission-book\nwait 3\nprint\n" +
             "click The Mill's Hook\nwait 2\nclick Accept request\nwait 3\nprint\n" +
             "press Escape\nwait 1\nclick Settings\nclick Quit\nwait 4\nclick Quit Game\n", 120));
 
