@@ -28,8 +28,7 @@ namespace Veldador.Tests
         }
 
         static string Script() =>
-            "wait 3\nclick Create new character\nwait 2\nclick Male\nwait 2\ntype 1 Josiah\nwait 1\n" +
-            "click Create character\nwait 3\nclick Josiah\nwait 2\nclick Step Inside\nwait 8\n" +
+            GameRun.NewJosiah +
             "click Settings\nwait 1\nclick Camera\nwait 1\nclick Off · Automatically follow\nwait 1\nclick Done\nwait 1\n" +
             // Marta is in talking reach from (0,0,2).
             "press W 0.4\nwait 0.5\nclickobject Marta [butcher-marta]\nwait 3\nprint\n" +

@@ -17,8 +17,7 @@ namespace Veldador.Tests
         {
             string user = "bench" + Guid.NewGuid().ToString("N").Substring(0, 8);
             return GameRun.SignIn(user) +
-                "wait 3\nclick Create new character\nwait 2\nclick Male\nwait 2\ntype 1 Josiah\nwait 1\n" +
-                "click Create character\nwait 3\nclick Josiah\nwait 2\nclick Step Inside\nwait 8\n" +
+                GameRun.NewJosiah +
                 // The view turns with the Keeper only when it follows behind; the script cannot drag to look.
                 "click Settings\nwait 1\nclick Camera\nwait 1\nclick Off · Automatically follow\nwait 1\nclick Done\nwait 1\n" +
                 // Strafe to x 3.5, walk to z 1.6, turn to face the benches (-z), strafe into the gap.
@@ -40,8 +39,7 @@ namespace Veldador.Tests
         // The request book (-6,0,0): strafe west against the book, step back until it stands in front, take its request.
         static readonly Lazy<GameRun> Book = new Lazy<GameRun>(() => GameRun.Play(
             GameRun.SignIn("book" + Guid.NewGuid().ToString("N").Substring(0, 8)) +
-            "wait 3\nclick Create new character\nwait 2\nclick Male\nwait 2\ntype 1 Josiah\nwait 1\n" +
-            "click Create character\nwait 3\nclick Josiah\nwait 2\nclick Step Inside\nwait 8\n" +
+            GameRun.NewJosiah +
             "press Q 1.5\npress S 0.3\nwait 1\nclickobject commission-book\nwait 3\nprint\n" +
             "click The Mill's Hook\nwait 2\nclick Accept request\nwait 3\nprint\n" +
             "press Escape\nwait 1\nclick Settings\nclick Quit\nwait 4\nclick Quit Game\n", 120));

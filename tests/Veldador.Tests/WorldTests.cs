@@ -11,8 +11,6 @@ namespace Veldador.Tests
     [Collection("Game")]
     public class WorldTests
     {
-        const string Keeper = "wait 3\nclick Create new character\nwait 2\nclick Male\nwait 2\ntype 1 Josiah\nwait 1\n" +
-            "click Create character\nwait 3\nclick Josiah\nwait 2\nclick Step Inside\nwait 8\n";
         const string Leave = "click Settings\nclick Quit\nwait 4\nclick Quit Game\n";
 
         // Screens: 0 chat, 1 butcher trade, 3 planter, 4 planted, 5 harvested, 7-10 grill, 11 food bag,
@@ -165,11 +163,11 @@ wait 1
 ";
 
         static readonly string Name = "world" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        static readonly Lazy<GameRun> Town = new Lazy<GameRun>(() => GameRun.Play(GameRun.SignIn(Name) + Keeper + TownScript + Leave, 240));
+        static readonly Lazy<GameRun> Town = new Lazy<GameRun>(() => GameRun.Play(GameRun.SignIn(Name) + GameRun.NewJosiah + TownScript + Leave, 240));
         static readonly Lazy<GameRun> Commons = new Lazy<GameRun>(() =>
         {
             string user = "drop" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            return GameRun.Play("wait 1\ntype 1 " + user + "\ntype 2 secret\nclick Sign in\nclick Veldador Commons\nclick Choose town\n" + Keeper + DropScript + Leave, 150);
+            return GameRun.Play("wait 1\ntype 1 " + user + "\ntype 2 secret\nclick Sign in\nclick Veldador Commons\nclick Choose town\n" + GameRun.NewJosiah + DropScript + Leave, 150);
         });
 
         static string[] Screens(Lazy<GameRun> game)
