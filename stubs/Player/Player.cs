@@ -13,6 +13,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.SceneManagement;
 using Veldador.Game;
+using Veldador.Prototype;
 
 namespace Player
 {
@@ -64,14 +65,19 @@ namespace Player
         }
     }
 
-    // One step a line: wait N | click TEXT | type N TEXT | press KEY [N] | pad BUTTON [N] | clickobject NAME | print.
-    // A click waits up to 20 seconds for its control to appear; press and pad hold for N seconds (one frame by default).
+    // One step a line: wait N | click TEXT | type N TEXT | press KEY [N] | pad BUTTON [N] | clickobject NAME | see TEXT
+    // | walkto X Z | face DEGREES | print; a step followed by "until TEXT" is taken again each frame until TEXT shows.
+    // A click waits up to 40 seconds for its control to appear; press and pad hold for N seconds (one frame by default).
+    // see, walkto and face wait up to 120 seconds for what they name (a text on the screen, the Keeper's place or heading).
     internal sealed class Script
     {
-        const float Patience = 20f;
+        const float Patience = 40f, LongPatience = 120f, Arrived = .25f, Near = 1.5f;
         readonly Queue<string> steps;
         float busyUntil, startedAt = -1;
         Action release;
+        // The signs of the Keeper's remaining way (sideways, forwards) or turn when the step began: a sign that flips means passed.
+        int side, ahead, turn;
+        readonly HashSet<Key> held = new HashSet<Key>();
 
         internal Script(IEnumerable<string> lines) { steps = new Queue<string>(lines.Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#"))); }
 
@@ -84,12 +90,20 @@ namespace Player
             if (startedAt < 0) startedAt = now;
             string[] words = line.Split(new[] { ' ' }, 2);
             string verb = words[0], rest = words.Length > 1 ? words[1] : "";
+            int until = rest.IndexOf(" until ", StringComparison.Ordinal);
+            string awaited = until < 0 ? null : rest.Substring(until + 7);
+            if (until >= 0) rest = rest.Substring(0, until);
             bool done = true;
+            if (awaited != null && Seen(awaited)) verb = "seen";
             switch (verb)
             {
+                case "seen": break;
                 case "wait": busyUntil = now + float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture); break;
                 case "print": Console.WriteLine("--- screen ---\n" + GuiHost.Print() + "--- end ---"); break;
                 case "click": done = GuiHost.Click(rest); break;
+                case "see": done = Seen(rest); break;
+                case "walkto": done = WalkTo(rest); break;
+                case "face": done = Face(float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)); break;
                 case "type":
                     string[] field = rest.Split(new[] { ' ' }, 2);
                     done = GuiHost.Type(int.Parse(field[0]), field.Length > 1 ? field[1] : "");
@@ -103,10 +117,62 @@ namespace Player
                 case "clickobject": done = ClickObject(rest, now); break;
                 default: Console.Error.WriteLine("Unknown input step: " + line); break;
             }
-            if (!done && now - startedAt < Patience) return;
+            // A step with "until TEXT" is taken again each frame until TEXT shows.
+            if (awaited != null && verb != "seen") done = false;
+            if (!done && now - startedAt < (verb == "click" || verb == "type" || verb == "clickobject" ? Patience : LongPatience)) return;
             if (!done) Console.Error.WriteLine("Input step not possible: " + line);
             steps.Dequeue();
             startedAt = -1;
+            side = ahead = turn = 0;
+            HoldKeys();
+            // What was seen is on this screen: the next step (a print) takes the same screen.
+            if ((verb == "see" || verb == "seen") && done) Step(now);
+        }
+
+        // A "\n" in the text stands for a line break, so lines that follow each other can be awaited together.
+        static bool Seen(string text) => GuiHost.Print().Contains(text.Replace("\\n", "\n"));
+
+        static DesktopPlayer Keeper() => UnityEngine.Object.FindAnyObjectByType<DesktopPlayer>();
+
+        // Walks forwards or backwards, then sideways (with Walk held near the end of each), until the Keeper stands at (X, Z).
+        bool WalkTo(string rest)
+        {
+            float[] point = rest.Split(' ').Select(p => float.Parse(p, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            DesktopPlayer keeper = Keeper();
+            if (keeper == null) return false;
+            Transform frame = keeper.visual != null ? keeper.visual : keeper.transform;
+            Vector3 way = new Vector3(point[0], 0, point[1]) - keeper.transform.position;
+            return !Leg(ref ahead, Vector3.Dot(way, frame.forward), MoveBinding.Forward, MoveBinding.Backward)
+                && !Leg(ref side, Vector3.Dot(way, frame.right), MoveBinding.StrafeRight, MoveBinding.StrafeLeft);
+        }
+
+        // Turns the Keeper until he faces DEGREES (0 is +z, 90 is +x).
+        bool Face(float degrees)
+        {
+            DesktopPlayer keeper = Keeper();
+            if (keeper == null) return false;
+            Transform frame = keeper.visual != null ? keeper.visual : keeper.transform;
+            return !Leg(ref turn, Mathf.DeltaAngle(frame.eulerAngles.y, degrees), MoveBinding.TurnRight, MoveBinding.TurnLeft);
+        }
+
+        // One leg of a walk or turn: holds the move towards what is left until that is within reach or passed (sign 2).
+        bool Leg(ref int sign, float left, MoveBinding onward, MoveBinding back)
+        {
+            if (sign == 0) sign = Math.Abs(left) > Arrived ? Math.Sign(left) : 2;
+            if (sign != 2 && (Math.Abs(left) <= Arrived || Math.Sign(left) != sign)) sign = 2;
+            if (sign == 2) return false;
+            HoldKeys(sign > 0 ? onward : back, Math.Abs(left) < Near);
+            return true;
+        }
+
+        // Holds the key of this move (and Walk's), and only these, until the step comes back next frame; no move lets go of all.
+        void HoldKeys(MoveBinding? move = null, bool walking = false)
+        {
+            var keys = new List<Key>();
+            if (move != null) keys.Add(ControlPreferences.Get(move.Value));
+            if (walking) keys.Add(ControlPreferences.Get(MoveBinding.Walk));
+            foreach (Key key in held.Except(keys).ToList()) { InputHost.SetKey(key, false); held.Remove(key); }
+            foreach (Key key in keys.Except(held).ToList()) { InputHost.SetKey(key, true); held.Add(key); }
         }
 
         void Hold(string rest, float now, Action<string> down, Action<string> up)

@@ -54,11 +54,11 @@ namespace Veldador.Tests
 
         // Signs in as a new account and picks its own town.
         // Creates a male Keeper named Josiah on the character screen and steps inside with him.
-        internal const string NewJosiah = "wait 3\nclick Create new character\nwait 2\nclick Male\nwait 2\ntype 1 Josiah\nwait 1\n" +
-            "click Create character\nwait 3\nclick Josiah\nwait 2\nclick Step Inside\nwait 8\n";
+        internal const string NewJosiah = "click Create new character\nclick Male\ntype 1 Josiah\n" +
+            "click Create character\nclick Josiah\nclick Step Inside\nsee [label] HP 100 / 100\n";
 
         internal static string SignIn(string user) =>
-            "wait 1\ntype 1 " + user + "\ntype 2 secret\nclick Sign in\nclick " + user + "'s town\nclick Choose town\n";
+            "type 1 " + user + "\ntype 2 secret\nclick Sign in\nclick " + user + "'s town\nclick Choose town\n";
     }
 
     // One game server stand-in for every game test; one already listening on its port is used as it is.

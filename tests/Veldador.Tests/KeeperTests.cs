@@ -8,48 +8,53 @@ namespace Veldador.Tests
     [Collection("Game")]
     public class KeeperTests
     {
-        static readonly Lazy<GameRun> Run = new Lazy<GameRun>(() => GameRun.Play(GameRun.SignIn("keeperflow") + @"wait 2
-click Create new character
-wait 1
+        static readonly Lazy<GameRun> Run = new Lazy<GameRun>(() => GameRun.Play(GameRun.SignIn("keeper" + Guid.NewGuid().ToString("N").Substring(0, 8)) + @"click Create new character
 click Female
 type 1 Bea
+see [field 1] Bea
 print
 click Create character
-wait 3
 click Bea
-wait 2
+see [button] Bea
+see [button] Step Inside
 print
 click Step Inside
-wait 6
+see [label] HP 100 / 100
+see [label] Tracked quests (0/5)
+see [button] Parasol
+see [button] Inventory
 print
 press M
-wait 1
+see [label] Town map
+see [button] The Keeper's Home
 print
 press Escape
 press B
-wait 1
+see [label] Coins
+see [label] 50
 print
 press Escape
 press G
-wait 1
+see [label] Moonshards
 print
 press Escape
 press C
-wait 1
+see [label] Skirt style
+see [button] Corset
 print
 press Escape
 press J
-wait 1
+see [label] No active quests
 print
 press Escape
 click Settings
-wait 1
+see Walk (hold)
 print
 click Quit
-wait 3
+see [label] Choose your Keeper
 print
 click Quit Game
-", 150));
+", 300));
 
         static string Screen(int index) => Run.Value.Screens[index];
 

@@ -5,128 +5,108 @@ using Xunit;
 namespace Veldador.Tests
 {
     // Villagers, conversation, quests and shops as a player reaches them in town. One game run: a new
-    // Keeper steps inside at (0,0,0) facing +z (the view stays facing +z), strafes west into the request
-    // book (-6,0,0) and walks up to the hat shelf (-6,0,3), where Marta (-4,0,6) is also in reach; buys
-    // the hat, talks to Marta (quest, butcher, gardener, old gear), opens the journal; then walks back
-    // into the town bell (0,0,-12), round to its south side, rings it, sets the home parish and recalls.
+    // Keeper steps inside at (0,0,0) facing +z (the view stays facing +z), walks up to the hat shelf
+    // (-6,0,3), where Marta (-4,0,6) is also in reach; buys the hat, talks to Marta (quest, butcher,
+    // gardener, old gear), opens the journal; then walks round to the south side of the town bell
+    // (0,0,-12), rings it, sets the home parish and recalls.
     [Collection("Game")]
     public class NpcTests
     {
-        const string Marta = "clickobject Marta [butcher-marta]\nwait 3\n";
+        const string Marta = "clickobject Marta [butcher-marta]\n";
 
-        const string Script = @"wait 3
-click Create new character
-wait 2
+        const string Script = @"click Create new character
 click Female
-wait 2
 type 1 Ada
-wait 1
 click Create character
-wait 3
 click Ada
-wait 2
 click Step Inside
-wait 8
+see [label] HP 100 / 100
 click Parish
-wait 1
+see [label] Visit a church bell
 print
-wait 2
-press Q 1.5
-press W 0.3
-wait 1
+walkto -5.6 1.6
 clickobject Hat shelf
-wait 0.1
+see [label] Checking the price…
 print
-wait 3
 click Review purchase
-wait 1
 click Buy for 30 coins
-wait 3
+see [label] Black Tall top hat added to inventory.
 print
 click Close
-wait 1
-" + Marta + @"print
+" + Marta + @"see [label] Fresh cuts, fair weights. Mostly.
+see [button] The Butcher's Scale / Available
+see [button] Shop with the Butcher
+print
 click The Butcher's Scale
-wait 1
+see [label] My scale weighs
+see [button] Accept quest
 print
 click Accept quest
-wait 3
+see [label] Mend the butcher's scale
+see [label] Tracked quests (1/5)
 print
-" + Marta + @"print
+" + Marta + @"see [label] There are no available tasks
+print
 click Shop with the Butcher
-wait 2
 click Buy Meat
-wait 1
 click Choose
-wait 1
 click Buy 1
-wait 1
+see [label] Buy / exchange for 1 × Buy meat / Pay 5 coins
 print
 click Confirm trade
-wait 2
+see [label] Meat: 1    Coins: 15
+see [label] Trade complete. Progress saved.
 print
 click Sell Meat
-wait 1
 click Choose
-wait 1
 click Sell 1
-wait 1
 click Confirm trade
-wait 2
+see [label] Meat: 0    Coins: 18
 print
 press Escape
-wait 1
 " + Marta + @"click Shop with the Gardener
-wait 2
+see [label] Bones in your bag
+see [label] Marta · Gardener
 print
 press Escape
-wait 1
 " + Marta + @"click Trade old gear
-wait 2
 click Tall top hat
-wait 1
 click Sell for
-wait 1
+see [label] Sell 1 × Tall top hat / Receive 5 coins
 print
 click Confirm trade
-wait 2
+see [label] Sold Tall top hat
+see [label] No unequipped armor to trade.
 print
 press Escape
-wait 1
 press J
-wait 2
+see [label] Story journal
+see [button] The Butcher's Scale / In progress
 print
 press Escape
-wait 1
-press S 0.3
-press E 1
-press S 3
-press E 0.3
-press S 0.15
-press Q 1
-press S 0.3
-wait 1
+walkto 1.5 1.6
+walkto 0 -14
 clickobject Town bell
-wait 3
+see [label] Bell Roads
+see [button] Set home parish
 print
 click Set home parish
-wait 3
+see [label] Town Square is now your primary parish.
+see [button disabled] Home parish set
 print
 press Escape
-wait 1
 click Parish
-wait 1
+see [label] Returning to Town Square bell
 print
-wait 8
+see [label] 4:5
 print
 click Settings
 click Quit
-wait 4
 click Quit Game
 ";
 
         static readonly Lazy<GameRun> Town = new Lazy<GameRun>(() =>
-            GameRun.Play(GameRun.SignIn("npc" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script, 240));
+            GameRun.Play(GameRun.SignIn("npc" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script, 600));
 
         static string Screen(int index)
         {

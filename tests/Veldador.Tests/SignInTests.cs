@@ -1,3 +1,4 @@
+using System;
 using Xunit;
 
 namespace Veldador.Tests
@@ -8,7 +9,7 @@ namespace Veldador.Tests
         [Fact]
         public void SignsInPicksTheOwnTownAndQuits()
         {
-            GameRun run = GameRun.Play("wait 1\nprint\n" + GameRun.SignIn("signin") + "wait 2\nprint\nclick Quit Game\n");
+            GameRun run = GameRun.Play("see [button disabled] Sign in\nprint\n" + GameRun.SignIn("signin" + Guid.NewGuid().ToString("N").Substring(0, 8)) + "see [label] Choose your Keeper\nsee [button] Create new character\nprint\nclick Quit Game\n");
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("[button disabled] Sign in", run.Output);
             Assert.Contains("[toggle off] Remember email or username", run.Output);

@@ -6,94 +6,73 @@ using Xunit;
 namespace Veldador.Tests
 {
     // The cave entrance, the Keeper's home and the deer meadow as a player reaches them in town. One game
-    // run: a new Keeper steps inside at (0,0,0) facing +z and lets the view follow behind; walks west and
-    // north into the cave entrance (-20,0,20); then east and south onto the home's floor facing the storage
-    // cabinet (20,0,-22), restores the first home project, stores the bag in the cabinet and takes it back;
-    // then east and north to the middle of the deer meadow (30,0,30), stands while the deer fight, steps
+    // run: a new Keeper steps inside at (0,0,0) facing +z and keeps facing +z; walks west and north into the
+    // cave entrance (-20,0,20); then south and east onto the home's floor facing the storage cabinet
+    // (20,0,-22), restores the first home project, stores the bag in the cabinet and takes it back; then
+    // north and east to the middle of the deer meadow (30,0,30), stands until both deer have fallen, steps
     // back so the fallen deer are in view, collects the loot and opens the bag.
     [Collection("Game")]
     public class WildTests
     {
-        const string Script = @"wait 3
-click Create new character
-wait 2
+        const string Script = @"click Create new character
 click Male
-wait 2
 type 1 Josiah
-wait 1
 click Create character
-wait 3
 click Josiah
-wait 2
 click Step Inside
-wait 10
-click Settings
-wait 1
-click Camera
-wait 1
-click Off · Automatically follow
-wait 1
-click Done
-wait 1
-press S 0.28
-press Q 3.788
-press W 4.068
-wait 3
+see HP 100 / 100
+walkto 0 -2
+walkto -20 -2
+walkto -20 20
+see [label] Speak to Ashton
 print
-press S 4.068
-press E 7.860
-press S 4.076
-press Q 0.284
-wait 2
+walkto -20 -23.5
+walkto 20 -23.5
 click Restore your home
-wait 3
+see [label] Mend the floor
+see [label] 50 / 20 coins   ·   2 / 1 wood
+see [label] Your home · Restoration
 print
 click Restore
-wait 3
+see [label] Saved to your Keeper’s home.
+see [label] Restored
 print
 click ×
-wait 1
 clickobject Storage cabinet
-wait 3
 click Select all
-wait 1
 click Store selected
-wait 3
+see [label] 6 / 40 cabinet spaces
+see [label] Selected items transferred.
 print
 click Select all
-wait 1
 click ← Withdraw selected
-wait 3
+see [label] 0 / 40 cabinet spaces
+see [label] Selected items transferred.
 print
 click ×
-wait 1
-press E 1.894
-press W 10.038
-wait 1
+walkto 24 -23.5
+walkto 30 30
+see [label] 0 / 100
 print
-wait 45
+see [button] Inspect loot\n[button] Inspect loot
 print
-press S 0.5
-wait 1
+walkto 30 29
 clickobject deer [deer-meadow-0]
-wait 1
+see [button] Collect loot
 print
 click Collect loot
-wait 5
-print
+see +1 Bones
 press B
-wait 2
+see [label] Coins
 print
 press Escape
-wait 1
 click Settings
 click Quit
-wait 4
 click Quit Game
 ";
 
         static readonly Lazy<GameRun> Town = new Lazy<GameRun>(() =>
-            GameRun.Play(GameRun.SignIn("wild" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script, 300));
+            GameRun.Play(GameRun.SignIn("wild" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script, 600));
 
         static string Screen(int index)
         {
@@ -143,7 +122,7 @@ click Quit Game
             Assert.Contains("[label] Loot\n", Screen(7));
             Assert.Contains("[button] Collect loot", Screen(7));
             // The new Keeper's four stacks (wood, scrap, pelt, fiber) and the deer's meat, hide and bones.
-            Assert.Equal(7, BagCounts(Screen(9)).Length);
+            Assert.Equal(7, BagCounts(Screen(8)).Length);
         }
     }
 }

@@ -5,13 +5,13 @@ namespace Veldador.Tests
 {
     // The workshop benches as a player reaches them in town: a new Keeper steps inside, walks to each
     // bench (restoration (6,0,0), mechanical (6,0,3), electrical (6,0,6), the occult bench object at
-    // (6,0,9); each is used from the gap north of it) and clicks it. One game run serves every test.
+    // (6,0,9); each is used from the gap north of it, facing -z) and clicks it. One game run serves every test.
     [Collection("Game")]
     public class WorkshopTests
     {
         const string Occult = "object-ef3a4bc1-e4f6-422c-abd0-a16982a8c0b8";
 
-        static readonly Lazy<GameRun> Benches = new Lazy<GameRun>(() => GameRun.Play(Script(), 180));
+        static readonly Lazy<GameRun> Benches = new Lazy<GameRun>(() => GameRun.Play(Script(), 600));
 
         static string Script()
         {
@@ -19,30 +19,30 @@ namespace Veldador.Tests
             return GameRun.SignIn(user) +
                 GameRun.NewJosiah +
                 // The view turns with the Keeper only when it follows behind; the script cannot drag to look.
-                "click Settings\nwait 1\nclick Camera\nwait 1\nclick Off · Automatically follow\nwait 1\nclick Done\nwait 1\n" +
-                // Strafe to x 3.5, walk to z 1.6, turn to face the benches (-z), strafe into the gap.
-                "press E 0.66\nwait 0.2\npress W 0.3\nwait 0.2\npress D 1.35\nwait 0.2\npress Q 0.47\nwait 0.5\n" +
-                "clickobject Restoration Workbench\nwait 2\nprint\n" +
-                "click Begin practice\nwait 3\nprint\nclick Learn later\nwait 0.5\n" +
-                NextBench() +
+                "click Settings\nclick Camera\nclick Off · Automatically follow\nclick Done\n" +
+                // To x 3.5 and z 1.5, turn to face the benches (-z), into the gap.
+                "walkto 3.5 1.5\nface 180\nwalkto 6 1.5\n" +
+                "clickobject Restoration Workbench\nsee [label] Restoration · Know your tools\nprint\n" +
+                "click Begin practice\nsee [label] ✓ Tools inspected\nsee [label] Progress saved.\nsee [label] Spout\nprint\nclick Learn later\n" +
+                NextBench(4.5) +
                 // From the Tailoring gap the restoration bench is in sight but out of reach.
-                "clickobject Restoration Workbench\nwait 1\nprint\n" +
-                "clickobject Tailoring Workbench\nwait 2\nprint\nclick Learn later\nwait 0.5\n" +
-                NextBench() + "clickobject Alchemy Workbench\nwait 2\nprint\nclick Learn later\nwait 0.5\n" +
-                NextBench() + "clickobject " + Occult + "\nwait 2\nprint\nclick Learn later\nwait 0.5\n" +
-                "click Settings\nclick Quit\nwait 4\nclick Quit Game\n";
+                "clickobject Restoration Workbench\nsee [label] Move closer to Restoration Workbench\nprint\n" +
+                "clickobject Tailoring Workbench\nsee [label] Tailoring · Know your tools\nprint\nclick Learn later\n" +
+                NextBench(7.5) + "clickobject Alchemy Workbench\nsee [label] Alchemy · Know your tools\nprint\nclick Learn later\n" +
+                NextBench(10.5) + "clickobject " + Occult + "\nsee [label] Lapidary · Know your tools\nprint\nclick Learn later\n" +
+                "click Settings\nclick Quit\nclick Quit Game\n";
         }
 
-        // Facing -z: strafe out to x 3.5, back 3 m along the row, strafe into the next gap.
-        static string NextBench() => "press E 0.47\nwait 0.2\npress S 0.57\nwait 0.2\npress Q 0.47\nwait 0.5\n";
+        // Facing -z: out to x 3.5, along the row to the next gap at z, into the gap.
+        internal static string NextBench(double z) => FormattableString.Invariant($"walkto 3.5 {z - 3}\nwalkto 3.5 {z}\nwalkto 6 {z}\n");
 
-        // The request book (-6,0,0): strafe west against the book, step back until it stands in front, take its request.
+        // The request book (-6,0,0): stand 1.8 m south of it, facing it, and take its request.
         static readonly Lazy<GameRun> Book = new Lazy<GameRun>(() => GameRun.Play(
             GameRun.SignIn("book" + Guid.NewGuid().ToString("N").Substring(0, 8)) +
             GameRun.NewJosiah +
-            "press Q 1.5\npress S 0.3\nwait 1\nclickobject commission-book\nwait 3\nprint\n" +
-            "click The Mill's Hook\nwait 2\nclick Accept request\nwait 3\nprint\n" +
-            "press Escape\nwait 1\nclick Settings\nclick Quit\nwait 4\nclick Quit Game\n", 120));
+            "walkto -6 -1.8\nclickobject commission-book\nsee [button] Accept All (1)\nprint\n" +
+            "click The Mill's Hook\nclick Accept request\nsee [label] No requests available right now.\nsee [label] Mend the mill's hook\nsee [label] Tracked quests (1/5)\nprint\n" +
+            "press Escape\nclick Settings\nclick Quit\nclick Quit Game\n", 300));
 
         static GameRun Run(Lazy<GameRun> which = null)
         {

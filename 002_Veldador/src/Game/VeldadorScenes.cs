@@ -70,6 +70,8 @@ namespace Veldador.Game
             region.levelBand = UnityWildlifeRegion.LevelBand.Levels1To15;
 
             var body = Place("Keeper", Vector3.zero);
+            // Layer 2 (Ignore Raycast): the game's own casts (camera, footing, lantern) leave the Keeper's body out.
+            body.layer = 2;
             var controller = body.AddComponent<CharacterController>();
             controller.center = Vector3.up * .9f; controller.height = 1.8f; controller.radius = .3f;
             var player = body.AddComponent<DesktopPlayer>();

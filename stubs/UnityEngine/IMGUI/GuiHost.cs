@@ -28,7 +28,7 @@ namespace UnityEngine
             internal float ScaleY = 1f;
         }
 
-        static IReadOnlyList<Item> last = new List<Item>();
+        static IReadOnlyList<Item> last = new List<Item>(), before = new List<Item>();
         static readonly Queue<Event> queue = new Queue<Event>();
 
         internal static IReadOnlyList<Item> Screen => last;
@@ -78,6 +78,7 @@ namespace UnityEngine
             }
             int field = 0;
             foreach (var item in items) if (item.Kind == "field") item.FieldNumber = ++field;
+            before = last;
             last = items;
         }
 
@@ -109,11 +110,12 @@ namespace UnityEngine
         static Item Find(Func<Item, bool> match, string text) =>
             last.FirstOrDefault(i => match(i) && i.Text == text) ?? last.FirstOrDefault(i => match(i) && i.Text.StartsWith(text, StringComparison.Ordinal));
 
+        // A control is clicked once it stands still: drawn at the same place in the last two passes, as a player sees it.
         internal static bool Click(string text)
         {
             if (text == null) return false;
             var item = Find(i => i.Enabled && (i.Kind == "button" || i.Kind == "toggle"), text);
-            if (item == null || !Reach(item, out var point)) return false;
+            if (item == null || !before.Any(i => i.Kind == item.Kind && i.Text == item.Text && i.Rect == item.Rect) || !Reach(item, out var point)) return false;
             InputHost.ClickAt(point);
             return true;
         }
