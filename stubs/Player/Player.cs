@@ -66,7 +66,7 @@ namespace Player
     }
 
     // One step a line: wait N | click TEXT | type N TEXT | press KEY [N] | pad BUTTON [N] | clickobject NAME | see TEXT
-    // | walkto X Z | face DEGREES | print; a step followed by "until TEXT" is taken again each frame until TEXT shows.
+    // | walkto X Z | face DEGREES | where NAME | print; a step followed by "until TEXT" is taken again each frame until TEXT shows.
     // A click waits up to 40 seconds for its control to appear; press and pad hold for N seconds (one frame by default).
     // see, walkto and face wait up to 120 seconds for what they name (a text on the screen, the Keeper's place or heading).
     internal sealed class Script
@@ -115,6 +115,7 @@ namespace Player
                     Hold(rest, now, name => InputHost.SetButton((GamepadButton)Enum.Parse(typeof(GamepadButton), name, true), true), name => InputHost.SetButton((GamepadButton)Enum.Parse(typeof(GamepadButton), name, true), false));
                     break;
                 case "clickobject": done = ClickObject(rest, now); break;
+                case "where": Console.WriteLine("--- where ---\n" + rest + " " + Where(rest) + "\n--- end ---"); break;
                 default: Console.Error.WriteLine("Unknown input step: " + line); break;
             }
             // A step with "until TEXT" is taken again each frame until TEXT shows.
@@ -181,6 +182,13 @@ namespace Player
             down(parts[0]);
             busyUntil = now + (parts.Length > 1 ? float.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture) : 0f);
             release = () => up(parts[0]);
+        }
+
+        // Where the named object stands in the world, or that it is not there.
+        static string Where(string name)
+        {
+            GameObject target = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include).Select(t => t.gameObject).FirstOrDefault(g => g.name == name);
+            return target == null ? "nowhere" : (target.activeInHierarchy ? "at " : "hidden at ") + target.transform.position.ToString("F2");
         }
 
         // A mouse click on the object through the main camera, as the player's own click.

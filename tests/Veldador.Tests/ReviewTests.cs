@@ -14,6 +14,7 @@ namespace Veldador.Tests
         [InlineData("-bat-map-review", "BatMapReview/result.txt")]
         [InlineData("-filtered-map-review", "FilteredMapReview/result.txt")]
         [InlineData("-veldador-render-check", "RenderingCheck/coat.png")]
+        [InlineData("-veldador-render-check -tree-render-check", "RenderingCheck-tree/coat.png")]
         public void ReviewRunsToItsEndAndQuits(string flag, string file)
         {
             GameRun run = GameRun.Play("", 60, flag);

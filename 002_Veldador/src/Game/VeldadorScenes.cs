@@ -1,4 +1,6 @@
+using System.Linq;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Veldador.Prototype;
 using Veldador.Workshop;
 
@@ -13,10 +15,20 @@ namespace Veldador.Game
     {
         public static readonly string[] Names = { "VeldadorStart", "VeldadorTown", "VeldadorCinderHollows" };
 
+        // The town is the active scene once it has loaded, so what the game makes with new GameObject lands in it;
+        // what its objects made while it loaded (in Awake and OnEnable) went to the start scene and moves to the town.
+        static GameObject[] startRoots = new GameObject[0];
+        static VeldadorScenes() => SceneManager.sceneLoaded += (scene, mode) =>
+        {
+            if (scene.name != "VeldadorTown") return;
+            SceneManager.SetActiveScene(scene);
+            foreach (var root in SceneManager.GetSceneByName("VeldadorStart").GetRootGameObjects().Except(startRoots)) SceneManager.MoveGameObjectToScene(root, scene);
+        };
+
         public static void Build(string scene)
         {
             if (scene == "VeldadorStart") BuildStart();
-            else if (scene == "VeldadorTown") BuildTown();
+            else if (scene == "VeldadorTown") { startRoots = SceneManager.GetSceneByName("VeldadorStart").GetRootGameObjects(); BuildTown(); }
             else if (scene == "VeldadorCinderHollows") BuildCave();
         }
 
@@ -48,6 +60,8 @@ namespace Veldador.Game
             return terrain;
         }
 
+        static TreePrototype[] Trees() => new[] { new TreePrototype { prefab = Resources.Load<GameObject>("World/tree") } };
+
         static void BuildStart()
         {
             var backdrop = Place("StartBackdrop", Vector3.zero).AddComponent<StartBackdrop>();
@@ -56,15 +70,20 @@ namespace Veldador.Game
             backdrop.view = view.AddComponent<Camera>();
             backdrop.keeperSpot = Place("Keeper spot", Vector3.zero, backdrop.transform).transform;
             Place("Moonlight", new Vector3(0, 10, 0)).AddComponent<Light>().type = LightType.Directional;
-            Ground("Start terrain", 20);
+            Ground("Start terrain", 20).terrainData.treePrototypes = Trees();
             var animals = Place("Start wildlife", new Vector3(-6, 0, -4)).AddComponent<StartWildlifeZone>();
             animals.species = CombatZone.Species.deer;
             animals.boundary = new[] { new Vector3(-3, 0, -3), new Vector3(3, 0, -3), new Vector3(3, 0, 3), new Vector3(-3, 0, 3) };
+            Sign("Welcome sign", new Vector3(1.5f, 0, -1), "WELCOME BACK");
         }
 
         static void BuildTown()
         {
-            Ground("Town terrain", 100);
+            var trees = Ground("Town terrain", 100).terrainData;
+            trees.treePrototypes = Trees();
+            // A stand south of the wolf's zone (-40, 0, 40) and one tree by the meadow.
+            trees.treeInstances = new[] { new Vector3(-40, 0, 10), new Vector3(-37, 0, 12), new Vector3(-43, 0, 12), new Vector3(20, 0, 30) }
+                .Select(p => new TreeInstance { position = new Vector3((p.x + 100) / 200, 0, (p.z + 100) / 200), widthScale = 1 }).ToArray();
             Place("Sun", new Vector3(0, 50, 0)).AddComponent<Light>().type = LightType.Directional;
             var region = Place("Town region", Vector3.zero).AddComponent<UnityWildlifeRegion>();
             region.levelBand = UnityWildlifeRegion.LevelBand.Levels1To15;
@@ -105,9 +124,9 @@ namespace Veldador.Game
             book.AddComponent<WorkshopRequestAnchor>();
             Block("Book stand", book.transform, new Vector3(.6f, 1f, .4f));
             Solid("Hat shelf", new Vector3(-6, 0, 3), new Vector3(1f, 1.6f, .5f)).AddComponent<ApparelDisplay>().sku = "tall-top-hat";
-            var bell = Solid("Town bell", new Vector3(0, 0, -12), new Vector3(1f, 2.5f, 1f)).AddComponent<BellRoadStop>();
-            bell.stopId = "bell-town-square"; bell.stopName = "Town Square";
-            bell.arrival = Place("Bell arrival", new Vector3(0, 0, 2), bell.transform).transform;
+            Solid("Harness shelf", new Vector3(-8, 0, 3), new Vector3(1f, 1.6f, .5f)).AddComponent<ApparelDisplay>().sku = "pet-harness";
+            Bell("Town bell", new Vector3(0, 0, -12), "bell-town-square", "Town Square");
+            Bell("Mill bell", new Vector3(-14, 0, -12), "bell-mill-lane", "Mill Lane");
             var grill = Solid("Grill", new Vector3(12, 0, -6), new Vector3(1f, 1f, .7f)).AddComponent<CookingGrill>();
             grill.SetIdentity("grill-00000000000000000000000000000001", "");
             grill.SetEffectModel(Block("Grill body", grill.transform, new Vector3(1f, 1f, .7f)).transform);
@@ -125,7 +144,6 @@ namespace Veldador.Game
             portal.returnPoint = Place("Cave return", new Vector3(0, 0, -3), portal.transform).transform;
             var zone = Place("Keeper's home grounds", new Vector3(20, 0, -20)).AddComponent<LocationZone>();
             zone.placeName = "The Keeper's Home"; zone.size = new Vector2(12, 12); zone.playerRegion = region;
-            Sign("Welcome sign", new Vector3(2, 0, 2), "WELCOME BACK");
             Sign("Home sign", new Vector3(18, 0, -13), "THE KEEPER'S HOME");
             Home(new Vector3(20, 0, -20));
             Place("Slinkys House", new Vector3(14, 0, -24));
@@ -135,13 +153,23 @@ namespace Veldador.Game
             Prop("fountain-water", fountain.transform, PrimitiveType.Cylinder);
             Prop("Fountain stone", fountain.transform, PrimitiveType.Cylinder).transform.localScale = new Vector3(1, 2, 1);
             var water = Prop("flowing-town-water", null, PrimitiveType.Plane);
-            water.transform.position = new Vector3(-30, -.2f, 0);
+            // A pond 2.5 m deep over the ground, to swim in; water is not solid.
+            water.transform.position = new Vector3(-30, 2.5f, 0);
+            Object.Destroy(water.GetComponent<Collider>());
             water.GetComponent<Renderer>().sharedMaterial = new Material(Resources.Load<Shader>("World/FlowingWater"));
             var clock = Place("town-hall-clock", new Vector3(-8, 6, 12));
             Place("Hour hand", Vector3.zero, Place("Hour pivot", new Vector3(0, 0, .065f), clock.transform).transform);
             Place("Minute hand", Vector3.zero, Place("Minute pivot", new Vector3(0, 0, .075f), clock.transform).transform);
             Place("Rotating_mill_sails", new Vector3(-30, 8, -30));
             Place("Deer meadow", new Vector3(30, 0, 30)).AddComponent<UnityWildlifeRegion>().size = new Vector2(24, 24);
+            Solid("Cliff", new Vector3(-30, 0, 20), new Vector3(8, 10, 2)).AddComponent<ClimbableCliff>();
+        }
+
+        static void Bell(string name, Vector3 position, string id, string stopName)
+        {
+            var bell = Solid(name, position, new Vector3(1f, 2.5f, 1f)).AddComponent<BellRoadStop>();
+            bell.stopId = id; bell.stopName = stopName;
+            bell.arrival = Place("Bell arrival", new Vector3(0, 0, 2), bell.transform).transform;
         }
 
         static void Sign(string name, Vector3 position, string text)

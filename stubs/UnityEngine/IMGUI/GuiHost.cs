@@ -157,8 +157,18 @@ namespace UnityEngine
                 string shown = item.Kind == "slider" || item.Kind == "field" ? item.Value : item.Text;
                 text.Append('[').Append(string.Join(" ", tags)).Append("] ").Append((shown ?? "").Replace("\r", "").Replace("\n", " / ")).Append('\n');
             }
+            // World text (a TextMesh) that an enabled camera has in view, as a player reads it on screen.
+            foreach (var mesh in Object.FindObjectsByType<TextMesh>())
+            {
+                var renderer = mesh.GetComponent<Renderer>();
+                if (string.IsNullOrWhiteSpace(mesh.text) || renderer == null || !renderer.enabled) continue;
+                if (Camera.allCameras.Any(c => c.enabled && InView(c.WorldToViewportPoint(mesh.transform.position))))
+                    text.Append("[text] ").Append(mesh.text.Replace("\r", "").Replace("\n", " / ")).Append('\n');
+            }
             return text.ToString();
         }
+
+        static bool InView(Vector3 viewport) => viewport.z > 0f && viewport.x >= 0f && viewport.x <= 1f && viewport.y >= 0f && viewport.y <= 1f;
     }
 
     internal sealed class GuiOwner

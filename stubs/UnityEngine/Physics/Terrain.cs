@@ -236,6 +236,8 @@ namespace UnityEngine
             return best;
         }
 
+        const float Touch = 1e-3f;
+
         // Marches along the ray in half-cell steps until the sphere's bottom passes below the surface, then bisects.
         internal override bool Cast(Vector3 origin, Vector3 direction, float radius, float maxDistance, out RaycastHit hit)
         {
@@ -255,8 +257,8 @@ namespace UnityEngine
                 float h = Surface(d, corner, p.x, p.z);
                 return float.IsNaN(h) ? float.PositiveInfinity : p.y - radius - h;
             }
-            // A start under the surface is inside the ground.
-            if (Gap(0f) <= 0f || Gap(from) <= 0f) return false;
+            // A start under the surface is inside the ground; one touching it (as a controller with no step height stands) hits at once.
+            if (Gap(0f) < -Touch || Gap(from) < -Touch) return false;
             float horizontal = new Vector2(direction.x, direction.z).magnitude;
             float step = Math.Max(d.Cell * 0.5f, Math.Min(to - from, d.Cell * 0.5f / Math.Max(horizontal, 1e-3f)));
             float previous = from;

@@ -1,0 +1,115 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Veldador.Tests
+{
+    // The town as the start builds it, reached by a new Keeper: the welcome sign on the Keeper screen,
+    // the view behind the Keeper, the music, the harness shelf (-8,0,3), the pond over (-30,0,0) and the
+    // deer meadow (30,0,30). One game run.
+    [Collection("Game")]
+    public class TownTests
+    {
+        const string Script = @"click Create new character
+click Male
+type 1 Josiah
+click Create character
+click Josiah
+see [text] Welcome Back Josiah
+print
+click Step Inside
+see [label] HP 100 / 100
+see [text] 0
+print
+where Keeper
+where Main Camera
+click Settings
+click Audio
+see [label] Playing: Town theme
+print
+click Done
+walkto -8 1.6
+clickobject Harness shelf
+see [label] Dog harness
+see Fits
+print
+press Escape
+walkto -20 -2
+walkto -30 0
+where Keeper
+press Space 3
+where Keeper
+press LeftCtrl 4
+where Keeper
+walkto -24 0
+walkto -24 24
+walkto 24 30
+walkto 30 30
+see [label] Preparing to attack
+where Combat ground sigil - shared footprint
+where Keeper
+click Settings
+click Quit
+click Quit Game
+";
+
+        static readonly Lazy<GameRun> Town = new Lazy<GameRun>(() =>
+            GameRun.Play(GameRun.SignIn("town" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script, 600));
+
+        static GameRun Run()
+        {
+            GameRun run = Town.Value;
+            Assert.DoesNotContain("Exception", run.Errors);
+            Assert.DoesNotContain("Input step not possible", run.Errors);
+            Assert.Equal(0, run.ExitCode);
+            return run;
+        }
+
+        // Where the run's where steps found the named object, in order.
+        static float[][] Places(string name)
+        {
+            MatchCollection found = Regex.Matches(Run().Output, Regex.Escape(name) + @" at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)");
+            var places = new float[found.Count][];
+            for (int i = 0; i < found.Count; i++)
+                places[i] = new[] { 1, 2, 3 }.Select(g => float.Parse(found[i].Groups[g].Value, CultureInfo.InvariantCulture)).ToArray();
+            return places;
+        }
+
+        [Fact]
+        public void TheKeeperScreensSignWelcomesTheKeeperBack() => Assert.Contains("[text] Welcome Back Josiah", Run().Screens[0]);
+
+        [Fact]
+        public void TheViewStandsBehindTheKeeperAndSeesTheStoneBehindHim()
+        {
+            // The Keeper steps inside at (0,0,0) facing +z; the resurrection stone (3,0,-3) shows its count.
+            Assert.True(Places("Main Camera")[0][2] < Places("Keeper")[0][2] - 4);
+            Assert.Contains("[text] 0", Run().Screens[1]);
+        }
+
+        [Fact]
+        public void SettingsPlayTheTownMusic() => Assert.Contains("[label] Playing: Town theme", Run().Screens[2]);
+
+        [Fact]
+        public void TheHarnessShelfShowsWhatItFits() => Assert.Contains("[label] Dog harness", Run().Screens[3]);
+
+        [Fact]
+        public void SwimsInThePondAndDivesToItsFloor()
+        {
+            float[][] keeper = Places("Keeper");
+            // Standing in the pond, swimming up to just under the surface (2.5), diving back to the ground.
+            Assert.InRange(keeper[1][1], -0.05f, 0.1f);
+            Assert.InRange(keeper[2][1], 0.5f, 1.3f);
+            Assert.InRange(keeper[3][1], -0.05f, 0.1f);
+        }
+
+        [Fact]
+        public void TheCombatRingShowsOnTheGroundOfTheFight()
+        {
+            // The ring the game makes with new GameObject lands in the town, not under the hidden start stage.
+            float[] ring = Places("Combat ground sigil - shared footprint")[0], keeper = Places("Keeper")[4];
+            Assert.InRange(Math.Abs(ring[0] - keeper[0]) + Math.Abs(ring[2] - keeper[2]), 0f, 8f);
+        }
+    }
+}
