@@ -7,8 +7,8 @@ using Xunit;
 namespace Veldador.Tests
 {
     // The town as the start builds it, reached by a new Keeper: the welcome sign on the Keeper screen,
-    // the view behind the Keeper, the music, the harness shelf (-8,0,3), the pond over (-30,0,0) and the
-    // deer meadow (30,0,30). One game run.
+    // the view behind the Keeper, the music, the harness shelf (-8,0,3), the two Bell Roads bells (0,0,-12)
+    // and (-14,0,-12), the pond over (-30,0,0) and the deer meadow (30,0,30). One game run.
     [Collection("Game")]
     public class TownTests
     {
@@ -36,6 +36,23 @@ see [label] Dog harness
 see Fits
 print
 press Escape
+walkto 1.5 1.6
+walkto 0 -14
+clickobject Town bell
+see [label] Ring another church bell in person
+press Escape
+walkto -14 -14
+clickobject Mill bell
+see [label] Select a gold bell
+pad DpadDown
+wait 0.3
+pad DpadDown
+see [button] Town Square
+pad South
+see [button] Travel
+click Travel
+see [label] You arrive by the Bell Road.
+where Keeper
 walkto -20 -2
 walkto -30 0
 where Keeper
@@ -61,7 +78,10 @@ click Quit Game
         static GameRun Run()
         {
             GameRun run = Town.Value;
-            Assert.DoesNotContain("Exception", run.Errors);
+            // The pad's pointer mode (ControllerPointer) calls Windows' user32, which Mono on Linux has not:
+            // its exceptions are the only ones.
+            Assert.Equal(Regex.Matches(run.Errors, "^Exception: ", RegexOptions.Multiline).Count,
+                Regex.Matches(run.Errors, "^Exception: System.EntryPointNotFoundException: GetForegroundWindow", RegexOptions.Multiline).Count);
             Assert.DoesNotContain("Input step not possible", run.Errors);
             Assert.Equal(0, run.ExitCode);
             return run;
@@ -95,20 +115,29 @@ click Quit Game
         public void TheHarnessShelfShowsWhatItFits() => Assert.Contains("[label] Dog harness", Run().Screens[3]);
 
         [Fact]
+        public void TravelsAlongTheBellRoadToTheOtherRungBell()
+        {
+            // Both bells rung, the mill bell's road (chosen with the pad) takes the Keeper to the town bell (0,0,-12).
+            float[] arrived = Places("Keeper")[1];
+            Assert.InRange(arrived[0], -1.5f, 1.5f);
+            Assert.InRange(arrived[2], -12f, -9f);
+        }
+
+        [Fact]
         public void SwimsInThePondAndDivesToItsFloor()
         {
             float[][] keeper = Places("Keeper");
             // Standing in the pond, swimming up to just under the surface (2.5), diving back to the ground.
-            Assert.InRange(keeper[1][1], -0.05f, 0.1f);
-            Assert.InRange(keeper[2][1], 0.5f, 1.3f);
-            Assert.InRange(keeper[3][1], -0.05f, 0.1f);
+            Assert.InRange(keeper[2][1], -0.05f, 0.1f);
+            Assert.InRange(keeper[3][1], 0.5f, 1.3f);
+            Assert.InRange(keeper[4][1], -0.05f, 0.1f);
         }
 
         [Fact]
         public void TheCombatRingShowsOnTheGroundOfTheFight()
         {
             // The ring the game makes with new GameObject lands in the town, not under the hidden start stage.
-            float[] ring = Places("Combat ground sigil - shared footprint")[0], keeper = Places("Keeper")[4];
+            float[] ring = Places("Combat ground sigil - shared footprint")[0], keeper = Places("Keeper")[5];
             Assert.InRange(Math.Abs(ring[0] - keeper[0]) + Math.Abs(ring[2] - keeper[2]), 0f, 8f);
         }
     }

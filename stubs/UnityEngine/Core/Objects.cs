@@ -64,7 +64,8 @@ namespace UnityEngine
                     if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
                     if (t.gameObject is T go) yield return go;
                     foreach (Component c in t.gameObject.components.ToArray())
-                        if (c is T found && Alive(c) && (includeInactive || !(c is Behaviour b) || b.enabled)) yield return found;
+                        // A disabled component on an active object is found, as in Unity; only inactive objects are left out.
+                        if (c is T found && Alive(c)) yield return found;
                 }
             }
         }
