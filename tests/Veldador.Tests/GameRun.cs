@@ -17,8 +17,8 @@ namespace Veldador.Tests
         // The printed screens, in order.
         internal string[] Screens => Output.Split(new[] { "--- screen ---" }, StringSplitOptions.None).Skip(1).Select(s => s.Split(new[] { "--- end ---" }, StringSplitOptions.None)[0]).ToArray();
 
-        static readonly string Root = FindRoot();
-        static readonly string Configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
+        internal static readonly string Root = FindRoot();
+        internal static readonly string Configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
 
         static string FindRoot()
         {
