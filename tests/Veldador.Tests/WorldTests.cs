@@ -71,8 +71,7 @@ see [button] Food\n[label] 2\n[label] 3
 print
 click ×
 walkto -10 -13
-clickobject Collect wood [patch-wood]
-see +1 Wood
+clickobject Collect wood [patch-wood] until +1 Wood
 click Inventory
 click Items
 see [button] Food\n[label] 3\n[label] 3
@@ -95,8 +94,7 @@ click Drop selected item
 see [label] Dropped for anyone in this town to collect.
 print
 press Escape
-clickobject Collect armor [drop:
-see +1 Tall top hat
+clickobject Collect armor [drop: until +1 Tall top hat
 click Your Keeper
 click Hat
 see [label] Picked up and saved.
