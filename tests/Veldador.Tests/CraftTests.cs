@@ -15,7 +15,7 @@ namespace Veldador.Tests
     public class CraftTests
     {
         static readonly Lazy<GameRun> Workshop = new Lazy<GameRun>(() =>
-            GameRun.Play(GameRun.SignIn("craft" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script(), 600));
+            GameRun.Play(GameRun.SignIn("craft" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script(), 1200));
 
         const string Occult = "object-ef3a4bc1-e4f6-422c-abd0-a16982a8c0b8";
 

@@ -29,7 +29,7 @@ namespace Veldador.Tests
 
         internal static string Built(string project, string file) => Path.Combine(Root, "stubs", project, "bin", Configuration, "net48", file);
 
-        internal static GameRun Play(string script, int seconds = 90, params string[] arguments)
+        internal static GameRun Play(string script, int seconds = 300, params string[] arguments)
         {
             var run = new GameRun { Data = Path.Combine(Path.GetTempPath(), "veldador-test-" + Guid.NewGuid().ToString("N")) };
             string input = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");

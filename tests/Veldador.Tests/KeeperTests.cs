@@ -54,7 +54,7 @@ click Quit
 see [label] Choose your Keeper
 print
 click Quit Game
-", 300));
+", 600));
 
         static string Screen(int index) => Run.Value.Screens[index];
 

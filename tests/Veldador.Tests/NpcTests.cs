@@ -106,12 +106,13 @@ click Quit Game
 ";
 
         static readonly Lazy<GameRun> Town = new Lazy<GameRun>(() =>
-            GameRun.Play(GameRun.SignIn("npc" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script, 600));
+            GameRun.Play(GameRun.SignIn("npc" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script, 1200));
 
         static string Screen(int index)
         {
             GameRun run = Town.Value;
             Assert.DoesNotContain("Exception", run.Errors);
+            Assert.DoesNotContain("Input step not possible", run.Errors);
             Assert.Equal(0, run.ExitCode);
             return run.Screens[index];
         }

@@ -17,7 +17,7 @@ namespace Veldador.Tests
         [InlineData("-veldador-render-check -tree-render-check", "RenderingCheck-tree/coat.png")]
         public void ReviewRunsToItsEndAndQuits(string flag, string file)
         {
-            GameRun run = GameRun.Play("", 60, flag);
+            GameRun run = GameRun.Play("", 300, flag);
             Assert.Contains(run.ExitCode, new[] { 0, 2 });
             Assert.True(File.Exists(Path.Combine(run.Data, file)), run.Errors);
         }

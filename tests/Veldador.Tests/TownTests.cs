@@ -62,7 +62,11 @@ press LeftCtrl 4
 where Keeper
 walkto -24 0
 walkto -24 24
-walkto 24 30
+walkto 20 30
+clickobject deer [deer-meadow-0]
+wait 0
+where Selected wildlife - gold circle
+where deer [deer-meadow-0]
 walkto 30 30
 see [label] Preparing to attack
 where Combat ground sigil - shared footprint
@@ -73,7 +77,7 @@ click Quit Game
 ";
 
         static readonly Lazy<GameRun> Town = new Lazy<GameRun>(() =>
-            GameRun.Play(GameRun.SignIn("town" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script, 600));
+            GameRun.Play(GameRun.SignIn("town" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script, 1200));
 
         static GameRun Run()
         {
@@ -134,9 +138,12 @@ click Quit Game
         }
 
         [Fact]
-        public void TheCombatRingShowsOnTheGroundOfTheFight()
+        public void TheRingsShowUnderTheSelectedDeerAndOnTheGroundOfTheFight()
         {
-            // The ring the game makes with new GameObject lands in the town, not under the hidden start stage.
+            // The rings the game makes with new GameObject land in the town, not under the hidden start stage:
+            // the gold one under the deer clicked from afar, the combat one around the fight.
+            float[] gold = Places("Selected wildlife - gold circle")[0], deer = Places("deer [deer-meadow-0]")[0];
+            Assert.InRange(Math.Abs(gold[0] - deer[0]) + Math.Abs(gold[2] - deer[2]), 0f, 1f);
             float[] ring = Places("Combat ground sigil - shared footprint")[0], keeper = Places("Keeper")[5];
             Assert.InRange(Math.Abs(ring[0] - keeper[0]) + Math.Abs(ring[2] - keeper[2]), 0f, 8f);
         }

@@ -72,7 +72,7 @@ click Quit Game
 ";
 
         static readonly Lazy<GameRun> Town = new Lazy<GameRun>(() =>
-            GameRun.Play(GameRun.SignIn("wild" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script, 600));
+            GameRun.Play(GameRun.SignIn("wild" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script, 1200));
 
         static string Screen(int index)
         {

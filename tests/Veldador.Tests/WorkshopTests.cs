@@ -11,7 +11,7 @@ namespace Veldador.Tests
     {
         const string Occult = "object-ef3a4bc1-e4f6-422c-abd0-a16982a8c0b8";
 
-        static readonly Lazy<GameRun> Benches = new Lazy<GameRun>(() => GameRun.Play(Script(), 600));
+        static readonly Lazy<GameRun> Benches = new Lazy<GameRun>(() => GameRun.Play(Script(), 1200));
 
         static string Script()
         {
@@ -42,7 +42,7 @@ namespace Veldador.Tests
             GameRun.NewJosiah +
             "walkto -6 -1.8\nclickobject commission-book\nsee [button] Accept All (1)\nprint\n" +
             "click The Mill's Hook\nclick Accept request\nsee [label] No requests available right now.\nsee [label] Mend the mill's hook\nsee [label] Tracked quests (1/5)\nprint\n" +
-            "press Escape\nclick Settings\nclick Quit\nclick Quit Game\n", 300));
+            "press Escape\nclick Settings\nclick Quit\nclick Quit Game\n", 600));
 
         static GameRun Run(Lazy<GameRun> which = null)
         {

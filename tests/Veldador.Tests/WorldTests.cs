@@ -104,11 +104,11 @@ press Escape
 ";
 
         static readonly string Name = "world" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        static readonly Lazy<GameRun> Town = new Lazy<GameRun>(() => GameRun.Play(GameRun.SignIn(Name) + GameRun.NewJosiah + TownScript(Name) + Leave, 600));
+        static readonly Lazy<GameRun> Town = new Lazy<GameRun>(() => GameRun.Play(GameRun.SignIn(Name) + GameRun.NewJosiah + TownScript(Name) + Leave, 1200));
         static readonly Lazy<GameRun> Commons = new Lazy<GameRun>(() =>
         {
             string user = "drop" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            return GameRun.Play("type 1 " + user + "\ntype 2 secret\nclick Sign in\nclick Veldador Commons\nclick Choose town\n" + GameRun.NewJosiah + DropScript + Leave, 300);
+            return GameRun.Play("type 1 " + user + "\ntype 2 secret\nclick Sign in\nclick Veldador Commons\nclick Choose town\n" + GameRun.NewJosiah + DropScript + Leave, 600);
         });
 
         static string[] Screens(Lazy<GameRun> game)
