@@ -63,8 +63,7 @@ where Keeper
 walkto -24 0
 walkto -24 24
 walkto 20 30
-clickobject deer [deer-meadow-0]
-wait 0
+clickobject deer [deer-meadow-0] until Move closer and stop to attack.
 where Selected wildlife - gold circle
 where deer [deer-meadow-0]
 walkto 30 30
