@@ -223,9 +223,12 @@ namespace GameServer
 
         // ---- shared town membership ----
 
+        /// <summary>The one invited (not public) shared town the account owns or has joined.</summary>
+        private Town Belonging(Account account) => towns.Values.FirstOrDefault(t => !t.Id.StartsWith("own:") && !t.Public && t.Members.Contains(account.Id));
+
         private JObject Membership(Account account, string code = null, string recipient = null)
         {
-            var owned = towns.Values.FirstOrDefault(t => !t.Id.StartsWith("own:") && t.OwnerId == account.Id);
+            var owned = Belonging(account);
             var members = new JArray();
             foreach (var id in owned?.Members ?? Enumerable.Empty<string>())
             {
@@ -242,19 +245,20 @@ namespace GameServer
         private JObject ManageTown(Call call)
         {
             var account = SignedIn(call);
-            var owned = towns.Values.FirstOrDefault(t => !t.Id.StartsWith("own:") && t.OwnerId == account.Id);
+            var owned = Belonging(account);
             switch (call.Text("command"))
             {
                 case "create":
                     string name = (call.Text("name") ?? "").Trim();
                     if (name.Length == 0 || name.Length > 32) throw new ApiError(422, "Choose a town name of 1 to 32 characters.");
-                    if (owned != null) throw new ApiError(422, "You already own a town.");
+                    if (owned != null) throw new ApiError(422, "You already belong to a shared town.");
                     var created = new Town { Id = Next("town"), Name = name, OwnerId = account.Id };
                     created.Members.Add(account.Id);
                     towns.Add(created.Id, created);
                     return Membership(account);
                 case "join":
                     string code = (call.Text("code") ?? "").Trim();
+                    if (owned != null) throw new ApiError(422, "You already belong to a shared town.");
                     var invited = towns.Values.FirstOrDefault(t => t.Invites.TryGetValue(account.Username.ToLowerInvariant(), out var c) && c == code)
                         ?? throw new ApiError(422, "That invitation code is not valid for this account.");
                     invited.Invites.Remove(account.Username.ToLowerInvariant());
@@ -262,7 +266,7 @@ namespace GameServer
                     return Membership(account);
                 case "invite":
                 case "revoke":
-                    if (owned == null) throw new ApiError(403, "Only a town's owner manages its invitations.");
+                    if (owned?.OwnerId != account.Id) throw new ApiError(403, "Only a town's owner manages its invitations.");
                     string username = (call.Text("username") ?? "").Trim().ToLowerInvariant();
                     if (username.Length == 0) throw new ApiError(422, "Name the player to invite.");
                     if (call.Text("command") == "revoke") { owned.Invites.Remove(username); return Membership(account); }

@@ -32,9 +32,22 @@ namespace Veldador.Tests
             return new[] { ada.Result, bram.Result };
         });
 
-        static GameRun Run(int which)
+        // An owner creates a shared town and invites a second account, which joins with the code and chooses the town.
+        static readonly Lazy<GameRun[]> Invitation = new Lazy<GameRun[]>(() =>
         {
-            GameRun run = Runs.Value[which];
+            string owner = "owner" + Guid.NewGuid().ToString("N").Substring(0, 8), guest = "guest" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string start = "type 2 secret\nclick Sign in\nclick Town invitations\nclick Refresh membership\nsee Join a friend's town\n";
+            GameRun invited = GameRun.Play("type 1 " + owner + "\n" + start + "type 2 Hall " + owner + " until ] Hall " + owner + "\nclick Create shared town\nsee Friend's registered player tag\n" +
+                Type(guest) + "click Create invitation\nsee Invitation for " + guest + "\nprint\nclick Back to sign in\nclick Quit Game\n");
+            return new[] { invited, GameRun.Play("type 1 " + guest + "\n" + start + Type(Regex.Match(invited.Output, "[0-9a-f]{64}").Value) +
+                "click Join invited town\nsee Membership confirmed\nprint\nclick ×\nclick Hall " + owner + "\nclick Choose town\nsee Create new character\nprint\nclick Quit Game\n") };
+        });
+
+        static string Type(string text) => "type 1 " + text + " until ] " + text + "\n";
+
+        static GameRun Run(int which, Lazy<GameRun[]> runs = null)
+        {
+            GameRun run = (runs ?? Runs).Value[which];
             Assert.DoesNotContain("Exception", run.Errors);
             Assert.DoesNotContain("Input step not possible", run.Errors);
             Assert.Equal(0, run.ExitCode);
@@ -47,6 +60,14 @@ namespace Veldador.Tests
             Assert.Contains("[label] 1 / 10 online", Run(1).Screens[0]);
             Assert.Contains("[label] 0 / 10 online", Run(1).Screens[2]);
             Assert.Contains("[label] Choose your server", Run(1).Screens[2]);
+        }
+
+        [Fact]
+        public void ASecondAccountJoinsATownByItsInvitationCode()
+        {
+            Run(0, Invitation);
+            Assert.Matches(@"\[label disabled\] Hall owner\w+ · 2 / 10 members", Run(1, Invitation).Screens[0]);
+            Assert.Matches(@"\[label\] Choose your Keeper\n\[label\] Hall owner\w+\n", Run(1, Invitation).Screens[1]);
         }
 
         [Fact]
