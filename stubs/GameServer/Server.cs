@@ -113,12 +113,16 @@ namespace GameServer
         private readonly Dictionary<string, Town> towns = new Dictionary<string, Town>();
         private readonly Dictionary<string, Func<Call, JObject>> gets = new Dictionary<string, Func<Call, JObject>>();
         private readonly Dictionary<string, Func<Call, JObject>> posts = new Dictionary<string, Func<Call, JObject>>();
-        private readonly JObject quests, recipes, townData, rules; // the catalog in data/*.json
-        private int serial;
+        private readonly JObject recipes, townData, rules; // the catalog in data/*.json
+        private JObject quests;                            // data/quests.json, read again when it changes
+        private readonly string questFile;
+        private DateTime questsWritten;
+        private int serial, publication;
 
         internal Server(string data)
         {
-            quests = Load(data, "quests.json");
+            questFile = Path.Combine(data, "quests.json");
+            Publish();
             recipes = Load(data, "recipes.json");
             townData = Load(data, "town.json");
             rules = Load(data, "rules.json");
@@ -128,6 +132,16 @@ namespace GameServer
             RegisterCatalogs();
             RegisterCommands();
             RegisterTown();
+        }
+
+        /// <summary>Reads the quest file again when it has changed since, as a new publication.</summary>
+        private void Publish()
+        {
+            var written = File.GetLastWriteTimeUtc(questFile);
+            if (written == questsWritten) return;
+            quests = JObject.Parse(File.ReadAllText(questFile));
+            quests["publicationRevision"] = (++publication).ToString(CultureInfo.InvariantCulture);
+            questsWritten = written;
         }
 
         private static JObject Load(string folder, string name) =>
@@ -153,6 +167,7 @@ namespace GameServer
                 else if (request.HttpMethod != "GET") throw new ApiError(405, "Method not allowed.");
                 lock (gate)
                 {
+                    Publish();
                     var call = new Call { Session = SessionFor(context), Body = body, Request = request };
                     var table = body == null ? gets : posts;
                     if (!table.TryGetValue(action, out var handler))

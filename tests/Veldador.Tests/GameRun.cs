@@ -29,7 +29,10 @@ namespace Veldador.Tests
 
         internal static string Built(string project, string file) => Path.Combine(Root, "stubs", project, "bin", Configuration, "net48", file);
 
-        internal static GameRun Play(string script, int seconds = 90, params string[] arguments)
+        internal static GameRun Play(string script, int seconds = 90, params string[] arguments) => Play(script, seconds, null, arguments);
+
+        // watch sees each line of the output as the game prints it.
+        internal static GameRun Play(string script, int seconds, Action<string> watch, params string[] arguments)
         {
             var run = new GameRun { Data = Path.Combine(Path.GetTempPath(), "veldador-test-" + Guid.NewGuid().ToString("N")) };
             string input = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
@@ -41,10 +44,13 @@ namespace Veldador.Tests
             info.EnvironmentVariables["VELDADOR_DATA"] = run.Data;
             using (Process game = Process.Start(info))
             {
-                var output = game.StandardOutput.ReadToEndAsync();
+                var output = new System.Text.StringBuilder();
+                game.OutputDataReceived += (sender, line) => { if (line.Data == null) return; lock (output) output.Append(line.Data).Append('\n'); watch?.Invoke(line.Data); };
+                game.BeginOutputReadLine();
                 var errors = game.StandardError.ReadToEndAsync();
-                if (!game.WaitForExit(seconds * 1000)) { game.Kill(); game.WaitForExit(); }
-                run.Output = output.Result;
+                if (!game.WaitForExit(seconds * 1000)) game.Kill();
+                game.WaitForExit();
+                lock (output) run.Output = output.ToString();
                 run.Errors = errors.Result;
                 run.ExitCode = game.HasExited ? game.ExitCode : -1;
             }
