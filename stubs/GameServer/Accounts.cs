@@ -1,5 +1,6 @@
 // Stands in for the game server: sign-in, towns, Keepers and their saves.
 using System;
+using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -17,7 +18,7 @@ namespace GameServer
             posts["character-create"] = CreateKeeper;
             posts["character-delete"] = DeleteKeeper;
             posts["save"] = Save;
-            posts["grant-sync"] = call => new JObject { ["changed"] = false, ["revision"] = Selected(call).Revision };
+            posts["grant-sync"] = GrantSync;
             posts["keeper-portrait"] = Portrait;
             posts["public-town-enter"] = EnterTown;
             posts["public-town-leave"] = call => { TownOf(call.Session).Admitted.Remove(Selected(call)); return new JObject { ["left"] = true }; };
@@ -149,6 +150,29 @@ namespace GameServer
                     ["quests"] = Quests(keeper), ["recipes"] = Recipes()
                 };
             return reply;
+        }
+
+        /// <summary>
+        /// Delivers, once, what an administrator queued for the account's Keeper in data/grants/&lt;username&gt;.json:
+        /// {"grant": {"wood": 5}} adds supplies; {"relocate": {"x": 310, "y": 62, "unityHeight": 0}} moves the
+        /// Keeper there (x = -unityX * 31, y = unityZ * 31), as an administrator's relocation.
+        /// </summary>
+        private JObject GrantSync(Call call)
+        {
+            var keeper = Selected(call);
+            string file = Path.Combine(grants, keeper.Owner.Username.ToLowerInvariant() + ".json");
+            if (!File.Exists(file)) return new JObject { ["changed"] = false, ["revision"] = keeper.Revision };
+            var queued = JObject.Parse(File.ReadAllText(file));
+            File.Delete(file);
+            GiveAll(keeper.State, queued["grant"] as JObject);
+            var place = queued["relocate"] as JObject;
+            if (place != null)
+            {
+                MoveTo(keeper.State, place);
+                keeper.State["scene"] = "outside";
+                keeper.State["adminUnstick"] = new JObject { ["id"] = Next("relocation"), ["scene"] = "outside", ["player"] = keeper.State["player"].DeepClone() };
+            }
+            return Saved(keeper, true, new JObject { ["changed"] = true, ["relocated"] = place != null });
         }
 
         /// <summary>A place in a public town, while it has one free.</summary>

@@ -115,13 +115,14 @@ namespace GameServer
         private readonly Dictionary<string, Func<Call, JObject>> posts = new Dictionary<string, Func<Call, JObject>>();
         private readonly JObject recipes, townData, rules; // the catalog in data/*.json
         private JObject quests;                            // data/quests.json, read again when it changes
-        private readonly string questFile;
+        private readonly string questFile, grants; // grants: data/grants, what an administrator queued
         private DateTime questsWritten;
         private int serial, publication;
 
         internal Server(string data)
         {
             questFile = Path.Combine(data, "quests.json");
+            grants = Path.Combine(data, "grants");
             Publish();
             recipes = Load(data, "recipes.json");
             townData = Load(data, "town.json");

@@ -6,7 +6,8 @@ namespace Veldador.Tests
 {
     // The server stand-in's own jobs, as a signed-in Keeper sees them. One game run: a new Keeper steps
     // inside and talks to Marta (-4,0,6); while her offer shows, the server's quest file gets a new title,
-    // which reaches her open offer.
+    // which reaches her open offer; then an administrator queues 5 wood and a move to (-10,0,2) for the
+    // Keeper, which arrive with the next grant-sync.
     [Collection("Game")]
     public class ServerTests
     {
@@ -17,6 +18,12 @@ print
 see [button] The Butcher's Balance / Available
 print
 press Escape
+click Inventory
+click Items
+see [button] Food\n[label] 7
+print
+click ×
+where Keeper
 click Settings
 click Quit
 click Quit Game
@@ -24,18 +31,26 @@ click Quit Game
 
         static readonly Lazy<GameRun> Run = new Lazy<GameRun>(() =>
         {
-            string file = GameRun.Built("GameServer", "data/quests.json"), published = File.ReadAllText(file);
+            string user = "server" + Guid.NewGuid().ToString("N").Substring(0, 8), file = GameRun.Built("GameServer", "data/quests.json"), published = File.ReadAllText(file);
             try
             {
-                return GameRun.Play(GameRun.SignIn("server" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script, 300, line =>
+                return GameRun.Play(GameRun.SignIn(user) + Script, 300, line =>
                 {
-                    if (line != "[button] The Butcher's Scale / Available") return;
-                    File.WriteAllText(file + ".new", published.Replace("The Butcher's Scale", "The Butcher's Balance"));
-                    File.Replace(file + ".new", file, null);
+                    if (line == "[button] The Butcher's Scale / Available") Replace(file, published.Replace("The Butcher's Scale", "The Butcher's Balance"));
+                    if (line == "[button] The Butcher's Balance / Available")
+                        Replace(GameRun.Built("GameServer", "data/grants/" + user + ".json"), "{\"grant\": {\"wood\": 5}, \"relocate\": {\"x\": 310, \"y\": 62, \"unityHeight\": 0}}");
                 });
             }
             finally { File.WriteAllText(file, published); }
         });
+
+        // Whole, as the server reads it.
+        static void Replace(string file, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file + ".new", text);
+            if (File.Exists(file)) File.Replace(file + ".new", file, null); else File.Move(file + ".new", file);
+        }
 
         static string[] Screens()
         {
@@ -50,6 +65,13 @@ click Quit Game
         {
             Assert.Contains("[button] The Butcher's Scale / Available", Screens()[0]);
             Assert.Contains("[button] The Butcher's Balance / Available", Screens()[1]);
+        }
+
+        [Fact]
+        public void AQueuedGrantAddsItsSuppliesAndAQueuedRelocationMovesTheKeeper()
+        {
+            Assert.Contains("[button] Food\n[label] 7\n[label] 3", Screens()[2]);
+            Assert.Contains("Keeper at (-10.00, 0.00, 2.00)", Run.Value.Output);
         }
     }
 }
