@@ -24,11 +24,8 @@ namespace GameServer
             posts["public-town-leave"] = call => { TownOf(call.Session).Admitted.Remove(Selected(call)); return new JObject { ["left"] = true }; };
             gets["town-management"] = call => Membership(SignedIn(call));
             posts["town-management"] = ManageTown;
-            gets["developer-tests"] = call => { SignedIn(call); return new JObject { ["quests"] = new JArray(), ["status"] = DeveloperTesting() }; };
-            posts["developer-tests"] = call => { SignedIn(call); throw new ApiError(403, "Developer access is unavailable."); };
+            RegisterDeveloperTests();
         }
-
-        private static JObject DeveloperTesting() => new JObject { ["allowed"] = false, ["active"] = false, ["questId"] = null };
 
         private JObject SessionRead(Call call)
         {

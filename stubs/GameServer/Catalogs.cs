@@ -70,7 +70,7 @@ namespace GameServer
                 view.Remove("rewards");
                 chains.Add(view);
             }
-            return new JObject { ["publicationRevision"] = quests["publicationRevision"], ["chains"] = chains, ["developerTesting"] = DeveloperTesting() };
+            return new JObject { ["publicationRevision"] = quests["publicationRevision"], ["chains"] = chains, ["developerTesting"] = DeveloperTesting(keeper) };
         }
 
         private JObject Recipes() => new JObject { ["recipes"] = recipes["recipes"].DeepClone() };

@@ -69,6 +69,8 @@ namespace GameServer
         internal JObject State;
         internal string PortraitKey = "portrait-1";
         internal bool PortraitCurrent;
+        internal JObject Original; // the save kept aside during a developer test
+        internal string TestQuest;
         internal string Name => (string)State["characterName"];
     }
 
@@ -115,7 +117,7 @@ namespace GameServer
         private readonly Dictionary<string, Func<Call, JObject>> posts = new Dictionary<string, Func<Call, JObject>>();
         private readonly JObject recipes, townData, rules; // the catalog in data/*.json
         private JObject quests;                            // data/quests.json, read again when it changes
-        private readonly string questFile, grants; // grants: data/grants, what an administrator queued
+        private readonly string questFile, grants, developers; // grants: data/grants, what an administrator queued
         private DateTime questsWritten;
         private int serial, publication;
 
@@ -123,6 +125,7 @@ namespace GameServer
         {
             questFile = Path.Combine(data, "quests.json");
             grants = Path.Combine(data, "grants");
+            developers = Path.Combine(data, "developers.txt");
             Publish();
             recipes = Load(data, "recipes.json");
             townData = Load(data, "town.json");

@@ -7,7 +7,8 @@ namespace Veldador.Tests
     // The server stand-in's own jobs, as a signed-in Keeper sees them. One game run: a new Keeper steps
     // inside and talks to Marta (-4,0,6); while her offer shows, the server's quest file gets a new title,
     // which reaches her open offer; then an administrator queues 5 wood and a move to (-10,0,2) for the
-    // Keeper, which arrive with the next grant-sync.
+    // Keeper, which arrive with the next grant-sync; with developer testing switched on for the account,
+    // the Settings' Developer tab prepares the quest and restores the Keeper.
     [Collection("Game")]
     public class ServerTests
     {
@@ -25,6 +26,17 @@ print
 click ×
 where Keeper
 click Settings
+click Developer
+see Developer quest testing
+click Load / refresh published quests
+click Level 1 · The Butcher's Balance
+click I understand shared world changes are not restored.
+click Save original & prepare quest
+see [label] Developer test active. Finish & restore removes personal test changes.
+print
+click Finish test & restore original Keeper
+see Original Keeper restored.
+print
 click Quit
 click Quit Game
 ";
@@ -32,6 +44,8 @@ click Quit Game
         static readonly Lazy<GameRun> Run = new Lazy<GameRun>(() =>
         {
             string user = "server" + Guid.NewGuid().ToString("N").Substring(0, 8), file = GameRun.Built("GameServer", "data/quests.json"), published = File.ReadAllText(file);
+            string developers = GameRun.Built("GameServer", "data/developers.txt");
+            File.WriteAllText(developers, user);
             try
             {
                 return GameRun.Play(GameRun.SignIn(user) + Script, 300, line =>
@@ -41,7 +55,7 @@ click Quit Game
                         Replace(GameRun.Built("GameServer", "data/grants/" + user + ".json"), "{\"grant\": {\"wood\": 5}, \"relocate\": {\"x\": 310, \"y\": 62, \"unityHeight\": 0}}");
                 });
             }
-            finally { File.WriteAllText(file, published); }
+            finally { File.WriteAllText(file, published); File.Delete(developers); }
         });
 
         // Whole, as the server reads it.
@@ -72,6 +86,15 @@ click Quit Game
         {
             Assert.Contains("[button] Food\n[label] 7\n[label] 3", Screens()[2]);
             Assert.Contains("Keeper at (-10.00, 0.00, 2.00)", Run.Value.Output);
+        }
+
+        [Fact]
+        public void TheDeveloperTabPreparesAQuestAndRestoresTheKeeper()
+        {
+            Assert.Contains("[button] Testing · ACTIVE", Screens()[3]);
+            Assert.Contains("[label] Developer test active. Finish & restore removes personal test changes.", Screens()[3]);
+            Assert.Contains("[button] Developer", Screens()[4]);
+            Assert.Contains("Original Keeper restored.", Screens()[4]);
         }
     }
 }
