@@ -1,5 +1,6 @@
 // Stands in for the game server: sign-in, towns, Keepers and their saves.
 using System;
+using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -11,23 +12,20 @@ namespace GameServer
         {
             gets["session"] = SessionRead;
             posts["login"] = Login;
-            gets["account-dashboard"] = call => Dashboard(SignedIn(call));
+            gets["account-dashboard"] = call => Dashboard(SignedIn(call), call.Session.TownId);
             posts["town-select"] = SelectTown;
             posts["character-select"] = SelectKeeper;
             posts["character-create"] = CreateKeeper;
             posts["character-delete"] = DeleteKeeper;
             posts["save"] = Save;
-            posts["grant-sync"] = call => new JObject { ["changed"] = false, ["revision"] = Selected(call).Revision };
+            posts["grant-sync"] = GrantSync;
             posts["keeper-portrait"] = Portrait;
-            posts["public-town-enter"] = call => { Selected(call); return new JObject { ["entered"] = true, ["townId"] = call.Session.TownId }; };
-            posts["public-town-leave"] = call => { Selected(call); return new JObject { ["left"] = true }; };
+            posts["public-town-enter"] = EnterTown;
+            posts["public-town-leave"] = call => { TownOf(call.Session).Admitted.Remove(Selected(call)); return new JObject { ["left"] = true }; };
             gets["town-management"] = call => Membership(SignedIn(call));
             posts["town-management"] = ManageTown;
-            gets["developer-tests"] = call => { SignedIn(call); return new JObject { ["quests"] = new JArray(), ["status"] = DeveloperTesting() }; };
-            posts["developer-tests"] = call => { SignedIn(call); throw new ApiError(403, "Developer access is unavailable."); };
+            RegisterDeveloperTests();
         }
-
-        private static JObject DeveloperTesting() => new JObject { ["allowed"] = false, ["active"] = false, ["questId"] = null };
 
         private JObject SessionRead(Call call)
         {
@@ -62,8 +60,10 @@ namespace GameServer
             return reply;
         }
 
-        private JObject Dashboard(Account account)
+        /// <summary>The towns and Keepers; while a public town is chosen, in the public towns' form (storage slots).</summary>
+        private JObject Dashboard(Account account, string townId = null)
         {
+            bool open = townId != null && towns.TryGetValue(townId, out var chosen) && chosen.Public;
             var list = new JArray { TownRow("own", account.Username + "'s town", true, 1, account) };
             foreach (var shared in towns.Values.Where(t => !t.Id.StartsWith("own:") && t.Members.Contains(account.Id)))
                 list.Add(TownRow(shared.Id, shared.Name, shared.OwnerId == account.Id, shared.Members.Count, account));
@@ -71,23 +71,24 @@ namespace GameServer
             foreach (var keeper in account.Keepers)
                 keepers.Add(new JObject
                 {
-                    ["slot"] = keeper.Slot, ["playTown"] = keeper.Town == "own" ? null : keeper.Town,
+                    ["slot"] = open ? CharacterSlot(keeper) : keeper.Slot, ["playTown"] = keeper.Town == "own" ? null : keeper.Town,
                     ["name"] = keeper.Name, ["level"] = Level(keeper.State),
                     ["storageSlot"] = CharacterSlot(keeper), ["portraitKey"] = keeper.PortraitKey,
                     ["portraitCurrent"] = keeper.PortraitCurrent, ["companions"] = new JArray(),
                     ["armor"] = EquippedArmor(keeper.State)
                 });
-            return new JObject { ["publicTowns"] = false, ["towns"] = list, ["keepers"] = keepers };
+            return new JObject { ["publicTowns"] = open, ["towns"] = list, ["keepers"] = keepers };
         }
 
         private JObject TownRow(string id, string name, bool owner, int members, Account account)
         {
             string key = id == "own" ? "own:" + account.Id : id;
-            int online = towns.TryGetValue(key, out var found) ? found.Presence.Values.Count(p => NowMs - (long)p["at"] < 15000) : 0;
+            int online = !towns.TryGetValue(key, out var found) ? 0 : found.Public ? found.Admitted.Count : found.Presence.Values.Count(p => NowMs - (long)p["at"] < 15000);
+            bool open = found?.Public == true;
             return new JObject
             {
-                ["id"] = id, ["name"] = name, ["owner"] = owner, ["full"] = false,
-                ["maxPlayers"] = (int)rules["maxPlayers"], ["onlinePlayers"] = online, ["members"] = members, ["public"] = false
+                ["id"] = id, ["name"] = name, ["owner"] = owner, ["full"] = open && online >= (int)rules["maxPlayers"],
+                ["maxPlayers"] = (int)rules["maxPlayers"], ["onlinePlayers"] = online, ["members"] = members, ["public"] = open
             };
         }
 
@@ -142,10 +143,44 @@ namespace GameServer
             if ((bool?)call.Body["includeStartup"] == true)
                 reply["startup"] = new JObject
                 {
-                    ["version"] = 1, ["dashboard"] = Dashboard(account),
+                    ["version"] = 1, ["dashboard"] = Dashboard(account, townId),
                     ["quests"] = Quests(keeper), ["recipes"] = Recipes()
                 };
             return reply;
+        }
+
+        /// <summary>
+        /// Delivers, once, what an administrator queued for the account's Keeper in data/grants/&lt;username&gt;.json:
+        /// {"grant": {"wood": 5}} adds supplies; {"relocate": {"x": 310, "y": 62, "unityHeight": 0}} moves the
+        /// Keeper there (x = -unityX * 31, y = unityZ * 31), as an administrator's relocation.
+        /// </summary>
+        private JObject GrantSync(Call call)
+        {
+            var keeper = Selected(call);
+            string file = Path.Combine(grants, keeper.Owner.Username.ToLowerInvariant() + ".json");
+            if (!File.Exists(file)) return new JObject { ["changed"] = false, ["revision"] = keeper.Revision };
+            var queued = JObject.Parse(File.ReadAllText(file));
+            File.Delete(file);
+            GiveAll(keeper.State, queued["grant"] as JObject);
+            var place = queued["relocate"] as JObject;
+            if (place != null)
+            {
+                MoveTo(keeper.State, place);
+                keeper.State["scene"] = "outside";
+                keeper.State["adminUnstick"] = new JObject { ["id"] = Next("relocation"), ["scene"] = "outside", ["player"] = keeper.State["player"].DeepClone() };
+            }
+            return Saved(keeper, true, new JObject { ["changed"] = true, ["relocated"] = place != null });
+        }
+
+        /// <summary>A place in a public town, while it has one free.</summary>
+        private JObject EnterTown(Call call)
+        {
+            var keeper = Selected(call);
+            var place = TownOf(call.Session);
+            if (!place.Public) throw new ApiError(409, "This town is not public.");
+            if (!place.Admitted.Contains(keeper) && place.Admitted.Count >= (int)rules["maxPlayers"]) throw new ApiError(409, "This town is full.");
+            place.Admitted.Add(keeper);
+            return new JObject { ["entered"] = true, ["townId"] = call.Session.TownId };
         }
 
         private JObject CreateKeeper(Call call)
@@ -209,9 +244,12 @@ namespace GameServer
 
         // ---- shared town membership ----
 
+        /// <summary>The one invited (not public) shared town the account owns or has joined.</summary>
+        private Town Belonging(Account account) => towns.Values.FirstOrDefault(t => !t.Id.StartsWith("own:") && !t.Public && t.Members.Contains(account.Id));
+
         private JObject Membership(Account account, string code = null, string recipient = null)
         {
-            var owned = towns.Values.FirstOrDefault(t => !t.Id.StartsWith("own:") && t.OwnerId == account.Id);
+            var owned = Belonging(account);
             var members = new JArray();
             foreach (var id in owned?.Members ?? Enumerable.Empty<string>())
             {
@@ -228,19 +266,20 @@ namespace GameServer
         private JObject ManageTown(Call call)
         {
             var account = SignedIn(call);
-            var owned = towns.Values.FirstOrDefault(t => !t.Id.StartsWith("own:") && t.OwnerId == account.Id);
+            var owned = Belonging(account);
             switch (call.Text("command"))
             {
                 case "create":
                     string name = (call.Text("name") ?? "").Trim();
                     if (name.Length == 0 || name.Length > 32) throw new ApiError(422, "Choose a town name of 1 to 32 characters.");
-                    if (owned != null) throw new ApiError(422, "You already own a town.");
+                    if (owned != null) throw new ApiError(422, "You already belong to a shared town.");
                     var created = new Town { Id = Next("town"), Name = name, OwnerId = account.Id };
                     created.Members.Add(account.Id);
                     towns.Add(created.Id, created);
                     return Membership(account);
                 case "join":
                     string code = (call.Text("code") ?? "").Trim();
+                    if (owned != null) throw new ApiError(422, "You already belong to a shared town.");
                     var invited = towns.Values.FirstOrDefault(t => t.Invites.TryGetValue(account.Username.ToLowerInvariant(), out var c) && c == code)
                         ?? throw new ApiError(422, "That invitation code is not valid for this account.");
                     invited.Invites.Remove(account.Username.ToLowerInvariant());
@@ -248,11 +287,11 @@ namespace GameServer
                     return Membership(account);
                 case "invite":
                 case "revoke":
-                    if (owned == null) throw new ApiError(403, "Only a town's owner manages its invitations.");
+                    if (owned?.OwnerId != account.Id) throw new ApiError(403, "Only a town's owner manages its invitations.");
                     string username = (call.Text("username") ?? "").Trim().ToLowerInvariant();
                     if (username.Length == 0) throw new ApiError(422, "Name the player to invite.");
                     if (call.Text("command") == "revoke") { owned.Invites.Remove(username); return Membership(account); }
-                    string invite = Token().Substring(0, 8).ToUpperInvariant();
+                    string invite = Token() + Token(); // 64 characters, the length the client takes
                     owned.Invites[username] = invite;
                     return Membership(account, invite, username);
                 default:

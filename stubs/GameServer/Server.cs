@@ -69,12 +69,16 @@ namespace GameServer
         internal JObject State;
         internal string PortraitKey = "portrait-1";
         internal bool PortraitCurrent;
+        internal JObject Original; // the save kept aside during a developer test
+        internal string TestQuest;
         internal string Name => (string)State["characterName"];
     }
 
     internal sealed class Town
     {
         internal string Id, Name, OwnerId;
+        internal bool Public;                                  // Keepers enter and leave it (public-town-enter/-leave)
+        internal readonly HashSet<Keeper> Admitted = new HashSet<Keeper>();
         internal readonly HashSet<string> Members = new HashSet<string>();
         internal readonly Dictionary<string, string> Invites = new Dictionary<string, string>(); // username -> code
         internal readonly List<JObject> Chat = new List<JObject>();
@@ -111,21 +115,37 @@ namespace GameServer
         private readonly Dictionary<string, Town> towns = new Dictionary<string, Town>();
         private readonly Dictionary<string, Func<Call, JObject>> gets = new Dictionary<string, Func<Call, JObject>>();
         private readonly Dictionary<string, Func<Call, JObject>> posts = new Dictionary<string, Func<Call, JObject>>();
-        private readonly JObject quests, recipes, townData, rules; // the catalog in data/*.json
-        private int serial;
+        private readonly JObject recipes, townData, rules; // the catalog in data/*.json
+        private JObject quests;                            // data/quests.json, read again when it changes
+        private readonly string questFile, grants, developers; // grants: data/grants, what an administrator queued
+        private DateTime questsWritten;
+        private int serial, publication;
 
         internal Server(string data)
         {
-            quests = Load(data, "quests.json");
+            questFile = Path.Combine(data, "quests.json");
+            grants = Path.Combine(data, "grants");
+            developers = Path.Combine(data, "developers.txt");
+            Publish();
             recipes = Load(data, "recipes.json");
             townData = Load(data, "town.json");
             rules = Load(data, "rules.json");
-            var commons = new Town { Id = "commons", Name = (string)rules["sharedTown"] };
+            var commons = new Town { Id = "commons", Name = (string)rules["sharedTown"], Public = (bool?)rules["sharedTownPublic"] == true };
             towns.Add(commons.Id, commons);
             RegisterAccounts();
             RegisterCatalogs();
             RegisterCommands();
             RegisterTown();
+        }
+
+        /// <summary>Reads the quest file again when it has changed since, as a new publication.</summary>
+        private void Publish()
+        {
+            var written = File.GetLastWriteTimeUtc(questFile);
+            if (written == questsWritten) return;
+            quests = JObject.Parse(File.ReadAllText(questFile));
+            quests["publicationRevision"] = (++publication).ToString(CultureInfo.InvariantCulture);
+            questsWritten = written;
         }
 
         private static JObject Load(string folder, string name) =>
@@ -151,6 +171,7 @@ namespace GameServer
                 else if (request.HttpMethod != "GET") throw new ApiError(405, "Method not allowed.");
                 lock (gate)
                 {
+                    Publish();
                     var call = new Call { Session = SessionFor(context), Body = body, Request = request };
                     var table = body == null ? gets : posts;
                     if (!table.TryGetValue(action, out var handler))
