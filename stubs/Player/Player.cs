@@ -65,9 +65,10 @@ namespace Player
         }
     }
 
-    // One step a line: wait N | click TEXT | type N TEXT | press KEY [N] | pad BUTTON [N] | clickobject NAME | see TEXT
-    // | walkto X Z | face DEGREES | where NAME | print; a step followed by "until TEXT" is taken again each frame until TEXT shows.
-    // A click waits up to 40 seconds for its control to appear; press and pad hold for N seconds (one frame by default).
+    // One step a line: wait N | click TEXT | leftclick TEXT | rightclick TEXT | type N TEXT | press KEY[+KEY] [N] | pad BUTTON[+BUTTON] [N]
+    // | stick left|right X Y [N] | drag left|right DX DY [TEXT] | scroll N [TEXT] | clickobject NAME | rightclickobject NAME | see TEXT
+    // | walkto X Z | face DEGREES | where NAME | close | print; a step followed by "until TEXT" is taken again each frame until TEXT shows.
+    // A click waits up to 40 seconds for its control to appear; press, pad and stick hold for N seconds (one frame by default).
     // see, walkto and face wait up to 120 seconds for what they name (a text on the screen, the Keeper's place or heading).
     internal sealed class Script
     {
@@ -77,6 +78,9 @@ namespace Player
         Action release;
         // The signs of the Keeper's remaining way (sideways, forwards) or turn when the step began: a sign that flips means passed.
         int side, ahead, turn;
+        // The frames of a drag so far, and where it began (Input System space).
+        int dragged;
+        Vector2 start;
         readonly HashSet<Key> held = new HashSet<Key>();
 
         internal Script(IEnumerable<string> lines) { steps = new Queue<string>(lines.Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#"))); }
@@ -114,17 +118,38 @@ namespace Player
                 case "pad":
                     Hold(rest, now, name => InputHost.SetButton((GamepadButton)Enum.Parse(typeof(GamepadButton), name, true), true), name => InputHost.SetButton((GamepadButton)Enum.Parse(typeof(GamepadButton), name, true), false));
                     break;
-                case "clickobject": done = ClickObject(rest, now); break;
+                case "stick":
+                    string[] tilt = rest.Split(' ');
+                    bool right = tilt[0] == "right";
+                    // A pad plugged in now is armed by the game a frame later, while its sticks rest.
+                    done = Gamepad.current != null;
+                    InputHost.SetStick(right, done ? new Vector2(Number(tilt[1]), Number(tilt[2])) : Vector2.zero);
+                    if (done) { busyUntil = now + (tilt.Length > 3 ? Number(tilt[3]) : 0f); release = () => InputHost.SetStick(right, Vector2.zero); }
+                    break;
+                case "scroll":
+                    string[] wheel = rest.Split(new[] { ' ' }, 2);
+                    Vector2 over = new Vector2(Screen.width / 2f, Screen.height / 2f);
+                    done = wheel.Length == 1 || GuiHost.Locate(wheel[1], out over);
+                    if (done) { InputHost.SetMouse(new Vector2(over.x, Screen.height - over.y), false, false); InputHost.SetScroll(Number(wheel[0])); }
+                    break;
+                case "drag": done = Drag(rest); break;
+                case "leftclick": case "rightclick":
+                    done = GuiHost.Locate(rest, out Vector2 spot);
+                    if (done) Click(new Vector2(spot.x, Screen.height - spot.y), verb == "rightclick", now);
+                    break;
+                case "clickobject": done = ClickObject(rest, now, false); break;
+                case "rightclickobject": done = ClickObject(rest, now, true); break;
+                case "close": Application.Quit(); break;
                 case "where": Console.WriteLine("--- where ---\n" + rest + " " + Where(rest) + "\n--- end ---"); break;
                 default: Console.Error.WriteLine("Unknown input step: " + line); break;
             }
             // A step with "until TEXT" is taken again each frame until TEXT shows.
             if (awaited != null && verb != "seen") done = false;
-            if (!done && now - startedAt < (verb == "click" || verb == "type" || verb == "clickobject" ? Patience : LongPatience)) return;
+            if (!done && now - startedAt < (verb.Contains("click") || verb == "type" || verb == "drag" || verb == "scroll" ? Patience : LongPatience)) return;
             if (!done) Console.Error.WriteLine("Input step not possible: " + line);
             steps.Dequeue();
             startedAt = -1;
-            side = ahead = turn = 0;
+            side = ahead = turn = dragged = 0;
             HoldKeys();
             // What was seen is on this screen: the next step (a print) takes the same screen.
             if ((verb == "see" || verb == "seen") && done) Step(now);
@@ -176,12 +201,30 @@ namespace Player
             foreach (Key key in keys.Except(held).ToList()) { InputHost.SetKey(key, true); held.Add(key); }
         }
 
+        // Holds each of the keys or buttons joined by "+" together.
         void Hold(string rest, float now, Action<string> down, Action<string> up)
         {
-            string[] parts = rest.Split(' ');
-            down(parts[0]);
-            busyUntil = now + (parts.Length > 1 ? float.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture) : 0f);
-            release = () => up(parts[0]);
+            string[] parts = rest.Split(' '), names = parts[0].Split('+');
+            foreach (string name in names) down(name);
+            busyUntil = now + (parts.Length > 1 ? Number(parts[1]) : 0f);
+            release = () => { foreach (string name in names) up(name); };
+        }
+
+        static float Number(string text) => float.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+
+        // Presses the button on TEXT (or mid-screen), moves the pointer DX right and DY down over ten frames, and lets go.
+        bool Drag(string rest)
+        {
+            string[] parts = rest.Split(new[] { ' ' }, 4);
+            bool right = parts[0] == "right", down = dragged < 11;
+            if (dragged == 0)
+            {
+                Vector2 from = new Vector2(Screen.width / 2f, Screen.height / 2f);
+                if (parts.Length > 3 && !GuiHost.Locate(parts[3], out from)) return false;
+                start = new Vector2(from.x, Screen.height - from.y);
+            }
+            InputHost.SetMouse(start + new Vector2(Number(parts[1]), -Number(parts[2])) * Math.Min(dragged, 10) / 10f, down && !right, down && right);
+            return ++dragged > 11;
         }
 
         // Where the named object stands in the world, or that it is not there.
@@ -191,8 +234,8 @@ namespace Player
             return target == null ? "nowhere" : (target.activeInHierarchy ? "at " : "hidden at ") + target.transform.position.ToString("F2");
         }
 
-        // A mouse click on the object through the main camera, as the player's own click.
-        bool ClickObject(string name, float now)
+        // A mouse click (or right click) on the object through the main camera, as the player's own click.
+        bool ClickObject(string name, float now, bool right)
         {
             Camera camera = Camera.main;
             var objects = UnityEngine.Object.FindObjectsByType<Transform>().Select(t => t.gameObject).ToList();
@@ -201,10 +244,16 @@ namespace Player
             Collider collider = target.GetComponentInChildren<Collider>(false);
             Vector3 point = camera.WorldToScreenPoint(collider != null ? collider.bounds.center : target.transform.position);
             if (point.z <= 0) return false;
-            InputHost.SetMouse(new Vector2(point.x, point.y), true, false);
-            busyUntil = now + 0.1f;
-            release = () => InputHost.SetMouse(new Vector2(point.x, point.y), false, false);
+            Click(new Vector2(point.x, point.y), right, now);
             return true;
+        }
+
+        // Presses the left or right button at the point (Input System space) and lets go a moment later.
+        void Click(Vector2 point, bool right, float now)
+        {
+            InputHost.SetMouse(point, !right, right);
+            busyUntil = now + 0.1f;
+            release = () => InputHost.SetMouse(point, false, false);
         }
     }
 }

@@ -29,9 +29,13 @@ namespace Veldador.Tests
 
         internal static string Built(string project, string file) => Path.Combine(Root, "stubs", project, "bin", Configuration, "net48", file);
 
-        internal static GameRun Play(string script, int seconds = 90, params string[] arguments)
+        internal static GameRun Play(string script, int seconds = 90, params string[] arguments) =>
+            Play(Path.Combine(Path.GetTempPath(), "veldador-test-" + Guid.NewGuid().ToString("N")), script, seconds, arguments);
+
+        // With a given data folder: the game started again on the same computer.
+        internal static GameRun Play(string data, string script, int seconds, params string[] arguments)
         {
-            var run = new GameRun { Data = Path.Combine(Path.GetTempPath(), "veldador-test-" + Guid.NewGuid().ToString("N")) };
+            var run = new GameRun { Data = data };
             string input = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
             File.WriteAllText(input, script);
             var info = new ProcessStartInfo("mono", "\"" + Built("Player", "Veldador-Unity.exe") + "\" -veldador-private-npc-test --input \"" + input + "\" " + string.Join(" ", arguments))

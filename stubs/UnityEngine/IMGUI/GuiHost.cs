@@ -120,6 +120,22 @@ namespace UnityEngine
             return true;
         }
 
+        // Where a control or label stands still on screen, for a right click or a drag: by its text (or, for a slider, its kind),
+        // and "TEXT #N" for the N-th of them.
+        internal static bool Locate(string text, out Vector2 point)
+        {
+            point = default;
+            int mark = text.LastIndexOf(" #", StringComparison.Ordinal), n = 1;
+            if (mark >= 0 && int.TryParse(text.Substring(mark + 2), out n)) text = text.Substring(0, mark); else n = 1;
+            var item = last.Where(i => i.Enabled && (i.Text == text || i.Kind == text)).ElementAtOrDefault(n - 1) ?? (n == 1 ? Find(i => i.Enabled, text) : null);
+            if (item == null || !before.Any(i => i.Kind == item.Kind && i.Text == item.Text && i.Rect == item.Rect) || !Reach(item, out point)) return false;
+            // A card drawn over a button takes a press only beside it, where a player presses it.
+            var p = point;
+            var under = last.TakeWhile(i => i != item).LastOrDefault(i => i.Kind == "button" && i.Rect.Contains(p));
+            if (item.Kind == "label" && under != null && item.Rect.xMax > under.Rect.xMax) point.x = (under.Rect.xMax + item.Rect.xMax) / 2f;
+            return true;
+        }
+
         internal static bool Type(int fieldNumber, string text)
         {
             var item = last.FirstOrDefault(i => i.Kind == "field" && i.FieldNumber == fieldNumber);

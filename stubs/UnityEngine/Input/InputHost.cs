@@ -91,6 +91,15 @@ namespace UnityEngine.InputSystem
             if (control.Set(down)) changes.Add((control, down));
         }
 
+        internal static void SetStick(bool right, Vector2 value)
+        {
+            if (Gamepad.current == null) Gamepad.current = new Gamepad();
+            var stick = right ? Gamepad.current.rightStick : Gamepad.current.leftStick;
+            if (stick.value == value) return;
+            stick.value = value;
+            changes.Add((stick, true));
+        }
+
         // position is in Input System space: pixels from the bottom left.
         internal static void SetMouse(Vector2 position, bool left, bool right)
         {
@@ -119,12 +128,12 @@ namespace UnityEngine.InputSystem
             GuiHost.Enqueue(new Event(down ? EventType.MouseDown : EventType.MouseUp, GuiPointer, Modifiers) { button = button });
         }
 
-        // y is in Input System units (120 a notch, positive away from the user); IMGUI gets y / -40 (3 lines a notch, positive towards the user).
+        // y is in notches, as the Input System reports them by default (1 a notch, positive away from the user); IMGUI gets 3 lines a notch, positive towards the user.
         internal static void SetScroll(float y)
         {
             pendingScroll += new Vector2(0f, y);
             changes.Add((Pointer.scroll, true));
-            GuiHost.Enqueue(new Event(EventType.ScrollWheel, GuiPointer, Modifiers) { delta = new Vector2(0f, -y / 40f) });
+            GuiHost.Enqueue(new Event(EventType.ScrollWheel, GuiPointer, Modifiers) { delta = new Vector2(0f, -y * 3f) });
         }
 
         // A left click at a point in IMGUI screen space, for GuiHost.Click and GuiHost.Type.
