@@ -11,7 +11,7 @@ namespace GameServer
         {
             gets["session"] = SessionRead;
             posts["login"] = Login;
-            gets["account-dashboard"] = call => Dashboard(SignedIn(call));
+            gets["account-dashboard"] = call => Dashboard(SignedIn(call), call.Session.TownId);
             posts["town-select"] = SelectTown;
             posts["character-select"] = SelectKeeper;
             posts["character-create"] = CreateKeeper;
@@ -19,8 +19,8 @@ namespace GameServer
             posts["save"] = Save;
             posts["grant-sync"] = call => new JObject { ["changed"] = false, ["revision"] = Selected(call).Revision };
             posts["keeper-portrait"] = Portrait;
-            posts["public-town-enter"] = call => { Selected(call); return new JObject { ["entered"] = true, ["townId"] = call.Session.TownId }; };
-            posts["public-town-leave"] = call => { Selected(call); return new JObject { ["left"] = true }; };
+            posts["public-town-enter"] = EnterTown;
+            posts["public-town-leave"] = call => { TownOf(call.Session).Admitted.Remove(Selected(call)); return new JObject { ["left"] = true }; };
             gets["town-management"] = call => Membership(SignedIn(call));
             posts["town-management"] = ManageTown;
             gets["developer-tests"] = call => { SignedIn(call); return new JObject { ["quests"] = new JArray(), ["status"] = DeveloperTesting() }; };
@@ -62,8 +62,10 @@ namespace GameServer
             return reply;
         }
 
-        private JObject Dashboard(Account account)
+        /// <summary>The towns and Keepers; while a public town is chosen, in the public towns' form (storage slots).</summary>
+        private JObject Dashboard(Account account, string townId = null)
         {
+            bool open = townId != null && towns.TryGetValue(townId, out var chosen) && chosen.Public;
             var list = new JArray { TownRow("own", account.Username + "'s town", true, 1, account) };
             foreach (var shared in towns.Values.Where(t => !t.Id.StartsWith("own:") && t.Members.Contains(account.Id)))
                 list.Add(TownRow(shared.Id, shared.Name, shared.OwnerId == account.Id, shared.Members.Count, account));
@@ -71,23 +73,24 @@ namespace GameServer
             foreach (var keeper in account.Keepers)
                 keepers.Add(new JObject
                 {
-                    ["slot"] = keeper.Slot, ["playTown"] = keeper.Town == "own" ? null : keeper.Town,
+                    ["slot"] = open ? CharacterSlot(keeper) : keeper.Slot, ["playTown"] = keeper.Town == "own" ? null : keeper.Town,
                     ["name"] = keeper.Name, ["level"] = Level(keeper.State),
                     ["storageSlot"] = CharacterSlot(keeper), ["portraitKey"] = keeper.PortraitKey,
                     ["portraitCurrent"] = keeper.PortraitCurrent, ["companions"] = new JArray(),
                     ["armor"] = EquippedArmor(keeper.State)
                 });
-            return new JObject { ["publicTowns"] = false, ["towns"] = list, ["keepers"] = keepers };
+            return new JObject { ["publicTowns"] = open, ["towns"] = list, ["keepers"] = keepers };
         }
 
         private JObject TownRow(string id, string name, bool owner, int members, Account account)
         {
             string key = id == "own" ? "own:" + account.Id : id;
-            int online = towns.TryGetValue(key, out var found) ? found.Presence.Values.Count(p => NowMs - (long)p["at"] < 15000) : 0;
+            int online = !towns.TryGetValue(key, out var found) ? 0 : found.Public ? found.Admitted.Count : found.Presence.Values.Count(p => NowMs - (long)p["at"] < 15000);
+            bool open = found?.Public == true;
             return new JObject
             {
-                ["id"] = id, ["name"] = name, ["owner"] = owner, ["full"] = false,
-                ["maxPlayers"] = (int)rules["maxPlayers"], ["onlinePlayers"] = online, ["members"] = members, ["public"] = false
+                ["id"] = id, ["name"] = name, ["owner"] = owner, ["full"] = open && online >= (int)rules["maxPlayers"],
+                ["maxPlayers"] = (int)rules["maxPlayers"], ["onlinePlayers"] = online, ["members"] = members, ["public"] = open
             };
         }
 
@@ -142,10 +145,21 @@ namespace GameServer
             if ((bool?)call.Body["includeStartup"] == true)
                 reply["startup"] = new JObject
                 {
-                    ["version"] = 1, ["dashboard"] = Dashboard(account),
+                    ["version"] = 1, ["dashboard"] = Dashboard(account, townId),
                     ["quests"] = Quests(keeper), ["recipes"] = Recipes()
                 };
             return reply;
+        }
+
+        /// <summary>A place in a public town, while it has one free.</summary>
+        private JObject EnterTown(Call call)
+        {
+            var keeper = Selected(call);
+            var place = TownOf(call.Session);
+            if (!place.Public) throw new ApiError(409, "This town is not public.");
+            if (!place.Admitted.Contains(keeper) && place.Admitted.Count >= (int)rules["maxPlayers"]) throw new ApiError(409, "This town is full.");
+            place.Admitted.Add(keeper);
+            return new JObject { ["entered"] = true, ["townId"] = call.Session.TownId };
         }
 
         private JObject CreateKeeper(Call call)
@@ -252,7 +266,7 @@ namespace GameServer
                     string username = (call.Text("username") ?? "").Trim().ToLowerInvariant();
                     if (username.Length == 0) throw new ApiError(422, "Name the player to invite.");
                     if (call.Text("command") == "revoke") { owned.Invites.Remove(username); return Membership(account); }
-                    string invite = Token().Substring(0, 8).ToUpperInvariant();
+                    string invite = Token() + Token(); // 64 characters, the length the client takes
                     owned.Invites[username] = invite;
                     return Membership(account, invite, username);
                 default:

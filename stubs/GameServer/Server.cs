@@ -75,6 +75,8 @@ namespace GameServer
     internal sealed class Town
     {
         internal string Id, Name, OwnerId;
+        internal bool Public;                                  // Keepers enter and leave it (public-town-enter/-leave)
+        internal readonly HashSet<Keeper> Admitted = new HashSet<Keeper>();
         internal readonly HashSet<string> Members = new HashSet<string>();
         internal readonly Dictionary<string, string> Invites = new Dictionary<string, string>(); // username -> code
         internal readonly List<JObject> Chat = new List<JObject>();
@@ -120,7 +122,7 @@ namespace GameServer
             recipes = Load(data, "recipes.json");
             townData = Load(data, "town.json");
             rules = Load(data, "rules.json");
-            var commons = new Town { Id = "commons", Name = (string)rules["sharedTown"] };
+            var commons = new Town { Id = "commons", Name = (string)rules["sharedTown"], Public = (bool?)rules["sharedTownPublic"] == true };
             towns.Add(commons.Id, commons);
             RegisterAccounts();
             RegisterCatalogs();

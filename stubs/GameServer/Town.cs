@@ -10,7 +10,7 @@ namespace GameServer
         private static readonly string[] PoseFields =
         {
             "scene", "x", "y", "unityHeight", "unityYaw", "keeperSwimming", "keeperInCombat", "keeperClimbing",
-            "airbornePose", "parishPose", "pickupPose", "keeperRespawning", "wildlife"
+            "airbornePose", "parishPose", "pickupPose", "keeperRespawning", "unityResurrections", "wildlife"
         };
 
         private void RegisterTown()
@@ -48,7 +48,7 @@ namespace GameServer
             var pose = new JObject { ["at"] = now };
             foreach (var field in PoseFields) pose[field] = call.Body[field]?.DeepClone();
             place.Presence[keeper] = pose;
-            foreach (var stale in place.Presence.Where(p => now - (long)p.Value["at"] > 30000).Select(p => p.Key).ToList()) place.Presence.Remove(stale);
+            foreach (var stale in place.Presence.Where(p => now - (long)p.Value["at"] > 30000).Select(p => p.Key).ToList()) { place.Presence.Remove(stale); place.Admitted.Remove(stale); }
             var peers = new JArray();
             foreach (var other in place.Presence.Where(p => p.Key != keeper && now - (long)p.Value["at"] < 15000))
             {
@@ -60,6 +60,17 @@ namespace GameServer
                 foreach (var look in new[] { "characterName", "character", "characterLook", "characterHat", "outfitColors", "skirtStyle" })
                     peer[look] = state[look]?.DeepClone();
                 peer["companions"] = new JArray();
+                // Its body, health and strikes, from its save and its presence.
+                var combat = state["unityCombat"] as JObject;
+                double maximum = (double?)combat?["maximumHealth"] ?? (double)rules["maximumHealth"];
+                peer["online"] = true;
+                peer["travelForm"] = combat?["travelForm"]?.DeepClone(); peer["combatForm"] = combat?["combatForm"]?.DeepClone();
+                peer["combatHealth"] = new JObject { ["health"] = (double?)state["health"]?["current"] ?? maximum, ["maxHealth"] = maximum };
+                peer["combatMotion"] = new JObject
+                {
+                    ["lastStrike"] = combat?["lastStrike"]?.DeepClone(), ["guard"] = combat?["guard"]?.DeepClone(),
+                    ["resurrections"] = other.Value["unityResurrections"]?.DeepClone(), ["dead"] = other.Value["keeperRespawning"]?.DeepClone()
+                };
                 peers.Add(peer);
             }
             bool shared = Shared(call.Session);
@@ -68,7 +79,7 @@ namespace GameServer
                 ["resources"] = Piles(place, shared), ["peers"] = peers,
                 ["groundDrops"] = new JObject { ["enabled"] = shared, ["items"] = place.Drops.DeepClone() }
             };
-            if (shared) { Regrow(place.Wildlife); reply["townWildlife"] = new JObject { ["viewer"] = KeeperId(keeper), ["records"] = place.Wildlife.DeepClone() }; }
+            if (shared) { Regrow(place.Wildlife); Tend(place, keeper, call.Body["wildlife"] as JArray); reply["townWildlife"] = new JObject { ["viewer"] = KeeperId(keeper), ["records"] = place.Wildlife.DeepClone() }; }
             return reply;
         }
 
@@ -200,6 +211,22 @@ namespace GameServer
             return changed;
         }
 
+        /// <summary>
+        /// Each shared animal is run by one Keeper present (the first to see it, or the one fighting it),
+        /// whose presence reports where it stands.
+        /// </summary>
+        private static void Tend(Town place, Keeper keeper, JArray seen)
+        {
+            string viewer = KeeperId(keeper);
+            var present = place.Presence.Where(p => NowMs - (long)p.Value["at"] < 15000).Select(p => KeeperId(p.Key)).ToList();
+            foreach (var record in place.Wildlife.Properties().Select(p => (JObject)p.Value))
+                if (!present.Contains((string)record["owner"])) record["owner"] = viewer;
+            foreach (var animal in seen?.OfType<JObject>() ?? Enumerable.Empty<JObject>())
+                if (place.Wildlife[animal["zoneId"] + "-" + animal["slot"]] is JObject record && (string)record["owner"] == viewer &&
+                    (int?)animal["generation"] == (int)record["generation"])
+                { record["pose"] = animal.DeepClone(); record["poseAt"] = NowMs; }
+        }
+
         private JObject Wildlife(Call call)
         {
             var keeper = Writing(call);
@@ -247,7 +274,8 @@ namespace GameServer
                         if (shared) record["owner"] = viewer;
                         int damage = (int)rules["strikeDamage"] * ((bool?)call.Body["knifeAbility"] == true ? 2 : 1);
                         record["health"] = System.Math.Max(0, (int)record["health"] - damage);
-                        record["lastStrike"] = now;
+                        record["lastStrike"] = combat["lastStrike"] = now;
+                        changed = true;
                         if (point != null) record["pose"] = new JObject { ["x"] = point["x"], ["z"] = point["z"] };
                         if ((int)record["health"] == 0)
                         {
