@@ -241,8 +241,10 @@ namespace Player
             var objects = UnityEngine.Object.FindObjectsByType<Transform>().Select(t => t.gameObject).ToList();
             GameObject target = objects.FirstOrDefault(g => g.name == name) ?? objects.FirstOrDefault(g => g.name.StartsWith(name, StringComparison.Ordinal));
             if (camera == null || target == null) return false;
+            // Where the player sees it: its collider, or else its body as drawn.
             Collider collider = target.GetComponentInChildren<Collider>(false);
-            Vector3 point = camera.WorldToScreenPoint(collider != null ? collider.bounds.center : target.transform.position);
+            Renderer body = target.GetComponentInChildren<Renderer>(false);
+            Vector3 point = camera.WorldToScreenPoint(collider != null ? collider.bounds.center : body != null ? body.bounds.center : target.transform.position);
             if (point.z <= 0) return false;
             Click(new Vector2(point.x, point.y), right, now);
             return true;

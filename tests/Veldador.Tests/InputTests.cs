@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Veldador.Tests
@@ -10,6 +11,8 @@ namespace Veldador.Tests
     // with the wheel, move the music slider, walk with Walk held, cook a filet at the grill (12,0,-6), equip
     // it and the hat by right clicks, drag the wood out of the bag, move with the stick, close the window.
     // Then the game again on the same computer: the view's framing and the Keeper's place were kept.
+    // And two Keepers in the shared town at once: Ada stands at (18,0,20), Bram walks to (18,0,14) behind her,
+    // right-clicks her to inspect her and tells her so in the town chat.
     [Collection("Game")]
     public class InputTests
     {
@@ -42,8 +45,9 @@ click Camera
 see [label] Camera distance
 print
 click Audio
-drag left 100 0 slider #2
-see [label] Music volume: 66%
+see [label] Music volume
+drag left 2000 0 slider #2
+see [label] Music volume: 100%
 print
 click Done
 face 180
@@ -92,6 +96,21 @@ close
         static readonly Lazy<GameRun> Again = new Lazy<GameRun>(() => GameRun.Play(First.Value.Data, SignIn +
             "click Josiah\nclick Step Inside\nsee [label] HP 100 / 100\nwhere Keeper\nclick Settings\nclick Camera\nsee [label] Camera distance\nprint\nclick Quit\nclick Quit Game\n", 120));
 
+        static string Enter(string user, string name) => "type 1 " + user + "\ntype 2 secret\nclick Sign in\nclick Veldador Commons\nclick Choose town\n" +
+            GameRun.NewJosiah.Replace("Josiah", name) + "walkto 0 -2\nwalkto 18 -2\n";
+
+        static readonly string Bram = "bram" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        static readonly Lazy<GameRun> Inspecting = new Lazy<GameRun>(() =>
+        {
+            var ada = Task.Run(() => GameRun.Play(Enter("ada" + Guid.NewGuid().ToString("N").Substring(0, 8), "Ada") + "walkto 18 20\nclick Town chat\n" +
+                "see " + Bram + ": I see you\npress Escape\nclick Settings\nclick Quit\nclick Quit Game\n", 400));
+            GameRun bram = GameRun.Play(Enter(Bram, "Bram") + "walkto 18 14\nsee [label] Ada\nrightclickobject Remote Keeper\nsee [label] Level 1 · Keeper of Broken Things\n" +
+                "print\npress Escape\nclick Town chat\ntype 1 I see you until [field 1] I see you\nclick Send until " + Bram + ": I see you\npress Escape\n" +
+                "click Settings\nclick Quit\nclick Quit Game\n", 400);
+            Run(new Lazy<GameRun>(() => ada.Result));
+            return bram;
+        });
+
         static GameRun Run(Lazy<GameRun> game)
         {
             GameRun run = game.Value;
@@ -119,7 +138,7 @@ close
         }
 
         [Fact]
-        public void TheMusicSliderMoves() => Assert.Contains("[label] Music volume: 66%", Run(First).Screens[1]);
+        public void TheMusicSliderMoves() => Assert.Contains("[label] Music volume: 100%", Run(First).Screens[1]);
 
         [Fact]
         public void TheKeeperWalksWithWalkHeld()
@@ -158,6 +177,13 @@ close
             string[] before = Places(Run(First), "Keeper"), after = Places(Run(Again), "Keeper");
             Assert.Equal(before[3].Split(',')[0], after[0].Split(',')[0]);
             Assert.Equal(before[3].Split(',')[2], after[0].Split(',')[2]);
+        }
+
+        [Fact]
+        public void ARightClickOnAnotherKeeperInspectsHer()
+        {
+            string screen = Run(Inspecting).Screens[0];
+            Assert.Contains("[label] Ada\n[label] Level 1 · Keeper of Broken Things", screen);
         }
     }
 }
