@@ -88,6 +88,8 @@ where Keeper
 stick left 0 1 1
 where Keeper
 close
+see [label] Saving your location…
+print
 ";
 
         static readonly string User = "input" + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -173,7 +175,8 @@ close
         [Fact]
         public void ClosingTheWindowSavesWhereTheKeeperStoodAndExits()
         {
-            // The game again steps inside where the stick had taken him (within the save's rounding).
+            Assert.Contains("[label] Saving your location…", Run(First).Screens[5]);
+            // The game again steps inside where the stick had taken him.
             string[] before = Places(Run(First), "Keeper"), after = Places(Run(Again), "Keeper");
             Assert.Equal(before[3].Split(',')[0], after[0].Split(',')[0]);
             Assert.Equal(before[3].Split(',')[2], after[0].Split(',')[2]);
