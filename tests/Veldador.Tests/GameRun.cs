@@ -32,9 +32,13 @@ namespace Veldador.Tests
         internal static GameRun Play(string script, int seconds = 300, params string[] arguments) => Play(script, seconds, null, arguments);
 
         // watch sees each line of the output as the game prints it.
-        internal static GameRun Play(string script, int seconds, Action<string> watch, params string[] arguments)
+        internal static GameRun Play(string script, int seconds, Action<string> watch, params string[] arguments) =>
+            Play(Path.Combine(Path.GetTempPath(), "veldador-test-" + Guid.NewGuid().ToString("N")), script, seconds, watch, arguments);
+
+        // With a given data folder: the game started again on the same computer.
+        internal static GameRun Play(string data, string script, int seconds, Action<string> watch = null, params string[] arguments)
         {
-            var run = new GameRun { Data = Path.Combine(Path.GetTempPath(), "veldador-test-" + Guid.NewGuid().ToString("N")) };
+            var run = new GameRun { Data = data };
             string input = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
             File.WriteAllText(input, script);
             var info = new ProcessStartInfo("mono", "\"" + Built("Player", "Veldador-Unity.exe") + "\" -veldador-private-npc-test --input \"" + input + "\" " + string.Join(" ", arguments))
