@@ -40,7 +40,7 @@ namespace Veldador.Tests
         static readonly Lazy<GameRun> Book = new Lazy<GameRun>(() => GameRun.Play(
             GameRun.SignIn("book" + Guid.NewGuid().ToString("N").Substring(0, 8)) +
             GameRun.NewJosiah +
-            "walkto -6 -1.8\nclickobject commission-book\nsee [button] Accept All (1)\nprint\n" +
+            "walkto -6 -1.8\nprint\nclickobject commission-book\nsee [button] Accept All (1)\nprint\n" +
             "click The Mill's Hook\nclick Accept request\nsee [label] No requests available right now.\nsee [label] Mend the mill's hook\nsee [label] Tracked quests (1/5)\nprint\n" +
             "press Escape\nclick Settings\nclick Quit\nclick Quit Game\n", 300));
 
@@ -85,14 +85,21 @@ namespace Veldador.Tests
         }
 
         [Fact]
+        public void TheRequestBookShowsItsOfferMarker()
+        {
+            // The book's "!" is drawn before Marta's name and her own "!".
+            Assert.Contains("\n[label] !\n[label] Marta\n[label] !\n[label] Josiah\n", Run(Book).Screens[0]);
+        }
+
+        [Fact]
         public void TheRequestBookOffersItsRequestAndTakesIt()
         {
             GameRun run = Run(Book);
             Assert.Contains("[label] Workshop Requests\n[label] Choose a workshop request from the book.\n[button] Accept All (1)\n" +
-                "[button] The Mill's Hook / Available", run.Screens[0]);
-            Assert.Contains("[label] Tracked quests (1/5)", run.Screens[1]);
-            Assert.Contains("[label] Mend the mill's hook\n", run.Screens[1]);
-            Assert.Contains("[label] No requests available right now.", run.Screens[1]);
+                "[button] The Mill's Hook / Available", run.Screens[1]);
+            Assert.Contains("[label] Tracked quests (1/5)", run.Screens[2]);
+            Assert.Contains("[label] Mend the mill's hook\n", run.Screens[2]);
+            Assert.Contains("[label] No requests available right now.", run.Screens[2]);
         }
     }
 }

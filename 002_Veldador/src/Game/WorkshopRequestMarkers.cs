@@ -100,7 +100,7 @@ namespace Veldador.Game
                     };
                     // The book shows only offers and the cabinet only non-offers, meaning returns.
                     // A step aimed at a station but of the other kind is skipped.
-                    if (archive != entry.Offer)
+                    if (archive == entry.Offer)
                     {
                         continue;
                     }
