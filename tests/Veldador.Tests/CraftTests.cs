@@ -19,7 +19,7 @@ namespace Veldador.Tests
 
         const string Occult = "object-ef3a4bc1-e4f6-422c-abd0-a16982a8c0b8";
 
-        static string Pad(string button, int times, string wait = "0.2")
+        internal static string Pad(string button, int times, string wait = "0.2")
         {
             string steps = "";
             for (int i = 0; i < times; i++) steps += "pad " + button + "\nwait " + wait + "\n";

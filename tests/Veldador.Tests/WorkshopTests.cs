@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Veldador.Tests
@@ -36,18 +37,31 @@ namespace Veldador.Tests
         // Facing -z: out to x 3.5, along the row to the next gap at z, into the gap.
         internal static string NextBench(double z) => FormattableString.Invariant($"walkto 3.5 {z - 3}\nwalkto 3.5 {z}\nwalkto 6 {z}\n");
 
-        // The request book (-6,0,0): stand 1.8 m south of it, facing it, and take its request.
+        // The request book (-6,0,0): stand 1.8 m south of it, facing it, and take its request; learn the
+        // mechanical bench as CraftTests learns the restoration one, mend the hook there (its shelf part, then
+        // its outline), and turn the request in at the cabinet (-9,0,0) from 1.8 m south of it.
         static readonly Lazy<GameRun> Book = new Lazy<GameRun>(() => GameRun.Play(
             GameRun.SignIn("book" + Guid.NewGuid().ToString("N").Substring(0, 8)) +
             GameRun.NewJosiah +
             "walkto -6 -1.8\nprint\nclickobject commission-book\nsee [button] Accept All (1)\nprint\n" +
             "click The Mill's Hook\nclick Accept request\nsee [label] No requests available right now.\nsee [label] Mend the mill's hook\nsee [label] Tracked quests (1/5)\nprint\n" +
-            "press Escape\nclick Settings\nclick Quit\nclick Quit Game\n", 300));
+            "press Escape\nclick Settings\nclick Camera\nclick Off · Automatically follow\nclick Done\n" +
+            "walkto -4.5 -1.8\nwalkto 3.5 1.5\nface 180\nwalkto 3.5 4.5\nwalkto 6 4.5\nclickobject Tailoring Workbench\nclick Begin practice\nsee [label] ✓ Tools inspected\n" +
+            CraftTests.Pad("DpadUp", 2, "0.3") + "pad South\nwait 0.3\npad DpadUp\nwait 0.3\npad South\nsee [label] Everything fits. Ready to finish.\n" +
+            "click Complete learning & open workbench\nsee [label] Josiah · Learned · Craft level 1\n" +
+            "pad DpadUp\nwait 0.3\n" + CraftTests.Pad("DpadDown", 4) + "pad South\nwait 0.3\npad DpadUp\nwait 0.2\npad South\nsee [label] 1 / 1 parts fitted\n" +
+            "click Finish repair\nsee [label] No current repairs at this bench.\nclick ×\n" +
+            // The tracked quest's own button would take the click meant for the cabinet's row.
+            "walkto 3.5 4.5\nwalkto -9 -1.8\nface 0\nclick Collapse tracked quest\nclickobject hall-library-jobs\nsee [button] The Mill's Hook / Ready to turn in\nprint\n" +
+            "click The Mill's Hook\nclick Turn in request\nsee [label] No accepted requests to return.\nsee [label] Tracked quests (0/5)\nprint\n" +
+            "press Escape\nclick Settings\nclick Quit\nclick Quit Game\n", 600));
 
         static GameRun Run(Lazy<GameRun> which = null)
         {
             GameRun run = (which ?? Benches).Value;
-            Assert.DoesNotContain("Exception", run.Errors);
+            // The pad's pointer mode calls Windows' user32 (see CraftTests): its exceptions are the only ones.
+            Assert.Equal(Regex.Matches(run.Errors, "^Exception: ", RegexOptions.Multiline).Count,
+                Regex.Matches(run.Errors, "^Exception: System.EntryPointNotFoundException: GetForegroundWindow", RegexOptions.Multiline).Count);
             Assert.Equal(0, run.ExitCode);
             return run;
         }
@@ -100,6 +114,15 @@ namespace Veldador.Tests
             Assert.Contains("[label] Tracked quests (1/5)", run.Screens[2]);
             Assert.Contains("[label] Mend the mill's hook\n", run.Screens[2]);
             Assert.Contains("[label] No requests available right now.", run.Screens[2]);
+        }
+
+        [Fact]
+        public void TheMendedRequestIsTurnedInAtTheCabinet()
+        {
+            GameRun run = Run(Book);
+            Assert.Contains("[label] Completed Requests\n[label] File finished requests here to collect your reward.\n" +
+                "[button] The Mill's Hook / Ready to turn in\n", run.Screens[3]);
+            Assert.Contains("[label] No accepted requests to return.\n", run.Screens[4]);
         }
     }
 }

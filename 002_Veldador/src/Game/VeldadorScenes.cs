@@ -123,6 +123,9 @@ namespace Veldador.Game
             var book = Solid("commission-book", new Vector3(-6, 0, 0), new Vector3(.6f, 1f, .4f));
             book.AddComponent<WorkshopRequestAnchor>();
             Block("Book stand", book.transform, new Vector3(.6f, 1f, .4f));
+            var cabinet = Solid("hall-library-jobs", new Vector3(-9, 0, 0), new Vector3(.8f, 1.6f, .5f));
+            cabinet.AddComponent<WorkshopRequestAnchor>().completedRequests = true;
+            Block("Cabinet body", cabinet.transform, new Vector3(.8f, 1.6f, .5f));
             Solid("Hat shelf", new Vector3(-6, 0, 3), new Vector3(1f, 1.6f, .5f)).AddComponent<ApparelDisplay>().sku = "tall-top-hat";
             Solid("Harness shelf", new Vector3(-8, 0, 3), new Vector3(1f, 1.6f, .5f)).AddComponent<ApparelDisplay>().sku = "pet-harness";
             Bell("Town bell", new Vector3(0, 0, -12), "bell-town-square", "Town Square");
