@@ -179,11 +179,12 @@ namespace GameServer
 
         private JArray Sockets(JObject state, string armorId)
         {
-            if (armorId == "leatherVest")
+            if (armorId == "leatherVest" || armorId?.StartsWith("outfit:") == true)
             {
-                // The older leather vest keeps its sockets beside the moonshard stock.
+                // The older leather vest and the Keeper's own outfit ("outfit:weapon:knife") keep their sockets beside the moonshard stock.
                 var outfit = Section(Section(state, "mooncraft"), "outfitSockets");
-                if (!(outfit["leatherVest"] is JArray vest)) outfit["leatherVest"] = vest = new JArray(null, null);
+                int count = armorId == "leatherVest" ? 2 : (int?)rules["outfitSockets"][armorId.Split(':')[1]] ?? throw new ApiError(422, "There is no such item.");
+                if (!(outfit[armorId] is JArray vest)) outfit[armorId] = vest = new JArray(new object[count]);
                 return vest;
             }
             if (armorId != null && armorId.StartsWith("pet-harness:"))

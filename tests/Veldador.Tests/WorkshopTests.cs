@@ -50,7 +50,9 @@ namespace Veldador.Tests
             CraftTests.Pad("DpadUp", 2, "0.3") + "pad South\nwait 0.3\npad DpadUp\nwait 0.3\npad South\nsee [label] Everything fits. Ready to finish.\n" +
             "click Complete learning & open workbench\nsee [label] Josiah · Learned · Craft level 1\n" +
             "pad DpadUp\nwait 0.3\n" + CraftTests.Pad("DpadDown", 4) + "pad South\nwait 0.3\npad DpadUp\nwait 0.2\npad South\nsee [label] 1 / 1 parts fitted\n" +
-            "click Finish repair\nsee [label] No current repairs at this bench.\nclick ×\n" +
+            "click Finish repair\nsee [label] No current repairs at this bench.\n" +
+            // The first Fit is the Keeper's own jacket (an outfit item).
+            "click Socket Armor\nclick Fit\nsee [label] Equipped · 1/2 fitted\nprint\nclick ×\n" +
             // The tracked quest's own button would take the click meant for the cabinet's row.
             "walkto 3.5 4.5\nwalkto -9 -1.8\nface 0\nclick Collapse tracked quest\nclickobject hall-library-jobs\nsee [button] The Mill's Hook / Ready to turn in\nprint\n" +
             "click The Mill's Hook\nclick Turn in request\nsee [label] No accepted requests to return.\nsee [label] Tracked quests (0/5)\nprint\n" +
@@ -117,12 +119,24 @@ namespace Veldador.Tests
         }
 
         [Fact]
+        public void ASocketIsFittedInTheKeepersOwnOutfit()
+        {
+            Assert.Contains("[label] Equipped · 1/2 fitted\n[label] Left jacket setting\n[label] ◇\n[label] Fitted · empty\n", Run(Book).Screens[3]);
+        }
+
+        [Fact]
+        public void TheRequestsXpRaisesTheKeeperToLevel16()
+        {
+            Assert.Contains("[button] Your Keeper\n[label] 16\n[button] Your Keeper\n[label] 1,500 / 1,600\n", Run(Book).Screens[5]);
+        }
+
+        [Fact]
         public void TheMendedRequestIsTurnedInAtTheCabinet()
         {
             GameRun run = Run(Book);
             Assert.Contains("[label] Completed Requests\n[label] File finished requests here to collect your reward.\n" +
-                "[button] The Mill's Hook / Ready to turn in\n", run.Screens[3]);
-            Assert.Contains("[label] No accepted requests to return.\n", run.Screens[4]);
+                "[button] The Mill's Hook / Ready to turn in\n", run.Screens[4]);
+            Assert.Contains("[label] No accepted requests to return.\n", run.Screens[5]);
         }
     }
 }
