@@ -294,7 +294,8 @@ namespace GameServer
             if ((string)offer["sku"] == "pet-harness")
             {
                 string pet = call.Text("petKind") == "cat" ? "cat" : "dog";
-                Section(Section(keeper.State, "petHarnesses"), pet)[color + "-0"] = new JObject { ["color"] = color, ["opacity"] = 0, ["sockets"] = new JArray(null, null) };
+                // Its two sockets (Attack, Guard) come fitted: the client sets gems in them for free, with no moon-socket.
+                Section(Section(keeper.State, "petHarnesses"), pet)[color + "-0"] = new JObject { ["color"] = color, ["opacity"] = 0, ["sockets"] = new JArray(new JObject(), new JObject()) };
             }
             else Section(keeper.State, "armorItems")[Next("apparel")] = new JObject
             {

@@ -10,7 +10,7 @@ namespace Veldador.Tests
     // (the practice part is fitted with the gamepad: D-pad to the part, A, D-pad to its outline, A),
     // mends the scale under Quest repairs, then crafts the lantern hook under Recipes (marks clicked in
     // order; the temper slider is raised to 40 with the gamepad's "+" button), walks on to the lapidary
-    // bench, learns it and attunes a raw moonshard, and opens the bag.
+    // bench, learns it and attunes a raw moonshard, opens the bag, then buys a dog harness at the shelf and sets the Warden in it.
     [Collection("Game")]
     public class CraftTests
     {
@@ -56,7 +56,11 @@ namespace Veldador.Tests
             Pad("DpadUp", 8) + Pad("DpadDown", 7) + "pad South\nwait 0.5\n" + Pad("DpadUp", 8) + Pad("DpadDown", 12) +
             Pad("South", 33, "0.15") + "see [label] The rings are aligned\nprint\npad DpadDown\nwait 0.3\npad South\nsee [label] Shard attuned.\nsee [label] 1 Warden ready.\nsee [label] In your bag: 1 raw shards · 45 coins\nprint\n" +
             "click ×\npress B\nsee Drag an item out of the bag\npad North\nwait 0.5\n" + Pad("DpadRight", 4, "0.3") + "see D-pad: select   B: close\\n[label] Lantern hook\nprint\n" +
-            "pad East\nclick Settings\nclick Quit\nclick Quit Game\n";
+            "pad East\n" +
+            // Back to the harness shelf (-8,0,3) to buy a dog harness, then to the lapidary bench to set the Warden in it.
+            "walkto 3.5 10.5\nwalkto -8 1.6\nface 0\nclickobject Harness shelf\nclick Dog\nclick Brown\nclick Review purchase\nclick Buy for\nsee [label] Brown Dog harness purchased.\nclick Close\n" +
+            "face 180\nwalkto 3.5 1.5\n" + WorkshopTests.NextBench(10.5) + "clickobject " + Occult + "\nclick Pet harness\nclick Dog - Brown - Plain\n" +
+            "click Warden · Rank 1\nclick Fit Warden\nsee [button] Attack / Warden · Rank 1\nprint\nclick ×\nclick Settings\nclick Quit\nclick Quit Game\n";
 
         static string Screen(int index)
         {
@@ -104,6 +108,12 @@ namespace Veldador.Tests
             Assert.Contains("[label] D-pad: select   B: close\n[label] Lantern hook\n", Screen(11));
         }
     
+
+        [Fact]
+        public void SetsTheWardenInABoughtPetHarness()
+        {
+            Assert.Contains("[button] Dog - Brown - Plain\n[button] Attack / Warden · Rank 1\n[button] Guard / Empty\n", Screen(12));
+        }
 
         [Fact]
         public void AttunesARawMoonshardAtTheLapidaryBench()
