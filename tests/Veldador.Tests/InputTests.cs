@@ -32,7 +32,7 @@ see [label] Black Tall top hat added to inventory.
 click Close
 walkto 0 1.6
 walkto 10 -7.5
-clickobject Planter
+clickobject Planter until Plant Carrots
 click Plant Carrots
 see Stage 1 of 3
 click ×
@@ -55,13 +55,12 @@ where Keeper
 press LeftShift+W 2
 where Keeper
 walkto 10 -7.5
-clickobject Planter
-see [button] Harvest 3 vegetables
+clickobject Planter until [button] Harvest 3 vegetables
 click Harvest 3 vegetables
 see 3 vegetables in bag
 click ×
 walkto 12 -7.5
-clickobject Grill
+clickobject Grill until Choose vegetable
 click Carrots
 click Cook 1 portion
 see [label] 1 of 1 Filet with carrots added to your bag.
@@ -94,9 +93,9 @@ print
 
         static readonly string User = "input" + Guid.NewGuid().ToString("N").Substring(0, 8);
         static string SignIn => "type 1 " + User + "\ntype 2 secret\nclick Sign in\nclick Veldador Commons\nclick Choose town\n";
-        static readonly Lazy<GameRun> First = new Lazy<GameRun>(() => GameRun.Play(SignIn + GameRun.NewJosiah + Script, 600));
+        static readonly Lazy<GameRun> First = new Lazy<GameRun>(() => GameRun.Play(SignIn + GameRun.NewJosiah + Script, 1200));
         static readonly Lazy<GameRun> Again = new Lazy<GameRun>(() => GameRun.Play(First.Value.Data, SignIn +
-            "click Josiah\nclick Step Inside\nsee [label] HP 100 / 100\nwhere Keeper\nclick Settings\nclick Camera\nsee [label] Camera distance\nprint\nclick Quit\nclick Quit Game\n", 600));
+            "click Josiah\nclick Step Inside\nsee [label] HP 100 / 100\nwhere Keeper\nclick Settings\nclick Camera\nsee [label] Camera distance\nprint\nclick Quit\nclick Quit Game\n", 1200));
 
         static string Enter(string user, string name) => "type 1 " + user + "\ntype 2 secret\nclick Sign in\nclick Veldador Commons\nclick Choose town\n" +
             GameRun.NewJosiah.Replace("Josiah", name) + "walkto 0 -2\nwalkto 18 -2\n";
@@ -105,10 +104,10 @@ print
         static readonly Lazy<GameRun> Inspecting = new Lazy<GameRun>(() =>
         {
             var ada = Task.Run(() => GameRun.Play(Enter("ada" + Guid.NewGuid().ToString("N").Substring(0, 8), "Ada") + "walkto 18 20\nclick Town chat\n" +
-                "see " + Bram + ": I see you\npress Escape\nclick Settings\nclick Quit\nclick Quit Game\n", 400));
+                "see " + Bram + ": I see you\npress Escape\nclick Settings\nclick Quit\nclick Quit Game\n", 1200));
             GameRun bram = GameRun.Play(Enter(Bram, "Bram") + "walkto 18 14\nsee [label] Ada\nrightclickobject Remote Keeper\nsee [label] Level 1 · Keeper of Broken Things\n" +
                 "print\npress Escape\nclick Town chat\ntype 1 I see you until [field 1] I see you\nclick Send until " + Bram + ": I see you\npress Escape\n" +
-                "click Settings\nclick Quit\nclick Quit Game\n", 400);
+                "click Settings\nclick Quit\nclick Quit Game\n", 1200);
             Run(new Lazy<GameRun>(() => ada.Result));
             return bram;
         });

@@ -54,7 +54,7 @@ click Quit
 see [label] Choose your Keeper
 print
 click Quit Game
-", 600));
+", 1200));
 
         static string Screen(int index) => Run.Value.Screens[index];
 

@@ -26,7 +26,7 @@ see [label] Visit a church bell
 print
 walkto -5.6 1.6
 clickobject Hat shelf
-see [label] Checking the price…
+see [button] Review purchase
 print
 click Review purchase
 click Buy for 30 coins
@@ -177,7 +177,8 @@ click Quit Game
         [Fact]
         public void BuysTheHatAtTheApparelShelf()
         {
-            Assert.Contains("[label] Checking the price…", Screen(1));
+            Assert.Contains("[label] Apparel\n", Screen(1));
+            Assert.Contains("[button] Review purchase", Screen(1));
             Assert.Contains("[label] Black Tall top hat added to inventory. Right-click to equip.", Screen(2));
         }
 

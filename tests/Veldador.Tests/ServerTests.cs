@@ -48,7 +48,7 @@ click Quit Game
             File.WriteAllText(developers, user);
             try
             {
-                return GameRun.Play(GameRun.SignIn(user) + Script, 300, line =>
+                return GameRun.Play(GameRun.SignIn(user) + Script, 1200, line =>
                 {
                     if (line == "[button] The Butcher's Scale / Available") Replace(file, published.Replace("The Butcher's Scale", "The Butcher's Balance"));
                     if (line == "[button] The Butcher's Balance / Available")

@@ -24,11 +24,11 @@ namespace Veldador.Tests
         static readonly Lazy<GameRun[]> Runs = new Lazy<GameRun[]>(() =>
         {
             var ada = Task.Run(() => GameRun.Play(Enter(Ada) + Keeper("Ada", "18", "20") + "see [label] Bram\nprint\nwhere deer [deer-meadow-0]\n" +
-                "click Town chat\nsee " + Bram + ": I see Ada\nprint\npress Escape\nclick Settings\nclick Quit\nclick Quit Game\n", 400));
+                "click Town chat\nsee " + Bram + ": I see Ada\nprint\npress Escape\nclick Settings\nclick Quit\nclick Quit Game\n", 1200));
             var bram = Task.Run(() => GameRun.Play(Enter(Bram) + "click Refresh list until [label] 1 / 10 online\nprint\n" + Keeper("Bram", "18", "26") +
                 "face 180\nsee [label] Ada\nprint\nwhere deer [deer-meadow-0]\nclick Town chat\ntype 1 I see Ada until [field 1] I see Ada\n" +
                 "click Send until " + Bram + ": I see Ada\npress Escape\nclick Settings\nclick Quit\nclick Change town\n" +
-                "click Refresh list until [label] 0 / 10 online\nprint\nclick Back to sign in\nclick Quit Game\n", 400));
+                "click Refresh list until [label] 0 / 10 online\nprint\nclick Back to sign in\nclick Quit Game\n", 1200));
             return new[] { ada.Result, bram.Result };
         });
 

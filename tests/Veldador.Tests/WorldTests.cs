@@ -11,7 +11,7 @@ namespace Veldador.Tests
     [Collection("Game")]
     public class WorldTests
     {
-        const string Leave = "click Settings\nclick Quit\nclick Quit Game\n";
+        const string Leave = "click Settings until [button] Quit\nclick Quit\nclick Quit Game\n";
 
         // Screens: 0 chat, 1 butcher trade, 2 planter, 3 planted, 4 harvested, 5-8 grill, 9 food bag,
         // 10 bag before gathering, 11 bag after gathering.
@@ -32,26 +32,22 @@ print
 press Escape
 walkto 0 1.6
 walkto 10 -7.5
-clickobject Planter
-see [label] YOUR PLANTER
+clickobject Planter until [label] YOUR PLANTER
 print
 click Plant Carrots
 see Stage 1 of 3
 wait 2
-clickobject Planter
-see [label] Stage 1 of 3 · 5
+clickobject Planter until [label] Stage 1 of 3 · 5
 see [button disabled] Harvest 3 vegetables
 print
 click ×
-clickobject Planter
-see [button] Harvest 3 vegetables
+clickobject Planter until [button] Harvest 3 vegetables
 click Harvest 3 vegetables
 see [label] Your Keeper’s crops only · Free seeds · 3 vegetables in bag
 print
 click ×
 walkto 12 -7.5
-clickobject Grill
-see Choose vegetable
+clickobject Grill until Choose vegetable
 print
 click Carrots
 see [label] Carrots / 3 / 1 required
