@@ -88,7 +88,8 @@ namespace Player
         internal void Step(float now)
         {
             if (now < busyUntil) return;
-            if (release != null) { release(); release = null; }
+            // A release takes its own frame, so a step taken again clicks anew.
+            if (release != null) { release(); release = null; return; }
             if (steps.Count == 0) return;
             string line = steps.Peek();
             if (startedAt < 0) startedAt = now;

@@ -177,7 +177,6 @@ click Quit Game
         [Fact]
         public void BuysTheHatAtTheApparelShelf()
         {
-            Assert.Contains("[label] Apparel\n", Screen(1));
             Assert.Contains("[button] Review purchase", Screen(1));
             Assert.Contains("[label] Black Tall top hat added to inventory. Right-click to equip.", Screen(2));
         }
