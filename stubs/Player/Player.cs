@@ -88,8 +88,7 @@ namespace Player
         internal void Step(float now)
         {
             if (now < busyUntil) return;
-            // A release takes its own frame, so a step taken again clicks anew.
-            if (release != null) { release(); release = null; return; }
+            if (release != null) { release(); release = null; }
             if (steps.Count == 0) return;
             string line = steps.Peek();
             if (startedAt < 0) startedAt = now;

@@ -32,7 +32,7 @@ see [label] Black Tall top hat added to inventory.
 click Close
 walkto 0 1.6
 walkto 10 -7.5
-clickobject Planter until Plant Carrots
+clickobject Planter
 click Plant Carrots
 see Stage 1 of 3
 click ×
@@ -55,12 +55,13 @@ where Keeper
 press LeftShift+W 2
 where Keeper
 walkto 10 -7.5
-clickobject Planter until [button] Harvest 3 vegetables
+clickobject Planter
+see [button] Harvest 3 vegetables
 click Harvest 3 vegetables
 see 3 vegetables in bag
 click ×
 walkto 12 -7.5
-clickobject Grill until Choose vegetable
+clickobject Grill
 click Carrots
 click Cook 1 portion
 see [label] 1 of 1 Filet with carrots added to your bag.

@@ -32,22 +32,26 @@ print
 press Escape
 walkto 0 1.6
 walkto 10 -7.5
-clickobject Planter until [label] YOUR PLANTER
+clickobject Planter
+see [label] YOUR PLANTER
 print
 click Plant Carrots
 see Stage 1 of 3
 wait 2
-clickobject Planter until [label] Stage 1 of 3 · 5
+clickobject Planter
+see [label] Stage 1 of 3 · 5
 see [button disabled] Harvest 3 vegetables
 print
 click ×
-clickobject Planter until [button] Harvest 3 vegetables
+clickobject Planter
+see [button] Harvest 3 vegetables
 click Harvest 3 vegetables
 see [label] Your Keeper’s crops only · Free seeds · 3 vegetables in bag
 print
 click ×
 walkto 12 -7.5
-clickobject Grill until Choose vegetable
+clickobject Grill
+see Choose vegetable
 print
 click Carrots
 see [label] Carrots / 3 / 1 required
