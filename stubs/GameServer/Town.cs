@@ -274,7 +274,7 @@ namespace GameServer
                         if (shared) record["owner"] = viewer;
                         int damage = (int)rules["strikeDamage"] * ((bool?)call.Body["knifeAbility"] == true ? 2 : 1);
                         record["health"] = System.Math.Max(0, (int)record["health"] - damage);
-                        record["lastStrike"] = combat["lastStrike"] = now;
+                        record["lastStrike"] = combat["lastStrike"] = combat["updatedAt"] = now;
                         changed = true;
                         if (point != null) record["pose"] = new JObject { ["x"] = point["x"], ["z"] = point["z"] };
                         if ((int)record["health"] == 0)
