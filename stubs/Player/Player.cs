@@ -102,12 +102,12 @@ namespace Player
             switch (verb)
             {
                 case "seen": break;
-                case "wait": busyUntil = now + float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture); break;
+                case "wait": busyUntil = now + Number(rest); break;
                 case "print": Console.WriteLine("--- screen ---\n" + GuiHost.Print() + "--- end ---"); break;
                 case "click": done = GuiHost.Click(rest); break;
                 case "see": done = Seen(rest); break;
                 case "walkto": done = WalkTo(rest); break;
-                case "face": done = Face(float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)); break;
+                case "face": done = Face(Number(rest)); break;
                 case "type":
                     string[] field = rest.Split(new[] { ' ' }, 2);
                     done = GuiHost.Type(int.Parse(field[0]), field.Length > 1 ? field[1] : "");
@@ -163,7 +163,7 @@ namespace Player
         // Walks forwards or backwards, then sideways (with Walk held near the end of each), until the Keeper stands at (X, Z).
         bool WalkTo(string rest)
         {
-            float[] point = rest.Split(' ').Select(p => float.Parse(p, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            float[] point = rest.Split(' ').Select(Number).ToArray();
             DesktopPlayer keeper = Keeper();
             if (keeper == null) return false;
             Transform frame = keeper.visual != null ? keeper.visual : keeper.transform;

@@ -110,12 +110,15 @@ namespace UnityEngine
         static Item Find(Func<Item, bool> match, string text) =>
             last.FirstOrDefault(i => match(i) && i.Text == text) ?? last.FirstOrDefault(i => match(i) && i.Text.StartsWith(text, StringComparison.Ordinal));
 
-        // A control is clicked once it stands still: drawn at the same place in the last two passes, as a player sees it.
+        // Drawn at the same place in the last two passes, as a player sees it.
+        static bool StandsStill(Item item) => before.Any(i => i.Kind == item.Kind && i.Text == item.Text && i.Rect == item.Rect);
+
+        // A control is clicked once it stands still.
         internal static bool Click(string text)
         {
             if (text == null) return false;
             var item = Find(i => i.Enabled && (i.Kind == "button" || i.Kind == "toggle"), text);
-            if (item == null || !before.Any(i => i.Kind == item.Kind && i.Text == item.Text && i.Rect == item.Rect) || !Reach(item, out var point)) return false;
+            if (item == null || !StandsStill(item) || !Reach(item, out var point)) return false;
             InputHost.ClickAt(point);
             return true;
         }
@@ -128,7 +131,7 @@ namespace UnityEngine
             int mark = text.LastIndexOf(" #", StringComparison.Ordinal), n = 1;
             if (mark >= 0 && int.TryParse(text.Substring(mark + 2), out n)) text = text.Substring(0, mark); else n = 1;
             var item = last.Where(i => i.Enabled && (i.Text == text || i.Kind == text)).ElementAtOrDefault(n - 1) ?? (n == 1 ? Find(i => i.Enabled, text) : null);
-            if (item == null || !before.Any(i => i.Kind == item.Kind && i.Text == item.Text && i.Rect == item.Rect) || !Reach(item, out point)) return false;
+            if (item == null || !StandsStill(item) || !Reach(item, out point)) return false;
             // A card drawn over a button takes a press only beside it, where a player presses it.
             var p = point;
             var under = last.TakeWhile(i => i != item).LastOrDefault(i => i.Kind == "button" && i.Rect.Contains(p));
