@@ -74,11 +74,19 @@ namespace GameServer
                     ["slot"] = open ? CharacterSlot(keeper) : keeper.Slot, ["playTown"] = keeper.Town == "own" ? null : keeper.Town,
                     ["name"] = keeper.Name, ["level"] = Level(keeper.State),
                     ["storageSlot"] = CharacterSlot(keeper), ["portraitKey"] = keeper.PortraitKey,
-                    ["portraitCurrent"] = keeper.PortraitCurrent, ["companions"] = new JArray(),
+                    ["portraitCurrent"] = keeper.PortraitCurrent, ["companions"] = Companions(keeper.State),
                     ["armor"] = EquippedArmor(keeper.State)
                 });
             return new JObject { ["publicTowns"] = open, ["towns"] = list, ["keepers"] = keepers };
         }
+
+        /// <summary>The companions of data/rules.json, named as this Keeper's save names them.</summary>
+        private JArray Companions(JObject state) => new JArray(rules["companions"].Select(c =>
+        {
+            var pet = (JObject)c.DeepClone();
+            pet["name"] = state[(string)c["kind"]]?["name"];
+            return pet;
+        }));
 
         private JObject TownRow(string id, string name, bool owner, int members, Account account)
         {

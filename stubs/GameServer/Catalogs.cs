@@ -37,15 +37,15 @@ namespace GameServer
             };
             gets["garden-state"] = call => new JObject { ["sharedGarden"] = Garden(Selected(call)), ["serverNow"] = NowMs };
             gets["home-projects"] = call => Home(Selected(call));
-            // No rain zones are published: the scenes' own weather applies.
-            gets["unity-rain-revision"] = call => { Selected(call); return new JObject { ["version"] = 1, ["revision"] = 0 }; };
+            // One rain zone is published, revision 1, over the town square.
+            gets["unity-rain-revision"] = call => { Selected(call); return new JObject { ["version"] = 1, ["revision"] = 1 }; };
             gets["unity-rain"] = call =>
             {
                 Selected(call);
                 return new JObject
                 {
-                    ["version"] = 1, ["revision"] = 0,
-                    ["document"] = new JObject { ["format"] = "veldador-rain-zones", ["version"] = 1, ["coordinates"] = "unity-world-xz", ["zones"] = new JArray() }
+                    ["version"] = 1, ["revision"] = 1,
+                    ["document"] = new JObject { ["format"] = "veldador-rain-zones", ["version"] = 1, ["coordinates"] = "unity-world-xz", ["zones"] = townData["rain"].DeepClone() }
                 };
             };
         }
@@ -67,6 +67,13 @@ namespace GameServer
                 var current = progress == null ? steps.First : (bool?)progress["complete"] == true ? null
                     : steps.FirstOrDefault(s => !done.Contains((string)s["id"]));
                 view["steps"] = current == null ? new JArray() : new JArray(current);
+                // A step's pickups lie in the world only while that step is current.
+                if (view["pickups"] is JArray pickups)
+                    view["pickups"] = new JArray(pickups.Where(p => progress != null && (string)p["stepId"] == (string)current?["id"]).Select(p =>
+                    {
+                        p["chainId"] = chain["id"]; p["run"] = progress["run"]; p["questPickup"] = true;
+                        return p;
+                    }));
                 view.Remove("rewards");
                 chains.Add(view);
             }
@@ -82,7 +89,8 @@ namespace GameServer
             {
                 ["mode"] = Shared(call.Session) ? "shared" : "solo",
                 ["patches"] = townData["patches"].DeepClone(), ["serverNow"] = NowMs,
-                ["soloCooldownMs"] = rules["gatherCooldownMs"], ["interactionMetres"] = rules["gatherMetres"]
+                ["soloCooldownMs"] = rules["gatherCooldownMs"], ["interactionMetres"] = rules["gatherMetres"],
+                ["dungeons"] = new JObject { ["cinder-hollows"] = new JObject { ["bossVersion"] = 1 } }
             };
             return reply;
         }
@@ -94,10 +102,16 @@ namespace GameServer
             double now = NowS;
             foreach (var held in place.NpcClocks.Properties().ToList())
                 if ((double)held.Value["until"] < now) held.Remove();
+            var clocks = (JObject)place.NpcClocks.DeepClone();
+            foreach (var fight in place.NpcFights.Properties().Where(f => (double)f.Value["expires"] > now))
+            {
+                if (!(clocks[fight.Name] is JObject clock)) clocks[fight.Name] = clock = new JObject { ["until"] = fight.Value["expires"] };
+                clock["combat"] = fight.Value.DeepClone();
+            }
             return new JObject
             {
                 ["npcs"] = townData["npcs"].DeepClone(), ["now"] = now, ["revision"] = 1,
-                ["interactionMetres"] = rules["npcMetres"], ["clocks"] = place.NpcClocks.DeepClone()
+                ["interactionMetres"] = rules["npcMetres"], ["clocks"] = clocks
             };
         }
 
@@ -123,17 +137,19 @@ namespace GameServer
         {
             var owned = keeper.State["home"]?["owned"]?.Values<string>().ToList() ?? new System.Collections.Generic.List<string>();
             var projects = new JArray();
+            var offers = new JObject();
             foreach (JObject project in townData["homeProjects"])
             {
                 var row = (JObject)project.DeepClone();
                 bool done = owned.Contains((string)project["id"]);
                 bool affordable = Count(keeper.State, "coins") >= (int)project["coins"] &&
                     ((JObject)project["needs"]).Properties().All(p => Count(keeper.State, p.Name) >= (int)p.Value);
-                row["owned"] = done; row["offerPending"] = false;
+                row["owned"] = done; row["offerPending"] = !done && project["offer"] != null;
+                if ((bool)row["offerPending"]) offers[(string)project["id"]] = project["offer"].DeepClone();
                 row["blocker"] = done || affordable ? "" : "Gather the coins and materials first.";
                 projects.Add(row);
             }
-            return new JObject { ["projects"] = projects, ["offers"] = new JObject() };
+            return new JObject { ["projects"] = projects, ["offers"] = offers };
         }
     }
 }

@@ -41,12 +41,21 @@ namespace GameServer
                     if (stepId != (string)current["id"]) throw new ApiError(422, "That is not the current step.");
                     if ((string)current["type"] == "workshop-repair" && Phase(state, (string)current["station"]) < 3)
                         throw new ApiError(422, "Learn this workbench first.");
+                    var picked = (current["choices"] as JArray)?.FirstOrDefault(c => (string)c["id"] == call.Text("choice"));
                     if (current["choices"] is JArray choices)
                     {
-                        if (!choices.Any(c => (string)c["id"] == call.Text("choice"))) throw new ApiError(422, "Choose one of the answers.");
+                        if (picked == null) throw new ApiError(422, "Choose one of the answers.");
+                        if (current["batDepartureWarning"] != null && (bool?)call.Body["confirmAllegiance"] != true) throw new ApiError(422, "Confirm your allegiance first.");
                         Section(progress, "choices")[stepId] = call.Text("choice");
                     }
                     Take(state, current["needs"] as JObject);
+                    // An allegiance choice sets the Keeper's faction, nature and transformation, with the Lycan coat chosen beside it.
+                    if (picked?["allegiance"] is JObject allegiance)
+                    {
+                        var kept = Section(state, "keeperAllegiance");
+                        kept.Merge(allegiance);
+                        if (call.Text("lycanCoat") != null) kept["lycanCoat"] = call.Text("lycanCoat");
+                    }
                     done.Add(stepId);
                     progress["revision"] = (int)progress["revision"] + 1;
                     break;

@@ -86,6 +86,7 @@ namespace GameServer
         internal readonly JObject Piles = new JObject();      // shared gathering piles by patch id
         internal readonly JArray Drops = new JArray();        // ground bags
         internal readonly JObject NpcClocks = new JObject();  // held villagers
+        internal readonly JObject NpcFights = new JObject();  // villager fights by villager id
         internal readonly Dictionary<Keeper, JObject> Presence = new Dictionary<Keeper, JObject>();
     }
 

@@ -28,13 +28,80 @@ namespace GameServer
                 }
             };
             posts["wildlife-command"] = Wildlife;
-            posts["npc-combat"] = call =>
+            posts["npc-combat"] = NpcFight;
+        }
+
+        /// <summary>A fight with a villager: the Keeper strikes, the villager strikes back until one falls; the
+        /// fallen villager's corpse holds its loot for the Keeper who felled it.</summary>
+        private JObject NpcFight(Call call)
+        {
+            var keeper = Writing(call);
+            var npc = townData["npcs"].FirstOrDefault(n => (string)n["id"] == call.Text("id")) ?? throw new ApiError(422, "There is no such villager.");
+            var stats = npc["transformation"]?["combat"];
+            if ((bool?)stats?["enabled"] != true) throw new ApiError(422, (string)npc["name"] + " will not fight.");
+            var fights = TownOf(call.Session).NpcFights;
+            string id = (string)npc["id"], command = call.Text("command"), viewer = KeeperId(keeper);
+            double now = NowS;
+            var fight = fights[id] as JObject;
+            if (fight != null && ((double)fight["expires"] <= now || (string)fight["keeper"] != viewer && (int)fight["health"] > 0)) fight = null;
+            var health = Section(keeper.State, "health");
+            JObject feedback = null;
+            bool changed = false;
+            if (command == "start" || command == "engage" || command == "ready" || command == "claim")
             {
-                Writing(call);
-                var npc = townData["npcs"].FirstOrDefault(n => (string)n["id"] == call.Text("id")) ?? throw new ApiError(422, "There is no such villager.");
-                if ((bool?)npc["transformation"]?["combat"]?["enabled"] != true) throw new ApiError(422, (string)npc["name"] + " will not fight.");
-                throw new ApiError(422, "Villager combat is not part of this town.");
-            };
+                if (fight == null)
+                    fights[id] = fight = new JObject
+                    {
+                        ["keeper"] = viewer, ["health"] = stats["maxHealth"], ["maxHealth"] = stats["maxHealth"],
+                        ["nextAttackAt"] = now + 2, ["point"] = new JObject { ["x"] = npc["x"], ["z"] = npc["z"], ["rotation"] = npc["rotation"] }
+                    };
+            }
+            else if (command == "leave") { if (fight != null && (int)fight["health"] > 0) fights.Remove(id); fight = null; }
+            else if (command == "loot")
+            {
+                var loot = fight?["corpseLoot"] as JObject;
+                if (loot == null || (bool?)loot["collected"] == true || (string)loot["token"] != call.Text("lootToken")) throw new ApiError(422, "There is no loot to collect.");
+                GiveAll(keeper.State, (JObject)loot["drops"]["loot"]);
+                loot["collected"] = true;
+                changed = true;
+            }
+            else if (fight == null || (int)fight["health"] <= 0) throw new ApiError(422, "The encounter has ended.");
+            else if (command == "strike")
+            {
+                bool ability = (bool?)call.Body["knifeAbility"] == true;
+                bool hit = ability || chance.NextDouble() >= ((double?)stats["dodgeChance"] ?? 0);
+                int damage = hit ? (int)rules["strikeDamage"] * (ability ? 2 : 1) : 0;
+                fight["health"] = System.Math.Max(0, (int)fight["health"] - damage);
+                feedback = new JObject { ["attacker"] = "keeper", ["outcome"] = hit ? "hit" : "miss", ["damage"] = damage };
+                if ((int)fight["health"] == 0)
+                {
+                    fight["phase"] = "defeated";
+                    fight["corpseLoot"] = new JObject { ["token"] = Next("corpse"), ["drops"] = new JObject { ["loot"] = stats["loot"].DeepClone() } };
+                    Give(keeper.State, "xp", (int)stats["xp"]);
+                    changed = true;
+                }
+            }
+            else if (command == "retaliate" && now >= (double)fight["nextAttackAt"])
+            {
+                double maximum = (double?)keeper.State["unityCombat"]?["maximumHealth"] ?? (double)rules["maximumHealth"];
+                health["current"] = System.Math.Max(0, ((double?)health["current"] ?? maximum) - (double)stats["damage"]);
+                fight["nextAttackAt"] = now + 2;
+                feedback = new JObject { ["attacker"] = id, ["outcome"] = "hit", ["damage"] = stats["damage"] };
+                changed = true;
+            }
+            else if (command != "tick" && command != "retaliate") throw new ApiError(400, "Unknown combat command.");
+            // Each action keeps the encounter open a while; a corpse lies a minute.
+            if (fight != null) fight["expires"] = now + ((int)fight["health"] > 0 ? 30 : 60);
+            var reply = Saved(keeper, changed, new JObject { ["now"] = now });
+            if (fight != null)
+            {
+                var combat = (JObject)fight.DeepClone();
+                combat.Remove("keeper");
+                combat["youAreTarget"] = (string)fight["keeper"] == viewer;
+                reply["combat"] = combat;
+            }
+            if (feedback != null) reply["feedback"] = feedback;
+            return reply;
         }
 
         private static string KeeperId(Keeper keeper) => keeper.Owner.Id + ":" + CharacterSlot(keeper);
@@ -227,12 +294,19 @@ namespace GameServer
                 { record["pose"] = animal.DeepClone(); record["poseAt"] = NowMs; }
         }
 
+        private static readonly System.Random chance = new System.Random();
+
+        /// <summary>The first socket of the item equipped in that slot.</summary>
+        private static JObject Socket(JObject state, string slot) =>
+            state["armorItems"]?[(string)state["equippedArmor"]?[slot] ?? ""]?["sockets"]?.FirstOrDefault() as JObject;
+
         private JObject Wildlife(Call call)
         {
             var keeper = Writing(call);
             var state = keeper.State;
             var place = TownOf(call.Session);
             bool shared = Shared(call.Session), changed = false;
+            JObject feedback = null;
             var records = shared ? place.Wildlife : Section(state, "wildlifeCombat");
             if (shared) Regrow(records);
             var health = Section(state, "health");
@@ -249,15 +323,21 @@ namespace GameServer
                 case "respawn":
                     if ((double?)health["current"] != maximum) { health["current"] = maximum; changed = true; }
                     if (combat["cooldownTargets"] != null) { combat.Remove("cooldownTargets"); changed = true; }
-                    if (name == "respawn") { MoveTo(state, (JObject)rules["respawn"]); changed = true; }
+                    if (name == "respawn") { MoveTo(state, (JObject)rules["respawn"]); combat["resurrections"] = ((int?)combat["resurrections"] ?? 0) + 1; changed = true; }
                     break;
                 case "guard":
-                    combat["guard"] = new JObject { ["activeUntil"] = now + 3, ["readyAt"] = now + 20, ["duration"] = 20 };
+                    // Guard takes the effect of the gem in the equipped off-hand's socket.
+                    string gem = (string)Socket(state, "offhand")?["moonshard"];
+                    var guard = rules["guard"]?[gem ?? ""] ?? throw new ApiError(422, "Fit a gem in your off-hand to use Guard.");
+                    combat["guard"] = new JObject
+                    {
+                        ["name"] = guard["name"], ["effect"] = gem, ["reduction"] = guard["reduction"],
+                        ["activeUntil"] = now + (double)guard["seconds"], ["readyAt"] = now + 20, ["duration"] = 20
+                    };
                     combat["updatedAt"] = now;
                     changed = true;
                     break;
                 case "windup":
-                case "effect-tick":
                     break;
                 default:
                     string zoneId = call.Text("zoneId");
@@ -268,15 +348,42 @@ namespace GameServer
                     if (shared && name != "claim" && name != "loot" && record["owner"] != null && (string)record["owner"] != viewer)
                         throw new ApiError(422, "Another Keeper is fighting that animal.");
                     if (name == "claim") record["owner"] = viewer;
+                    else if (name == "effect-tick" && alive)
+                    {
+                        // A due bleed tick wounds the animal; the last one ends the bleed.
+                        if (record["weaponBleed"] is JObject bleed && (double)bleed["nextAt"] <= now)
+                        {
+                            int damage = (int)bleed["damage"];
+                            record["health"] = System.Math.Max(0, (int)record["health"] - damage);
+                            bleed["ticks"] = (int)bleed["ticks"] - 1;
+                            bleed["nextAt"] = now + (double)rules["bleed"]["interval"];
+                            if ((int)bleed["ticks"] == 0 || (int)record["health"] == 0) record.Remove("weaponBleed");
+                            feedback = new JObject { ["attacker"] = "keeper", ["outcome"] = "hit", ["effects"] = new JArray(new JObject { ["name"] = "Bleed", ["effect"] = "vitality", ["damage"] = damage }) };
+                            changed = true;
+                        }
+                    }
                     else if (name == "strike" && alive)
                     {
                         var point = call.Body["wolf"] as JObject;
                         if (shared) record["owner"] = viewer;
-                        int damage = (int)rules["strikeDamage"] * ((bool?)call.Body["knifeAbility"] == true ? 2 : 1);
-                        record["health"] = System.Math.Max(0, (int)record["health"] - damage);
+                        bool ability = (bool?)call.Body["knifeAbility"] == true;
+                        // A plain strike can miss; a knife ability always lands.
+                        bool hit = ability || chance.NextDouble() >= ((double?)zone["dodgeChance"] ?? 0);
+                        int damage = hit ? (int)rules["strikeDamage"] * (ability ? 2 : 1) : 0;
+                        // The companion out with the Keeper strikes beside him.
+                        int companion = call.Text("travellingPet") == null ? 0 : (int)rules["companionDamage"];
+                        record["health"] = System.Math.Max(0, (int)record["health"] - damage - companion);
                         record["lastStrike"] = combat["lastStrike"] = combat["updatedAt"] = now;
-                        changed = true;
                         if (point != null) record["pose"] = new JObject { ["x"] = point["x"], ["z"] = point["z"] };
+                        feedback = new JObject { ["attacker"] = "keeper", ["outcome"] = hit ? "hit" : "miss", ["damage"] = damage, ["companionDamage"] = companion };
+                        if (ability && (string)Socket(state, "weapon")?["moonshard"] == "vitality")
+                        {
+                            // The knife's Bleed gem opens a wound that ticks on.
+                            record["weaponBleed"] = new JObject { ["actor"] = shared ? viewer : "", ["nextAt"] = now + (double)rules["bleed"]["interval"], ["ticks"] = rules["bleed"]["ticks"], ["damage"] = rules["bleed"]["damage"] };
+                            combat["knifeAbility"] = new JObject { ["readyAt"] = now + 15, ["duration"] = 15 };
+                            combat["updatedAt"] = now;
+                        }
+                        changed = true;
                         if ((int)record["health"] == 0)
                         {
                             record["corpse"] = record["pose"]?.DeepClone();
@@ -288,7 +395,13 @@ namespace GameServer
                     }
                     else if (name == "bite" && alive)
                     {
-                        health["current"] = System.Math.Max(0, ((double?)health["current"] ?? maximum) - (double)zone["biteDamage"]);
+                        // An active Guard takes its share off the bite.
+                        double bite = (double)zone["biteDamage"], blocked = 0;
+                        if (combat["guard"] is JObject guarding && (double)guarding["activeUntil"] > now && guarding["reduction"] != null)
+                            blocked = System.Math.Round(bite * (double)guarding["reduction"] / 100);
+                        health["current"] = System.Math.Max(0, ((double?)health["current"] ?? maximum) - (bite - blocked));
+                        feedback = new JObject { ["attacker"] = zone["species"], ["outcome"] = "hit", ["damage"] = bite - blocked };
+                        if (blocked > 0) feedback["guard"] = new JObject { ["name"] = combat["guard"]["name"], ["blocked"] = blocked };
                         changed = true;
                     }
                     else if (name == "reset" && alive) { record["health"] = record["maxHealth"]; record.Remove("lastStrike"); }
@@ -298,15 +411,21 @@ namespace GameServer
                         record.Remove("loot");
                         changed = true;
                     }
-                    else if (name != "reset" && name != "claim")
+                    else if (name != "reset" && name != "claim" && name != "effect-tick")
                         throw new ApiError(422, alive ? "That animal is still standing." : "That animal has fallen.");
                     // In the Keeper's own town the animals are part of its save.
                     changed |= !shared && name != "claim";
                     break;
             }
             var extra = new JObject();
+            if (feedback != null)
+            {
+                feedback["zoneId"] = call.Text("zoneId"); feedback["slot"] = call.Int("slot");
+            }
             if (shared) extra["townWildlife"] = new JObject { ["viewer"] = viewer, ["records"] = records.DeepClone() };
-            return Saved(keeper, changed, extra);
+            var reply = Saved(keeper, changed, extra);
+            if (feedback != null) { feedback["revision"] = keeper.Revision; reply["combatFeedback"] = feedback; }
+            return reply;
         }
     }
 }

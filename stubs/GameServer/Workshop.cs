@@ -41,7 +41,7 @@ namespace GameServer
                 foreach (var verb in new[] { "list", "sell", "dismantle" }) workshop[prefix + verb] = Salvage;
             workshop["equipment-equip"] = Equip;
             workshop["equipment-unequip"] = Equip;
-            workshop["set-hat-style"] = (call, keeper) => Preference(keeper, "characterHat", call.Text("style"));
+            workshop["set-hat-style"] = HatStyle;
             workshop["set-skirt-style"] = (call, keeper) => Preference(keeper, "skirtStyle", call.Text("skirtStyle"));
             workshop["travel-form"] = TravelForm;
             workshop["traversal"] = Traversal;
@@ -288,9 +288,11 @@ namespace GameServer
         {
             var offer = Offer(call.Text("sku"));
             string color = call.Text("color");
-            if (call.Int("price") != (int)offer["price"]) throw new ApiError(422, "The price changed. Check it again.");
+            // A baroque fabric (any opacity above 0) costs its extra.
+            int price = (int)offer["price"] + ((int?)call.Body["fabricOpacity"] > 0 ? (int)offer["baroqueExtra"] : 0);
+            if (call.Int("price") != price) throw new ApiError(422, "The price changed. Check it again.");
             if (!offer["colors"].Values<string>().Contains(color)) throw new ApiError(422, "That colour is not offered.");
-            Take(keeper.State, new JObject { ["coins"] = offer["price"] });
+            Take(keeper.State, new JObject { ["coins"] = price });
             if ((string)offer["sku"] == "pet-harness")
             {
                 string pet = call.Text("petKind") == "cat" ? "cat" : "dog";
@@ -300,7 +302,7 @@ namespace GameServer
             else Section(keeper.State, "armorItems")[Next("apparel")] = new JObject
             {
                 ["sku"] = offer["sku"], ["slot"] = offer["slot"], ["name"] = offer["name"], ["level"] = 1,
-                ["armor"] = offer["armor"] ?? 0, ["color"] = color, ["sockets"] = new JArray(null, null)
+                ["armor"] = offer["armor"] ?? 0, ["color"] = color, ["sockets"] = offer["sockets"]?.DeepClone() ?? new JArray(null, null)
             };
             return Saved(keeper, true);
         }
@@ -319,8 +321,10 @@ namespace GameServer
             foreach (JObject offer in townData["butcher"])
             {
                 var row = (JObject)offer.DeepClone();
-                int price = (int)offer["price"];
-                row["maximum"] = (string)offer["id"] == "sell-meat" ? Count(keeper.State, "meat") : Count(keeper.State, "coins") / price;
+                int price = (int?)offer["price"] ?? 0;
+                var ingredients = offer["ingredients"] as JObject ?? new JObject { [(string)offer["currency"]] = offer["price"] };
+                row["maximum"] = (string)offer["id"] == "sell-meat" ? Count(keeper.State, "meat") : ingredients.Properties().Min(p => Count(keeper.State, p.Name) / (int)p.Value);
+                row["owned"] = (int?)keeper.State["cooking"]?["foods"]?[(string)offer["id"]] ?? 0;
                 row["quote"] = offer["id"] + ":" + price;
                 offers.Add(row);
             }
@@ -330,13 +334,18 @@ namespace GameServer
         private JObject ButcherTrade(Call call, Keeper keeper)
         {
             var offer = townData["butcher"].FirstOrDefault(o => (string)o["id"] == call.Text("offer")) ?? throw new ApiError(422, "That offer is gone.");
-            int quantity = call.Int("quantity"), price = (int)offer["price"];
+            int quantity = call.Int("quantity"), price = (int?)offer["price"] ?? 0;
             if (quantity < 1) throw new ApiError(422, "Choose how many.");
             if (call.Text("quote") != offer["id"] + ":" + price) throw new ApiError(422, "Prices changed. Refresh the menu.");
             Npc(call, "butcher");
-            bool sell = (string)offer["id"] == "sell-meat";
-            Take(keeper.State, new JObject { [sell ? "meat" : "coins"] = sell ? quantity : quantity * price });
-            Give(keeper.State, sell ? "coins" : "meat", sell ? quantity * price : quantity);
+            string id = (string)offer["id"];
+            bool sell = id == "sell-meat";
+            // A meal is exchanged for meat, a spicy meal for its ingredients; either lands in the food bag.
+            var cost = offer["ingredients"] is JObject ingredients ? new JObject(ingredients.Properties().Select(p => new JProperty(p.Name, (int)p.Value * quantity)))
+                : new JObject { [sell ? "meat" : (string)offer["currency"]] = sell ? quantity : quantity * price };
+            Take(keeper.State, cost);
+            if (sell || id == "buy-meat") Give(keeper.State, sell ? "coins" : "meat", sell ? quantity * price : quantity);
+            else AddFood(keeper.State, id, quantity);
             return Saved(keeper, true, new JObject { ["butcher"] = ButcherMenu(call, keeper) });
         }
 
@@ -443,6 +452,15 @@ namespace GameServer
             return Saved(keeper, true);
         }
 
+        /// <summary>The style goes on the worn hat, where the picker reads it, or else on the bare head.</summary>
+        private static JObject HatStyle(Call call, Keeper keeper)
+        {
+            if (!(keeper.State["armorItems"]?[(string)keeper.State["equippedArmor"]?["arms"] ?? ""] is JObject hat)) return Preference(keeper, "characterHat", call.Text("style"));
+            if (string.IsNullOrEmpty(call.Text("style"))) throw new ApiError(400, "Choose a style.");
+            hat["headwearStyle"] = call.Text("style");
+            return Saved(keeper, true);
+        }
+
         /// <summary>The travel form a Keeper's allegiance unlocks (as the client reads it), or null.</summary>
         private static string TravelUnlock(JObject state)
         {
@@ -466,7 +484,11 @@ namespace GameServer
         {
             string phase = call.Text("phase");
             if (!new[] { "start", "land", "fly", "walk" }.Contains(phase)) throw new ApiError(400, "Unknown traversal phase.");
-            Section(keeper.State, "unityCombat")["traversal"] = new JObject { ["id"] = call.Text("eventId"), ["phase"] = phase, ["height"] = call.Body["height"] };
+            // The save keeps the phase that follows: a bat glides from a fall, lands to choose, then flies or
+            // walks on; anyone else's fall is done when they land.
+            bool bat = TravelUnlock(keeper.State) == "bat";
+            string next = phase == "start" ? (bat ? "glide" : "fall") : phase == "land" && bat ? "landed" : phase == "fly" ? "fly" : "done";
+            Section(keeper.State, "unityCombat")["traversal"] = new JObject { ["id"] = call.Text("eventId"), ["phase"] = next, ["height"] = call.Body["height"] };
             return Saved(keeper, true);
         }
 
@@ -493,7 +515,8 @@ namespace GameServer
             var home = Section(keeper.State, "home");
             if (!(home["owned"] is JArray owned)) home["owned"] = owned = new JArray();
             if (owned.Values<string>().Contains((string)project["id"])) throw new ApiError(422, "Already restored.");
-            if (call.Text("command") == "home-offer") throw new ApiError(422, "No furniture offer is waiting.");
+            // A furniture offer is a gift: accepting it places the piece without cost.
+            if ((call.Text("command") == "home-offer") != (project["offer"] != null)) throw new ApiError(422, project["offer"] == null ? "No furniture offer is waiting." : "Accept the furniture offer.");
             var cost = (JObject)project["needs"].DeepClone();
             cost["coins"] = project["coins"];
             Take(keeper.State, cost);
@@ -610,14 +633,19 @@ namespace GameServer
             var state = keeper.State;
             string dish = call.Text("recipe");
             var recipe = FoodRecipe(dish);
-            var foods = Section(Section(state, "cooking"), "foods");
+            var cooking = Section(state, "cooking");
+            var foods = Section(cooking, "foods");
             if (((int?)foods[dish] ?? 0) < 1) throw new ApiError(422, "You have none of that food.");
+            // Healing foods share one cooldown (milliseconds, as the client counts it); a spicy meal keeps its own.
+            bool spicy = recipe["effect"] is JObject;
+            if (!spicy && (long?)cooking["readyAt"] > NowMs) throw new ApiError(422, "Food is ready in " + System.Math.Ceiling(((long)cooking["readyAt"] - NowMs) / 1000d) + "s. Healing foods share this cooldown.");
             var health = Section(state, "health");
             double maximum = (double?)state["unityCombat"]?["maximumHealth"] ?? (double)rules["maximumHealth"];
             double current = (double?)health["current"] ?? maximum;
             if (current <= 0) throw new ApiError(422, "Your Keeper must be standing to eat.");
             AddFood(state, dish, -1);
-            health["current"] = System.Math.Min(maximum, current + System.Math.Ceiling(maximum * (double)recipe["healing"]));
+            health["current"] = System.Math.Min(maximum, current + System.Math.Ceiling(maximum * ((double?)recipe["healing"] ?? 0)));
+            if (!spicy) cooking["readyAt"] = NowMs + (long)recipe["cooldown"] * 1000;
             return Saved(keeper, true);
         }
 

@@ -146,7 +146,7 @@ namespace Player
             // A step with "until TEXT" is taken again each frame until TEXT shows.
             if (awaited != null && verb != "seen") done = false;
             if (!done && now - startedAt < (verb.Contains("click") || verb == "type" || verb == "drag" || verb == "scroll" ? Patience : LongPatience)) return;
-            if (!done) Console.Error.WriteLine("Input step not possible: " + line);
+            if (!done) Console.Error.WriteLine("Input step not possible: " + line + "\n--- screen ---\n" + GuiHost.Print() + "--- end ---");
             steps.Dequeue();
             startedAt = -1;
             side = ahead = turn = dragged = 0;

@@ -62,6 +62,26 @@ namespace Veldador.Tests
             return run;
         }
 
+        // The run ended as a player's run ends: no exception logged, every step taken (a step not taken shows
+        // the screen it met), exit code 0.
+        internal GameRun Clean()
+        {
+            Assert.DoesNotContain("Exception", Errors);
+            Assert.True(StepNotTaken == null, StepNotTaken);
+            Assert.Equal(0, ExitCode);
+            return this;
+        }
+
+        // The first step not taken, with the screen it met; null when every step was taken.
+        internal string StepNotTaken
+        {
+            get
+            {
+                int at = Errors.IndexOf("Input step not possible", StringComparison.Ordinal);
+                return at < 0 ? null : Errors.Substring(at, Math.Min(4000, Errors.Length - at));
+            }
+        }
+
         // Signs in as a new account and picks its own town.
         // Creates a male Keeper named Josiah on the character screen and steps inside with him.
         internal const string NewJosiah = "click Create new character\nclick Male\ntype 1 Josiah\n" +

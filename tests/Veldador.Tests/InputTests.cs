@@ -62,6 +62,7 @@ see 3 vegetables in bag
 click ×
 walkto 12 -7.5
 clickobject Grill
+click Filet
 click Carrots
 click Cook 1 portion
 see [label] 1 of 1 Filet with carrots added to your bag.
@@ -104,7 +105,7 @@ print
         static readonly string Bram = "bram" + Guid.NewGuid().ToString("N").Substring(0, 8);
         static readonly Lazy<GameRun> Inspecting = new Lazy<GameRun>(() =>
         {
-            var ada = Task.Run(() => GameRun.Play(Enter("ada" + Guid.NewGuid().ToString("N").Substring(0, 8), "Ada") + "walkto 18 20\nclick Town chat\n" +
+            var ada = Task.Run(() => GameRun.Play(Enter("ada" + Guid.NewGuid().ToString("N").Substring(0, 8), "Ada") + "walkto 18 20\nsee [label] Bram\nclick Town chat\n" +
                 "see " + Bram + ": I see you\npress Escape\nclick Settings\nclick Quit\nclick Quit Game\n", 1200));
             GameRun bram = GameRun.Play(Enter(Bram, "Bram") + "walkto 18 14\nsee [label] Ada\nrightclickobject Remote Keeper\nsee [label] Level 1 · Keeper of Broken Things\n" +
                 "print\npress Escape\nclick Town chat\ntype 1 I see you until [field 1] I see you\nclick Send until " + Bram + ": I see you\npress Escape\n" +
@@ -120,7 +121,7 @@ print
             // Windows' user32, which Mono on Linux has not; its exceptions are the only ones.
             Assert.Equal(Regex.Matches(run.Errors, "^Exception: ", RegexOptions.Multiline).Count,
                 Regex.Matches(run.Errors, "^Exception: System.EntryPointNotFoundException: GetForegroundWindow", RegexOptions.Multiline).Count);
-            Assert.DoesNotContain("Input step not possible", run.Errors);
+            Assert.True(run.StepNotTaken == null, run.StepNotTaken);
             Assert.Equal(0, run.ExitCode);
             return run;
         }

@@ -25,8 +25,7 @@ click Parish
 see [label] Visit a church bell
 print
 walkto -5.6 1.6
-clickobject Hat shelf
-see [button] Review purchase
+clickobject Hat shelf until [button] Review purchase
 print
 click Review purchase
 click Buy for 30 coins
@@ -98,7 +97,7 @@ press Escape
 click Parish
 see [label] Returning to Town Square bell
 print
-see [label] 4:5
+see [label] 9:5
 print
 click Settings
 click Quit
@@ -110,10 +109,7 @@ click Quit Game
 
         static string Screen(int index)
         {
-            GameRun run = Town.Value;
-            Assert.DoesNotContain("Exception", run.Errors);
-            Assert.DoesNotContain("Input step not possible", run.Errors);
-            Assert.Equal(0, run.ExitCode);
+            GameRun run = Town.Value.Clean();
             return run.Screens[index];
         }
 
@@ -195,8 +191,8 @@ click Quit Game
         {
             Assert.Contains("[label] Visit a church bell to choose your primary parish.", Screen(0));
             Assert.Contains("[label] Returning to Town Square bell…", Screen(16));
-            // After the 6-second channel the button counts down its cooldown (the server's 300 s).
-            Assert.Matches(new Regex(@"\[label\] [45]:\d\d\n"), Screen(17));
+            // After the 6-second channel the button counts down its cooldown (the client's 10 minutes).
+            Assert.Matches(new Regex(@"\[label\] [89]:\d\d\n"), Screen(17));
             Assert.DoesNotContain("Returning to", Screen(17));
         }
     }

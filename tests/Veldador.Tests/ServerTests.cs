@@ -69,7 +69,7 @@ click Quit Game
         static string[] Screens()
         {
             Assert.DoesNotContain("Exception", Run.Value.Errors);
-            Assert.DoesNotContain("Input step not possible", Run.Value.Errors);
+            Assert.True(Run.Value.StepNotTaken == null, Run.Value.StepNotTaken);
             Assert.Equal(0, Run.Value.ExitCode);
             return Run.Value.Screens;
         }

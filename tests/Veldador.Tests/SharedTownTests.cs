@@ -47,10 +47,7 @@ namespace Veldador.Tests
 
         static GameRun Run(int which, Lazy<GameRun[]> runs = null)
         {
-            GameRun run = (runs ?? Runs).Value[which];
-            Assert.DoesNotContain("Exception", run.Errors);
-            Assert.DoesNotContain("Input step not possible", run.Errors);
-            Assert.Equal(0, run.ExitCode);
+            GameRun run = (runs ?? Runs).Value[which].Clean();
             return run;
         }
 

@@ -85,7 +85,7 @@ click Quit Game
             // its exceptions are the only ones.
             Assert.Equal(Regex.Matches(run.Errors, "^Exception: ", RegexOptions.Multiline).Count,
                 Regex.Matches(run.Errors, "^Exception: System.EntryPointNotFoundException: GetForegroundWindow", RegexOptions.Multiline).Count);
-            Assert.DoesNotContain("Input step not possible", run.Errors);
+            Assert.True(run.StepNotTaken == null, run.StepNotTaken);
             Assert.Equal(0, run.ExitCode);
             return run;
         }

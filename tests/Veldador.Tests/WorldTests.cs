@@ -51,6 +51,7 @@ print
 click ×
 walkto 12 -7.5
 clickobject Grill
+click Filet
 see Choose vegetable
 print
 click Carrots
@@ -113,10 +114,7 @@ press Escape
 
         static string[] Screens(Lazy<GameRun> game)
         {
-            GameRun run = game.Value;
-            Assert.DoesNotContain("Exception", run.Errors);
-            Assert.DoesNotContain("Input step not possible", run.Errors);
-            Assert.Equal(0, run.ExitCode);
+            GameRun run = game.Value.Clean();
             return run.Screens;
         }
 

@@ -63,7 +63,7 @@ public sealed class CinderHollowsProgress : MonoBehaviour {
             Message = e.GetBaseException().Message;
             retryAt = Time.unscaledTime + 5f;
             Debug.LogWarning("Cinder Hollows quest: " + Message);
-        } finally { Pending = false; }
+        } finally { Pending = false; flow.workshop.mouse.message = Message; }
     }
 }
 

@@ -128,6 +128,8 @@ namespace Veldador.Game
             Block("Cabinet body", cabinet.transform, new Vector3(.8f, 1.6f, .5f));
             Solid("Hat shelf", new Vector3(-6, 0, 3), new Vector3(1f, 1.6f, .5f)).AddComponent<ApparelDisplay>().sku = "tall-top-hat";
             Solid("Harness shelf", new Vector3(-8, 0, 3), new Vector3(1f, 1.6f, .5f)).AddComponent<ApparelDisplay>().sku = "pet-harness";
+            Solid("Cane rack", new Vector3(-10, 0, 3), new Vector3(1f, 1.6f, .5f)).AddComponent<ApparelDisplay>().sku = "warden-cane";
+            Solid("Knife rack", new Vector3(-12, 0, 3), new Vector3(1f, 1.6f, .5f)).AddComponent<ApparelDisplay>().sku = "bleeding-knife";
             Bell("Town bell", new Vector3(0, 0, -12), "bell-town-square", "Town Square");
             Bell("Mill bell", new Vector3(-14, 0, -12), "bell-mill-lane", "Mill Lane");
             var grill = Solid("Grill", new Vector3(12, 0, -6), new Vector3(1f, 1f, .7f)).AddComponent<CookingGrill>();
@@ -152,6 +154,10 @@ namespace Veldador.Game
             Place("Slinkys House", new Vector3(14, 0, -24));
             Place("Moths House", new Vector3(26, 0, -24));
             Place("Pips Roost", new Vector3(26, 0, -14));
+            Sign("Slinkys Sign", new Vector3(15.5f, 0, -26), "COMPANION HOUSE");
+            Sign("Moths Sign", new Vector3(27.5f, 0, -26), "COMPANION HOUSE");
+            Sign("Pips Sign", new Vector3(27.5f, 0, -16), "COMPANION ROOST");
+            Place("warm-lamp-glow", new Vector3(0, 3, 0), Solid("Lamp post", new Vector3(16, 0, -13), new Vector3(.3f, 3.2f, .3f)).transform);
             var fountain = Place("town-fountain", new Vector3(0, 0, 12));
             Prop("fountain-water", fountain.transform, PrimitiveType.Cylinder);
             Prop("Fountain stone", fountain.transform, PrimitiveType.Cylinder).transform.localScale = new Vector3(1, 2, 1);
@@ -197,6 +203,8 @@ namespace Veldador.Game
             story.entrance = Place("Entrance", new Vector3(0, 0, 5), home.transform).transform;
             story.room = Place("Room", new Vector3(0, 0, 0), home.transform).transform;
             story.window = Place("Window", new Vector3(3, 1.2f, 0), home.transform).transform;
+            var pane = Prop("Window pane", story.window, PrimitiveType.Quad);
+            pane.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "glass" };
             story.music = Place("Music", new Vector3(-3, 0, 2), home.transform).transform;
             story.notes = Place("Notes", new Vector3(-3, 0, -2), home.transform).transform;
             story.reveal = Place("Reveal", new Vector3(0, 0, 2), home.transform).transform;

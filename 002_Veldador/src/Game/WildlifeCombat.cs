@@ -313,7 +313,8 @@ namespace Veldador.Game
         {
             // Only one command is in flight at a time; recover is also held back while the session
             // is busy with other work.
-            if (!Ready || Pending || (command == "recover" && flow.session.Busy)) return;
+            // A reset while respawning would save the fallen body's position over the respawn point.
+            if (!Ready || Pending || (command == "recover" && flow.session.Busy) || (respawning && command == "reset")) return;
             pending = true;
             try
             {

@@ -93,8 +93,10 @@ namespace UnityEngine.SceneManagement
         }
 
         // Loads the scene the next frame: the game's start builds its objects, then Awake and OnEnable run and sceneLoaded is raised.
+        // As in Unity, a scene's path ("Assets/Scenes/VeldadorTown.unity") names it as its name does.
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
+            sceneName = System.IO.Path.GetFileNameWithoutExtension(sceneName);
             if (!Application.CanStreamedLevelBeLoaded(sceneName)) { Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings"); return null; }
             var operation = new AsyncOperation();
             PlayerLoop.NextFrame(() => { Load(sceneName, mode); operation.Finish(); });

@@ -107,8 +107,9 @@ namespace UnityEngine
             return ok;
         }
 
+        // The text as print shows it: a line break reads " / ".
         static Item Find(Func<Item, bool> match, string text) =>
-            last.FirstOrDefault(i => match(i) && i.Text == text) ?? last.FirstOrDefault(i => match(i) && i.Text.StartsWith(text, StringComparison.Ordinal));
+            last.FirstOrDefault(i => match(i) && i.Text.Replace("\n", " / ") == text) ?? last.FirstOrDefault(i => match(i) && i.Text.Replace("\n", " / ").StartsWith(text, StringComparison.Ordinal));
 
         // Drawn at the same place in the last two passes, as a player sees it.
         static bool StandsStill(Item item) => before.Any(i => i.Kind == item.Kind && i.Text == item.Text && i.Rect == item.Rect);

@@ -1,0 +1,60 @@
+using System;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Veldador.Tests
+{
+    // The Cinder Hollows expedition as a new Keeper takes it: he accepts Ashton's notice (-24,0,14), walks
+    // into the cave entrance (-20,0,20), arrives in the cave at (0,0,0), walks back onto its exit (0,0,-6)
+    // and returns to town at the entrance's return point (-20,0,17), then walks on east to x = 0. One game run.
+    [Collection("Game")]
+    public class CaveTests
+    {
+        const string Script = @"click Create new character
+click Male
+type 1 Josiah
+click Create character
+click Josiah
+click Step Inside
+see HP 100 / 100
+walkto 0 -2
+walkto -20 -2
+walkto -20 12
+walkto -23 12
+clickobject Quest objective: Read Ashton
+click Accept quest
+see [label] Quest accepted.
+walkto -20 12
+walkto -20 20
+see [label] The Cinder Hollows
+print
+walkto 0 -6
+see [label] Veldador Commons
+print
+where Keeper
+click Settings
+click Quit
+click Quit Game
+";
+
+        static readonly Lazy<GameRun> Cave = new Lazy<GameRun>(() =>
+            GameRun.Play(GameRun.SignIn("cave" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script, 1200));
+
+        static GameRun Run()
+        {
+            GameRun run = Cave.Value.Clean();
+            return run;
+        }
+
+        [Fact]
+        public void TheAcceptedExpeditionOpensTheCave()
+        {
+            Assert.Contains("[label] Defeat the Cinder Warden", Run().Screens[0]);
+            Assert.Contains("[label] Follow the lanterns. The return portal is in the final chamber.", Run().Screens[0]);
+        }
+
+        [Fact]
+        public void TheCaveExitReturnsTheKeeperToTown() =>
+            Assert.Matches(@"Keeper at \(-?0\.\d\d, 0\.00, 1[67]\.\d\d\)", Run().Output);
+    }
+}

@@ -1,0 +1,186 @@
+using System;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Veldador.Tests
+{
+    // The quests, shops and services the villagers' dialogs key on, as a new Keeper reaches them in
+    // town. One game run: the Keeper walks up to Rowan (3,0,5), accepts both his quests at once, takes
+    // the Lycan's nature (which gives him the travel form), answers the lantern quest's choice and
+    // continues it to its end, opens Rowan's armour recovery; then at the hat shelf (-6,0,3) looks at
+    // the hat's rows, buys a meal and a spicy meal from Marta (-4,0,6), sees the gardener's meal, and
+    // buys, wears and restyles the hat, and walks through the sealed gate (-14,0,14) that breaking its
+    // seal at Rowan opened.
+    [Collection("Game")]
+    public class VillagerTests
+    {
+        const string Rowan = "clickobject Rowan [villager-rowan]\n", Marta = "clickobject Marta [butcher-marta]\n";
+
+        const string Script = @"click Create new character
+click Male
+type 1 Josiah
+click Create character
+click Josiah
+click Step Inside
+see [label] HP 100 / 100
+walkto 2 2
+" + Rowan + @"see [button] Accept All (3)
+print
+click Accept All
+see [label] Accepted 3 of 3 quests.
+print
+click A Choice of Nature / In progress
+see [button] Accept the transformation
+print
+click Accept the transformation
+see [label] Form
+print
+click What the Hollow Keeps / In progress
+click Untrack
+click Rowan's Lost Lantern / In progress
+click By the mill
+see [label] Hear where it was
+click Rowan's Lost Lantern / In progress
+see [button] Continue
+print
+click Continue
+see [label] 20 / 100
+print
+click What the Hollow Keeps / In progress
+click Track
+click Speak the word
+see [label] Tell Rowan what the hollow keeps
+press Escape
+" + Rowan + @"click Recover armor & moonshards
+see [label] Rowan’s Armor Recovery
+print
+press Escape
+walkto -5.6 1.6
+clickobject Hat shelf
+see [label] Fabric
+print
+press Escape
+" + Marta + @"click Shop with the Butcher
+click Buy Meat
+click Choose
+click Buy 1
+click Confirm trade
+see [label] Meat: 1
+click Buy 1
+click Confirm trade
+see [label] Meat: 2
+click Buy 1
+click Confirm trade
+see [label] Meat: 3
+click Meat for food
+click Choose
+click Exchange 1
+click Confirm trade
+see [label] Carrying 1 / 10
+print
+click Spicy meals
+click Choose Spicy filet
+click Prepare 1
+click Confirm trade
+see [label] Carrying 1 / 5
+print
+press Escape
+" + Marta + @"click Shop with the Gardener
+see [label] Pay 2 bones each
+print
+press Escape
+clickobject Hat shelf
+click Review purchase
+click Buy for 30 coins
+see [label] Black Tall top hat added
+press Escape
+click Your Keeper
+click Equipment
+click Equip selected hat
+see Equipped. Previous armor
+click Character
+see [label] Hat style
+click ›
+click Apply hat style
+see [button] ›\n[button disabled] Apply hat style
+print
+press Escape
+walkto -3 1.6
+walkto -3 -1
+walkto -14 -1
+walkto -14 10
+walkto -14 17
+where Keeper
+click Settings
+click Quit
+click Quit Game
+";
+
+        static readonly Lazy<GameRun> Town = new Lazy<GameRun>(() =>
+            GameRun.Play(GameRun.SignIn("villager" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script, 1200));
+
+        static string Screen(int index)
+        {
+            GameRun run = Town.Value.Clean();
+            return run.Screens[index];
+        }
+
+        [Fact]
+        public void AcceptsAllOfRowansQuestsAtOnce()
+        {
+            Assert.Contains("[button] Rowan's Lost Lantern / Available", Screen(0));
+            Assert.Contains("[label] Accepted 3 of 3 quests.", Screen(1));
+            Assert.Contains("[button] A Choice of Nature / In progress", Screen(1));
+        }
+
+        [Fact]
+        public void TheLycansNatureGivesTheTravelForm()
+        {
+            Assert.Contains("[label] Your Lycan coat", Screen(2));
+            Assert.DoesNotContain("[label] Form\n", Screen(2));
+            Assert.Contains("[label] Form\n", Screen(3));
+        }
+
+        [Fact]
+        public void AnswersAChoiceAndContinuesToTheEnd()
+        {
+            Assert.Contains("[label] It was in my coat all along. Thank you for looking.", Screen(4));
+            Assert.DoesNotContain("Rowan's Lost Lantern", Screen(5));
+        }
+    
+
+        [Fact]
+        public void RowanRecoversArmorAndMoonshards() => Assert.Contains("[label] Recover materials and raw moonshards from spare armor.", Screen(6));
+
+        [Fact]
+        public void TheHatShowsCutTrimAndFabricRows()
+        {
+            Assert.Contains("[label] Cut\n[button] Classic crown\n[button] Tall crown\n", Screen(7));
+            Assert.Contains("[label] Trim\n[button] Match main colour\n[button] Gold\n[button] Silver\n", Screen(7));
+            Assert.Contains("[label] Fabric\n[button] Plain\n[button] Baroque\n", Screen(7));
+        }
+
+        [Fact]
+        public void TheButcherSellsAMealAndASpicyMeal()
+        {
+            Assert.Contains("[label] Filet\n[label] Pay 1 meat each\n[label] Carrying 1 / 10", Screen(8));
+            Assert.Contains("[label] Meat: 2    Coins: 40", Screen(8));
+            Assert.Contains("[label] Meat: 0    Coins: 40", Screen(9));
+            Assert.Contains("[label] Spicy filet", Screen(9));
+        }
+
+        [Fact]
+        public void TheGardenerOffersAMeal() => Assert.Contains("[label] Stir Fry\n[label] Pay 2 bones each\n", Screen(10));
+
+        [Fact]
+        public void TheSealedGateOpensOnceItsSealIsBroken()
+        {
+            Screen(0);
+            Assert.Matches(new Regex(@"Keeper at \(-1[345]\.\d+, [-\d.]+, 1[67]\.\d+\)"), Town.Value.Output);
+        }
+    
+
+        [Fact]
+        public void AHatStyleAppliesToTheWornHat() => Assert.Contains("[label] Feathered top hat\n[button] ‹\n[button] ›\n[button disabled] Apply hat style", Screen(11));
+    }
+}
