@@ -20,6 +20,8 @@ namespace UnityEngine
             public string Value { get; internal set; }
             public int FieldNumber { get; internal set; }
             internal bool Selected, Hidden;
+            // The OnGUI that drew it.
+            internal GuiOwner Owner;
             // Where a click lands: the middle of the visible part, in screen pixels from the top left.
             internal Vector2 Point;
             // The innermost scroll view around the item, for items scrolled out of view.
@@ -68,12 +70,12 @@ namespace UnityEngine
                         && Math.Abs(r.height - s.height) <= 3f) { items.RemoveAt(i); break; }
                 }
             }
-            // A picture button without text or tooltip is known by the first label drawn on it, as a player reads it.
+            // A picture button without text or tooltip is known by the first label its own OnGUI draws on it, as a player reads it.
             for (int i = items.Count - 1; i >= 0; i--)
             {
                 var b = items[i];
                 if ((b.Kind != "button" && b.Kind != "toggle") || b.Text.Length > 0) continue;
-                var label = items.Skip(i + 1).FirstOrDefault(l => l.Kind == "label" && b.Rect.Contains(l.Rect.center));
+                var label = items.Skip(i + 1).FirstOrDefault(l => l.Kind == "label" && l.Owner == b.Owner && b.Rect.Contains(l.Rect.center));
                 if (label == null) items.RemoveAt(i); else b.Text = label.Text;
             }
             int field = 0;
@@ -365,7 +367,7 @@ namespace UnityEngine
             {
                 Kind = kind, Text = text, Rect = screen, Enabled = GUI.enabled, Value = value, Selected = selected, Hidden = hidden,
                 Point = hidden ? screen.center : visible.center, Scroll = top?.scroll, ScrollClip = top?.scrollScreen ?? default,
-                ScaleY = GUI.matrix.lossyScale.y
+                ScaleY = GUI.matrix.lossyScale.y, Owner = Owner
             });
         }
     }
