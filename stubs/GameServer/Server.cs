@@ -87,6 +87,7 @@ namespace GameServer
         internal readonly JArray Drops = new JArray();        // ground bags
         internal readonly JObject NpcClocks = new JObject();  // held villagers
         internal readonly JObject NpcFights = new JObject();  // villager fights by villager id
+        internal readonly JObject BossFights = new JObject(); // cave boss fights by boss id
         internal readonly Dictionary<Keeper, JObject> Presence = new Dictionary<Keeper, JObject>();
     }
 

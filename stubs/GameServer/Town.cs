@@ -1,5 +1,5 @@
 // Stands in for the game server: the live town ("town": presence, shared gathering, ground bags,
-// chat), wildlife combat ("wildlife-command") and villager combat ("npc-combat").
+// chat, the cave's bosses), wildlife combat ("wildlife-command") and villager and cave boss combat ("npc-combat").
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -36,10 +36,11 @@ namespace GameServer
         private JObject NpcFight(Call call)
         {
             var keeper = Writing(call);
-            var npc = townData["npcs"].FirstOrDefault(n => (string)n["id"] == call.Text("id")) ?? throw new ApiError(422, "There is no such villager.");
+            bool cave = call.Text("dungeon") == "cinder-hollows";
+            var npc = townData[cave ? "dungeonBosses" : "npcs"].FirstOrDefault(n => (string)n["id"] == call.Text("id")) ?? throw new ApiError(422, "There is no such villager.");
             var stats = npc["transformation"]?["combat"];
             if ((bool?)stats?["enabled"] != true) throw new ApiError(422, (string)npc["name"] + " will not fight.");
-            var fights = TownOf(call.Session).NpcFights;
+            var fights = cave ? TownOf(call.Session).BossFights : TownOf(call.Session).NpcFights;
             string id = (string)npc["id"], command = call.Text("command"), viewer = KeeperId(keeper);
             double now = NowS;
             var fight = fights[id] as JObject;
@@ -146,6 +147,13 @@ namespace GameServer
                 ["resources"] = Piles(place, shared), ["peers"] = peers,
                 ["groundDrops"] = new JObject { ["enabled"] = shared, ["items"] = place.Drops.DeepClone() }
             };
+            // In the cave: its bosses, each with the clock of its fight.
+            if (call.Text("scene") == "cinder-hollows")
+                reply["dungeonBosses"] = new JObject
+                {
+                    ["npcs"] = townData["dungeonBosses"].DeepClone(), ["now"] = NowS,
+                    ["clocks"] = new JObject(place.BossFights.Properties().Where(f => (double)f.Value["expires"] > NowS).Select(f => new JProperty(f.Name, new JObject { ["combat"] = f.Value.DeepClone() })))
+                };
             if (shared) { Regrow(place.Wildlife); Tend(place, keeper, call.Body["wildlife"] as JArray); reply["townWildlife"] = new JObject { ["viewer"] = KeeperId(keeper), ["records"] = place.Wildlife.DeepClone() }; }
             return reply;
         }

@@ -4,9 +4,11 @@ using Xunit;
 
 namespace Veldador.Tests
 {
-    // The Cinder Hollows expedition as a new Keeper takes it: he accepts Ashton's notice (-24,0,14), walks
-    // into the cave entrance (-20,0,20), arrives in the cave at (0,0,0), walks back onto its exit (0,0,-6)
-    // and returns to town at the entrance's return point (-20,0,17), then walks on east to x = 0. One game run.
+    // The Cinder Hollows expedition as a new Keeper takes it in Veldador Commons, the shared town whose
+    // presence brings the cave's bosses: he accepts Ashton's notice (-24,0,14), walks into the cave entrance
+    // (-20,0,20), arrives in the cave at (0,0,0), walks to Section 1 (0,0,20), fights the Cinder Warden
+    // (0,0,24) until he falls and the section is recorded, walks back onto the cave's exit (0,0,-6) and
+    // returns to town at the entrance's return point (-20,0,17). One game run.
     [Collection("Game")]
     public class CaveTests
     {
@@ -28,6 +30,11 @@ walkto -20 12
 walkto -20 20
 see [label] The Cinder Hollows
 print
+walkto 0 22
+clickobject Cinder Warden
+where Cinder Warden
+see [label] Boss defeated. The next passage is open.
+print
 walkto 0 -6
 see [label] Veldador Commons
 print
@@ -38,7 +45,9 @@ click Quit Game
 ";
 
         static readonly Lazy<GameRun> Cave = new Lazy<GameRun>(() =>
-            GameRun.Play(GameRun.SignIn("cave" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script, 1200));
+            GameRun.Play(Enter("cave" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script, 1200));
+
+        static string Enter(string user) => "type 1 " + user + "\ntype 2 secret\nclick Sign in\nclick Veldador Commons\nclick Choose town\n";
 
         static GameRun Run()
         {
@@ -51,6 +60,17 @@ click Quit Game
         {
             Assert.Contains("[label] Defeat the Cinder Warden", Run().Screens[0]);
             Assert.Contains("[label] Follow the lanterns. The return portal is in the final chamber.", Run().Screens[0]);
+        }
+
+        [Fact]
+        public void TheCinderWardenStandsInTheCave() =>
+            Assert.Contains("Cinder Warden at (0.00, 0.00, 24.00)", Run().Output);
+
+        [Fact]
+        public void TheFallenWardenRecordsTheSection()
+        {
+            Assert.Contains("[label] Boss defeated. The next passage is open.", Run().Screens[1]);
+            Assert.Contains("[label] Tracked quests (0/5)", Run().Screens[1]);
         }
 
         [Fact]
