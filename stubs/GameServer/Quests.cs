@@ -56,6 +56,8 @@ namespace GameServer
                         kept.Merge(allegiance);
                         if (call.Text("lycanCoat") != null) kept["lycanCoat"] = call.Text("lycanCoat");
                     }
+                    // Leaving, once its bat departure is confirmed, loses the bat.
+                    if ((string)picked?["id"] == "leave" && (bool?)call.Body["confirmBatDeparture"] == true) state["batDeparted"] = true;
                     done.Add(stepId);
                     progress["revision"] = (int)progress["revision"] + 1;
                     break;

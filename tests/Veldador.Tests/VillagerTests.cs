@@ -10,7 +10,8 @@ namespace Veldador.Tests
     // continues it to its end, opens Rowan's armour recovery; then at the hat shelf (-6,0,3) looks at
     // the hat's rows, buys a meal and a spicy meal from Marta (-4,0,6), sees the gardener's meal, and
     // buys, wears and restyles the hat, and walks through the sealed gate (-14,0,14) that breaking its
-    // seal at Rowan opened.
+    // seal at Rowan opened; then at his home (20,0,-20) takes the home story, watches Pip's reveal, and
+    // at the founder's keepsake placed in its courtyard weighs leaving against staying and stays.
     [Collection("Game")]
     public class VillagerTests
     {
@@ -111,6 +112,26 @@ walkto -14 -1
 walkto -14 10
 walkto -14 17
 where Keeper
+walkto -14 -1
+walkto 20 -1
+walkto 20 -16.5
+clickobject Quest objective: Meet Pip
+click Accept quest
+see Quest accepted.
+where Founder mist
+clickobject Quest objective: Watch Pip
+click Stay and watch
+see Progress saved.
+where Founder mist
+clickobject Quest objective: Choose at the founder's keepsake until [button] Leave with the pack
+click Leave with the pack
+see [button] Confirm lycan allegiance and lose bat
+print
+click Keep talking
+click Stay with the founder
+click Confirm vampire allegiance
+see [label] Glide
+print
 click Settings
 click Quit
 click Quit Game
@@ -179,6 +200,22 @@ click Quit Game
             Assert.Matches(new Regex(@"Keeper at \(-1[345]\.\d+, [-\d.]+, 1[67]\.\d+\)"), Town.Value.Output);
         }
     
+
+        [Fact]
+        public void TheHomeStoryRevealPlays()
+        {
+            Screen(0);
+            Assert.Contains("Founder mist nowhere", Town.Value.Output);
+            Assert.Contains("Founder mist at (20.00, 1.00, -18.00)", Town.Value.Output);
+        }
+
+        [Fact]
+        public void ThePlacedKeepsakeAsksToConfirmTheBatsDeparture()
+        {
+            Assert.Contains("[label] Pip will leave you for good, and the pack will call you its own.\n[button] Keep talking — go back\n[button] Confirm lycan allegiance and lose bat", Screen(12));
+            Assert.DoesNotContain("[label] Glide", Screen(12));
+            Assert.Contains("[label] Glide", Screen(13));
+        }
 
         [Fact]
         public void AHatStyleAppliesToTheWornHat() => Assert.Contains("[label] Feathered top hat\n[button] ‹\n[button] ›\n[button disabled] Apply hat style", Screen(11));

@@ -191,7 +191,7 @@ namespace Veldador.Game
             sign.Configure(new[] { face }, new[] { new Vector2(1.1f, .5f) });
         }
 
-        // The Keeper's home: a wooden interior floor, the storage cabinet, the story site and the reward display.
+        // The Keeper's home: a wooden interior floor, the storage cabinet, the story site with the founder's keepsake, and the reward display.
         static void Home(Vector3 position)
         {
             var home = Place("player-home", position);
@@ -209,6 +209,10 @@ namespace Veldador.Game
             story.notes = Place("Notes", new Vector3(-3, 0, -2), home.transform).transform;
             story.reveal = Place("Reveal", new Vector3(0, 0, 2), home.transform).transform;
             story.departure = Place("Departure", new Vector3(0, 0, 8), home.transform).transform;
+            // The founder's keepsake, placed for the home story's last step, with the saved id a scene would give it.
+            var keepsake = Solid("Founder's keepsake", new Vector3(2, 0, 4), new Vector3(.6f, .5f, .4f), home.transform).AddComponent<QuestInteractionObject>();
+            JsonUtility.FromJsonOverwrite("{\"objectId\": \"qobj-f6f8c59f13f04fe58f00a202cff67f6a\"}", keepsake);
+            keepsake.displayName = "Founder's keepsake";
         }
 
         // A plain visible box standing on its parent's ground, for objects the code measures by their rendered bounds.
