@@ -116,10 +116,12 @@ namespace UnityEngine
         public override void Send(SendOrPostCallback d, object state) => d(state);
         internal void Run()
         {
-            while (true)
+            int count;
+            lock (queue) count = queue.Count;
+            while (count-- > 0)
             {
                 (SendOrPostCallback callback, object state) item;
-                lock (queue) { if (queue.Count == 0) return; item = queue.Dequeue(); }
+                lock (queue) item = queue.Dequeue();
                 try { item.callback(item.state); }
                 catch (Exception e) { Debug.LogException(e); }
             }
