@@ -411,7 +411,8 @@ namespace GameServer
                 if (recovery) Give(state, "moonshards", (int)trade["rawMoonshards"]);
                 items.Remove(id);
             }
-            var offers = new JArray(items.Properties().Select(Trade));
+            // A moonshard is no gear to sell: it is applied or made into Moondust.
+            var offers = new JArray(items.Properties().Where(p => (bool?)p.Value["armorShard"] != true).Select(Trade));
             return Saved(keeper, !name.EndsWith("-list"), new JObject { ["salvageOffers"] = offers });
         }
 
