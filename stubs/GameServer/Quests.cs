@@ -63,19 +63,32 @@ namespace GameServer
                     if (progress == null || complete) throw new ApiError(422, "That quest is not in progress.");
                     if (call.Int("progressRevision") != (int)progress["revision"]) throw new ApiError(409, "A newer save exists. Reload the server save.");
                     all.Remove(chainId);
+                    if ((string)state["wolfQuest"]?["questId"] == chainId) state.Remove("wolfQuest");
                     break;
                 default:
                     throw new ApiError(400, "Unknown quest command.");
             }
-            // The last step done completes the chain and pays its rewards.
-            if (progress != null && name != "abandon" && ((JArray)progress["done"]).Count == steps.Count)
+            if (progress != null && name != "abandon") Progressed(state, chain, progress);
+            var reply = Saved(keeper, true, Quests(keeper));
+            reply["claimed"] = true;
+            return reply;
+        }
+
+        /// <summary>
+        /// The last step done completes the chain and pays its rewards; a hunt step next makes the chain the
+        /// Keeper's wolf quest, active until the hunt is done.
+        /// </summary>
+        private void Progressed(JObject state, JObject chain, JObject progress)
+        {
+            var steps = (JArray)chain["steps"];
+            var done = ((JArray)progress["done"]).Values<string>().ToList();
+            if (done.Count == steps.Count)
             {
                 progress["complete"] = true;
                 GiveAll(state, chain["rewards"] as JObject);
             }
-            var reply = Saved(keeper, true, Quests(keeper));
-            reply["claimed"] = true;
-            return reply;
+            var next = steps.FirstOrDefault(s => !done.Contains((string)s["id"]));
+            if ((string)next?["type"] == "hunt") state["wolfQuest"] = new JObject { ["questId"] = chain["id"], ["stepId"] = next["id"], ["stage"] = "active" };
         }
     }
 }

@@ -267,7 +267,8 @@ namespace GameServer
                 {
                     string id = zone["id"] + "-" + slot;
                     var record = records[id] as JObject;
-                    if (record != null && ((int)record["health"] > 0 || record["loot"] != null || (double)record["respawnAt"] > now)) continue;
+                    bool escaped = (string)record?["retreat"]?["phase"] == "escaped";
+                    if (record != null && ((int)record["health"] > 0 && !escaped || record["loot"] != null || (double)record["respawnAt"] > now)) continue;
                     records[id] = new JObject
                     {
                         ["level"] = zone["level"], ["health"] = zone["maxHealth"], ["maxHealth"] = zone["maxHealth"],
@@ -282,7 +283,7 @@ namespace GameServer
         /// Each shared animal is run by one Keeper present (the first to see it, or the one fighting it),
         /// whose presence reports where it stands.
         /// </summary>
-        private static void Tend(Town place, Keeper keeper, JArray seen)
+        private void Tend(Town place, Keeper keeper, JArray seen)
         {
             string viewer = KeeperId(keeper);
             var present = place.Presence.Where(p => NowMs - (long)p.Value["at"] < 15000).Select(p => KeeperId(p.Key)).ToList();
@@ -291,7 +292,15 @@ namespace GameServer
             foreach (var animal in seen?.OfType<JObject>() ?? Enumerable.Empty<JObject>())
                 if (place.Wildlife[animal["zoneId"] + "-" + animal["slot"]] is JObject record && (string)record["owner"] == viewer &&
                     (int?)animal["generation"] == (int)record["generation"])
-                { record["pose"] = animal.DeepClone(); record["poseAt"] = NowMs; }
+                {
+                    record["pose"] = animal.DeepClone(); record["poseAt"] = NowMs;
+                    // A retreat ends when its animal has reached cover; it comes back after its rest.
+                    if (record["retreat"] is JObject retreat && (string)animal["mode"] == "escape-end" && (string)retreat["phase"] != "escaped")
+                    {
+                        retreat["phase"] = "escaped";
+                        record["respawnAt"] = NowS + (double)townData["wildlife"].First(z => (string)z["id"] == (string)animal["zoneId"])["respawnSeconds"];
+                    }
+                }
         }
 
         private static readonly System.Random chance = new System.Random();
@@ -314,6 +323,7 @@ namespace GameServer
             double maximum = (double?)combat["maximumHealth"] ?? (double)rules["maximumHealth"];
             string name = call.Text("command"), viewer = KeeperId(keeper);
             double now = NowS;
+            var extra = new JObject();
             switch (name)
             {
                 case "spawn":
@@ -324,6 +334,21 @@ namespace GameServer
                     if ((double?)health["current"] != maximum) { health["current"] = maximum; changed = true; }
                     if (combat["cooldownTargets"] != null) { combat.Remove("cooldownTargets"); changed = true; }
                     if (name == "respawn") { MoveTo(state, (JObject)rules["respawn"]); combat["resurrections"] = ((int?)combat["resurrections"] ?? 0) + 1; changed = true; }
+                    // The wolf quest's animal this Keeper drove off has escaped: his hunt step is done.
+                    var hunt = state["wolfQuest"] as JObject;
+                    var quarry = townData["wildlife"].FirstOrDefault(z => (string)z["questId"] == (string)hunt?["questId"]);
+                    var fled = quarry == null ? null : records[quarry["id"] + "-0"]?["retreat"];
+                    if ((string)hunt?["stage"] == "active" && (string)fled?["phase"] == "escaped" && (string)fled["keeper"] == viewer)
+                    {
+                        var chain = (JObject)quests["chains"].First(c => (string)c["id"] == (string)hunt["questId"]);
+                        var progress = (JObject)state["questProgress"][(string)hunt["questId"]];
+                        ((JArray)progress["done"]).Add(hunt["stepId"]);
+                        progress["revision"] = (int)progress["revision"] + 1;
+                        hunt["stage"] = "escaped";
+                        Progressed(state, chain, progress);
+                        extra["quests"] = Quests(keeper);
+                        changed = true;
+                    }
                     break;
                 case "guard":
                     // Guard takes the effect of the gem in the equipped off-hand's socket.
@@ -375,6 +400,11 @@ namespace GameServer
                         record["health"] = System.Math.Max(0, (int)record["health"] - damage - companion);
                         record["lastStrike"] = combat["lastStrike"] = combat["updatedAt"] = now;
                         if (point != null) record["pose"] = new JObject { ["x"] = point["x"], ["z"] = point["z"] };
+                        // In the shared town the wolf quest's animal, its health run low, runs for cover from where it stands.
+                        var hunting = state["wolfQuest"];
+                        if (shared && zone["questId"] != null && (string)zone["questId"] == (string)hunting?["questId"] && (string)hunting["stage"] == "active" &&
+                            (int)record["health"] > 0 && (int)record["health"] <= (int)zone["retreatHealth"])
+                            record["retreat"] = new JObject { ["startedAt"] = now, ["origin"] = record["pose"]?.DeepClone(), ["phase"] = "running", ["keeper"] = viewer };
                         feedback = new JObject { ["attacker"] = "keeper", ["outcome"] = hit ? "hit" : "miss", ["damage"] = damage, ["companionDamage"] = companion };
                         if (ability && (string)Socket(state, "weapon")?["moonshard"] == "vitality")
                         {
@@ -417,7 +447,6 @@ namespace GameServer
                     changed |= !shared && name != "claim";
                     break;
             }
-            var extra = new JObject();
             if (feedback != null)
             {
                 feedback["zoneId"] = call.Text("zoneId"); feedback["slot"] = call.Int("slot");

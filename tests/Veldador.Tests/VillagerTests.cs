@@ -5,12 +5,12 @@ using Xunit;
 namespace Veldador.Tests
 {
     // The quests, shops and services the villagers' dialogs key on, as a new Keeper reaches them in
-    // town. One game run: the Keeper walks up to Rowan (3,0,5), accepts both his quests at once, takes
-    // the Lycan's nature (which gives him the travel form), answers the lantern quest's choice and
-    // continues it to its end, opens Rowan's armour recovery; then at the hat shelf (-6,0,3) looks at
-    // the hat's rows, buys a meal and a spicy meal from Marta (-4,0,6), sees the gardener's meal, and
-    // buys, wears and restyles the hat, and walks through the sealed gate (-14,0,14) that breaking its
-    // seal at Rowan opened.
+    // town. One game run: the Keeper walks up to Rowan (3,0,5), accepts both his quests at once, joins
+    // the Lycans but stays human (which gives him the direwolf ride), answers the lantern quest's choice
+    // and continues it to its end, opens Rowan's armour recovery; then at the hat shelf (-6,0,3) looks at
+    // the hat's rows, buys a meal and a spicy meal from Marta (-4,0,6), sees the gardener's meal, buys,
+    // wears and restyles the hat, rides and ends the ride, and walks through the sealed gate (-14,0,14)
+    // that breaking its seal at Rowan opened.
     [Collection("Game")]
     public class VillagerTests
     {
@@ -32,8 +32,8 @@ print
 click A Choice of Nature / In progress
 see [button] Accept the transformation
 print
-click Accept the transformation
-see [label] Form
+click Stay human
+see [label] Ride
 print
 click What the Hollow Keeps / In progress
 click Untrack
@@ -105,6 +105,12 @@ click Apply hat style
 see [button] ›\n[button disabled] Apply hat style
 print
 press Escape
+leftclick wolven-insignia #3
+see [label] End Ride
+print
+leftclick wolven-insignia #3
+see [label] Travel ended.
+print
 walkto -3 1.6
 walkto -3 -1
 walkto -14 -1
@@ -134,11 +140,18 @@ click Quit Game
         }
 
         [Fact]
-        public void TheLycansNatureGivesTheTravelForm()
+        public void StayingHumanWithThePackGivesTheRide()
         {
             Assert.Contains("[label] Your Lycan coat", Screen(2));
-            Assert.DoesNotContain("[label] Form\n", Screen(2));
-            Assert.Contains("[label] Form\n", Screen(3));
+            Assert.DoesNotContain("[label] Ride\n", Screen(2));
+            Assert.Contains("[label] Ride\n", Screen(3));
+        }
+
+        [Fact]
+        public void RideAndEndRideChangeTheTravelForm()
+        {
+            Assert.Contains("[label] End Ride\n", Screen(12));
+            Assert.Contains("[label] Ride\n", Screen(13));
         }
 
         [Fact]

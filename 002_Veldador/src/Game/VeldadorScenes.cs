@@ -81,8 +81,8 @@ namespace Veldador.Game
         {
             var trees = Ground("Town terrain", 100).terrainData;
             trees.treePrototypes = Trees();
-            // A stand south of the wolf's zone (-40, 0, 40) and one tree by the meadow.
-            trees.treeInstances = new[] { new Vector3(-40, 0, 10), new Vector3(-37, 0, 12), new Vector3(-43, 0, 12), new Vector3(20, 0, 30) }
+            // A stand south of Ashfang's hollow (-40, 0, -30), the cover he runs for, and one tree by the meadow.
+            trees.treeInstances = new[] { new Vector3(-40, 0, -60), new Vector3(-37, 0, -58), new Vector3(-43, 0, -58), new Vector3(20, 0, 30) }
                 .Select(p => new TreeInstance { position = new Vector3((p.x + 100) / 200, 0, (p.z + 100) / 200), widthScale = 1 }).ToArray();
             Place("Sun", new Vector3(0, 50, 0)).AddComponent<Light>().type = LightType.Directional;
             var region = Place("Town region", Vector3.zero).AddComponent<UnityWildlifeRegion>();

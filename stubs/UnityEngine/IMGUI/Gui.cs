@@ -191,12 +191,13 @@ namespace UnityEngine
             return selected;
         }
 
-        public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
+        // A picture is known by its texture's name, so a player can click it; print leaves it out.
+        public static void DrawTexture(Rect position, Texture image) => GuiState.Record("image", GUIContent.Temp(image?.name), null, position, null, false);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) => DrawTexture(position, image);
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) => DrawTexture(position, image);
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) => DrawTexture(position, image);
 
         public static void BeginGroup(Rect position) => GuiState.PushClip(position, Vector2.zero, null);
         public static void EndGroup() => GuiState.PopClip();

@@ -167,7 +167,7 @@ namespace UnityEngine
         internal static string Print()
         {
             var text = new StringBuilder();
-            foreach (var item in last)
+            foreach (var item in last.Where(i => i.Kind != "image"))
             {
                 var tags = new List<string> { item.Kind == "field" ? "field " + item.FieldNumber : item.Kind };
                 if (item.Kind == "toggle") tags.Add(item.Value);
