@@ -12,14 +12,7 @@ namespace Veldador.Tests
     [Collection("Game")]
     public class CaveTests
     {
-        const string Script = @"click Create new character
-click Male
-type 1 Josiah
-click Create character
-click Josiah
-click Step Inside
-see HP 100 / 100
-walkto 0 -2
+        const string Script = GameRun.NewJosiah + @"walkto 0 -2
 walkto -20 -2
 walkto -20 12
 walkto -23 12

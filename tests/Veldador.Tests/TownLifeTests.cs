@@ -15,14 +15,7 @@ namespace Veldador.Tests
     [Collection("Game")]
     public class TownLifeTests
     {
-        const string Script = @"click Create new character
-click Male
-type 1 Josiah
-click Create character
-click Josiah
-click Step Inside
-see HP 100 / 100
-walkto 0 -2
+        const string Script = GameRun.NewJosiah + @"walkto 0 -2
 walkto 8 -2
 walkto 8 -9
 walkto 11 -9

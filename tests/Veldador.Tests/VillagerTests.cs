@@ -17,14 +17,7 @@ namespace Veldador.Tests
     {
         const string Rowan = "clickobject Rowan [villager-rowan]\n", Marta = "clickobject Marta [butcher-marta]\n";
 
-        const string Script = @"click Create new character
-click Male
-type 1 Josiah
-click Create character
-click Josiah
-click Step Inside
-see [label] HP 100 / 100
-walkto 2 2
+        const string Script = GameRun.NewJosiah + @"walkto 2 2
 " + Rowan + @"see [button] Accept All (3)
 print
 click Accept All
