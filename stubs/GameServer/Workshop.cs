@@ -232,6 +232,17 @@ namespace GameServer
                 GiveShard(ShardKey(effect, rank + 1));
                 return Saved(keeper, true);
             }
+            if (name == "moon-split")
+            {
+                // A bag moonshard is destroyed for 1 Moondust; its bundled gem, if any, goes to the bag.
+                string armorId = call.Text("armorId");
+                if (!(state["armorItems"]?[armorId] is JObject shard)) throw new ApiError(422, "Only a bag item can be split.");
+                Pay((int)costs["splitCoins"]);
+                if (shard["bundledGem"] is JObject gem) GiveShard(ShardKey((string)gem["moonshard"], (int?)gem["rank"] ?? 1));
+                ((JObject)state["armorItems"]).Remove(armorId);
+                Give(state, "moondust", 1);
+                return Saved(keeper, true);
+            }
             var sockets = Sockets(state, call.Text("armorId"));
             int index = call.Int("socketIndex");
             if (index < 0 || index >= sockets.Count) throw new ApiError(422, "There is no such socket.");
@@ -264,16 +275,6 @@ namespace GameServer
                     Pay((int?)costs["combineCosts"]["1-" + heldRank] ?? 0);
                     TakeShard(held);
                     socket["rank"] = heldRank + 1;
-                    break;
-                case "moon-split":
-                    string armorId = call.Text("armorId");
-                    if (!(state["armorItems"]?[armorId] is JObject)) throw new ApiError(422, "Only a bag item can be split.");
-                    Pay((int)costs["splitCoins"]);
-                    foreach (var gem in sockets.OfType<JObject>().Where(g => g["moonshard"] != null))
-                        GiveShard(ShardKey((string)gem["moonshard"], (int?)gem["rank"] ?? 1));
-                    Unequip(state, armorId);
-                    ((JObject)state["armorItems"]).Remove(armorId);
-                    Give(state, "moondust", 1);
                     break;
             }
             return Saved(keeper, true);
@@ -410,7 +411,8 @@ namespace GameServer
                 if (recovery) Give(state, "moonshards", (int)trade["rawMoonshards"]);
                 items.Remove(id);
             }
-            var offers = new JArray(items.Properties().Select(Trade));
+            // A moonshard is no gear to sell: it is applied or made into Moondust.
+            var offers = new JArray(items.Properties().Where(p => (bool?)p.Value["armorShard"] != true).Select(Trade));
             return Saved(keeper, !name.EndsWith("-list"), new JObject { ["salvageOffers"] = offers });
         }
 
@@ -439,7 +441,15 @@ namespace GameServer
             if (equip)
             {
                 if ((int?)item["level"] > Level(state)) throw new ApiError(422, "Your Keeper's level is too low for that item.");
-                Section(state, "equippedArmor")[(string)item["slot"]] = armorId;
+                if ((bool?)item["armorShard"] == true)
+                {
+                    // A moonshard is applied to the piece worn in its slot, which takes the shard's base armour; the shard is used up.
+                    string slot = (string)item["slot"], worn = (string)state["equippedArmor"]?[slot];
+                    var piece = worn != null ? (JObject)state["armorItems"][worn] : Section(Section(Section(state, "mooncraft"), "outfitArmor"), "outfit:" + slot);
+                    piece["armor"] = item["armor"];
+                    ((JObject)state["armorItems"]).Remove(armorId);
+                }
+                else Section(state, "equippedArmor")[(string)item["slot"]] = armorId;
             }
             else Unequip(state, armorId);
             return Saved(keeper, true);

@@ -10,7 +10,9 @@ namespace Veldador.Tests
     // (the practice part is fitted with the gamepad: D-pad to the part, A, D-pad to its outline, A),
     // mends the scale under Quest repairs, then crafts the lantern hook under Recipes (marks clicked in
     // order; the temper slider is raised to 40 with the gamepad's "+" button), walks on to the lapidary
-    // bench, learns it and attunes a raw moonshard, opens the bag, then buys a dog harness at the shelf and sets the Warden in it.
+    // bench, learns it and attunes a raw moonshard, opens the bag and applies a boots moonshard, then buys a dog harness
+    // at the shelf, sets the Warden in it and makes Moondust of the other moonshard; then fetches a deer's hide from the
+    // deer meadow (30,0,30) and, back at the restoration bench, cures both pelts, makes the formal hat and the belt.
     [Collection("Game")]
     public class CraftTests
     {
@@ -56,11 +58,39 @@ namespace Veldador.Tests
             Pad("DpadUp", 8) + Pad("DpadDown", 7) + "pad South\nwait 0.5\n" + Pad("DpadUp", 8) + Pad("DpadDown", 12) +
             Pad("South", 33, "0.15") + "see [label] The rings are aligned\nprint\npad DpadDown\nwait 0.3\npad South\nsee [label] Shard attuned.\nsee [label] 1 Warden ready.\nsee [label] In your bag: 1 raw shards · 45 coins\nprint\n" +
             "click ×\npress B\nsee Drag an item out of the bag\npad North\nwait 0.5\n" + Pad("DpadRight", 4, "0.3") + "see D-pad: select   B: close\\n[label] Lantern hook\nprint\n" +
+            // Next, the first boots moonshard: Y applies it to the worn boots.
+            "pad DpadRight\nwait 0.3\nsee [label] Boots moonshard\nprint\npad North\nsee Applied Boots moonshard · 3 base armor.\nprint\n" +
             "pad East\n" +
             // Back to the harness shelf (-8,0,3) to buy a dog harness, then to the lapidary bench to set the Warden in it.
             "walkto 3.5 10.5\nwalkto -8 1.6\nface 0\nclickobject Harness shelf\nclick Dog\nclick Brown\nclick Review purchase\nclick Buy for\nsee [label] Brown Dog harness purchased.\nclick Close\n" +
             "face 180\nwalkto 3.5 1.5\n" + WorkshopTests.NextBench(10.5) + "clickobject " + Occult + "\nclick Pet harness\nclick Dog - Brown - Plain\n" +
-            "click Warden · Rank 1\nclick Fit Warden\nsee [button] Attack / Warden · Rank 1\nprint\nclick ×\nclick Settings\nclick Quit\nclick Quit Game\n";
+            "click Warden · Rank 1\nclick Fit Warden\nsee [button] Attack / Warden · Rank 1\nprint\n" +
+            // The other moonshard, under Bag items, becomes Moondust.
+            "click Bag items\nsee [label] Boots moonshard\nleftclick 1 Moondust\nclick Make Moondust\nsee [label] No moonshards or gem-bearing items in your bag.\nprint\nclick ×\n" +
+            // Out to the deer meadow (30,0,30) as WildTests goes, for a deer's hide, and back to the restoration bench.
+            "walkto 3.5 10.5\nface 0\nwalkto 24 20\nwalkto 30 30\nsee [button] Inspect loot\\n[button] Inspect loot\nwalkto 30 29\n" +
+            "clickobject deer [deer-meadow-0]\nclick Collect loot\nsee +1 Bones\nwalkto 24 29\nwalkto 3.5 10.5\nface 180\nwalkto 3.5 1.5\nwalkto 6 1.5\n" +
+            "clickobject Restoration Workbench\nclick Leatherworking\n" + Cure + "see [label] Pelt: 1 / 1\n" + Cure + "see [label] Pelt: 0 / 1\nprint\n" +
+            "click Make black formal hat\nclick Begin black formal hat\n" + Marks("Crown", "Brim", "Hatband") + Stitches +
+            "leftclick slider #1\nleftclick slider #2\nsee [button] Finish · receive crafted item\nprint\nclick Finish · receive crafted item\nsee [label] Leather: 0 / 2\nprint\n" +
+            "click Make leather belt\nclick Begin crafting\nsee [label] Materials already supplied for this saved job.\n" + Marks("Cut the length", "Trim the tip", "Punch the holes") + Stitches +
+            "leftclick slider #1\nsee [button] Finish · receive crafted item\nprint\nclick Finish · receive crafted item\nsee [label] Deer hide: 0 / 1\nprint\n" +
+            "click ×\nclick Settings\nclick Quit\nclick Quit Game\n";
+
+        // A leatherwork stage of marks, clicked in order; then the stitches of the hat and the belt.
+        static string Marks(params string[] labels)
+        {
+            string steps = "see [label] Stage 1 / 3\n";
+            for (int i = 0; i < labels.Length; i++) steps += "click " + (i + 1) + ". " + labels[i] + "\n";
+            return steps + "click Complete stage\n";
+        }
+
+        static readonly string Stitches = Marks("Stitch 1", "Stitch 2", "Stitch 3", "Stitch 4", "Stitch 5", "Stitch 6").Replace("Stage 1", "Stage 2") + "see [label] Stage 3 / 3\n";
+
+        // Curing a pelt: scrape, draw each binding from 50 to about 60 (safe 55–65), oil.
+        static readonly string Cure = "click Prepare one wolf pelt\n" + Marks("Scrape patch 1", "Scrape patch 2", "Scrape patch 3") +
+            "see [label] Stage 2 / 3\ndrag left 100 0 slider #1\ndrag left 100 0 slider #2\ndrag left 100 0 slider #3\ndrag left 100 0 slider #4\n" +
+            "see [button] Complete stage\nclick Complete stage\nsee [label] Stage 3 / 3\nclick 1. Oil patch 1\nclick 2. Oil patch 2\nclick 3. Oil patch 3\nclick Finish · receive crafted item\n";
 
         static string Screen(int index)
         {
@@ -112,7 +142,31 @@ namespace Veldador.Tests
         [Fact]
         public void SetsTheWardenInABoughtPetHarness()
         {
-            Assert.Contains("[button] Dog - Brown - Plain\n[button] Attack / Warden · Rank 1\n[button] Guard / Empty\n", Screen(12));
+            Assert.Contains("[button] Dog - Brown - Plain\n[button] Attack / Warden · Rank 1\n[button] Guard / Empty\n", Screen(14));
+        }
+
+        [Fact]
+        public void AppliesAMoonshardFromTheBagAndMakesMoondustOfAnother()
+        {
+            Assert.Contains("[label] D-pad: select   B: close\n[label] Boots moonshard\n[label] Y\n[label] Apply\n", Screen(12));
+            // The worn boots took the shard's base armour, and the shard left the bag: one is left.
+            Assert.Contains("[label] Applied Boots moonshard · 3 base armor.", Screen(13));
+            Assert.Single(Regex.Matches(Screen(13), @"^\[label\] Bt$", RegexOptions.Multiline));
+            Assert.Contains("[label] Moonshard split and saved.", Screen(15));
+            Assert.Contains("[label] No moonshards or gem-bearing items in your bag.", Screen(15));
+        }
+
+        [Fact]
+        public void MakesTheFormalHatAndTheBeltThroughTheirStages()
+        {
+            // Both pelts cured into the hat's two leather.
+            Assert.Contains("[label] Pelt: 0 / 1", Screen(16));
+            Assert.Contains("[label] Leather: 2 / 2 · Enough\n[label] Fiber: 2 / 1 · Enough\n[label] Stage 3 / 3\n", Screen(17));
+            Assert.Contains("[label] Leather: 0 / 2", Screen(18));
+            // The belt, begun from its recipe with the deer's hide, is worked on the leather tab.
+            Assert.Contains("[label] Materials already supplied for this saved job.\n[label] Stage 3 / 3\n", Screen(19));
+            Assert.Contains("[label] Deer hide: 0 / 1", Screen(20));
+            Assert.Contains("[label] Fiber: 0 / 1", Screen(20));
         }
 
         [Fact]

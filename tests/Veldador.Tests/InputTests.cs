@@ -76,7 +76,7 @@ print
 click Items
 see Drag an item
 rightclick 1 #3
-leftclick Equip #2
+leftclick Equip
 see [label] Equipped Tall top hat.
 print
 drag left 800 0 2

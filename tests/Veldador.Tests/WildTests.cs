@@ -41,7 +41,7 @@ click ×
 clickobject Storage cabinet
 click Select all
 click Store selected
-see [label] 6 / 40 cabinet spaces
+see [label] 8 / 40 cabinet spaces
 see [label] Selected items transferred.
 print
 click Select all
@@ -105,9 +105,9 @@ click Quit Game
             Assert.Contains("[label] 50 / 20 coins   ·   2 / 1 wood", Screen(1));
             Assert.Contains("[label] Saved to your Keeper’s home.", Screen(2));
             Assert.Contains("[label] Restored", Screen(2));
-            // The floor takes 20 coins and 1 of the 2 wood, so 6 of the 7 starting items go into the cabinet.
+            // The floor takes 20 coins and 1 of the 2 wood, so 8 of the 9 starting materials go into the cabinet.
             Assert.Contains("[label] Your home · Storage cabinet", Screen(3));
-            Assert.Contains("[label] 6 / 40 cabinet spaces · Private to this Keeper", Screen(3));
+            Assert.Contains("[label] 8 / 40 cabinet spaces · Private to this Keeper", Screen(3));
             Assert.Contains("[label] Selected items transferred.", Screen(3));
             Assert.Contains("[label] 0 / 40 cabinet spaces · Private to this Keeper", Screen(4));
             Assert.Contains("[label] Selected items transferred.", Screen(4));
@@ -121,8 +121,9 @@ click Quit Game
             Assert.Matches(new Regex(@"\[label\] [24]0 / 100\n"), Screen(6));
             Assert.Contains("[label] Loot\n", Screen(7));
             Assert.Contains("[button] Collect loot", Screen(7));
-            // The new Keeper's four stacks (wood, scrap, pelt, fiber) and the deer's meat, hide and bones.
-            Assert.Equal(7, BagCounts(Screen(8)).Length);
+            // The new Keeper's four stacks (wood, scrap, pelt, fiber), the deer's meat, hide and bones, and the
+            // Keeper's two boots moonshards (each its slot letter and its count).
+            Assert.Equal(11, BagCounts(Screen(8)).Length);
         }
     }
 }

@@ -123,8 +123,8 @@ press Escape
         {
             string[] screens = Screens(Town);
             // The bag's first tile is wood: 2 from the start, 3 after gathering; the rest is unchanged.
-            Assert.Contains("[button] Food\n[label] 2\n[label] 3\n[label] 1\n[label] 1\n[label] 45\n[label] Coins", screens[10]);
-            Assert.Contains("[button] Food\n[label] 3\n[label] 3\n[label] 1\n[label] 1\n[label] 45\n[label] Coins", screens[11]);
+            Assert.Contains("[button] Food\n[label] 2\n[label] 3\n[label] 2\n[label] 2\n[label] Bt\n[label] 1\n[label] Bt\n[label] 1\n[label] 45\n[label] Coins", screens[10]);
+            Assert.Contains("[button] Food\n[label] 3\n[label] 3\n[label] 2\n[label] 2\n[label] Bt\n[label] 1\n[label] Bt\n[label] 1\n[label] 45\n[label] Coins", screens[11]);
         }
 
         [Fact]
