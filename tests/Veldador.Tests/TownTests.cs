@@ -7,8 +7,9 @@ using Xunit;
 namespace Veldador.Tests
 {
     // The town as the start builds it, reached by a new Keeper: the welcome sign on the Keeper screen,
-    // the view behind the Keeper, the music, the harness shelf (-8,0,3), the two Bell Roads bells (0,0,-12)
-    // and (-14,0,-12), the pond over (-30,0,0) and the deer meadow (30,0,30). One game run.
+    // the view behind the Keeper, the music, the harness shelf (-8,0,3), Rowan (3,0,5), whose transformation
+    // gives the wolf form, the two Bell Roads bells (0,0,-12) and (-14,0,-12), the pond over (-30,0,0), the cliff
+    // (-30,0,20) that the wolf climbs and the deer meadow (30,0,30). One game run.
     [Collection("Game")]
     public class TownTests
     {
@@ -36,7 +37,15 @@ see [label] Dog harness
 see Fits
 print
 press Escape
-walkto 1.5 1.6
+walkto 2 2
+clickobject Rowan [villager-rowan]
+see [button] Accept All (3)
+click Accept All
+see [label] Accepted 3 of 3 quests.
+click A Choice of Nature / In progress
+click Accept the transformation
+see [label] Form
+press Escape
 walkto 0 -14
 clickobject Town bell
 see [label] Ring another church bell in person
@@ -61,6 +70,17 @@ where Keeper
 press LeftCtrl 4
 where Keeper
 walkto -24 0
+leftclick wolven-insignia #3
+see [label] End Form
+walkto -24 18
+walkto -30 18.6
+face 0
+press W+Space
+walkto -30 20
+where Keeper
+leftclick wolven-insignia #4
+see [label] Travel ended.
+walkto -24 20
 walkto -24 24
 walkto 20 30
 clickobject deer [deer-meadow-0] until Move closer and stop to attack.
@@ -137,13 +157,23 @@ click Quit Game
         }
 
         [Fact]
+        public void TheWolfClimbsTheCliffToItsTop()
+        {
+            // In wolf form (Rowan's transformation), a jump towards the cliff's face (-30,0,19) grips it and
+            // walking on climbs it onto its top, 10 m up.
+            float[] top = Places("Keeper")[5];
+            Assert.InRange(top[1], 9.9f, 10.1f);
+            Assert.InRange(top[2], 19f, 21f);
+        }
+
+        [Fact]
         public void TheRingsShowUnderTheSelectedDeerAndOnTheGroundOfTheFight()
         {
             // The rings the game makes with new GameObject land in the town, not under the hidden start stage:
             // the gold one under the deer clicked from afar, the combat one around the fight.
             float[] gold = Places("Selected wildlife - gold circle")[0], deer = Places("deer [deer-meadow-0]")[0];
             Assert.InRange(Math.Abs(gold[0] - deer[0]) + Math.Abs(gold[2] - deer[2]), 0f, 1f);
-            float[] ring = Places("Combat ground sigil - shared footprint")[0], keeper = Places("Keeper")[5];
+            float[] ring = Places("Combat ground sigil - shared footprint")[0], keeper = Places("Keeper")[6];
             Assert.InRange(Math.Abs(ring[0] - keeper[0]) + Math.Abs(ring[2] - keeper[2]), 0f, 8f);
         }
     }
