@@ -11,7 +11,8 @@ namespace Veldador.Tests
     // the hat's rows, buys a meal and a spicy meal from Marta (-4,0,6), sees the gardener's meal, buys,
     // wears and restyles the hat, rides and ends the ride, and walks through the sealed gate (-14,0,14)
     // that breaking its seal at Rowan opened; then at his home (20,0,-20) takes the home story, watches
-    // Pip's reveal, and at the founder's keepsake placed in its courtyard weighs leaving against staying and stays.
+    // Pip's reveal, and at the founder's keepsake placed in its courtyard weighs leaving against staying and stays,
+    // which turns him; as a bat he climbs the cliff (-30,0,20), lands on it, flies up, dives back and walks on.
     [Collection("Game")]
     public class VillagerTests
     {
@@ -129,7 +130,26 @@ print
 click Keep talking
 click Stay with the founder
 click Confirm vampire allegiance
-see [label] Glide
+see [label] Form\n
+print
+walkto 20 -1
+walkto -22 -1
+walkto -22 17
+walkto -30 17
+walkto -30 18.4
+face 0
+press W+Space 1
+press W 1 until [button] Fly
+print
+click Fly
+press Space 2
+where Keeper
+press LeftCtrl 4
+see [button] Walk
+click Walk
+face 270
+press W 0.3
+where Keeper
 print
 click Settings
 click Quit
@@ -219,8 +239,17 @@ click Quit Game
         public void ThePlacedKeepsakeAsksToConfirmTheBatsDeparture()
         {
             Assert.Contains("[label] Pip will leave you for good, and the pack will call you its own.\n[button] Keep talking — go back\n[button] Confirm lycan allegiance and lose bat", Screen(14));
-            Assert.DoesNotContain("[label] Glide", Screen(14));
-            Assert.Contains("[label] Glide", Screen(15));
+            Assert.DoesNotContain("[label] Form\n", Screen(14));
+            Assert.Contains("[label] Form\n", Screen(15));
+        }
+
+        [Fact]
+        public void TheBatLandsAtopTheCliffThenFliesAndWalks()
+        {
+            Assert.Contains("[button] Fly\n[button] Walk\n[label] Choose how to travel", Screen(16));
+            Assert.Matches(new Regex(@"Keeper at \(-[23]\d\.\d\d, 1[3-9]\.\d\d, 19\.\d\d\)"), Town.Value.Output);
+            Assert.Matches(new Regex(@"Keeper at \(-3[1-3]\.\d\d, 10\.00, 19\.\d\d\)"), Town.Value.Output);
+            Assert.DoesNotContain("Choose how to travel", Screen(17));
         }
 
         [Fact]
