@@ -8,7 +8,9 @@ namespace Veldador.Tests
     // presence brings the cave's bosses: he accepts Ashton's notice (-24,0,14), walks into the cave entrance
     // (-20,0,20), arrives in the cave at (0,0,0), walks to Section 1 (0,0,20), fights the Cinder Warden
     // (0,0,24) until he falls and the section is recorded, walks back onto the cave's exit (0,0,-6) and
-    // returns to town at the entrance's return point (-20,0,17). One game run.
+    // returns to town at the entrance's return point (-20,0,17); then takes the graveyard notice (-24,0,-20),
+    // wounds Ashfang in his hollow (-40,0,-30) until he runs for the trees south of it, and is credited with
+    // driving him off once he has escaped. One game run.
     [Collection("Game")]
     public class CaveTests
     {
@@ -32,6 +34,20 @@ walkto 0 -6
 see [label] Veldador Commons
 print
 where Keeper
+walkto -20 -2
+walkto -20 -20
+walkto -23 -20
+clickobject Quest objective: Read the caretaker
+click Accept quest
+see [label] Drive Ashfang off
+walkto -20 -23.5
+walkto -34 -23.5
+walkto -38 -28
+see [label] Ashfang
+print
+see [label] Tracked quests (0/5)
+print
+where wolf [quest-ashfang-0]
 click Settings
 click Quit
 click Quit Game
@@ -64,6 +80,16 @@ click Quit Game
         {
             Assert.Contains("[label] Boss defeated. The next passage is open.", Run().Screens[1]);
             Assert.Contains("[label] Tracked quests (0/5)", Run().Screens[1]);
+        }
+
+        [Fact]
+        public void WoundedAshfangRunsForTheTreesAndTheKeeperIsCredited()
+        {
+            Assert.Contains("[label] Drive Ashfang off\n", Run().Screens[3]);
+            Assert.Contains("[label] 90 / 100\n", Run().Screens[3]);
+            Assert.Matches(@"wolf \[quest-ashfang-0\] hidden at \(-\d+\.\d\d, [\d.]+, -5\d\.\d\d\)", Run().Output);
+            Assert.DoesNotContain("Drive Ashfang off", Run().Screens[4]);
+            Assert.Contains("[label] 130 / 200\n", Run().Screens[4]);
         }
 
         [Fact]
