@@ -52,11 +52,27 @@ namespace Veldador.Tests
             "pad DpadUp\nwait 0.3\n" + CraftTests.Pad("DpadDown", 4) + "pad South\nwait 0.3\npad DpadUp\nwait 0.2\npad South\nsee [label] 1 / 1 parts fitted\n" +
             "click Finish repair\nsee [label] No current repairs at this bench.\n" +
             // The first Fit is the Keeper's own jacket (an outfit item).
-            "click Socket Armor\nclick Fit\nsee [label] Equipped · 1/2 fitted\nprint\nclick ×\n" +
+            "click Socket Armor\nclick Fit\nsee [label] Equipped · 1/2 fitted\nprint\n" +
+            // The knife's Fit is the last of the list, below the view.
+            "scroll -10 Shoes\nleftclick Fit #6\nsee [label] Equipped · 1/1 fitted\nclick ×\n" +
             // The tracked quest's own button would take the click meant for the cabinet's row.
             "walkto 3.5 4.5\nwalkto -9 -1.8\nface 0\nclick Collapse tracked quest\nclickobject hall-library-jobs\nsee [button] The Mill's Hook / Ready to turn in\nprint\n" +
             "click The Mill's Hook\nclick Turn in request\nsee [label] No accepted requests to return.\nsee [label] Tracked quests (0/5)\nprint\n" +
-            "press Escape\nclick Settings\nclick Quit\nclick Quit Game\n", 1200));
+            // At the lapidary bench: learn it and attune both raw moonshards (a Warden, then a Vitality) as CraftTests
+            // does, set the Warden in the knife and replace it with the Vitality.
+            "press Escape\nwalkto -4.5 -1.8\nwalkto 3.5 1.5\nface 180\n" + NextBench(10.5) + "clickobject " + Occult + "\nclick Begin practice\nsee [label] ✓ Tools inspected\n" +
+            CraftTests.Pad("DpadUp", 2, "0.3") + "pad South\nwait 0.3\npad DpadUp\nwait 0.3\npad South\nsee [label] Everything fits. Ready to finish.\n" +
+            "click Complete learning & open workbench\nsee [label] 2 raw moonshards\n" + Attune(7) + "see [label] 1 Warden ready.\n" + Attune(8) + "see [label] 1 Vitality ready.\n" +
+            "click Socketing\nclick Knife setting\nclick Warden · Rank 1\nclick Insert Warden\nsee [button] Replace gem\n" +
+            "click Replace gem\nclick Vitality · Rank 1\nclick Replace with Vitality\nsee [button] Knife setting · Vitality · Rank 1\nprint\n" +
+            "click ×\nclick Settings\nclick Quit\nclick Quit Game\n", 1200));
+
+        // Moon shards: seven tabs, the cradle (a raw moonshard placed), the nature (the n-th control from the top), − and +;
+        // 33 presses take the resonance from 22 to 55, then Attune.
+        static string Attune(int nature) =>
+            CraftTests.Pad("DpadUp", 8) + CraftTests.Pad("DpadDown", 7) + "pad South\nwait 0.5\n" + CraftTests.Pad("DpadUp", 8) + CraftTests.Pad("DpadDown", nature) +
+            "pad South\nwait 0.5\n" + CraftTests.Pad("DpadUp", 8) + CraftTests.Pad("DpadDown", 12) + CraftTests.Pad("South", 33, "0.15") +
+            "see [label] The rings are aligned\npad DpadDown\nwait 0.3\npad South\n";
 
         static GameRun Run(Lazy<GameRun> which = null)
         {
@@ -130,6 +146,15 @@ namespace Veldador.Tests
             string screen = Run(Book).Screens[5];
             Assert.Contains("[button] Your Keeper\n[label] 16\n", screen);
             Assert.Contains("[label] 1,500 / 1,600\n", screen);
+        }
+
+        [Fact]
+        public void AGemIsReplacedInTheKnife()
+        {
+            string screen = Run(Book).Screens[6];
+            Assert.Contains("[label] Shard seated. Its buff applies while equipped.\n", screen);
+            Assert.Contains("[label] Knife setting · Vitality · Rank 1\n", screen);
+            Assert.Contains("[button] Replace gem · Destroys the old gem\n", screen);
         }
 
         [Fact]
