@@ -11,7 +11,10 @@ namespace Veldador.Tests
     // the hat's rows, buys a meal and a spicy meal from Marta (-4,0,6), sees the gardener's meal, buys,
     // wears and restyles the hat, rides and ends the ride, and walks through the sealed gate (-14,0,14)
     // that breaking its seal at Rowan opened; then at his home (20,0,-20) takes the home story, watches
-    // Pip's reveal, and at the founder's keepsake placed in its courtyard weighs leaving against staying and stays.
+    // Pip's reveal, and at the founder's keepsake placed in its courtyard weighs leaving against staying and stays;
+    // last, with a meal put on its slot after the butcher, steps into Greta's ground (14,0,10), lets her
+    // hurt him while the bag is open (he strikes no blow then), eats a meal and asks for a second inside
+    // the shared cooldown.
     [Collection("Game")]
     public class VillagerTests
     {
@@ -66,11 +69,17 @@ see [label] Meat: 2
 click Buy 1
 click Confirm trade
 see [label] Meat: 3
+click Buy 1
+click Confirm trade
+see [label] Meat: 4
 click Meat for food
 click Choose
 click Exchange 1
 click Confirm trade
 see [label] Carrying 1 / 10
+click Exchange 1
+click Confirm trade
+see [label] Carrying 2 / 10
 print
 click Spicy meals
 click Choose Spicy filet
@@ -78,6 +87,12 @@ click Prepare 1
 click Confirm trade
 see [label] Carrying 1 / 5
 print
+press Escape
+click Inventory
+click Food
+rightclick Filet
+leftclick Equip - slot
+see [label] Equipped Filet to slot 2.
 press Escape
 " + Marta + @"click Shop with the Gardener
 see [label] Pay 2 bones each
@@ -131,6 +146,20 @@ click Stay with the founder
 click Confirm vampire allegiance
 see [label] Glide
 print
+walkto 20 -1
+walkto 12 -1
+walkto 12 1.6
+walkto 13 10
+face 90
+press B
+see [label] HP 70 / 100
+press Escape
+press Digit2
+see Food used. Health and cooldown updated.
+press Digit2
+see Healing foods share this cooldown.
+print
+walkto 12 1.6
 click Settings
 click Quit
 click Quit Game
@@ -190,9 +219,9 @@ click Quit Game
         [Fact]
         public void TheButcherSellsAMealAndASpicyMeal()
         {
-            Assert.Contains("[label] Filet\n[label] Pay 1 meat each\n[label] Carrying 1 / 10", Screen(8));
-            Assert.Contains("[label] Meat: 2    Coins: 40", Screen(8));
-            Assert.Contains("[label] Meat: 0    Coins: 40", Screen(9));
+            Assert.Contains("[label] Filet\n[label] Pay 1 meat each\n[label] Carrying 2 / 10", Screen(8));
+            Assert.Contains("[label] Meat: 2    Coins: 35", Screen(8));
+            Assert.Contains("[label] Meat: 0    Coins: 35", Screen(9));
             Assert.Contains("[label] Spicy filet", Screen(9));
         }
 
@@ -221,6 +250,13 @@ click Quit Game
             Assert.Contains("[label] Pip will leave you for good, and the pack will call you its own.\n[button] Keep talking — go back\n[button] Confirm lycan allegiance and lose bat", Screen(14));
             Assert.DoesNotContain("[label] Glide", Screen(14));
             Assert.Contains("[label] Glide", Screen(15));
+        }
+
+        [Fact]
+        public void ASecondMealInsideTheCooldownIsRefused()
+        {
+            // The meal healed him, still below full: only the shared cooldown refuses the second.
+            Assert.Matches(new Regex(@"\[label\] Food is ready in \d+s\. Healing foods share this cooldown\.\n"), Screen(16));
         }
 
         [Fact]
