@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -39,9 +40,10 @@ namespace Veldador.Tests
 
         // The request book (-6,0,0): stand 1.8 m south of it, facing it, and take its request; learn the
         // mechanical bench as CraftTests learns the restoration one, mend the hook there (its shelf part, then
-        // its outline), and turn the request in at the cabinet (-9,0,0) from 1.8 m south of it.
+        // its outline), and turn the request in at the cabinet (-9,0,0) from 1.8 m south of it; then, at level 16,
+        // work the moonshards at the lapidary bench.
         static readonly Lazy<GameRun> Book = new Lazy<GameRun>(() => GameRun.Play(
-            GameRun.SignIn("book" + Guid.NewGuid().ToString("N").Substring(0, 8)) +
+            SignInWithMoonshards("book" + Guid.NewGuid().ToString("N").Substring(0, 8)) +
             GameRun.NewJosiah +
             "walkto -6 -1.8\nprint\nclickobject commission-book\nsee [button] Accept All (1)\nprint\n" +
             "click The Mill's Hook\nclick Accept request\nsee [label] No requests available right now.\nsee [label] Mend the mill's hook\nsee [label] Tracked quests (1/5)\nprint\n" +
@@ -58,14 +60,29 @@ namespace Veldador.Tests
             // The tracked quest's own button would take the click meant for the cabinet's row.
             "walkto 3.5 4.5\nwalkto -9 -1.8\nface 0\nclick Collapse tracked quest\nclickobject hall-library-jobs\nsee [button] The Mill's Hook / Ready to turn in\nprint\n" +
             "click The Mill's Hook\nclick Turn in request\nsee [label] No accepted requests to return.\nsee [label] Tracked quests (0/5)\nprint\n" +
-            // At the lapidary bench: learn it and attune both raw moonshards (a Warden, then a Vitality) as CraftTests
-            // does, set the Warden in the knife and replace it with the Vitality.
+            // At the lapidary bench, the Keeper now at level 16: learn it and attune four raw moonshards (two Wardens,
+            // two Vitalities) as CraftTests does; fuse the Wardens into a rank 2 Warden in Shardcraft (the resonance
+            // dragged from the middle of its gauge into the band); set it in the knife, replace it with a Vitality
+            // and upgrade that with the other.
             "press Escape\nwalkto -4.5 -1.8\nwalkto 3.5 1.5\nface 180\n" + NextBench(10.5) + "clickobject " + Occult + "\nclick Begin practice\nsee [label] ✓ Tools inspected\n" +
             CraftTests.Pad("DpadUp", 2, "0.3") + "pad South\nwait 0.3\npad DpadUp\nwait 0.3\npad South\nsee [label] Everything fits. Ready to finish.\n" +
-            "click Complete learning & open workbench\nsee [label] 2 raw moonshards\n" + Attune(7) + "see [label] 1 Warden ready.\n" + Attune(8) + "see [label] 1 Vitality ready.\n" +
-            "click Socketing\nclick Knife setting\nclick Warden · Rank 1\nclick Insert Warden\nsee [button] Replace gem\n" +
+            "click Complete learning & open workbench\nsee [label] 4 raw moonshards\n" + Attune(7) + "see [label] 1 Warden ready.\n" + Attune(7) + "see [label] 2 Warden ready.\n" +
+            Attune(8) + "see [label] 1 Vitality ready.\n" + Attune(8) + "see [label] 2 Vitality ready.\n" +
+            "click Shardcraft\nclick Warden · Rank 2\nclick Attune stone\ndrag left 46 0 slider #1\nsee [label] Aligned. Collect to save the stone to your bag.\n" +
+            "click Collect stone\nsee [label] Stone collected and saved to your bag.\nprint\n" +
+            "click Socketing\nclick Knife setting\nclick Warden · Rank 2\nclick Insert Warden\nsee [button] Replace gem\n" +
             "click Replace gem\nclick Vitality · Rank 1\nclick Replace with Vitality\nsee [button] Knife setting · Vitality · Rank 1\nprint\n" +
+            "click Upgrade gem\nsee [button] Knife setting · Vitality · Rank 2\nprint\n" +
             "click ×\nclick Settings\nclick Quit\nclick Quit Game\n", 1200));
+
+        // A new Keeper has two raw moonshards; an administrator grants this one two more (taken at the game's next grant-sync).
+        static string SignInWithMoonshards(string user)
+        {
+            string grant = GameRun.Built("GameServer", "data/grants/" + user + ".json");
+            Directory.CreateDirectory(Path.GetDirectoryName(grant));
+            File.WriteAllText(grant, "{\"grant\": {\"moonshards\": 2}}");
+            return GameRun.SignIn(user);
+        }
 
         // Moon shards: seven tabs, the cradle (a raw moonshard placed), the nature (the n-th control from the top), − and +;
         // 33 presses take the resonance from 22 to 55, then Attune.
@@ -149,9 +166,19 @@ namespace Veldador.Tests
         }
 
         [Fact]
+        public void AttuneStoneAndUpgradeGemWorkAtLevel16()
+        {
+            GameRun run = Run(Book);
+            Assert.Contains("[label] Stone collected and saved to your bag. Open Socketing to fit it.\n", run.Screens[6]);
+            Assert.Contains("[label] Warden · Rank 2 / 1 owned\n", run.Screens[6]);
+            Assert.Contains("[label] Shard reinforced. Its higher-rank bonuses apply while equipped.\n", run.Screens[8]);
+            Assert.Contains("[label] Knife setting · Vitality · Rank 2\n", run.Screens[8]);
+        }
+
+        [Fact]
         public void AGemIsReplacedInTheKnife()
         {
-            string screen = Run(Book).Screens[6];
+            string screen = Run(Book).Screens[7];
             Assert.Contains("[label] Shard seated. Its buff applies while equipped.\n", screen);
             Assert.Contains("[label] Knife setting · Vitality · Rank 1\n", screen);
             Assert.Contains("[button] Replace gem · Destroys the old gem\n", screen);
