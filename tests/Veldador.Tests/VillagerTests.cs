@@ -12,7 +12,10 @@ namespace Veldador.Tests
     // wears and restyles the hat, rides and ends the ride, and walks through the sealed gate (-14,0,14)
     // that breaking its seal at Rowan opened; then at his home (20,0,-20) takes the home story, watches
     // Pip's reveal, and at the founder's keepsake placed in its courtyard weighs leaving against staying and stays,
-    // which turns him; as a bat he climbs the cliff (-30,0,20), lands on it, flies up, dives back and walks on.
+    // which turns him; as a bat he climbs the cliff (-30,0,20), lands on it, flies up, dives back and walks on;
+    // last, with a meal put on its slot after the butcher, steps into Greta's ground (14,0,10), lets her
+    // hurt him while the bag is open (he strikes no blow then), eats a meal and asks for a second inside
+    // the shared cooldown.
     [Collection("Game")]
     public class VillagerTests
     {
@@ -67,11 +70,17 @@ see [label] Meat: 2
 click Buy 1
 click Confirm trade
 see [label] Meat: 3
+click Buy 1
+click Confirm trade
+see [label] Meat: 4
 click Meat for food
 click Choose
 click Exchange 1
 click Confirm trade
 see [label] Carrying 1 / 10
+click Exchange 1
+click Confirm trade
+see [label] Carrying 2 / 10
 print
 click Spicy meals
 click Choose Spicy filet
@@ -79,6 +88,12 @@ click Prepare 1
 click Confirm trade
 see [label] Carrying 1 / 5
 print
+press Escape
+click Inventory
+click Food
+rightclick Filet
+leftclick Equip - slot
+see [label] Equipped Filet to slot 2.
 press Escape
 " + Marta + @"click Shop with the Gardener
 see [label] Pay 2 bones each
@@ -151,6 +166,22 @@ face 270
 press W 0.3
 where Keeper
 print
+walkto -30 17
+walkto -22 17
+walkto -22 -1
+walkto 12 -1
+walkto 12 1.6
+walkto 13 10
+face 90
+press B
+see [label] HP 70 / 100
+press Escape
+press Digit2
+see Food used. Health and cooldown updated.
+press Digit2
+see Healing foods share this cooldown.
+print
+walkto 12 1.6
 click Settings
 click Quit
 click Quit Game
@@ -210,9 +241,9 @@ click Quit Game
         [Fact]
         public void TheButcherSellsAMealAndASpicyMeal()
         {
-            Assert.Contains("[label] Filet\n[label] Pay 1 meat each\n[label] Carrying 1 / 10", Screen(8));
-            Assert.Contains("[label] Meat: 2    Coins: 40", Screen(8));
-            Assert.Contains("[label] Meat: 0    Coins: 40", Screen(9));
+            Assert.Contains("[label] Filet\n[label] Pay 1 meat each\n[label] Carrying 2 / 10", Screen(8));
+            Assert.Contains("[label] Meat: 2    Coins: 35", Screen(8));
+            Assert.Contains("[label] Meat: 0    Coins: 35", Screen(9));
             Assert.Contains("[label] Spicy filet", Screen(9));
         }
 
@@ -250,6 +281,13 @@ click Quit Game
             Assert.Matches(new Regex(@"Keeper at \(-[23]\d\.\d\d, 1[3-9]\.\d\d, 19\.\d\d\)"), Town.Value.Output);
             Assert.Matches(new Regex(@"Keeper at \(-3[1-3]\.\d\d, 10\.00, 19\.\d\d\)"), Town.Value.Output);
             Assert.DoesNotContain("Choose how to travel", Screen(17));
+        }
+
+        [Fact]
+        public void ASecondMealInsideTheCooldownIsRefused()
+        {
+            // The meal healed him, still below full: only the shared cooldown refuses the second.
+            Assert.Matches(new Regex(@"\[label\] Food is ready in \d+s\. Healing foods share this cooldown\.\n"), Screen(18));
         }
 
         [Fact]
