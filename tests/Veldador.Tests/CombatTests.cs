@@ -28,12 +28,12 @@ click Close
 click Inventory
 click Items
 see Drag an item
-rightclick 1 #3
-leftclick Equip #2
-see [label] Equipped Warden cane.
-rightclick 1 #3
-leftclick Equip #2
+rightclick 1 #4
+leftclick Equip
 see [label] Equipped Bleeding knife.
+rightclick 1 #3
+leftclick Equip
+see [label] Equipped Warden cane.
 click ×
 press Digit5
 see [label] Brace active
