@@ -260,7 +260,6 @@ namespace GameServer
                     if (socket == null) throw new ApiError(422, "Fit the socket first.");
                     int rank = (int?)call.Body["rank"] ?? 1;
                     TakeShard(ShardKey(call.Text("effect"), rank));
-                    if (held != null) GiveShard(ShardKey(held, heldRank));
                     sockets[index] = new JObject { ["moonshard"] = call.Text("effect"), ["rank"] = rank };
                     break;
                 case "moon-extract":
