@@ -140,7 +140,7 @@ namespace Player
                 case "clickobject": done = ClickObject(rest, now, false); break;
                 case "rightclickobject": done = ClickObject(rest, now, true); break;
                 case "close": Application.Quit(); break;
-                case "where": Console.WriteLine("--- where ---\n" + rest + " " + Where(rest) + "\n--- end ---"); break;
+                case "where": Console.WriteLine("--- where ---\n" + string.Join("\n", rest.Split(new[] { " & " }, StringSplitOptions.None).Select(name => name + " " + Where(name))) + "\n--- end ---"); break;
                 default: Console.Error.WriteLine("Unknown input step: " + line); break;
             }
             // A step with "until TEXT" is taken again each frame until TEXT shows.

@@ -84,8 +84,7 @@ walkto -24 20
 walkto -24 24
 walkto 20 30
 clickobject deer [deer-meadow-0] until Move closer and stop to attack.
-where Selected wildlife - gold circle
-where deer [deer-meadow-0]
+where Selected wildlife - gold circle & deer [deer-meadow-0]
 walkto 30 30
 see [label] Preparing to attack
 where Combat ground sigil - shared footprint
