@@ -12,10 +12,10 @@ namespace Veldador.Tests
     // wears and restyles the hat, rides and ends the ride, and walks through the sealed gate (-14,0,14)
     // that breaking its seal at Rowan opened; then at his home (20,0,-20) takes the home story, watches
     // Pip's reveal, and at the founder's keepsake placed in its courtyard weighs leaving against staying and stays,
-    // which turns him; as a bat he climbs the cliff (-30,0,20), lands on it, flies up, dives back and walks on;
-    // last, with a meal put on its slot after the butcher, steps into Greta's ground (14,0,10), lets her
-    // hurt him while the bag is open (he strikes no blow then), eats a meal and asks for a second inside
-    // the shared cooldown.
+    // which turns him; with a meal put on its slot after the butcher, steps into Greta's ground (14,0,10), lets
+    // her hurt him while the bag is open (he strikes no blow then), eats a meal and asks for a second inside
+    // the shared cooldown; last, as a bat he climbs the cliff (-30,0,20), lands on it, flies up, dives back
+    // and walks on.
     [Collection("Game")]
     public class VillagerTests
     {
@@ -148,6 +148,20 @@ click Confirm vampire allegiance
 see [label] Form\n
 print
 walkto 20 -1
+walkto 12 -1
+walkto 12 1.6
+walkto 13 10
+face 90
+press B
+see [label] HP 70 / 100
+press Escape
+press Digit2
+see Food used. Health and cooldown updated.
+press Digit2
+see Healing foods share this cooldown.
+print
+walkto 12 1.6
+walkto 12 -1
 walkto -22 -1
 walkto -22 17
 walkto -30 17
@@ -166,22 +180,6 @@ face 270
 press W 0.3
 where Keeper
 print
-walkto -30 17
-walkto -22 17
-walkto -22 -1
-walkto 12 -1
-walkto 12 1.6
-walkto 13 10
-face 90
-press B
-see [label] HP 70 / 100
-press Escape
-press Digit2
-see Food used. Health and cooldown updated.
-press Digit2
-see Healing foods share this cooldown.
-print
-walkto 12 1.6
 click Settings
 click Quit
 click Quit Game
@@ -277,17 +275,17 @@ click Quit Game
         [Fact]
         public void TheBatLandsAtopTheCliffThenFliesAndWalks()
         {
-            Assert.Contains("[button] Fly\n[button] Walk\n[label] Choose how to travel", Screen(16));
+            Assert.Contains("[button] Fly\n[button] Walk\n[label] Choose how to travel", Screen(17));
             Assert.Matches(new Regex(@"Keeper at \(-[23]\d\.\d\d, 1[3-9]\.\d\d, 19\.\d\d\)"), Town.Value.Output);
             Assert.Matches(new Regex(@"Keeper at \(-3[1-3]\.\d\d, 10\.00, 19\.\d\d\)"), Town.Value.Output);
-            Assert.DoesNotContain("Choose how to travel", Screen(17));
+            Assert.DoesNotContain("Choose how to travel", Screen(18));
         }
 
         [Fact]
         public void ASecondMealInsideTheCooldownIsRefused()
         {
             // The meal healed him, still below full: only the shared cooldown refuses the second.
-            Assert.Matches(new Regex(@"\[label\] Food is ready in \d+s\. Healing foods share this cooldown\.\n"), Screen(18));
+            Assert.Matches(new Regex(@"\[label\] Food is ready in \d+s\. Healing foods share this cooldown\.\n"), Screen(16));
         }
 
         [Fact]
