@@ -37,15 +37,7 @@ see [label] Dog harness
 see Fits
 print
 press Escape
-walkto 2 2
-clickobject Rowan [villager-rowan]
-see [button] Accept All (3)
-click Accept All
-see [label] Accepted 3 of 3 quests.
-click A Choice of Nature / In progress
-click Accept the transformation
-see [label] Form
-press Escape
+walkto 1.5 1.6
 walkto 0 -14
 clickobject Town bell
 see [label] Ring another church bell in person
@@ -70,6 +62,33 @@ where Keeper
 press LeftCtrl 4
 where Keeper
 walkto -24 0
+walkto -24 24
+walkto 20 30
+clickobject deer [deer-meadow-0] until Move closer and stop to attack.
+where Selected wildlife - gold circle & deer [deer-meadow-0]
+walkto 30 30
+see [label] Preparing to attack
+where Combat ground sigil - shared footprint
+where Keeper
+walkto 20 30
+walkto -24 24
+walkto -24 0
+walkto -20 -2
+walkto 0 -2
+walkto 1.5 1.6
+walkto 2 2
+clickobject Rowan [villager-rowan]
+see [button] Accept All (3)
+click Accept All
+see [label] Accepted 3 of 3 quests.
+click A Choice of Nature / In progress
+click Accept the transformation
+see [label] Form
+press Escape
+walkto 1.5 1.6
+walkto 0 -2
+walkto -20 -2
+walkto -24 0
 leftclick wolven-insignia #3
 see [label] End Form
 walkto -24 18
@@ -80,15 +99,6 @@ walkto -30 20
 where Keeper
 leftclick wolven-insignia #4
 see [label] Travel ended.
-walkto -24 20
-walkto -24 24
-walkto 20 30
-clickobject deer [deer-meadow-0] until Move closer and stop to attack.
-where Selected wildlife - gold circle & deer [deer-meadow-0]
-walkto 30 30
-see [label] Preparing to attack
-where Combat ground sigil - shared footprint
-where Keeper
 click Settings
 click Quit
 click Quit Game
@@ -160,7 +170,7 @@ click Quit Game
         {
             // In wolf form (Rowan's transformation), a jump towards the cliff's face (-30,0,19) grips it and
             // walking on climbs it onto its top, 10 m up.
-            float[] top = Places("Keeper")[5];
+            float[] top = Places("Keeper")[6];
             Assert.InRange(top[1], 9.9f, 10.1f);
             Assert.InRange(top[2], 19f, 21f);
         }
@@ -172,7 +182,7 @@ click Quit Game
             // the gold one under the deer clicked from afar, the combat one around the fight.
             float[] gold = Places("Selected wildlife - gold circle")[0], deer = Places("deer [deer-meadow-0]")[0];
             Assert.InRange(Math.Abs(gold[0] - deer[0]) + Math.Abs(gold[2] - deer[2]), 0f, 1f);
-            float[] ring = Places("Combat ground sigil - shared footprint")[0], keeper = Places("Keeper")[6];
+            float[] ring = Places("Combat ground sigil - shared footprint")[0], keeper = Places("Keeper")[5];
             Assert.InRange(Math.Abs(ring[0] - keeper[0]) + Math.Abs(ring[2] - keeper[2]), 0f, 8f);
         }
     }
