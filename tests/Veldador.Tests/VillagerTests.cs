@@ -176,8 +176,7 @@ where Keeper
 press LeftCtrl 4
 see [button] Walk
 click Walk
-face 270
-press W 0.3
+walkto -32 19.6
 where Keeper
 print
 click Settings
