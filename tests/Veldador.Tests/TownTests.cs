@@ -94,6 +94,7 @@ see [label] End Form
 walkto -24 18
 walkto -30 18.6
 face 0
+press W 1
 press W+Space
 walkto -30 20
 where Keeper
