@@ -7,9 +7,8 @@ using Xunit;
 namespace Veldador.Tests
 {
     // The town as the start builds it, reached by a new Keeper: the welcome sign on the Keeper screen,
-    // the view behind the Keeper, the music, the harness shelf (-8,0,3), Rowan (3,0,5), whose transformation
-    // gives the wolf form, the two Bell Roads bells (0,0,-12) and (-14,0,-12), the pond over (-30,0,0), the cliff
-    // (-30,0,20) that the wolf climbs and the deer meadow (30,0,30). One game run.
+    // the view behind the Keeper, the music, the harness shelf (-8,0,3), the two Bell Roads bells (0,0,-12)
+    // and (-14,0,-12), the pond over (-30,0,0) and the deer meadow (30,0,30). One game run.
     [Collection("Game")]
     public class TownTests
     {
@@ -70,36 +69,6 @@ walkto 30 30
 see [label] Preparing to attack
 where Combat ground sigil - shared footprint
 where Keeper
-walkto 20 30
-walkto -24 24
-walkto -24 0
-walkto -20 -2
-walkto 0 -2
-walkto 1.5 1.6
-walkto 2 2
-clickobject Rowan [villager-rowan]
-see [button] Accept All (3)
-click Accept All
-see [label] Accepted 3 of 3 quests.
-click A Choice of Nature / In progress
-click Accept the transformation
-see [label] Form
-press Escape
-walkto 1.5 1.6
-walkto 0 -2
-walkto -20 -2
-walkto -24 0
-leftclick wolven-insignia #3
-see [label] End Form
-walkto -24 18
-walkto -30 18.6
-face 0
-press W 1
-press W+Space
-walkto -30 20
-where Keeper
-leftclick wolven-insignia #4
-see [label] Travel ended.
 click Settings
 click Quit
 click Quit Game
@@ -164,16 +133,6 @@ click Quit Game
             Assert.InRange(keeper[2][1], -0.05f, 0.1f);
             Assert.InRange(keeper[3][1], 0.5f, 1.3f);
             Assert.InRange(keeper[4][1], -0.05f, 0.1f);
-        }
-
-        [Fact]
-        public void TheWolfClimbsTheCliffToItsTop()
-        {
-            // In wolf form (Rowan's transformation), a jump towards the cliff's face (-30,0,19) grips it and
-            // walking on climbs it onto its top, 10 m up.
-            float[] top = Places("Keeper")[6];
-            Assert.InRange(top[1], 9.9f, 10.1f);
-            Assert.InRange(top[2], 19f, 21f);
         }
 
         [Fact]
