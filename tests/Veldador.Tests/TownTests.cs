@@ -62,7 +62,7 @@ press LeftCtrl 4
 where Keeper
 walkto -24 0
 walkto -24 24
-walkto 20 30
+walkto 16 30
 clickobject deer [deer-meadow-0] until Move closer and stop to attack.
 where Selected wildlife - gold circle & deer [deer-meadow-0]
 walkto 30 30
