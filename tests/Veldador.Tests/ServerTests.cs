@@ -59,7 +59,7 @@ click Quit Game
         });
 
         // Whole, as the server reads it.
-        static void Replace(string file, string text)
+        internal static void Replace(string file, string text)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file + ".new", text);

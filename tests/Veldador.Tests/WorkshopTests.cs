@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -78,9 +77,7 @@ namespace Veldador.Tests
         // A new Keeper has two raw moonshards; an administrator grants this one two more (taken at the game's next grant-sync).
         static string SignInWithMoonshards(string user)
         {
-            string grant = GameRun.Built("GameServer", "data/grants/" + user + ".json");
-            Directory.CreateDirectory(Path.GetDirectoryName(grant));
-            File.WriteAllText(grant, "{\"grant\": {\"moonshards\": 2}}");
+            ServerTests.Replace(GameRun.Built("GameServer", "data/grants/" + user + ".json"), "{\"grant\": {\"moonshards\": 2}}");
             return GameRun.SignIn(user);
         }
 
