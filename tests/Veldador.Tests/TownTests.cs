@@ -8,7 +8,8 @@ namespace Veldador.Tests
 {
     // The town as the start builds it, reached by a new Keeper: the welcome sign on the Keeper screen,
     // the view behind the Keeper, the music, the harness shelf (-8,0,3), the two Bell Roads bells (0,0,-12)
-    // and (-14,0,-12), the pond over (-30,0,0) and the deer meadow (30,0,30). One game run.
+    // and (-14,0,-12), the pond over (-30,0,0) and the deer meadow (30,0,30). One game run; the wolf's climb
+    // of the cliff (-30,0,20) is a second.
     [Collection("Game")]
     public class TownTests
     {
@@ -64,7 +65,7 @@ walkto -24 0
 walkto -24 24
 walkto 16 30
 clickobject deer [deer-meadow-0] until Move closer and stop to attack.
-where Selected wildlife - gold circle & deer [deer-meadow-0]
+where Selected wildlife - gold circle & deer [deer-meadow-0] & deer [deer-meadow-1]
 walkto 30 30
 see [label] Preparing to attack
 where Combat ground sigil - shared footprint
@@ -76,6 +77,36 @@ click Quit Game
 
         static readonly Lazy<GameRun> Town = new Lazy<GameRun>(() =>
             GameRun.Play(GameRun.SignIn("town" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script, 1200));
+
+        // A new Keeper takes Rowan's (3,0,5) transformation, walks to the cliff in wolf form and jumps at its face.
+        static readonly Lazy<GameRun> Wolf = new Lazy<GameRun>(() => GameRun.Play(GameRun.SignIn("wolf" + Guid.NewGuid().ToString("N").Substring(0, 8)) +
+            GameRun.NewJosiah + @"walkto 1.5 1.6
+walkto 2 2
+clickobject Rowan [villager-rowan]
+see [button] Accept All (3)
+click Accept All
+see [label] Accepted 3 of 3 quests.
+click A Choice of Nature / In progress
+click Accept the transformation
+see [label] Form
+press Escape
+walkto 1.5 1.6
+walkto 0 -2
+walkto -20 -2
+walkto -24 0
+leftclick wolven-insignia #3
+see [label] End Form
+walkto -24 18
+walkto -30 18.6
+face 0
+press W 1
+press W+Space
+walkto -30 20
+where Keeper
+click Settings
+click Quit
+click Quit Game
+", 1200));
 
         static GameRun Run()
         {
@@ -90,9 +121,9 @@ click Quit Game
         }
 
         // Where the run's where steps found the named object, in order.
-        static float[][] Places(string name)
+        static float[][] Places(string name, GameRun run = null)
         {
-            MatchCollection found = Regex.Matches(Run().Output, Regex.Escape(name) + @" at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)");
+            MatchCollection found = Regex.Matches((run ?? Run()).Output, Regex.Escape(name) + @" at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)");
             var places = new float[found.Count][];
             for (int i = 0; i < found.Count; i++)
                 places[i] = new[] { 1, 2, 3 }.Select(g => float.Parse(found[i].Groups[g].Value, CultureInfo.InvariantCulture)).ToArray();
@@ -139,11 +170,22 @@ click Quit Game
         public void TheRingsShowUnderTheSelectedDeerAndOnTheGroundOfTheFight()
         {
             // The rings the game makes with new GameObject land in the town, not under the hidden start stage:
-            // the gold one under the deer clicked from afar, the combat one around the fight.
-            float[] gold = Places("Selected wildlife - gold circle")[0], deer = Places("deer [deer-meadow-0]")[0];
-            Assert.InRange(Math.Abs(gold[0] - deer[0]) + Math.Abs(gold[2] - deer[2]), 0f, 1f);
+            // the gold one under the deer clicked from afar (or under the other deer, where it stood in front of
+            // the first), the combat one around the fight.
+            float[] gold = Places("Selected wildlife - gold circle")[0];
+            Assert.InRange(new[] { "deer [deer-meadow-0]", "deer [deer-meadow-1]" }.Select(name => Places(name)[0])
+                .Min(deer => Math.Abs(gold[0] - deer[0]) + Math.Abs(gold[2] - deer[2])), 0f, 1f);
             float[] ring = Places("Combat ground sigil - shared footprint")[0], keeper = Places("Keeper")[5];
             Assert.InRange(Math.Abs(ring[0] - keeper[0]) + Math.Abs(ring[2] - keeper[2]), 0f, 8f);
+        }
+
+        [Fact]
+        public void TheWolfClimbsTheCliffToItsTop()
+        {
+            // In wolf form, a jump towards the cliff's face (-30,0,19) grips it and walking on climbs it onto its top, 10 m up.
+            float[] top = Places("Keeper", Wolf.Value.Clean())[0];
+            Assert.InRange(top[1], 9.9f, 10.1f);
+            Assert.InRange(top[2], 19f, 21f);
         }
     }
 }

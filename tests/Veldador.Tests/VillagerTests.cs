@@ -165,8 +165,9 @@ walkto 12 -1
 walkto -22 -1
 walkto -22 17
 walkto -30 17
-walkto -30 18.4
+walkto -30 18.6
 face 0
+press W 1
 press W+Space 1
 press W 1 until [button] Fly
 print
