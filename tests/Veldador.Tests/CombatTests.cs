@@ -7,7 +7,8 @@ namespace Veldador.Tests
     // (-10,0,3) and a Bleeding knife at the knife rack (-12,0,3), equips both and raises Guard; steps into
     // Greta's ground (14,0,10), where she fights him until she falls, and collects her loot; then walks round
     // the start area to Ashfang's hollow (-40,0,-30), cuts the wolf with the knife's ability, fights him until
-    // he falls (Ashfang is too strong for a new Keeper) and rises again beside the resurrection stone (3,0,-3).
+    // a strike misses, then leaves the fight (Escape, which also opens Settings) and stands until the wolf brings
+    // him down (a Keeper who fights on may kill him first), and rises again beside the resurrection stone (3,0,-3).
     [Collection("Game")]
     public class CombatTests
     {
@@ -61,6 +62,8 @@ see [label] -3 Bleed
 print
 see [label] YOU MISSED
 print
+press Escape
+click Done
 see [label] HP 0 / 100
 see [label] HP 100 / 100
 see [text] 1
