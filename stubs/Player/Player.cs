@@ -67,14 +67,15 @@ namespace Player
 
     // One step a line: wait N | click TEXT | leftclick TEXT | rightclick TEXT | type N TEXT | press KEY[+KEY] [N] | pad BUTTON[+BUTTON] [N]
     // | stick left|right X Y [N] | drag left|right DX DY [TEXT] | scroll N [TEXT] | clickobject NAME | rightclickobject NAME | see TEXT
-    // | walkto X Z | face DEGREES | where NAME | close | print; a step followed by "until TEXT" is taken again each frame until TEXT shows.
+    // | walkto X Z | face DEGREES | where NAME | close | print; a step followed by "until TEXT" is taken again each frame until TEXT shows
+    // (a click every three seconds, as a player clicks again: a click taken each frame would start again what the one before began).
     // A click waits up to 40 seconds for its control to appear; press, pad and stick hold for N seconds (one frame by default).
     // see, walkto and face wait up to 120 seconds for what they name (a text on the screen, the Keeper's place or heading).
     internal sealed class Script
     {
-        const float Patience = 40f, LongPatience = 120f, Arrived = .25f, Near = 1.5f;
+        const float Patience = 40f, LongPatience = 120f, Arrived = .25f, Near = 1.5f, Retake = 3f;
         readonly Queue<string> steps;
-        float busyUntil, startedAt = -1;
+        float busyUntil, startedAt = -1, retakeAt;
         Action release;
         // The signs of the Keeper's remaining way (sideways, forwards) or turn when the step began: a sign that flips means passed.
         int side, ahead, turn;
@@ -99,6 +100,7 @@ namespace Player
             if (until >= 0) rest = rest.Substring(0, until);
             bool done = true;
             if (awaited != null && Seen(awaited)) verb = "seen";
+            else if (awaited != null && verb.Contains("click") && now < retakeAt) return;
             switch (verb)
             {
                 case "seen": break;
@@ -144,11 +146,12 @@ namespace Player
                 default: Console.Error.WriteLine("Unknown input step: " + line); break;
             }
             // A step with "until TEXT" is taken again each frame until TEXT shows.
-            if (awaited != null && verb != "seen") done = false;
+            if (awaited != null && verb != "seen") { done = false; retakeAt = now + Retake; }
             if (!done && now - startedAt < (verb.Contains("click") || verb == "type" || verb == "drag" || verb == "scroll" ? Patience : LongPatience)) return;
             if (!done) Console.Error.WriteLine("Input step not possible: " + line + "\n--- screen ---\n" + GuiHost.Print() + "--- end ---");
             steps.Dequeue();
             startedAt = -1;
+            retakeAt = 0;
             side = ahead = turn = dragged = 0;
             HoldKeys();
             // What was seen is on this screen: the next step (a print) takes the same screen.

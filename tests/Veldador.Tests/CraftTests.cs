@@ -32,7 +32,7 @@ namespace Veldador.Tests
             GameRun.NewJosiah +
             "click Settings\nclick Camera\nclick Off · Automatically follow\nclick Done\n" +
             // Marta is in talking reach from (-2,0,2).
-            "walkto -2 2\nclickobject Marta [butcher-marta]\n" +
+            "walkto -2 2\n" + NpcTests.Marta("[button] The Butcher's Scale") +
             "click The Butcher's Scale\nclick Accept quest\nsee [label] Mend the butcher's scale\nsee [label] Tracked quests (1/5)\nprint\n" +
             // WorkshopTests' walk into the restoration bench's gap.
             "walkto 3.5 1.5\nface 180\nwalkto 6 1.5\n" +

@@ -17,7 +17,7 @@ namespace Veldador.Tests
     public class InputTests
     {
         const string Script = @"walkto -5.6 1.6
-clickobject Marta [butcher-marta]
+clickobject Marta [butcher-marta] until [button] Shop with the Butcher
 click Shop with the Butcher
 click Buy Meat
 click Choose

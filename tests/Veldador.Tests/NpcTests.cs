@@ -12,9 +12,11 @@ namespace Veldador.Tests
     [Collection("Game")]
     public class NpcTests
     {
-        const string Marta = "clickobject Marta [butcher-marta]\n";
+        // The game lets a click on Marta go while a request of its own is on its way (the hold on the villager
+        // just released, say), so the click is taken again until what it opens shows.
+        internal static string Marta(string shows) => "clickobject Marta [butcher-marta] until " + shows + "\n";
 
-        const string Script = @"click Create new character
+        static readonly string Script = @"click Create new character
 click Female
 type 1 Ada
 click Create character
@@ -32,7 +34,7 @@ click Buy for 30 coins
 see [label] Black Tall top hat added to inventory.
 print
 click Close
-" + Marta + @"see [label] Fresh cuts, fair weights. Mostly.
+" + Marta("[label] Fresh cuts, fair weights. Mostly.") + @"see [label] Fresh cuts, fair weights. Mostly.
 see [button] The Butcher's Scale / Available
 see [button] Shop with the Butcher
 print
@@ -44,7 +46,7 @@ click Accept quest
 see [label] Mend the butcher's scale
 see [label] Tracked quests (1/5)
 print
-" + Marta + @"see [label] There are no available tasks
+" + Marta("[label] There are no available tasks") + @"see [label] There are no available tasks
 print
 click Shop with the Butcher
 click Buy Meat
@@ -63,12 +65,12 @@ click Confirm trade
 see [label] Meat: 0    Coins: 18
 print
 press Escape
-" + Marta + @"click Shop with the Gardener
+" + Marta("[button] Shop with the Gardener") + @"click Shop with the Gardener
 see [label] Bones in your bag
 see [label] Marta · Gardener
 print
 press Escape
-" + Marta + @"click Trade old gear
+" + Marta("[button] Trade old gear") + @"click Trade old gear
 click Tall top hat
 click Sell for
 see [label] Sell 1 × Tall top hat / Receive 5 coins

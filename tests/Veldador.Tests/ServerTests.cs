@@ -13,7 +13,7 @@ namespace Veldador.Tests
     public class ServerTests
     {
         const string Script = GameRun.NewJosiah + @"walkto -5.6 1.6
-clickobject Marta [butcher-marta]
+clickobject Marta [butcher-marta] until [button] The Butcher's Scale / Available
 see [button] The Butcher's Scale / Available
 print
 see [button] The Butcher's Balance / Available

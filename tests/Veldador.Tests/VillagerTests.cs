@@ -19,10 +19,11 @@ namespace Veldador.Tests
     [Collection("Game")]
     public class VillagerTests
     {
-        const string Rowan = "clickobject Rowan [villager-rowan]\n", Marta = "clickobject Marta [butcher-marta]\n";
+        // A click on Rowan is taken again until what it opens shows, as NpcTests.Marta is.
+        static string Rowan(string shows) => "clickobject Rowan [villager-rowan] until " + shows + "\n";
 
-        const string Script = GameRun.NewJosiah + @"walkto 2 2
-" + Rowan + @"see [button] Accept All (3)
+        static readonly string Script = GameRun.NewJosiah + @"walkto 2 2
+" + Rowan("[button] Accept All (3)") + @"see [button] Accept All (3)
 print
 click Accept All
 see [label] Accepted 3 of 3 quests.
@@ -49,7 +50,7 @@ click Track
 click Speak the word
 see [label] Tell Rowan what the hollow keeps
 press Escape
-" + Rowan + @"click Recover armor & moonshards
+" + Rowan("[button] Recover armor & moonshards") + @"click Recover armor & moonshards
 see [label] Rowan’s Armor Recovery
 print
 press Escape
@@ -58,7 +59,7 @@ clickobject Hat shelf
 see [label] Fabric
 print
 press Escape
-" + Marta + @"click Shop with the Butcher
+" + NpcTests.Marta("[button] Shop with the Butcher") + @"click Shop with the Butcher
 click Buy Meat
 click Choose
 click Buy 1
@@ -95,7 +96,7 @@ rightclick Filet
 leftclick Equip - slot
 see [label] Equipped Filet to slot 2.
 press Escape
-" + Marta + @"click Shop with the Gardener
+" + NpcTests.Marta("[button] Shop with the Gardener") + @"click Shop with the Gardener
 see [label] Pay 2 bones each
 print
 press Escape

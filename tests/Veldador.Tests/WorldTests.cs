@@ -7,7 +7,8 @@ namespace Veldador.Tests
     // a meat from Marta, walk to the planter (10,0,-6), plant carrots, harvest them after their minute,
     // cook a filet with carrots on the grill (12,0,-6), then walk to the wood patch around (-10,0,-10)
     // and gather. Commons run (the shared town, where ground bags exist): buy the hat, drop it from the
-    // Keeper's hat page, click the bag to pick it up again.
+    // Keeper's hat page a step right of the shelf (so the request book (-6,0,0) does not stand between the
+    // view and the bag), click the bag to pick it up again.
     [Collection("Game")]
     public class WorldTests
     {
@@ -21,7 +22,7 @@ click Send until " + name + @": Hello from the planter
 print
 press Escape
 walkto -5.6 1.6
-clickobject Marta [butcher-marta]
+clickobject Marta [butcher-marta] until [button] Shop with the Butcher
 click Shop with the Butcher
 click Buy Meat
 click Choose
@@ -87,6 +88,7 @@ click Review purchase
 click Buy for 30 coins
 see [label] Black Tall top hat added to inventory.
 click Close
+walkto -5 1.6
 click Your Keeper
 click Hat
 see [label] Available hat\n[label] Tall top hat
