@@ -145,7 +145,7 @@ namespace Player
                 case "where": Console.WriteLine("--- where ---\n" + string.Join("\n", rest.Split(new[] { " & " }, StringSplitOptions.None).Select(name => name + " " + Where(name))) + "\n--- end ---"); break;
                 default: Console.Error.WriteLine("Unknown input step: " + line); break;
             }
-            // A step with "until TEXT" is taken again each frame until TEXT shows.
+            // A step with "until TEXT" is taken again (a click after Retake seconds) until TEXT shows.
             if (awaited != null && verb != "seen") { done = false; retakeAt = now + Retake; }
             if (!done && now - startedAt < (verb.Contains("click") || verb == "type" || verb == "drag" || verb == "scroll" ? Patience : LongPatience)) return;
             if (!done) Console.Error.WriteLine("Input step not possible: " + line + "\n--- screen ---\n" + GuiHost.Print() + "--- end ---");

@@ -82,8 +82,7 @@ click Quit Game
         static readonly Lazy<GameRun> Wolf = new Lazy<GameRun>(() => GameRun.Play(GameRun.SignIn("wolf" + Guid.NewGuid().ToString("N").Substring(0, 8)) +
             GameRun.NewJosiah + @"walkto 1.5 1.6
 walkto 2 2
-clickobject Rowan [villager-rowan] until [button] Accept All (3)
-see [button] Accept All (3)
+" + VillagerTests.Rowan("[button] Accept All (3)") + @"see [button] Accept All (3)
 click Accept All
 see [label] Accepted 3 of 3 quests.
 click A Choice of Nature / In progress

@@ -20,7 +20,7 @@ namespace Veldador.Tests
     public class VillagerTests
     {
         // A click on Rowan is taken again until what it opens shows, as NpcTests.Marta is.
-        static string Rowan(string shows) => "clickobject Rowan [villager-rowan] until " + shows + "\n";
+        internal static string Rowan(string shows) => "clickobject Rowan [villager-rowan] until " + shows + "\n";
 
         static readonly string Script = GameRun.NewJosiah + @"walkto 2 2
 " + Rowan("[button] Accept All (3)") + @"see [button] Accept All (3)
