@@ -108,6 +108,7 @@ namespace Player
                 case "print": Console.WriteLine("--- screen ---\n" + GuiHost.Print() + "--- end ---"); break;
                 case "click": done = GuiHost.Click(rest); break;
                 case "see": done = Seen(rest); break;
+                case "seeobject": done = Where(rest).StartsWith("at ", StringComparison.Ordinal); break;
                 case "walkto": done = WalkTo(rest); break;
                 case "face": done = Face(Number(rest)); break;
                 case "type":
@@ -154,8 +155,8 @@ namespace Player
             retakeAt = 0;
             side = ahead = turn = dragged = 0;
             HoldKeys();
-            // What was seen is on this screen: the next step (a print) takes the same screen.
-            if ((verb == "see" || verb == "seen") && done) Step(now);
+            // What was seen is on this screen: the next step (a print or a where) takes the same screen.
+            if ((verb == "see" || verb == "seen" || verb == "seeobject") && done) Step(now);
         }
 
         // A "\n" in the text stands for a line break, so lines that follow each other can be awaited together.

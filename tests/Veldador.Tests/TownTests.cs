@@ -65,11 +65,14 @@ walkto -24 0
 walkto -24 24
 walkto 16 30
 clickobject deer [deer-meadow-0] until Move closer and stop to attack.
+seeobject Selected wildlife - gold circle
 where Selected wildlife - gold circle & deer [deer-meadow-0] & deer [deer-meadow-1]
+press Escape
+click Done
 walkto 30 30
 see [label] Preparing to attack
-where Combat ground sigil - shared footprint
-where Keeper
+seeobject Combat ground sigil - shared footprint
+where Combat ground sigil - shared footprint & Keeper
 click Settings
 click Quit
 click Quit Game
@@ -170,7 +173,8 @@ click Quit Game
         {
             // The rings the game makes with new GameObject land in the town, not under the hidden start stage:
             // the gold one under the deer clicked from afar (or under the other deer, where it stood in front of
-            // the first), the combat one around the fight.
+            // the first), the combat one around the fight. The combat ring follows the selected deer, which may graze out of
+            // sight of the Keeper while the other attacks, so the Keeper lets it go (Escape) and fights the first that sees him.
             float[] gold = Places("Selected wildlife - gold circle")[0];
             Assert.InRange(new[] { "deer [deer-meadow-0]", "deer [deer-meadow-1]" }.Select(name => Places(name)[0])
                 .Min(deer => Math.Abs(gold[0] - deer[0]) + Math.Abs(gold[2] - deer[2])), 0f, 1f);
