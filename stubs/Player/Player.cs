@@ -159,8 +159,13 @@ namespace Player
             if ((verb == "see" || verb == "seen" || verb == "seeobject") && done) Step(now);
         }
 
-        // A "\n" in the text stands for a line break, so lines that follow each other can be awaited together.
-        static bool Seen(string text) => GuiHost.Print().Contains(text.Replace("\\n", "\n"));
+        // A "\n" in the text stands for a line break, so lines that follow each other can be awaited together;
+        // texts parted by "|" are awaited as one of them.
+        static bool Seen(string text)
+        {
+            string screen = GuiHost.Print();
+            return text.Split('|').Any(one => screen.Contains(one.Replace("\\n", "\n")));
+        }
 
         static DesktopPlayer Keeper() => UnityEngine.Object.FindAnyObjectByType<DesktopPlayer>();
 

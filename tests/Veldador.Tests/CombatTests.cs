@@ -60,7 +60,7 @@ print
 press Digit4
 see [label] -3 Bleed
 print
-see [label] YOU MISSED
+see [label] YOU MISSED|[label] Ashfang DODGED
 print
 press Escape
 click Done
@@ -95,7 +95,8 @@ click Quit Game
         public void StrikesShowTheirDamageAndMisses()
         {
             Assert.Contains("[label] -10\n", Screen(3));
-            Assert.Contains("[label] YOU MISSED\n", Screen(5));
+            // A strike that misses shows YOU MISSED or, at random, that the wolf dodged.
+            Assert.Matches(@"\[label\] (YOU MISSED|Ashfang DODGED)\n", Screen(5));
         }
 
         [Fact]
