@@ -11,8 +11,9 @@ namespace Veldador.Tests
     // with the wheel, move the music slider, walk with Walk held, cook a filet at the grill (12,0,-6), equip
     // it and the hat by right clicks, drag the wood out of the bag, move with the stick, close the window.
     // Then the game again on the same computer: the view's framing and the Keeper's place were kept.
-    // And two Keepers in the shared town at once: Ada stands at (18,0,20), Bram walks to (18,0,14) behind her,
-    // right-clicks her to inspect her and tells her so in the town chat.
+    // And two Keepers in the shared town at once: Ada stands at (18,0,20) and turns to the way Bram comes (her
+    // view behind her sees no one standing just behind her), Bram walks to (18,0,14), right-clicks her to inspect
+    // her and tells her so in the town chat.
     [Collection("Game")]
     public class InputTests
     {
@@ -105,7 +106,7 @@ print
         static readonly string Bram = "bram" + Guid.NewGuid().ToString("N").Substring(0, 8);
         static readonly Lazy<GameRun> Inspecting = new Lazy<GameRun>(() =>
         {
-            var ada = Task.Run(() => GameRun.Play(Enter("ada" + Guid.NewGuid().ToString("N").Substring(0, 8), "Ada") + "walkto 18 20\nsee [label] Bram\nclick Town chat\n" +
+            var ada = Task.Run(() => GameRun.Play(Enter("ada" + Guid.NewGuid().ToString("N").Substring(0, 8), "Ada") + "walkto 18 20\nface 180\nsee [label] Bram\nclick Town chat\n" +
                 "see " + Bram + ": I see you\npress Escape\nclick Settings\nclick Quit\nclick Quit Game\n", 1200));
             GameRun bram = GameRun.Play(Enter(Bram, "Bram") + "walkto 18 14\nsee [label] Ada\nrightclickobject Remote Keeper\nsee [label] Level 1 · Keeper of Broken Things\n" +
                 "print\npress Escape\nclick Town chat\ntype 1 I see you until [field 1] I see you\nclick Send until " + Bram + ": I see you\npress Escape\n" +
