@@ -67,10 +67,11 @@ namespace Player
 
     // One step a line: wait N | click TEXT | leftclick TEXT | rightclick TEXT | type N TEXT | press KEY[+KEY] [N] | pad BUTTON[+BUTTON] [N]
     // | stick left|right X Y [N] | drag left|right DX DY [TEXT] | scroll N [TEXT] | clickobject NAME | rightclickobject NAME | see TEXT
-    // | walkto X Z | face DEGREES | where NAME | close | print; a step followed by "until TEXT" is taken again each frame until TEXT shows
+    // | seeobject NAME | walkto X Z | face DEGREES | where NAME | close | print; a step followed by "until TEXT" is taken again each frame until TEXT shows
     // (a click every three seconds, as a player clicks again: a click taken each frame would start again what the one before began).
     // A click waits up to 40 seconds for its control to appear; press, pad and stick hold for N seconds (one frame by default).
-    // see, walkto and face wait up to 120 seconds for what they name (a text on the screen, the Keeper's place or heading).
+    // see, seeobject, walkto and face wait up to 120 seconds for what they name (a text on the screen, an object shown, the Keeper's
+    // place or heading).
     internal sealed class Script
     {
         const float Patience = 40f, LongPatience = 120f, Arrived = .25f, Near = 1.5f, Retake = 3f;

@@ -17,9 +17,8 @@ namespace Veldador.Tests
     [Collection("Game")]
     public class InputTests
     {
-        const string Script = @"walkto -5.6 1.6
-clickobject Marta [butcher-marta] until [button] Shop with the Butcher
-click Shop with the Butcher
+        static readonly string Script = @"walkto -5.6 1.6
+" + NpcTests.Marta("[button] Shop with the Butcher") + @"click Shop with the Butcher
 click Buy Meat
 click Choose
 click Buy 1

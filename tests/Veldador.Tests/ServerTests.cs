@@ -12,9 +12,8 @@ namespace Veldador.Tests
     [Collection("Game")]
     public class ServerTests
     {
-        const string Script = GameRun.NewJosiah + @"walkto -5.6 1.6
-clickobject Marta [butcher-marta] until [button] The Butcher's Scale / Available
-see [button] The Butcher's Scale / Available
+        static readonly string Script = GameRun.NewJosiah + @"walkto -5.6 1.6
+" + NpcTests.Marta("[button] The Butcher's Scale / Available") + @"see [button] The Butcher's Scale / Available
 print
 see [button] The Butcher's Balance / Available
 print

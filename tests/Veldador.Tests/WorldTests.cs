@@ -22,8 +22,7 @@ click Send until " + name + @": Hello from the planter
 print
 press Escape
 walkto -5.6 1.6
-clickobject Marta [butcher-marta] until [button] Shop with the Butcher
-click Shop with the Butcher
+" + NpcTests.Marta("[button] Shop with the Butcher") + @"click Shop with the Butcher
 click Buy Meat
 click Choose
 click Buy 1
