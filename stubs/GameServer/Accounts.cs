@@ -12,7 +12,7 @@ namespace GameServer
         {
             gets["session"] = SessionRead;
             posts["login"] = Login;
-            gets["account-dashboard"] = call => Dashboard(SignedIn(call), call.Session.TownId);
+            gets["account-dashboard"] = call => Dashboard(SignedIn(call), call.Session, call.Request.Headers["X-Character-Token"] == null);
             posts["town-select"] = SelectTown;
             posts["character-select"] = SelectKeeper;
             posts["character-create"] = CreateKeeper;
@@ -56,14 +56,20 @@ namespace GameServer
             session.Csrf = Token();
             var reply = new JObject { ["csrf"] = session.Csrf, ["player"] = Player(account) };
             if ((bool?)call.Body["includeStartup"] == true)
-                reply["startup"] = new JObject { ["version"] = 1, ["dashboard"] = Dashboard(account) };
+                reply["startup"] = new JObject { ["version"] = 1, ["dashboard"] = Dashboard(account, session, true) };
             return reply;
         }
 
-        /// <summary>The towns and Keepers; while a public town is chosen, in the public towns' form (storage slots).</summary>
-        private JObject Dashboard(Account account, string townId = null)
+        /// <summary>
+        /// The towns and Keepers; while a public town is chosen, in the public towns' form (storage slots). The game
+        /// takes that form as it last read it, and reads it while it holds no Keeper (at sign-in, after choosing a town
+        /// with none, at the town list), so the form changes only then: to the chosen town's before a Keeper is chosen
+        /// there, to the town list's own once the game has left its Keeper.
+        /// </summary>
+        private JObject Dashboard(Account account, Session session, bool keeperless = false)
         {
-            bool open = townId != null && towns.TryGetValue(townId, out var chosen) && chosen.Public;
+            if (keeperless) session.PublicTowns = session.Keeper == null && session.TownId != null && towns.TryGetValue(session.TownId, out var chosen) && chosen.Public;
+            bool open = session.PublicTowns;
             var list = new JArray { TownRow("own", account.Username + "'s town", true, 1, account) };
             foreach (var shared in towns.Values.Where(t => !t.Id.StartsWith("own:") && t.Members.Contains(account.Id)))
                 list.Add(TownRow(shared.Id, shared.Name, shared.OwnerId == account.Id, shared.Members.Count, account));
@@ -80,11 +86,15 @@ namespace GameServer
             return new JObject { ["publicTowns"] = open, ["towns"] = list, ["keepers"] = keepers };
         }
 
-        /// <summary>The companions of data/rules.json, named as this Keeper's save names them.</summary>
-        private JArray Companions(JObject state) => new JArray(rules["companions"].Select(c =>
+        /// <summary>
+        /// The companions of data/rules.json, named as this Keeper's save names them; the one his save chose
+        /// travels (the dog, "slinky", when none is chosen), and a bat that left is not listed.
+        /// </summary>
+        private JArray Companions(JObject state) => new JArray(rules["companions"].Where(c => (string)c["kind"] != "bat" || (bool?)state["batDeparted"] != true).Select(c =>
         {
             var pet = (JObject)c.DeepClone();
             pet["name"] = state[(string)c["kind"]]?["name"];
+            pet["active"] = ((string)c["kind"] == "dog" ? "slinky" : (string)c["kind"]) == ((string)state["activeCompanion"] ?? "slinky");
             return pet;
         }));
 
@@ -106,6 +116,10 @@ namespace GameServer
             foreach (var slot in (state["equippedArmor"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
                 if (state["armorItems"]?[(string)slot.Value] is JObject item)
                     list.Add(new JObject { ["id"] = slot.Value, ["slot"] = slot.Name, ["armor"] = item["armor"] ?? 0 });
+            // The Keeper's own outfit pieces that a moonshard armoured, where no bag item is worn in their slot.
+            foreach (var piece in (state["mooncraft"]?["outfitArmor"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+                if (state["equippedArmor"]?[piece.Name.Split(':')[1]] == null)
+                    list.Add(new JObject { ["id"] = piece.Name, ["slot"] = piece.Name.Split(':')[1], ["armor"] = piece.Value["armor"] ?? 0 });
             return list;
         }
 
@@ -151,7 +165,7 @@ namespace GameServer
             if ((bool?)call.Body["includeStartup"] == true)
                 reply["startup"] = new JObject
                 {
-                    ["version"] = 1, ["dashboard"] = Dashboard(account, townId),
+                    ["version"] = 1, ["dashboard"] = Dashboard(account, call.Session),
                     ["quests"] = Quests(keeper), ["recipes"] = Recipes()
                 };
             return reply;
@@ -185,7 +199,7 @@ namespace GameServer
         {
             var keeper = Selected(call);
             var place = TownOf(call.Session);
-            if (!place.Public) throw new ApiError(409, "This town is not public.");
+            if (!call.Session.PublicTowns) throw new ApiError(409, "This town is not public.");
             if (!place.Admitted.Contains(keeper) && place.Admitted.Count >= (int)rules["maxPlayers"]) throw new ApiError(409, "This town is full.");
             place.Admitted.Add(keeper);
             return new JObject { ["entered"] = true, ["townId"] = call.Session.TownId };

@@ -94,6 +94,7 @@ namespace GameServer
     internal sealed class Session
     {
         internal string Id, Csrf, TownId, Token;
+        internal bool PublicTowns;                              // the towns' form the game last read
         internal Account Account;
         internal Keeper Keeper;
     }

@@ -282,6 +282,8 @@ namespace GameServer
                         ["level"] = zone["level"], ["health"] = zone["maxHealth"], ["maxHealth"] = zone["maxHealth"],
                         ["generation"] = ((int?)record?["generation"] ?? 0) + 1, ["epoch"] = 1
                     };
+                    // One that escaped stands in his zone again; the game places only one that died.
+                    if (escaped) { records[id]["pose"] = new JObject { ["x"] = zone["x"], ["z"] = zone["z"] }; records[id]["poseAt"] = NowMs; }
                     changed = true;
                 }
             return changed;

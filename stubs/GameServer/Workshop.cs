@@ -648,6 +648,8 @@ namespace GameServer
             // Healing foods share one cooldown (milliseconds, as the client counts it); a spicy meal keeps its own.
             bool spicy = recipe["effect"] is JObject;
             if (!spicy && (long?)cooking["readyAt"] > NowMs) throw new ApiError(422, "Food is ready in " + System.Math.Ceiling(((long)cooking["readyAt"] - NowMs) / 1000d) + "s. Healing foods share this cooldown.");
+            long until = ((long?)cooking["spicyEffects"]?[dish]?["startedAt"] ?? 0) + (long)((double?)recipe["effect"]?["seconds"] ?? 0) * 1000;
+            if (spicy && until > NowMs) throw new ApiError(422, "This meal is active for " + System.Math.Ceiling((until - NowMs) / 1000d) + "s more.");
             var health = Section(state, "health");
             double maximum = (double?)state["unityCombat"]?["maximumHealth"] ?? (double)rules["maximumHealth"];
             double current = (double?)health["current"] ?? maximum;
@@ -655,6 +657,7 @@ namespace GameServer
             AddFood(state, dish, -1);
             health["current"] = System.Math.Min(maximum, current + System.Math.Ceiling(maximum * ((double?)recipe["healing"] ?? 0)));
             if (!spicy) cooking["readyAt"] = NowMs + (long)recipe["cooldown"] * 1000;
+            else Section(Section(cooking, "spicyEffects"), dish)["startedAt"] = NowMs;
             return Saved(keeper, true);
         }
 

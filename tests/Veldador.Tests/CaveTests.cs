@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -10,7 +11,7 @@ namespace Veldador.Tests
     // (0,0,24) until he falls and the section is recorded, walks back onto the cave's exit (0,0,-6) and
     // returns to town at the entrance's return point (-20,0,17); then takes the graveyard notice (-24,0,-20),
     // wounds Ashfang in his hollow (-40,0,-30) until he runs for the trees south of it, and is credited with
-    // driving him off once he has escaped. One game run.
+    // driving him off once he has escaped; after his rest Ashfang stands in his hollow again. One game run.
     [Collection("Game")]
     public class CaveTests
     {
@@ -47,6 +48,8 @@ see [label] Ashfang
 print
 see [label] Tracked quests (0/5)
 print
+where wolf [quest-ashfang-0]
+seeobject wolf [quest-ashfang-0]
 where wolf [quest-ashfang-0]
 click Settings
 click Quit
@@ -90,6 +93,15 @@ click Quit Game
             Assert.Matches(@"wolf \[quest-ashfang-0\] hidden at \(-\d+\.\d\d, [\d.]+, -5\d\.\d\d\)", Run().Output);
             Assert.DoesNotContain("Drive Ashfang off", Run().Screens[4]);
             Assert.Contains("[label] 130 / 200\n", Run().Screens[4]);
+        }
+
+        [Fact]
+        public void AfterHisRestAshfangStandsInHisHollowAgain()
+        {
+            Match back = Regex.Match(Run().Output, @"wolf \[quest-ashfang-0\] at \((-?[\d.]+), [-\d.]+, (-?[\d.]+)\)");
+            Assert.True(back.Success, "Ashfang was not shown again");
+            double x = double.Parse(back.Groups[1].Value, CultureInfo.InvariantCulture) + 40, z = double.Parse(back.Groups[2].Value, CultureInfo.InvariantCulture) + 30;
+            Assert.InRange(Math.Sqrt(x * x + z * z), 0, 4);
         }
 
         [Fact]

@@ -11,7 +11,7 @@ namespace Veldador.Tests
     // mends the scale under Quest repairs, then crafts the lantern hook under Recipes (marks clicked in
     // order; the temper slider is raised to 40 with the gamepad's "+" button), walks on to the lapidary
     // bench, learns it and attunes a raw moonshard, opens the bag and applies a boots moonshard, then buys a dog harness
-    // at the shelf, sets the Warden in it and makes Moondust of the other moonshard; then fetches a deer's hide from the
+    // at the shelf, puts it on Slinky, sets the Warden in it and makes Moondust of the other moonshard; then fetches a deer's hide from the
     // deer meadow (30,0,30) and, back at the restoration bench, cures both pelts, makes the formal hat and the belt.
     [Collection("Game")]
     public class CraftTests
@@ -59,10 +59,11 @@ namespace Veldador.Tests
             Pad("South", 33, "0.15") + "see [label] The rings are aligned\nprint\npad DpadDown\nwait 0.3\npad South\nsee [label] Shard attuned.\nsee [label] 1 Warden ready.\nsee [label] In your bag: 1 raw shards · 45 coins\nprint\n" +
             "click ×\npress B\nsee Drag an item out of the bag\npad North\nwait 0.5\n" + Pad("DpadRight", 4, "0.3") + "see D-pad: select   B: close\\n[label] Lantern hook\nprint\n" +
             // Next, the first boots moonshard: Y applies it to the worn boots.
-            "pad DpadRight\nwait 0.3\nsee [label] Boots moonshard\nprint\npad North\nsee Applied Boots moonshard · 3 base armor.\nprint\n" +
+            "pad DpadRight\nwait 0.3\nsee [label] Boots moonshard\nprint\npad North\nsee Applied Boots moonshard · 3 base armor.\nsee [button] Equipped armor: 3\nprint\n" +
             "pad East\n" +
             // Back to the harness shelf (-8,0,3) to buy a dog harness, then to the lapidary bench to set the Warden in it.
             "walkto 3.5 10.5\nwalkto -8 1.6\nface 0\nclickobject Harness shelf\nclick Dog\nclick Brown\nclick Review purchase\nclick Buy for\nsee [label] Brown Dog harness purchased.\nclick Close\n" +
+            "press C\nclick Companions\nclick Brown · Plain · Wear\nsee Brown · Plain · Take off\npress Escape\n" +
             "face 180\nwalkto 3.5 1.5\n" + WorkshopTests.NextBench(10.5) + "clickobject " + Occult + "\nclick Pet harness\nclick Dog - Brown - Plain\n" +
             "click Warden · Rank 1\nclick Fit Warden\nsee [button] Attack / Warden · Rank 1\nprint\n" +
             // The other moonshard, under Bag items, becomes Moondust.
@@ -151,6 +152,7 @@ namespace Veldador.Tests
             Assert.Contains("[label] D-pad: select   B: close\n[label] Boots moonshard\n[label] Y\n[label] Apply\n", Screen(12));
             // The worn boots took the shard's base armour, and the shard left the bag: one is left.
             Assert.Contains("[label] Applied Boots moonshard · 3 base armor.", Screen(13));
+            Assert.Contains("[button] Equipped armor: 3", Screen(13));
             Assert.Single(Regex.Matches(Screen(13), @"^\[label\] Bt$", RegexOptions.Multiline));
             Assert.Contains("[label] Moonshard split and saved.", Screen(15));
             Assert.Contains("[label] No moonshards or gem-bearing items in your bag.", Screen(15));

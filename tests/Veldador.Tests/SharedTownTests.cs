@@ -10,7 +10,8 @@ namespace Veldador.Tests
     // Two accounts in Veldador Commons, the public shared town, at once. Ada steps inside (public-town-enter)
     // and walks to (18,0,20) facing +z; Bram waits at the town list until it counts her online, steps inside
     // and walks to (18,0,26), facing her. Each sees the other's nameplate and where the shared deer stands;
-    // Bram tells Ada in the town chat, both quit (public-town-leave) and Bram's town list counts none online.
+    // Bram tells Ada in the town chat, both quit (public-town-leave) and Bram's town list counts none online
+    // and is the towns' own list again.
     [Collection("Game")]
     public class SharedTownTests
     {
@@ -56,7 +57,9 @@ namespace Veldador.Tests
         {
             Assert.Contains("[label] 1 / 10 online", Run(1).Screens[0]);
             Assert.Contains("[label] 0 / 10 online", Run(1).Screens[2]);
-            Assert.Contains("[label] Choose your server", Run(1).Screens[2]);
+            // Read again once he left his Keeper, the list is the towns' own, with Town invitations.
+            Assert.Contains("[label] Choose your town", Run(1).Screens[2]);
+            Assert.Contains("[button] Town invitations", Run(1).Screens[2]);
         }
 
         [Fact]

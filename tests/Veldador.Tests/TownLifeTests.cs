@@ -6,8 +6,9 @@ using Xunit;
 
 namespace Veldador.Tests
 {
-    // Town life with a new Keeper's companions: Slinky the dog travels with him, Moth the cat and Pip the
-    // bat rest at their houses (26,0,-24) and (26,0,-14), whose signs south of them carry their names;
+    // Town life with a new Keeper's companions: chosen on the HUD, Pip the bat and then (once Your Keeper shows
+    // the choice saved) Slinky the dog travel with him; Slinky follows, Moth the cat and Pip rest at their
+    // houses (26,0,-24) and (26,0,-14), whose signs south of them carry their names;
     // Moth's escort, accepted at her basket (12,0,-8), follows him south; the grill's note (15,0,-8) sends him
     // for the kindling (15,0,-11), whose pickup completes its quest; Slinky strikes beside him in the
     // deer meadow (30,0,30); back in his home (20,0,-20) he accepts Marta's reading chair. Rain is published over the town square (x and z from -15 to 15); at night the
@@ -15,7 +16,14 @@ namespace Veldador.Tests
     [Collection("Game")]
     public class TownLifeTests
     {
-        const string Script = GameRun.NewJosiah + @"walkto 0 -2
+        const string Script = GameRun.NewJosiah + @"click Pip · Travel with me
+press C
+click Companions
+see [label] Keeper updated.
+press Escape
+click Slinky · Travel with me
+seeobject Travelling dog
+walkto 0 -2
 walkto 8 -2
 walkto 8 -9
 walkto 11 -9

@@ -8,7 +8,8 @@ namespace Veldador.Tests
     // town. One game run: the Keeper walks up to Rowan (3,0,5), accepts both his quests at once, joins
     // the Lycans but stays human (which gives him the direwolf ride), answers the lantern quest's choice
     // and continues it to its end, opens Rowan's armour recovery; then at the hat shelf (-6,0,3) looks at
-    // the hat's rows, buys a meal and a spicy meal from Marta (-4,0,6), sees the gardener's meal, buys,
+    // the hat's rows, buys a meal and a spicy meal from Marta (-4,0,6), eats the spicy meal and sees its timer, gets a Hot
+    // Pot from the gardener for two bones (queued for him as a grant), buys,
     // wears and restyles the hat, rides and ends the ride, and walks through the sealed gate (-14,0,14)
     // that breaking its seal at Rowan opened; then at his home (20,0,-20) takes the home story, watches
     // Pip's reveal, and at the founder's keepsake placed in its courtyard weighs leaving against staying and stays,
@@ -90,6 +91,10 @@ click Confirm trade
 see [label] Carrying 1 / 5
 print
 press Escape
+press Digit7
+see [label] Spicy meals
+press Digit7
+see [label] Spicy meal eaten.
 click Inventory
 click Food
 rightclick Filet
@@ -97,7 +102,11 @@ leftclick Equip - slot
 see [label] Equipped Filet to slot 2.
 press Escape
 " + NpcTests.Marta("[button] Shop with the Gardener") + @"click Shop with the Gardener
-see [label] Pay 2 bones each
+see [label] Hot Pot
+leftclick Choose #2
+click Buy 1
+click Confirm trade
+see [label] Carrying 1 / 10
 print
 press Escape
 clickobject Hat shelf
@@ -187,7 +196,12 @@ click Quit Game
 ";
 
         static readonly Lazy<GameRun> Town = new Lazy<GameRun>(() =>
-            GameRun.Play(GameRun.SignIn("villager" + Guid.NewGuid().ToString("N").Substring(0, 8)) + Script, 1200));
+        {
+            string user = "villager" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            // Two bones for the gardener's Hot Pot, queued as an administrator's grant that the Keeper takes on entering.
+            ServerTests.Replace(GameRun.Built("GameServer", "data/grants/" + user + ".json"), "{\"grant\": {\"bones\": 2}}");
+            return GameRun.Play(GameRun.SignIn(user) + Script, 1200);
+        });
 
         static string Screen(int index)
         {
@@ -247,7 +261,16 @@ click Quit Game
         }
 
         [Fact]
-        public void TheGardenerOffersAMeal() => Assert.Contains("[label] Stir Fry\n[label] Pay 2 bones each\n", Screen(10));
+        public void TheGardenerExchangesBonesForAHotPotThatTheFoodBarHolds()
+        {
+            Assert.Contains("[label] Stir Fry\n[label] Pay 2 bones each\n", Screen(10));
+            Assert.Contains("[label] Hot Pot\n[label] Pay 2 bones each\n[label] Carrying 1 / 10", Screen(10));
+            // The food bar's third slot, the Hot Pot's (key 3), holds the one bought.
+            Assert.Contains("[label] 3\n[label] 1\n", Screen(10));
+        }
+
+        [Fact]
+        public void AnEatenSpicyMealShowsItsTimer() => Assert.Matches(@"\n\[label\] [0-5]:[0-5]\d\n", Screen(10));
 
         [Fact]
         public void TheSealedGateOpensOnceItsSealIsBroken()
