@@ -12,6 +12,8 @@ namespace Veldador.Tests
     [Collection("Game")]
     public class NpcTests
     {
+        // By day the request book's quest objective (-6,0,0) stands between the view and the hat shelf seen from
+        // (-5.6,0,1.6), so the Keeper clicks the shelf from closer.
         // The game lets a click on Marta go while a request of its own is on its way (the hold on the villager
         // just released, say), so the click is taken again until what it opens shows.
         internal static string Marta(string shows) => "clickobject Marta [butcher-marta] until " + shows + "\n";
@@ -26,7 +28,7 @@ see [label] HP 100 / 100
 click Parish
 see [label] Visit a church bell
 print
-walkto -5.6 1.6
+walkto -5.6 2.4
 clickobject Hat shelf until [button] Review purchase
 print
 click Review purchase

@@ -55,7 +55,7 @@ press Escape
 see [label] Rowan’s Armor Recovery
 print
 press Escape
-walkto -5.6 1.6
+walkto -5.6 2.4
 clickobject Hat shelf
 see [label] Fabric
 print
