@@ -8,8 +8,9 @@ namespace Veldador.Tests
     // The Cinder Hollows expedition as a new Keeper takes it in Veldador Commons, the shared town whose
     // presence brings the cave's bosses: he accepts Ashton's notice (-24,0,14), walks into the cave entrance
     // (-20,0,20), arrives in the cave at (0,0,0), walks to Section 1 (0,0,20), fights the Cinder Warden
-    // (0,0,24) until he falls and the section is recorded, walks back onto the cave's exit (0,0,-6) and
-    // returns to town at the entrance's return point (-20,0,17); then takes the graveyard notice (-24,0,-20),
+    // (0,0,24) until he falls and the section is recorded, walks back onto the cave's exit (0,0,-6) from its
+    // side (his walk is done as the exit moves him) and returns to town at the entrance's return point
+    // (-20,0,17); then takes the graveyard notice (-24,0,-20),
     // wounds Ashfang in his hollow (-40,0,-30) until he runs for the trees south of it, and is credited with
     // driving him off once he has escaped; after his rest Ashfang stands in his hollow again. One game run.
     [Collection("Game")]
@@ -31,7 +32,8 @@ clickobject Cinder Warden
 where Cinder Warden
 see [label] Boss defeated. The next passage is open.
 print
-walkto 0 -6
+walkto 4 0
+walkto 0.8 -6
 see [label] Veldador Commons
 print
 where Keeper
@@ -95,17 +97,19 @@ click Quit Game
             Assert.Contains("[label] 130 / 200\n", Run().Screens[4]);
         }
 
-        [Fact]
-        public void AfterHisRestAshfangStandsInHisHollowAgain()
+        // How far the first place printed as "NAME at (x, y, z)" lies from (x, 0, z) on the ground.
+        static double Distance(string name, double x, double z)
         {
-            Match back = Regex.Match(Run().Output, @"wolf \[quest-ashfang-0\] at \((-?[\d.]+), [-\d.]+, (-?[\d.]+)\)");
-            Assert.True(back.Success, "Ashfang was not shown again");
-            double x = double.Parse(back.Groups[1].Value, CultureInfo.InvariantCulture) + 40, z = double.Parse(back.Groups[2].Value, CultureInfo.InvariantCulture) + 30;
-            Assert.InRange(Math.Sqrt(x * x + z * z), 0, 4);
+            Match at = Regex.Match(Run().Output, Regex.Escape(name) + @" at \((-?[\d.]+), [-\d.]+, (-?[\d.]+)\)");
+            Assert.True(at.Success, name + " was not shown");
+            double dx = double.Parse(at.Groups[1].Value, CultureInfo.InvariantCulture) - x, dz = double.Parse(at.Groups[2].Value, CultureInfo.InvariantCulture) - z;
+            return Math.Sqrt(dx * dx + dz * dz);
         }
 
         [Fact]
-        public void TheCaveExitReturnsTheKeeperToTown() =>
-            Assert.Matches(@"Keeper at \(-?0\.\d\d, 0\.00, 1[67]\.\d\d\)", Run().Output);
+        public void AfterHisRestAshfangStandsInHisHollowAgain() => Assert.InRange(Distance("wolf [quest-ashfang-0]", -40, -30), 0, 4);
+
+        [Fact]
+        public void TheCaveExitReturnsTheKeeperToTown() => Assert.InRange(Distance("Keeper", -20, 17), 0, 2);
     }
 }

@@ -11,7 +11,8 @@ namespace Veldador.Tests
     // mends the scale under Quest repairs, then crafts the lantern hook under Recipes (marks clicked in
     // order; the temper slider is raised to 40 with the gamepad's "+" button), walks on to the lapidary
     // bench, learns it and attunes a raw moonshard, opens the bag and applies a boots moonshard, then buys a dog harness
-    // at the shelf, puts it on Slinky, sets the Warden in it and makes Moondust of the other moonshard; then fetches a deer's hide from the
+    // at the shelf, puts it on Slinky (who is then leashed to his hand, until Show leash is turned off), sets the Warden
+    // in it and makes Moondust of the other moonshard; then fetches a deer's hide from the
     // deer meadow (30,0,30) and, back at the restoration bench, cures both pelts, makes the formal hat and the belt.
     [Collection("Game")]
     public class CraftTests
@@ -64,6 +65,8 @@ namespace Veldador.Tests
             // Back to the harness shelf (-8,0,3) to buy a dog harness, then to the lapidary bench to set the Warden in it.
             "walkto 3.5 10.5\nwalkto -8 1.6\nface 0\nclickobject Harness shelf\nclick Dog\nclick Brown\nclick Review purchase\nclick Buy for\nsee [label] Brown Dog harness purchased.\nclick Close\n" +
             "press C\nclick Companions\nclick Brown · Plain · Wear\nsee Brown · Plain · Take off\npress Escape\n" +
+            // Slinky, harnessed beside him, is leashed to his right hand; with Show leash off the leash is not shown.
+            "seeobject Pet leash\nwhere Pet leash\npress C\nclick Companions\nclick Show leash\npress Escape\nsee [button] Your Keeper\nwhere Pet leash\n" +
             "face 180\nwalkto 3.5 1.5\n" + WorkshopTests.NextBench(10.5) + "clickobject " + Occult + "\nclick Pet harness\nclick Dog - Brown - Plain\n" +
             "click Warden · Rank 1\nclick Fit Warden\nsee [button] Attack / Warden · Rank 1\nprint\n" +
             // The other moonshard, under Bag items, becomes Moondust.
@@ -139,6 +142,13 @@ namespace Veldador.Tests
             Assert.Contains("[label] D-pad: select   B: close\n[label] Lantern hook\n", Screen(11));
         }
     
+
+        [Fact]
+        public void TheWornHarnessLeashesSlinkyUnlessTheLeashIsOff()
+        {
+            Screen(0);
+            Assert.Matches(@"Pet leash at \([-\d., ]+\)\n(.*\n)*Pet leash hidden at \(", Workshop.Value.Output);
+        }
 
         [Fact]
         public void SetsTheWardenInABoughtPetHarness()

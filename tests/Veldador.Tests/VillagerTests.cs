@@ -16,7 +16,9 @@ namespace Veldador.Tests
     // which turns him; with a meal put on its slot after the butcher, steps into Greta's ground (14,0,10), lets
     // her hurt him while the bag is open (he strikes no blow then), eats a meal and asks for a second inside
     // the shared cooldown; last, as a bat he climbs the cliff (-30,0,20), lands on it, flies up, dives back
-    // and walks on.
+    // and walks on. In a second run another new Keeper takes the founder's offer beside the founder
+    // (18,0,-18) at his home and stays human, which gives him the cloak's glide; outside the house he glides
+    // and ends the glide.
     [Collection("Game")]
     public class VillagerTests
     {
@@ -203,6 +205,29 @@ click Quit Game
             return GameRun.Play(GameRun.SignIn(user) + Script, 1200);
         });
 
+        static readonly Lazy<GameRun> Founder = new Lazy<GameRun>(() => GameRun.Play(GameRun.SignIn("founder" + Guid.NewGuid().ToString("N").Substring(0, 8)) +
+            GameRun.NewJosiah + @"walkto 20 -1
+walkto 20 -16.5
+clickobject Quest objective: Hear the founder's offer until [button] Accept quest
+click Accept quest
+see Quest accepted.
+clickobject Quest objective: Choose the founder's nature until [button] Stay human
+print
+click Stay human
+see [label] Glide\n
+press Escape
+walkto 20 -12
+leftclick bat-form #3
+see [label] End Glide
+print
+leftclick bat-form #3
+see [label] Travel ended.
+print
+click Settings
+click Quit
+click Quit Game
+", 600));
+
         static string Screen(int index)
         {
             GameRun run = Town.Value.Clean();
@@ -230,6 +255,15 @@ click Quit Game
         {
             Assert.Contains("[label] End Ride\n", Screen(12));
             Assert.Contains("[label] Ride\n", Screen(13));
+        }
+
+        [Fact]
+        public void StayingHumanWithTheFounderGivesTheGlide()
+        {
+            string[] screens = Founder.Value.Clean().Screens;
+            Assert.Contains("[button] Accept the transformation\n[button] Stay human", screens[0]);
+            Assert.Contains("[label] End Glide\n", screens[1]);
+            Assert.Contains("[label] Glide\n", screens[2]);
         }
 
         [Fact]
