@@ -237,12 +237,13 @@ namespace Player
             return ++dragged > 11;
         }
 
-        // Where the named object stands in the world, or that it is not there; hidden while inactive or while its own renderer is off.
+        // Where the named object stands in the world, or that it is not there; hidden while inactive, or while the line it draws
+        // (a leash, say) is switched off.
         static string Where(string name)
         {
             GameObject target = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include).Select(t => t.gameObject).FirstOrDefault(g => g.name == name);
-            Renderer own = target == null ? null : target.GetComponent<Renderer>();
-            return target == null ? "nowhere" : (target.activeInHierarchy && (own == null || own.enabled) ? "at " : "hidden at ") + target.transform.position.ToString("F2");
+            LineRenderer line = target == null ? null : target.GetComponent<LineRenderer>();
+            return target == null ? "nowhere" : (target.activeInHierarchy && (line == null || line.enabled) ? "at " : "hidden at ") + target.transform.position.ToString("F2");
         }
 
         // A mouse click (or right click) on the object through the main camera, as the player's own click.
