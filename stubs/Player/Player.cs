@@ -242,8 +242,9 @@ namespace Player
         static string Where(string name)
         {
             GameObject target = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include).Select(t => t.gameObject).FirstOrDefault(g => g.name == name);
-            LineRenderer line = target == null ? null : target.GetComponent<LineRenderer>();
-            return target == null ? "nowhere" : (target.activeInHierarchy && (line == null || line.enabled) ? "at " : "hidden at ") + target.transform.position.ToString("F2");
+            if (target == null) return "nowhere";
+            LineRenderer line = target.GetComponent<LineRenderer>();
+            return (target.activeInHierarchy && (line == null || line.enabled) ? "at " : "hidden at ") + target.transform.position.ToString("F2");
         }
 
         // A mouse click (or right click) on the object through the main camera, as the player's own click.

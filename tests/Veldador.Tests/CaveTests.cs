@@ -1,6 +1,4 @@
 using System;
-using System.Globalization;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Veldador.Tests
@@ -100,10 +98,8 @@ click Quit Game
         // How far the first place printed as "NAME at (x, y, z)" lies from (x, 0, z) on the ground.
         static double Distance(string name, double x, double z)
         {
-            Match at = Regex.Match(Run().Output, Regex.Escape(name) + @" at \((-?[\d.]+), [-\d.]+, (-?[\d.]+)\)");
-            Assert.True(at.Success, name + " was not shown");
-            double dx = double.Parse(at.Groups[1].Value, CultureInfo.InvariantCulture) - x, dz = double.Parse(at.Groups[2].Value, CultureInfo.InvariantCulture) - z;
-            return Math.Sqrt(dx * dx + dz * dz);
+            float[] at = Run().At(name);
+            return Math.Sqrt((at[0] - x) * (at[0] - x) + (at[2] - z) * (at[2] - z));
         }
 
         [Fact]

@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Globalization;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Veldador.Tests
@@ -70,6 +72,14 @@ namespace Veldador.Tests
             Assert.True(StepNotTaken == null, StepNotTaken);
             Assert.Equal(0, ExitCode);
             return this;
+        }
+
+        // Where the run's first where step for the named object found it shown: x, y and z.
+        internal float[] At(string name)
+        {
+            Match at = Regex.Match(Output, Regex.Escape(name) + @" at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)");
+            Assert.True(at.Success, name + " was not shown");
+            return new[] { 1, 2, 3 }.Select(g => float.Parse(at.Groups[g].Value, CultureInfo.InvariantCulture)).ToArray();
         }
 
         // The first step not taken, with the screen it met; null when every step was taken.

@@ -12,12 +12,12 @@ namespace Veldador.Tests
     [Collection("Game")]
     public class NpcTests
     {
-        // By day the request book's quest objective (-6,0,0) stands between the view and the hat shelf seen from
-        // (-5.6,0,1.6), so the Keeper clicks the shelf from closer.
         // The game lets a click on Marta go while a request of its own is on its way (the hold on the villager
         // just released, say), so the click is taken again until what it opens shows.
         internal static string Marta(string shows) => "clickobject Marta [butcher-marta] until " + shows + "\n";
 
+        // By day the request book's quest objective (-6,0,0) stands between the view and the hat shelf seen from
+        // (-5.6,0,1.6), so the Keeper clicks the shelf from closer.
         static readonly string Script = @"click Create new character
 click Female
 type 1 Ada

@@ -1,7 +1,4 @@
 using System;
-using System.Globalization;
-using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Veldador.Tests
@@ -86,13 +83,6 @@ click Quit Game
             return run;
         }
 
-        // Where the run's first where step for the named object found it.
-        static float[] At(string name)
-        {
-            Match at = Regex.Match(Run().Output, Regex.Escape(name) + @" at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)");
-            return new[] { 1, 2, 3 }.Select(g => float.Parse(at.Groups[g].Value, CultureInfo.InvariantCulture)).ToArray();
-        }
-
         [Fact]
         public void CompanionsRestAtTheirRenamedHousesWhileSlinkyFollows()
         {
@@ -100,7 +90,7 @@ click Quit Game
             Assert.Contains("[text] Slinky’s House\n[text] Moth’s House\n[text] Pip’s Roost", screens[3]);
             Assert.Contains("Resting cat at (26.00, 0.12, -24.00)", Run().Output);
             Assert.Contains("Resting bat at (26.00, -0.12, -14.00)", Run().Output);
-            float[] keeper = At("Keeper"), dog = At("Travelling dog");
+            float[] keeper = Run().At("Keeper"), dog = Run().At("Travelling dog");
             Assert.InRange(Math.Abs(dog[0] - keeper[0]) + Math.Abs(dog[2] - keeper[2]), 0f, 3f);
         }
 
@@ -108,7 +98,7 @@ click Quit Game
         public void MothFollowsTheKeeperOnHerEscort()
         {
             Assert.Contains("[button] A Warm Place to Land\n[label] ?\n[button] ×\n[label] Walk Moth home", Run().Screens[0]);
-            float[] keeper = At("Keeper"), moth = At("Travelling cat");
+            float[] keeper = Run().At("Keeper"), moth = Run().At("Travelling cat");
             Assert.InRange(Math.Abs(moth[0] - keeper[0]) + Math.Abs(moth[2] - keeper[2]), 0f, 4f);
         }
 
